@@ -1,0 +1,215 @@
+using System;
+using System.Net;
+using System.Text;
+using CalriNo.CommonLib.Extension;
+
+namespace CalriNo.CommonLib.Protocol
+{
+	public class ServerAdPacket
+	{
+		public readonly byte[] Protocol = (new ASCIIEncoding().GetBytes("LECs"));
+		public static int iIPLength = 8;
+
+		private uint m_uiProtocolVersion;
+		private IPAddress m_ipAddress;
+		private IPAddress m_ipRequestAddress;
+		private ushort m_usPacketCount;
+		private ushort m_usPacketNumber;
+		private uint m_uiOpcode;
+		private uint m_uiDataSize;
+		public byte[] Data;
+
+		public ServerAdPacket()
+		{
+			m_uiProtocolVersion = 1;
+			m_usPacketCount = 1;
+			m_usPacketNumber = 0;
+			m_uiOpcode = 0;
+			m_uiDataSize = 0;
+			m_ipAddress = null;
+			m_ipRequestAddress = null;
+		}
+		/// <summary>
+		/// Parses a packet laid out as ToBytes writes it. If the first bytes do not match Protocol,
+		/// the constructor returns with all fields at their defaults, and no error is raised.
+		/// </summary>
+		public ServerAdPacket(byte[] pbPacketStream)
+		{
+			int iID = 0;
+
+			if (!pbPacketStream.CompareTo(Protocol, Protocol.Length))
+				return;
+			iID += Protocol.Length;
+
+			// BitConverter uses machine byte order, so both ends must share endianness.
+			m_uiProtocolVersion = BitConverter.ToUInt32(pbPacketStream, iID);
+			iID += 4;
+
+			// Only the first four bytes of each eight-byte address slot are read, as dotted IPv4;
+			// the remaining four are skipped.
+			String strBuffer = String.Format("{0}.{1}.{2}.{3}",
+				Convert.ToInt32(pbPacketStream[iID]),
+				Convert.ToInt32(pbPacketStream[iID + 1]),
+				Convert.ToInt32(pbPacketStream[iID + 2]),
+				Convert.ToInt32(pbPacketStream[iID + 3]));
+
+			m_ipAddress = IPAddress.Parse(strBuffer);
+
+			iID += iIPLength;
+
+			strBuffer = String.Format("{0}.{1}.{2}.{3}",
+				Convert.ToInt32(pbPacketStream[iID]),
+				Convert.ToInt32(pbPacketStream[iID + 1]),
+				Convert.ToInt32(pbPacketStream[iID + 2]),
+				Convert.ToInt32(pbPacketStream[iID + 3]));
+
+			m_ipRequestAddress = IPAddress.Parse(strBuffer);
+
+			iID += iIPLength;
+
+			// Header offsets: 4 protocol + 4 version + 8 + 8 address slots = 24, so PacketCount
+			// sits at 24, PacketNumber at 26, Opcode at 28, DataSize at 32, and data starts at 36.
+			m_usPacketCount = BitConverter.ToUInt16(pbPacketStream, iID);
+			iID += 2;
+
+			m_usPacketNumber = BitConverter.ToUInt16(pbPacketStream, iID);
+			iID += 2;
+
+			m_uiOpcode = (uint)BitConverter.ToInt32(pbPacketStream, iID);
+			iID += 4;
+
+			m_uiDataSize = (uint)BitConverter.ToInt32(pbPacketStream, iID);
+			iID += 4;
+
+			if(m_uiDataSize > 0)
+			{
+				// Rejects a declared data size larger than the bytes that follow the header,
+				// before allocating.
+				if (m_uiDataSize > (uint)(pbPacketStream.Length - iID))
+					throw new ArgumentException("Packet data size exceeds packet length.", "pbPacketStream");
+				Data = new byte[m_uiDataSize];
+				Array.Copy(pbPacketStream, iID, Data, 0, (int)m_uiDataSize);
+				iID += (int)m_uiDataSize;
+			}
+		}
+
+
+		///<summary>
+		/// Protocol Version
+		///</summary>
+		public uint ProtocolVersion
+		{
+			get { return m_uiProtocolVersion; }
+			set{ m_uiProtocolVersion = value; }
+		}
+
+		///<summary>
+		/// Current IP address
+		///</summary>
+		public IPAddress Address
+		{
+			get { return m_ipAddress; }
+			set{ m_ipAddress = value; }
+		}
+
+		///<summary>
+		/// Request IP address
+		///</summary>
+		public IPAddress RequestAddress
+		{
+			get { return m_ipRequestAddress; }
+			set{ m_ipRequestAddress = value; }
+		}
+
+		public ushort PacketCount
+		{
+			get { return m_usPacketCount; }
+			set{ m_usPacketCount = value; }
+		}
+
+		public ushort PacketNumber
+		{
+			get { return m_usPacketNumber; }
+			set{ m_usPacketNumber = value; }
+		}
+
+		public uint Opcode
+		{
+			get { return m_uiOpcode; }
+			set{ m_uiOpcode = value; }
+		}
+
+		public uint DataSize
+		{
+			get { return m_uiDataSize; }
+			set{ m_uiDataSize = value; }
+		}
+
+		/// <summary>
+		/// Builds the wire image: magic, version, two eight-byte address slots, count, number,
+		/// opcode, size, then Data. A null address leaves its slot as eight zero bytes.
+		/// </summary>
+		public byte[] ToBytes()
+		{
+			byte[] iProtocolVersion = BitConverter.GetBytes(m_uiProtocolVersion); 
+			byte[] iIPAddress = new byte[iIPLength];
+			if (m_ipAddress != null)
+				iIPAddress = BitConverter.GetBytes(m_ipAddress.Address);
+			byte[] iIPRequestAddress = new byte[iIPLength];
+			if (m_ipRequestAddress != null)
+				iIPRequestAddress = BitConverter.GetBytes(m_ipRequestAddress.Address);
+			byte[] iPacketCount = BitConverter.GetBytes(m_usPacketCount);
+			byte[] iPacketNumber = BitConverter.GetBytes(m_usPacketNumber);
+			byte[] iOpcode = BitConverter.GetBytes(m_uiOpcode);
+			byte[] iDataSize = BitConverter.GetBytes(m_uiDataSize);
+
+			byte[] Image = new byte[Protocol.Length + iProtocolVersion.Length +
+				iIPAddress.Length + (iIPAddress.Length < iIPLength ? (iIPLength - iIPAddress.Length) : 0) + 
+				iIPRequestAddress.Length + (iIPRequestAddress.Length < iIPLength ? (iIPLength - iIPRequestAddress.Length) : 0) + 
+				iPacketCount.Length + iPacketNumber.Length +
+				iOpcode.Length +
+				iDataSize.Length + (Data == null ? 0 : Data.Length)];
+
+			int iID = 0;
+			Array.Copy(Protocol, 0, Image, iID, Protocol.Length);
+			iID += Protocol.Length;
+
+			Array.Copy(iProtocolVersion, 0, Image, iID, iProtocolVersion.Length);
+			iID += iProtocolVersion.Length;
+
+			Array.Copy(iIPAddress, 0, Image, iID, iIPAddress.Length);
+			iID += iIPAddress.Length;
+			if (iIPAddress.Length < iIPLength)
+				iID += (iIPLength - iIPAddress.Length);
+
+			Array.Copy(iIPRequestAddress, 0, Image, iID, iIPRequestAddress.Length);
+			iID += iIPRequestAddress.Length;
+			if (iIPRequestAddress.Length < iIPLength)
+				iID += (iIPLength - iIPRequestAddress.Length);
+
+			Array.Copy(iPacketCount, 0, Image, iID, iPacketCount.Length);
+			iID += iPacketCount.Length;
+
+			Array.Copy(iPacketNumber, 0, Image, iID, iPacketNumber.Length);
+			iID += iPacketNumber.Length;
+
+			Array.Copy(iOpcode, 0, Image, iID, iOpcode.Length);
+			iID += iOpcode.Length;
+
+			Array.Copy(iDataSize, 0, Image, iID, iDataSize.Length);
+			iID += iDataSize.Length;
+
+
+			// Copies Data only when DataSize is non-zero, while the buffer length follows
+			// Data.Length; the two must agree for the image to be consistent.
+			if(m_uiDataSize > 0)
+			{
+				Array.Copy(Data, 0, Image, iID, Data.Length);
+				iID += Data.Length;
+			}
+
+			return Image;
+		}
+
+	}
+}

@@ -1,0 +1,587 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Threading;
+using CalriNo.LECHardwareAbstraction;
+using CalriNo.LECHardwareAbstraction.FPGAInterface;
+using CalriNo.CommonLib.General;
+using CalriNo.CTIJobManager;
+
+namespace CalriNo.LECEngine
+{
+    /// <summary>
+    /// Provides the basic command job execution engine for the LaserCommander logic control hardware using
+    /// Jobs defined for LaserCommander. The engine is controlled through calls to its public methods and
+    /// returns command responses in messages to the host class.
+    /// </summary>
+    public sealed class LECJobEngine
+    {
+        #region members
+        ///<summary>
+        /// Singleton implementation
+        ///</summary>
+        private static readonly LECJobEngine instanceLECJobEngine;
+        // delegates for events
+        private AsyncJobErrorMessageHandler jobErrorMessageHandler;
+        private AsyncFPGAEventHandler fpgaEventHandler;
+        private AsyncFPGAExceptionEventHandler fpgaExceptionEventHandler;
+
+        private AutoResetEvent fpgaMessageAvailable = new AutoResetEvent(false);
+        
+        /// <summary>
+        /// Defines Job processing execution
+        /// </summary>
+        public enum ExecuteMode
+        {
+            /// <summary> Execute the selected Job once </summary>
+            ExecuteOnce,
+            /// <summary> Execute the selected Job in continuous mode </summary>
+            ExecuteContinuous
+        }
+
+        private int jobIndex = -1;
+        private ExecuteMode loopMode;
+        private string objectExtensionVersion = "";
+        private bool jobLoading;
+        private bool jobRunning;
+        private bool localJobAbort = false;
+        private bool stopDispatcher = false;
+        JobMsgThread applicationEventThread = null;
+        JobExceptMsgThread exceptionEventThread = null;
+        JobMarkerMsgThread markerEventThread = null;
+
+        private Thread jobLoop = null;
+        private Thread messageDispatchThread = null;
+        private bool engineInitialized = false;
+        #endregion
+
+        #region singleton
+        static LECJobEngine ()
+        {
+            // explicit construction of singleton
+            instanceLECJobEngine = new LECJobEngine();
+        }
+
+        private LECJobEngine()
+        {
+            applicationEventThread = new JobMsgThread(fpgaMessageAvailable);
+            exceptionEventThread   = new JobExceptMsgThread(fpgaMessageAvailable);
+            markerEventThread      = new JobMarkerMsgThread(fpgaMessageAvailable);
+        }
+        #endregion
+
+        #region properties
+
+        /// <summary>
+        /// Get the Instance of the LECJobEngine singleton
+        /// </summary>
+        public static LECJobEngine Instance
+        {
+            get { return instanceLECJobEngine; }
+        }
+
+        /// <summary>
+        /// Event to allow sending job processing error messages to application
+        /// </summary>
+        public event AsyncJobErrorMessageHandler OnAsyncJobErrorMessage
+        {
+            [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+            add
+            {
+                jobErrorMessageHandler += value;
+            }
+            [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+            remove
+            {
+                jobErrorMessageHandler -= value;
+            }
+        }
+        /// <summary>
+        /// Event to allow sending processing events to application
+        /// </summary>
+        public event AsyncFPGAEventHandler OnAsyncFPGAEvent
+        {
+            [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+            add
+            {
+                fpgaEventHandler += value;
+            }
+            [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+            remove
+            {
+                fpgaEventHandler -= value;
+            }
+        }
+
+        /// <summary>
+        /// Event to allow sending FPGA processing events to application
+        /// </summary>
+        public event AsyncFPGAExceptionEventHandler OnAsyncFPGAExceptionEvent
+        {
+            [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+            add
+            {
+                fpgaExceptionEventHandler += value;
+            }
+            [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+            remove
+            {
+                fpgaExceptionEventHandler -= value;
+            }
+        }
+        /// <summary>
+        /// Allows the controlling application to override the default (Job file format) Object Extension provider in 
+        /// the Job Engine for another Object Extension provider, usually for a different Object File format
+        /// </summary>
+        public string ObjectExtensionVersion
+        {
+            get
+            {
+                // An empty string means not set; the job manager's version is taken on first read
+                // and kept, and setting "" makes the next read take it again.
+                if (objectExtensionVersion == "")
+                    objectExtensionVersion = LECJobManager.Instance.Version;
+                return objectExtensionVersion;
+            }
+            set
+            {
+                objectExtensionVersion = value;
+            }
+        }
+
+        /// <summary>
+        /// Returns the current status of the job processing engine
+        /// </summary>
+        public JobOpStatus EngineStatus
+        {
+            get
+            {
+                // jobLoading stays true from thread start until the loop ends or fails, so the
+                // engine reports Busy for the whole run, including between passes.
+                if (jobLoading || jobRunning)
+                    return JobOpStatus.Busy;
+                return JobOpStatus.Idle;
+            }
+        }
+        #endregion
+
+        #region Public Methods
+        /// <summary>
+        /// Start the job execution engine processing
+        /// </summary>
+        /// <returns></returns>
+        public bool Initialize()
+        {
+			// cache fonts
+			LECJobManager.Instance.CacheFonts();
+            // start the message processing threads
+            stopDispatcher = false;
+            // Clears any signal left from a previous Shutdown so the new dispatcher does not wake
+            // at once on a stale Set.
+            fpgaMessageAvailable.Reset();
+            if (applicationEventThread != null)
+                if (!applicationEventThread.StartThread())
+                    return false;
+            if (exceptionEventThread != null)
+                if (!exceptionEventThread.StartThread())
+                    return false;
+            if (markerEventThread != null)
+                if (!markerEventThread.StartThread())
+                    return false;
+            messageDispatchThread = new Thread(new ThreadStart(MessageEventLoop));
+            messageDispatchThread.Start();
+            // The hardware event queue is enabled only after the dispatcher is running, so events
+            // are not queued with nothing to consume them.
+            LECHAL.Instance.EnableFPGAEventQueue(true);
+            engineInitialized = true;
+            return true;
+        }
+        /// <summary>
+        /// Shutdown the job execution engine processing
+        /// </summary>
+        public void Shutdown()
+        {
+            // stop the message processing threads
+            // tell the message processing thread to exit
+            if (!engineInitialized)
+                return;
+            LECJobManager.Instance.ClearJobList();
+			LECJobManager.Instance.ReleaseFontCache();
+            // The queue is disabled before the dispatcher is told to stop so that no new events
+            // arrive while it exits.
+            LECHAL.Instance.EnableFPGAEventQueue(false);
+            stopDispatcher = true;
+            // Wakes the dispatcher if it is blocked in WaitOne so it can see stopDispatcher and
+            // return.
+            fpgaMessageAvailable.Set();
+
+            if ((markerEventThread != null) && markerEventThread.IsThreadRunning)
+                markerEventThread.StopThread();
+            if ((applicationEventThread != null) && applicationEventThread.IsThreadRunning)
+                applicationEventThread.StopThread();
+            if ((exceptionEventThread != null) && exceptionEventThread.IsThreadRunning)
+                exceptionEventThread.StopThread();
+            engineInitialized = false;
+            // Forces collection and finalizers to run so resources released above are reclaimed
+            // before Shutdown returns.
+            System.GC.Collect();
+            System.GC.WaitForPendingFinalizers();
+        }
+        
+        // This procedure merges all messages into a sorted order and dispatches messages to the
+        // host application GUI via a polymorphic event procedure.
+        //
+        private void MessageEventLoop()
+        {
+            ArrayList events = new ArrayList();
+            try
+            {
+                while(!stopDispatcher)
+                {
+                    events.Clear();
+                    // Queues are drained in the order exceptions, marker, application, so within
+                    // one pass exception messages always reach the host before other events
+                    // collected in the same pass.
+                    if (exceptionEventThread != null)
+                        while (exceptionEventThread.Content.Count > 0)
+                            events.Add(exceptionEventThread.Content.Dequeue());
+                    if (markerEventThread != null)
+                        while (markerEventThread.Content.Count > 0)
+                            events.Add(markerEventThread.Content.Dequeue());
+                    if (applicationEventThread != null)
+                        while (applicationEventThread.Content.Count > 0)
+                            events.Add(applicationEventThread.Content.Dequeue());
+                    if (events.Count == 0)
+                    {
+                        // Every producer thread signals the same AutoResetEvent, so one Set wakes
+                        // the dispatcher, which then drains all three queues; a signal that
+                        // arrived during the previous pass makes this wait return at once.
+                        fpgaMessageAvailable.WaitOne();
+                        if (stopDispatcher)
+                            return;
+                        if (exceptionEventThread != null)
+                            while (exceptionEventThread.Content.Count > 0)
+                                events.Add(exceptionEventThread.Content.Dequeue());
+                        if (markerEventThread != null)
+                            while (markerEventThread.Content.Count > 0)
+                                events.Add(markerEventThread.Content.Dequeue());
+                        if (applicationEventThread != null)
+                            while (applicationEventThread.Content.Count > 0)
+                                events.Add(applicationEventThread.Content.Dequeue());
+                    }
+                    // process all the messages, then leave if a shutdown was requested meanwhile
+                    if (events.Count > 0)
+                        ProcessEventMessages(events);
+                    if (stopDispatcher)
+                        return;
+                }
+            }
+            catch (Exception ex)
+            {
+                Logging.Instance.Log(LogSection.Background, "EventThread.Action() - Exception thrown. Abort.");
+                Logging.Instance.Log(LogSection.Background, ex.ToString());
+            }
+        }
+
+        private void ProcessEventMessages(ArrayList plstEvents)
+        {
+            if (plstEvents.Count == 0)
+                return;
+            bool abortInvalid = false;
+            foreach (object evt in plstEvents)
+            {
+                if (evt != null)
+                {
+                    if (evt is MecExceptionMessage)
+                    {
+                        MecExceptionMessage emsg = evt as MecExceptionMessage;
+                        if (emsg.ExceptionCode == 8001)
+                            abortInvalid = true;
+                        if (emsg.ExceptionCode == 9001)
+                            abortInvalid = true;
+                        // the exception code goes in the upper word of the opcode
+                        int opCode = 20544 | (int)((emsg.ExceptionCode<<16) & 0xFFFF0000L);
+                        int intPayload = (int)emsg.LastOpcode;
+                        if (fpgaExceptionEventHandler != null)
+                            fpgaExceptionEventHandler(opCode, intPayload);
+                    }
+                    else
+                    {
+                        MecMessage mmsg = evt as MecMessage;
+                        // Message 65 marks the hardware as running the job and 66 as finished;
+                        // ExecuteJobLoop and EngineStatus depend on these two IDs to know when a
+                        // pass ends.
+                        if (mmsg.MessageID == 65)
+                            jobRunning = true;
+                        if (mmsg.MessageID == 66)
+                            jobRunning = false;
+                        if (fpgaEventHandler != null)
+                            fpgaEventHandler(mmsg.MessageID, mmsg.MessageOperand);
+                    }
+                }
+            }
+            // Command processing is stopped only once, after every collected message has been
+            // passed on, so the host still receives the events that followed an 8001 or 9001
+            // exception.
+            if (abortInvalid)
+                LECHAL.Instance.StartCommandProcessing(false);
+        }
+        /// <summary>
+        /// Load the named job file from the folder selected in Preferences
+        /// </summary>
+        /// <param name="fileName">Job file name to be loaded</param>
+        /// <returns>LECJobStatus enumeration result of the operation</returns>
+        public JobOpStatus LoadJobFromFile(string fileName)
+        {
+            // Lookup is by file name without folder, so a second file with the same name from
+            // another folder is treated as already loaded and not read.
+            int idx = LECJobManager.Instance.IndexOf(Path.GetFileName(fileName));
+            if (idx >= 0)
+                return JobOpStatus.Success;
+
+            int status = LECJobManager.Instance.LoadFromFile(fileName);
+            // A nonzero load result is cast straight to JobOpStatus, so the job manager's codes
+            // must match this enum's values.
+            if (status != 0)
+                return (JobOpStatus)status;
+            return JobOpStatus.Success;
+        }
+        /// <summary>
+        /// Remove the job with the specified name from the job list
+        /// </summary>
+        /// <param name="fileName">Job file name to be removed</param>
+        /// <returns>LECJobStatus enumeration result of the operation</returns>
+        public JobOpStatus RemoveJob(string fileName)
+        {
+            int jobidx = LECJobManager.Instance.IndexOf(Path.GetFileName(fileName));
+            if (jobidx >= 0)
+            {
+                LECJobManager.Instance.RemoveJobAt(jobidx);
+                return JobOpStatus.Success;
+            }
+            return JobOpStatus.NoJob;
+        }
+        /// <summary>
+        /// Clear the list of jobs
+        /// </summary>
+        public void ClearJobList()
+        {
+            LECJobManager.Instance.ClearJobList();
+        }
+
+        /// <summary>
+        /// Execute all the objects in the specified Job file
+        /// </summary>
+        /// <param name="fileName">Job file name (Job manager ID)</param>
+        /// <param name="executeMode">Execution mode to be applied</param>
+        /// <returns>LECJobStatus enumeration result of the operation</returns>
+        public JobOpStatus ExecuteAllObjects(string fileName, ExecuteMode executeMode)
+        {
+            // jobIndex is stored in a field before the Busy check, so a call made while a job runs
+            // overwrites the index the running job thread is reading.
+            jobIndex = LECJobManager.Instance.IndexOf(fileName);
+            if (jobIndex < 0)
+                return JobOpStatus.NoJob;
+            if (LECJobManager.Instance.GetObjectCount(jobIndex) == 0)
+                return JobOpStatus.NoJob;
+            // Checked after the lookups, so an unknown or empty job returns NoJob even while the
+            // engine is busy.
+            if (EngineStatus == JobOpStatus.Busy)
+                return JobOpStatus.Busy;
+            loopMode = executeMode;
+            jobLoop = new Thread(new ThreadStart(ExecuteJobLoop));
+            jobLoop.Start();
+
+            // Busy means the job thread was started; the outcome comes later through the error
+            // event or the FPGA events.
+            return JobOpStatus.Busy;
+        }
+
+        private void ExecuteJobLoop()
+        {
+            jobLoading = true;
+            do
+            {
+                // Set before any object runs so that EngineStatus reports Busy and the end wait
+                // below blocks until message 66 clears it again for this pass.
+                jobRunning = true;
+                ObjectRunStatus runStatus;
+                int objCount = LECJobManager.Instance.GetObjectCount(jobIndex);
+                for (int ctr = 0; ctr < objCount; ctr++)
+                {
+                    Thread.Sleep(0);
+
+                    // check for repeated objects set
+                    int groupID = LECJobManager.Instance.GetAlignGroupMembership(jobIndex, ctr);
+                    if (groupID > 0)
+                    {
+                        int rpt = LECJobManager.Instance.GetAlignRepeatCount(jobIndex, ctr);
+                        for (; rpt > 0; rpt--)
+                        {
+                            for (int obj = 0; obj < objCount; obj++)
+                            {
+                                if (LECJobManager.Instance.GetAlignGroupMembership(jobIndex, obj) == groupID)
+                                {
+                                    LECJobManager.Instance.DoStepRepeat(rpt, jobIndex, obj);
+                                    runStatus = (ObjectRunStatus)LECJobManager.Instance.ExecuteObject(jobIndex, obj);
+                                    if (runStatus != ObjectRunStatus.Success)
+                                    {
+                                        ProcessRunError(runStatus, LECJobManager.Instance.GetObjectName(jobIndex, obj));
+                                        return;
+                                    }
+                                }
+                            }
+                        }
+                        // After the repeat loop rpt is always 0 here, so ctr does not move past
+                        // the group and later members of the same group start the whole repeat
+                        // again when the outer loop reaches them.
+                        ctr += rpt;
+                    }
+                    else
+                    {
+                        runStatus = (ObjectRunStatus)LECJobManager.Instance.ExecuteObject(jobIndex, ctr);
+                        if (runStatus != ObjectRunStatus.Success)
+                        {
+                            ProcessRunError(runStatus, LECJobManager.Instance.GetObjectName(jobIndex, ctr));
+                            return;
+                        }
+                    } // single object
+                } // all objects
+
+                // Waits for the dispatcher to clear jobRunning on message 66 from the hardware;
+                // this is a busy spin with Sleep(0), so it holds a core until that message arrives
+                // or AbortJob sets localJobAbort.
+                while (jobRunning)
+                {
+                    if (localJobAbort)
+                    {
+                        ProcessRunError(ObjectRunStatus.Abort, "Job Engine");
+                        return;
+                    }
+                    Thread.Sleep(0);
+                }
+            } while (loopMode == ExecuteMode.ExecuteContinuous);
+            // Reached only in ExecuteOnce mode; continuous mode leaves the loop only through
+            // ProcessRunError.
+            jobLoading = false;
+            jobIndex = -1;
+        }
+
+        private void ProcessRunError(ObjectRunStatus runStatus, string objectName)
+        {
+            // The FPGA is reset and both event queues cleared before the host is told, so no stale
+            // events from the failed run are delivered after the error message.
+            CompleteAbortProcess();
+            if (jobErrorMessageHandler != null)
+                jobErrorMessageHandler(runStatus.ToString(), objectName);
+            jobLoading = false;
+            jobRunning = false;
+            // force it
+            messageDispatchThread.Abort();
+        }
+
+        /// <summary>
+        /// Abort the job execution if processing is active
+        /// </summary>
+        /// <returns>LECJobStatus enumeration result of the operation</returns>
+        public JobOpStatus AbortJob()
+        {
+            // Only raises flags; the job thread sees localJobAbort only while waiting at the end
+            // of a pass, and CompleteAbortProcess clears both flags again.
+            localJobAbort = true;
+            LECHAL.Instance.FPGAAbortState = true;
+            return JobOpStatus.Idle;
+        }
+
+        private void CompleteAbortProcess()
+        {
+            LECHAL.Instance.ResetFPGA();
+            LECHAL.Instance.ClearFPGAEventQueue();
+            LECHAL.Instance.ClearFPGAExceptionEventQueue();
+            LECHAL.Instance.FPGAAbortState = false;
+            localJobAbort = false;
+        }
+
+		#endregion
+    }
+    /// <summary>
+    /// Delegate for job message event
+    /// </summary>
+    /// <param name="objMessage">Object command message text</param>
+    /// <param name="objName">Object processing name</param>
+    public delegate void AsyncJobErrorMessageHandler(string objMessage, string objName);
+    /// <summary>
+    /// Delegate for FPGA event (internal or external)
+    /// </summary>
+    /// <param name="valOpcode">Opcode for event trigger</param>
+    /// <param name="valPayload">Additional data if present</param>
+    public delegate void AsyncFPGAEventHandler(int valOpcode, int valPayload);
+    /// <summary>
+    /// Delegate for FPGA error event (internal or external)
+    /// </summary>
+    /// <param name="valOpcode">Opcode for event trigger</param>
+    /// <param name="valPayload">Additional data if present</param>
+    public delegate void AsyncFPGAExceptionEventHandler(int valOpcode, int valPayload);
+
+    /// <summary>
+    /// Defines Job execution status values
+    /// </summary>
+    public enum JobOpStatus
+    {
+        /// <summary> Job operation executed successfully </summary>
+        Success = 0,
+        /// <summary> Job engine is idle, ready for activity </summary>
+        Idle,
+        /// <summary> Job engine is currently processing tasks </summary>
+        Busy,
+        /// <summary> Specified Job File does not exist </summary>
+        NoJob,
+        /// <summary> Job engine failed to execute a Job </summary>
+        JobException,
+        /// <summary> Failed to load Job file (i.e. file not found, corrupted) </summary>
+        LoadFail = 100,
+        /// <summary> Job file does not contain any Objects </summary>
+        NoObjects,
+        /// <summary> Object in Job file does not contain any Properties </summary>
+        NoProperties,
+        /// <summary> Job engine could not process Object Properties </summary>
+        WriteFail,
+        /// <summary> Job file format error (i.e. file is corrupted) </summary>
+        FileFormat,
+        /// <summary> Job file read/write exception (i.e. file not found, device unavailable) </summary>
+        FileException,
+        /// <summary> Job file Object unknown (file is corrupted) </summary>
+        UnknownObject,
+        /// <summary> Job file Object Property unknown (file is corrupted) </summary>
+        UnknownType,
+        /// <summary> Job engine does not support Properties in Object </summary>
+        NotSupported,
+        /// <summary> Job engine ran out of memory </summary>
+        OutOfMemory
+    }
+
+    /// <summary>
+    /// Defines Object processing status values 
+    /// </summary>
+    public enum ObjectRunStatus
+    {
+        /// <summary> Job operation executed successfully </summary>
+        Success = 0,
+        /// <summary> Specified Job File does not exist </summary>
+        NoJob,
+        /// <summary> Job file does not contain any Objects </summary>
+        NoObject,
+        /// <summary> Job engine exception while processing Object </summary>
+        ObjectException,
+        /// <summary> Job Object cancelled by user </summary>
+        Abort,
+        /// <summary> Job file format error (File was corrupted) </summary>
+        FileFormat,
+        /// <summary> Object processing failed to locate a needed font resource </summary>
+        NoFontResource,
+        /// <summary> Object processing failed to find the required Properity override </summary>
+        NoOverride,
+        /// <summary> Job engine ran out of memory </summary>
+        OutOfMemory
+    }
+}

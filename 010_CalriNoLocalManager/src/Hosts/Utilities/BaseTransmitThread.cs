@@ -1,0 +1,486 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+
+using CalriNo.CommonLib.Extension;
+using CalriNo.CommonLib.General;
+using CalriNo.CommonLib.Protocol;
+using CalriNo.CommonLib.Threading;
+
+namespace CalriNo.LocalManager.Hosts.Utilities
+{
+	/// <summary>
+	/// A base for Transmit threads.  Transmit threads are the general idea of the Local Manager, and
+	/// is actually susceptible to re-initiation as described here.  Any class off of this base will
+	/// be working in the same port as the local manager.  The base will initialize, listen, accept,
+	/// execute work threads, and terminate.  This base needs to be overwritten to create a useful to
+	/// the child thread.
+	/// </summary>
+	public class BaseTransmitThread : BaseThread
+	{
+		/// <summary>
+		/// Tcp Listener for new incoming traffic.
+		/// </summary>
+		private TcpListener m_oListen = null;
+		/// <summary>
+		/// Used to set the thread to retire.
+		/// </summary>
+		private bool m_bAbort = false;
+		
+		/// <summary>
+		/// Maximum buffer size allowed (binary value).  This is essential for data transmissions that must occur partially before
+		/// it can be completely read and processed.
+		/// </summary>
+		private int m_iMaxBufferSize = 0;
+
+		/// <summary>
+		/// IP address to connect
+		/// </summary>
+		private IPAddress m_ipConnectAddress = IPAddress.Parse("127.0.0.1");
+
+		/// <summary>
+		/// Port on which to connect
+		/// </summary>
+		private System.UInt32 m_uiConnectPort = 12200u;
+
+		/// <summary>
+		/// Send a response acknowledgment after a packet is received. True if yes, else false.
+		/// </summary>
+		private bool m_bSendResponseAck = false;
+
+		/// <summary>
+		/// The opened Tcp socket which attempts to capture new incoming connections.
+		/// </summary>
+		private Socket oConnect = null;
+
+		/// <summary>
+		/// The thread's IP address of where data is coming from.
+		/// </summary>
+		private IPEndPoint oEnd = null;
+
+
+		/// <summary>
+		/// Constructor
+		/// </summary>
+		public BaseTransmitThread()
+		{
+		}
+
+
+		/// <summary>
+		/// Action to perform after the packet is completely read (overload)
+		/// </summary>
+		/// <param name="puiOpcode">Incoming opcode</param>
+		/// <param name="pbyteData">Incoming data</param>
+		/// <returns>True if success, false otherwise</returns>
+		protected virtual bool Action(System.UInt32 puiOpcode, byte[] pbyteData)
+		{
+			int iTemp = 0;
+			
+			return Action(puiOpcode, pbyteData, out iTemp);
+		}
+		
+
+		/// <summary>
+		/// Action to perform after the packet is completely read (Empty Base).
+		/// </summary>
+		/// <param name="puiOpcode">Incoming opcode</param>
+		/// <param name="pbyteData">Incoming data</param>
+		/// <param name="piDataSent">Returns the amount of data the listener is expecting/sending.</param>
+		/// <returns>True if success, false otherwise</returns>
+		protected virtual bool Action(System.UInt32 puiOpcode, byte[] pbyteData, out int piDataSent)
+		{
+			piDataSent = 0;
+			return true;
+		}
+		
+		/// <summary>
+		/// Connection established.  
+		/// </summary>
+		/// <param name="pipAddress"></param>
+		protected virtual void ConnectionEstablished(IPAddress pipAddress)
+		{
+			Logging.Instance.Log(4, this.ToString() + ".BaseTransmitThread.ConnectionEstablished() called.");
+		}
+		
+		
+		/// <summary>
+		/// Connection lost.  
+		/// </summary>
+		/// <param name="pipAddress"></param>
+		/// <returns>True if keep connection open, false if close</returns>
+		protected virtual bool ConnectionLost(IPAddress pipAddress)
+		{
+			Logging.Instance.Log(4, this.ToString() + ".BaseTransmitThread.ConnectionLost() called.");
+			return true;
+		}
+
+
+		/// <summary>
+		/// Waiting on a connection (Empty Base)
+		/// </summary>
+		protected virtual void ConnectionWait()
+		{
+		}
+
+
+		/// <summary>
+		/// Perform an action while waiting (Empty Base)
+		/// </summary>
+		protected virtual void PerformActionWhileWaiting()
+		{
+		}
+
+
+		/// <summary>
+		/// From the BaseThread (the thread is about to execute)
+		/// </summary>
+		/// <returns>True if continue to execute, false if an error occurred</returns>
+		protected override bool InitializeWorkThread ()
+		{
+			Logging.Instance.Log(4, this.ToString() + ".BaseTransmitThread.InitializeWorkThread() called.");
+			
+			this.AbortThisThread = false;
+				
+			// Open Tcp listen
+			try
+			{
+				m_oListen = new TcpListener((int)m_uiConnectPort);
+				m_oListen.Start();
+				Logging.Instance.Log(4, this.ToString() + ".BaseTransmitThread.InitializeWorkThread() - TcpListener started.");
+			}
+			catch(System.Net.Sockets.SocketException sockEx)
+			{
+				Logging.Instance.Log(0, this.ToString() + ".BaseTransmitThread.InitializeWorkThread() - Socket exception thrown.");
+				Logging.Instance.Log(0, sockEx.ToString());
+			
+				m_oListen = null;
+				return false;
+			}
+
+			return base.InitializeWorkThread();
+		}
+
+		/// <summary>
+		/// From the BaseThread (executing thread)
+		/// </summary>
+		/// <returns>True if continue to execute, false if an error occurred</returns>
+		protected override bool ExecuteWorkThread()
+		{
+			Logging.Instance.Log(4, this.ToString() + ".BaseTransmitThread.ExecuteWorkThread() called.");
+		
+			int i;
+			byte[] pbyteData;
+			int iRec;
+
+			try
+			{
+				i = 0;
+				if(!Connected)
+				{
+					if(m_oListen == null)
+					{
+						Logging.Instance.Log(4, this.ToString() + ".BaseTransmitThread.ExecuteWorkThread() - Bad listen object!");
+					}
+
+					while(!m_oListen.Pending())
+					{
+						// Every so often log the fact that we're listening.
+						if (i++ == 0)
+						{
+							Logging.Instance.Log(4, this.ToString() + ".BaseTransmitThread.ExecuteWorkThread() - Listening for connection.");
+						}
+						i = i == 2500 ? 0 : i;
+
+						if(AbortThisThread)
+						{
+							return false;
+						}
+
+						ConnectionWait();
+						
+						// Allow other threads to run
+						Thread.Sleep(0);
+					}
+					
+					Logging.Instance.Log(4, this.ToString() + ".BaseTransmitThread.ExecuteWorkThread() - Accepting Socket.");
+					oConnect = m_oListen.AcceptSocket();
+					if(oConnect == null)
+					{
+						return false;
+					}
+					oConnect.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ExclusiveAddressUse, 1);
+					oConnect.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.NoDelay, 1);
+
+					m_oListen.Stop();
+
+					oEnd = oConnect.RemoteEndPoint as IPEndPoint;
+					ConnectionEstablished(oEnd.Address);
+				}
+
+				while(!AbortThisThread)
+				{
+					pbyteData = new byte[TransmitPacket.FixedPacketSize];
+				
+					i = 0;
+					try
+					{
+						while (oConnect.Available == 0)
+						{
+							// Every so often log the fact that we're listening.
+							if (i++ == 0)
+							{
+								Logging.Instance.Log(4, this.ToString() + ".BaseTransmitThread.ExecuteWorkThread() - Listening for data.");
+							}
+							i = i == 2500 ? 0 : i;
+
+							if(AbortThisThread)
+							{
+								break;
+							}
+
+							PerformActionWhileWaiting();
+
+							// Allow other threads to run
+							Thread.Sleep(1);
+						}
+					}
+					catch(SocketException sockEx)
+					{
+						Logging.Instance.Log(0, string.Format(this.ToString() + ".BaseTransmitThread.ExecuteWorkThread() - Socket Exception error = " + sockEx.Message));
+						Logging.Instance.Log(0, sockEx.ToString());
+					}
+
+					if(AbortThisThread == false && oConnect.Available < 0)
+					{
+						AbortThisThread = true;
+					}
+
+					if(AbortThisThread == false)
+					{
+						// Block for data
+						Logging.Instance.Log(4, this.ToString() + ".BaseTransmitThread.ExecuteWorkThread() - Connection available.");
+						iRec = oConnect.Receive(pbyteData, pbyteData.Length, SocketFlags.None);
+						
+						// We got our initial receipt, let's go get that header!
+						TransmitPacket oRec = new TransmitPacket (pbyteData);
+						if (oRec.Opcode > 0)
+						{
+							Logging.Instance.Log(4, this.ToString() + ".BaseTransmitThread.ExecuteWorkThread() - Opcode match found.");
+
+							int iRecTotal = 0;
+
+							// Resize data packet
+							int iMaxBufferSize = this.MaxBufferSize;
+							if((iMaxBufferSize == 0) || (iMaxBufferSize > oRec.DataSize))
+							{
+								iMaxBufferSize = (int)Math.Min((long)oRec.DataSize, (long)int.MaxValue);
+							}
+
+							// The buffer grows as the data arrives, up to iMaxBufferSize.
+							int iGrowSize = pbyteData.Length;
+							pbyteData = (byte[])ArrayEx.Create(Math.Min(iMaxBufferSize, iGrowSize));
+
+							while(oRec.DataSize > 0)
+							{
+								if(AbortThisThread)
+								{
+									break;
+								}
+
+								// This was resized when buffers would fill, and then knocked back to beginning.
+								// Now that the data is moved, we are ready to write 2 buffers ahead of processed data.
+								if(oRec.DataSize < iMaxBufferSize)
+								{
+									iMaxBufferSize = (int)oRec.DataSize+(int)iRecTotal;
+									pbyteData = (byte[])ArrayEx.Resize(pbyteData, Math.Min(iMaxBufferSize, pbyteData.Length), iRecTotal);
+								}
+
+								while (iRecTotal != iMaxBufferSize)
+								{
+									if(iRecTotal == pbyteData.Length)
+									{
+										int iNewLength = (int)Math.Min((long)iMaxBufferSize, (long)pbyteData.Length + Math.Max(pbyteData.Length, iGrowSize));
+										pbyteData = (byte[])ArrayEx.Resize(pbyteData, iNewLength, iRecTotal);
+									}
+
+									iRec = oConnect.Receive(pbyteData, iRecTotal, pbyteData.Length - iRecTotal, SocketFlags.None);
+									Logging.Instance.LogBytes(8, pbyteData, iRecTotal, iRec);
+
+									oRec.DataSize -= (System.UInt32)iRec;
+									iRecTotal += iRec;
+
+									Logging.Instance.Log(4, this.ToString() + ".BaseTransmitThread.ExecuteWorkThread() - received " + iRec.ToString() + " bytes.");
+								}
+
+								// Perform an action
+								Action(oRec.Opcode, pbyteData, out iRec);
+
+								// Adjust buffers
+								iRecTotal = 0;
+								if(pbyteData.Length != iRec)
+								{
+									Array.Copy(pbyteData, iRec, pbyteData, 0, pbyteData.Length-iRec);
+									iRecTotal = (pbyteData.Length - iRec);
+								}
+							} // end while
+
+							if(SendResponseAck)
+							{
+								Logging.Instance.Log(4, this.ToString() + ".BaseTransmitThread.ExecuteWorkThread() - Attempting to send ACK...");
+
+								// Send an ACK back; pass back nothing.
+								byte[] oDataOut = new byte[4];
+								oConnect.Send(oDataOut);
+
+								Logging.Instance.Log(4, this.ToString() + ".BaseTransmitThread.ExecuteWorkThread() - ACK sent.");
+							}
+							else
+							{
+								Logging.Instance.Log(4, this.ToString() + ".BaseTransmitThread.ExecuteWorkThread() - ACK disabled.");
+							}
+						} // Opcode > 0
+						else
+						{
+							// The first packet received from this connection did not contain a required opcode; abort!
+							AbortThisThread = true;
+						}
+					} // AbortThisThread
+				} // While not aborted, or until an unrecoverable error.
+			}
+			catch(System.Exception exRead)
+			{
+				Logging.Instance.Log(0, string.Format(this.ToString() + ".BaseTransmitThread.ExecuteWorkThread() - Exception error = " + exRead.Message));
+				Logging.Instance.Log(0, exRead.ToString());
+			}
+
+			if(AbortThisThread)
+			{
+				Logging.Instance.Log(this.ToString() + ".BaseTransmitThread.ExecuteWorkThread() - Abort detected.");
+			}
+
+			bool bClose = true;
+			if(oEnd != null)
+			{
+				bClose = ConnectionLost(oEnd.Address);
+			}
+
+			if(oConnect != null)
+			{
+				if(bClose)
+				{
+					oConnect.Shutdown(SocketShutdown.Both);
+					oConnect.Close();
+					oConnect = null;
+					oEnd = null;
+					Logging.Instance.Log(this.ToString() + ".BaseTransmitThread.ExecuteWorkThread() - Connection shutdown.");
+				}
+			}
+
+			return false;
+		}
+
+		/// <summary>
+		/// From the BaseThread (the thread is about to terminate)
+		/// </summary>
+		/// <returns>True if continue to terminate, false if an internal error occurred</returns>
+		protected override bool TerminateWorkThread ()
+		{
+			Logging.Instance.Log(4, this.ToString() + ".BaseTransmitThread.TerminateWorkThread() called.");
+
+			try
+			{
+				if(oConnect != null)
+				{
+					oConnect.Shutdown(SocketShutdown.Both);
+					oConnect.Close();
+					oConnect = null;
+					oEnd = null;
+					Logging.Instance.Log(this.ToString() + ".BaseTransmitThread.TerminateWorkThread() - Connection shutdown.");
+				}
+
+				if(m_oListen != null)
+				{
+					m_oListen.Stop();
+				}
+			}
+			catch(System.Exception e)
+			{
+				Logging.Instance.Log(0, this.ToString() + ".BaseTransmitThread.TerminateWorkThread() - Exception thrown.");
+				Logging.Instance.Log(0, e.ToString());
+			}
+			
+			m_oListen = null;
+
+			return base.TerminateWorkThread();
+		}
+
+
+		/// <summary>
+		/// Abort this thread. Used to cause a TransmitTerminate.
+		/// </summary>
+		protected bool AbortThisThread
+		{
+			get {return m_bAbort;}
+			set {m_bAbort = value;}
+		}
+		
+		
+		/// <summary>
+		/// Accessor to determine if a connection has been established between a client/server.
+		/// </summary>
+		public bool Connected
+		{
+			get 
+			{
+				if(oConnect == null)
+				{
+					return false;
+				}
+				return true;
+			}
+		}
+		
+		
+		/// <summary>
+		/// Maximum buffer size allowed (binary value).  This is essential for data transmissions that must occur partially before
+		/// it can be completely read and processed.
+		/// </summary>
+		protected int MaxBufferSize
+		{
+			get {return m_iMaxBufferSize;}
+			set {m_iMaxBufferSize = value;}
+		}
+
+
+		/// <summary>
+		/// The IP address to connect on.
+		/// </summary>
+		public IPAddress ConnectAddress
+		{
+			get {return m_ipConnectAddress;}
+			set {m_ipConnectAddress = value;}
+		}
+
+
+		/// <summary>
+		/// Port to connect on.
+		/// </summary>
+		public uint ConnectPort
+		{
+			get {return m_uiConnectPort;}
+			set {m_uiConnectPort = value;}
+		}
+
+
+		/// <summary>
+		/// Send a response each time after a packet is successfully processed.
+		/// </summary>
+		protected bool SendResponseAck
+		{
+			get {return m_bSendResponseAck;}
+			set {m_bSendResponseAck = value;}
+		}
+	}
+}
