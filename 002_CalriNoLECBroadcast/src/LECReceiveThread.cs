@@ -418,11 +418,11 @@ namespace CalriNo.LECBroadcast
 
                             switch (serverAdPacket.Opcode)
                             {
-                                case Protocol.ServerAdData.System:
+                                case ServerAdData.System:
                                     serverData = new SysInfoData(serverAdPacket.Data);
                                     break;
 
-                                case Protocol.ServerAdData.StatList:
+                                case ServerAdData.StatList:
                                     serverData = new StatInfoData(serverAdPacket.Data);
                                     break;
                             }

@@ -149,10 +149,10 @@ namespace CalriNo.LECSession
 
 				iJobSize +=
 					CalriNo.CommonLib.Protocol.AtCommand.OpcodeSize(
-						CommonLib.Protocol.LECOpcodes.LECOP_BEGIN_JOB);
+						CommonLib.Protocol.LECOpcodes.BeginJob);
 				iJobSize +=
 					CalriNo.CommonLib.Protocol.AtCommand.OpcodeSize(
-						CommonLib.Protocol.LECOpcodes.LECOP_END_JOB);
+						CommonLib.Protocol.LECOpcodes.EndJob);
 
 				return iJobSize;
 			}
@@ -211,7 +211,7 @@ namespace CalriNo.LECSession
 			{
 				foreach (CalriNo.CommonLib.Protocol.AtCommand objY in lstCmds)
 				{
-					if ((int)objY.Opcode == (int)CalriNo.CommonLib.Protocol.LECOpcodes.LECOP_JUMP_ABS)
+					if ((int)objY.Opcode == (int)CalriNo.CommonLib.Protocol.LECOpcodes.JumpAbs)
 					{
 						m_oFirstJumpAbs = objY;
 						break;
@@ -236,7 +236,7 @@ namespace CalriNo.LECSession
 			if (ExternalStart == true)
 			{
 				oCmd = new CalriNo.CommonLib.Protocol.AtCommand(
-					CommonLib.Protocol.LECOpcodes.LECOP_EXTERNAL_START, 
+					CommonLib.Protocol.LECOpcodes.ExternalStart, 
 					(short)CalriNo.CommonLib.Protocol.LECExternalStartType.LEC_ES_MODE,
 					(short)LECBroadcast.EXTERNAL_START_ENABLE.ENABLED);
 				lstCmds.Add(oCmd);
@@ -249,27 +249,27 @@ namespace CalriNo.LECSession
 				usTriggerMode += (short)ExternalPort;
 				
 				oCmd = new CalriNo.CommonLib.Protocol.AtCommand(
-					CommonLib.Protocol.LECOpcodes.LECOP_EXTERNAL_START_CONFIG,
+					CommonLib.Protocol.LECOpcodes.ExternalStartConfig,
 					usTriggerMode,
 					ExternalStartTimeout,
 					(uint)ExternalStartDebounce);
 				lstCmds.Add(oCmd);
 
 				oCmd = new CalriNo.CommonLib.Protocol.AtCommand(
-					CommonLib.Protocol.LECOpcodes.LECOP_EXTERNAL_START, 
+					CommonLib.Protocol.LECOpcodes.ExternalStart, 
 					(short)CalriNo.CommonLib.Protocol.LECExternalStartType.LEC_ES_MODE,
 					(short)LECBroadcast.EXTERNAL_START_ENABLE.DISABLED);
 				lstCmds.Add(oCmd);
 			}
 
 			oCmd = new CalriNo.CommonLib.Protocol.AtCommand(
-				CalriNo.CommonLib.Protocol.LECOpcodes.LECOP_BEGIN_JOB);
+				CalriNo.CommonLib.Protocol.LECOpcodes.BeginJob);
 			lstCmds.Add(oCmd);
 
 			if (EnableMOTF == true)
 			{
 				oCmd = new CalriNo.CommonLib.Protocol.AtCommand(
-					CalriNo.CommonLib.Protocol.LECOpcodes.LECOP_CALIBRATE_XPI_Y_VELOCITY, 
+					CalriNo.CommonLib.Protocol.LECOpcodes.CalibrateXPIYVelocity, 
 					(short)CalriNo.CommonLib.Protocol.LECXPIMotorVelocitySet.LEC_XPI_VELOCITY_CALIBRATE);
 				lstCmds.Add(oCmd);
 			}
@@ -277,7 +277,7 @@ namespace CalriNo.LECSession
 			if (MOTFWaitForCount != 0)
 			{
 				oCmd = new CalriNo.CommonLib.Protocol.AtCommand(
-					CalriNo.CommonLib.Protocol.LECOpcodes.LECOP_WAIT_FOR, 
+					CalriNo.CommonLib.Protocol.LECOpcodes.WaitForIO, 
 					(short)CalriNo.CommonLib.Protocol.LECHardware.LEC_XML_SERVO, 
 					MOTFWaitForCount);
 				lstCmds.Add(oCmd);
@@ -298,7 +298,7 @@ namespace CalriNo.LECSession
 			if (EnableMOTF == true && m_oFirstJumpAbs != null)
 			{
 				oCmd = new CalriNo.CommonLib.Protocol.AtCommand(
-					CommonLib.Protocol.LECOpcodes.LECOP_RESTORE_XPI_Y_VELOCITY, 
+					CommonLib.Protocol.LECOpcodes.RestoreXPIYVelocity, 
 					(short)m_oFirstJumpAbs.Parameters[0], 
 					(short)m_oFirstJumpAbs.Parameters[1], 
 					(short)m_oFirstJumpAbs.Parameters[2], 
@@ -309,7 +309,7 @@ namespace CalriNo.LECSession
 			}
 			
 			oCmd = new CalriNo.CommonLib.Protocol.AtCommand(
-				CalriNo.CommonLib.Protocol.LECOpcodes.LECOP_END_JOB);
+				CalriNo.CommonLib.Protocol.LECOpcodes.EndJob);
 			lstCmds.Add(oCmd);
 
 			return lstCmds;
@@ -478,13 +478,13 @@ namespace CalriNo.LECSession
 						CalriNo.CommonLib.Protocol.LECOpcodes opCode = 
 							CalriNo.CommonLib.Protocol.AtCommand.ToOpcode(name);
 
-						if (opCode == CalriNo.CommonLib.Protocol.LECOpcodes.LECOP_UNDEFINED)
+						if (opCode == CalriNo.CommonLib.Protocol.LECOpcodes.Unknown)
 						{
 							xmlRead.Close();
 							oFileRead.Close();
 							return false;
 						}
-						else if (opCode == CalriNo.CommonLib.Protocol.LECOpcodes.LECOP_DRAW_LIST)
+						else if (opCode == CalriNo.CommonLib.Protocol.LECOpcodes.OutputDrawList)
 						{
 							if (DrawListFromXML(opCode, ref xmlRead, ref oObject) == false)
 							{
@@ -497,7 +497,7 @@ namespace CalriNo.LECSession
 								continue;
 							}
 						}
-						else if (opCode == CalriNo.CommonLib.Protocol.LECOpcodes.LECOP_WOBBLE_ON)
+						else if (opCode == CalriNo.CommonLib.Protocol.LECOpcodes.SetWobble)
 						{
 							if (WobbleFromXML(opCode, ref xmlRead, ref oObject) == false)
 							{
@@ -558,7 +558,7 @@ namespace CalriNo.LECSession
 								// The period is stored so that a later wobble element can derive
 								// its step count. It must therefore appear before any wobble in
 								// the document.
-								if (opCode == CalriNo.CommonLib.Protocol.LECOpcodes. LECOP_SET_LIST_PROC_PERIOD)
+								if (opCode == CalriNo.CommonLib.Protocol.LECOpcodes.SetListProcPeriod)
 								{
 									m_dMarkSpeedStepPeriod = Convert.ToDouble(ayParameters[0]);
 								}

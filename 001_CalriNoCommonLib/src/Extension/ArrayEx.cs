@@ -5,7 +5,7 @@ namespace CalriNo.CommonLib.Extension
 	/// <summary>
 	/// None of these methods checks its arrays for null.
 	/// </summary>
-	public class ArrayEx
+	public static class ArrayEx
 	{
 		/// <summary>
 		/// Comparison method between 2 data buffers of equal length.
@@ -34,7 +34,7 @@ namespace CalriNo.CommonLib.Extension
 		/// <param name="pbCmp2">The second buffer.</param>
 		/// <param name="piMaxLength">The maximum length to compare.</param>
 		/// <returns>true is the buffers are identical, false otherwise.</returns>
-		public static bool CompareTo(byte[] pbCmp1, byte[] pbCmp2, int piMaxLength)
+		public static bool CompareTo(this byte[] pbCmp1, byte[] pbCmp2, int piMaxLength)
 		{
 			// A maximum of zero or less falls back to comparing whole buffers, so buffers of
 			// unequal length then fail.
@@ -175,7 +175,7 @@ namespace CalriNo.CommonLib.Extension
         /// <param name="poType">The type of string being used.  This is needed to determine how to 
         /// treat null. This is because the unicode is represented as an extra byte.</param>
         /// <returns>Length of the buffer portion containing data. </returns>
-        public static int ValueLength(byte[] pbCmp, int piCmpStart, int piLength, System.Text.Encoding poType)
+        public static int ValueLength(this byte[] pbCmp, int piCmpStart, int piLength, System.Text.Encoding poType)
         {
             int i;
             // GetMaxByteCount(1) allows extra bytes for fallback or surrogates, so ASCII and

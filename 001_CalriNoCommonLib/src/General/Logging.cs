@@ -7,6 +7,25 @@ using System.Text;
 namespace CalriNo.CommonLib.General
 {
     /// <summary>
+    /// The level names the parts pass to Logging.Log, on Logging's int levels: 0 errors (written
+    /// at the default LoggingLevel), 1 warnings (the level of the overloads without one), 4 trace
+    /// of calls, 8 details. The other names below are the same set under the names their callers
+    /// use.
+    /// </summary>
+    public class LoggingLevels
+    {
+        public const int Error = 0, ERROR_MESSAGES = 0, ERROR = 0, LOGLEVEL_LOG = 0, Background = 0;
+        public const int WARNING_MESSAGES = 1;
+        public const int Trace = 4, Function = 4, Debug = 4, DEBUG_MESSAGES = 4;
+        public const int Detailed = 8;
+    }
+
+    public class TraceLevels : LoggingLevels { }
+    public class LogLevel : LoggingLevels { }
+    public class LogSection : LoggingLevels { }
+    public class LogType : LoggingLevels { }
+
+    /// <summary>
     /// Process-wide logger reached through Instance. Output goes to LogFile and, when enabled, to
     /// the console.
     /// </summary>
@@ -61,6 +80,11 @@ namespace CalriNo.CommonLib.General
             }
         }
         #endregion IDisposable implementation
+
+        public class LoggingLevels : General.LoggingLevels { }
+        public class LogLevel : General.LoggingLevels { }
+        public class LogLevelEnum : General.LoggingLevels { }
+        public class LogFlags : General.LoggingLevels { }
 
         public int LoggingLevel
         {
@@ -134,6 +158,19 @@ namespace CalriNo.CommonLib.General
             string lstrFormatted = String.Format(pstrMessage, piParameter1, piParameter2, piParameter3, piParameter4);
 
             Log(piLevel, lstrFormatted);
+        }
+
+        /// <summary>
+        /// For arguments of other types than int (uint register words, say).
+        /// </summary>
+        public void Log(string pstrMessage, params object[] poParameters)
+        {
+            Log(1, pstrMessage, poParameters);
+        }
+
+        public void Log(int piLevel, string pstrMessage, params object[] poParameters)
+        {
+            Log(piLevel, String.Format(pstrMessage, poParameters));
         }
 
         public void Log(string pstrMessage)

@@ -13,7 +13,8 @@ namespace CalriNo.CommonLib.Protocol
     public enum AbortReason : int
     {
         Job = 0,
-        Terminate = 1
+        Terminate = 1,
+        Cancel = 2
     }
     #endregion
 
@@ -286,7 +287,34 @@ namespace CalriNo.CommonLib.Protocol
 
         /// <summary>Move a stepper motor the specified number of steps and wait
         /// before starting the next mark.</summary>
-        StepMotor = 310
+        StepMotor = 310,
+
+        /// <summary>Job set-up commands of the PC session (AtJob): external start mode and its
+        /// configuration, motor-on-the-fly velocity calibrate and restore, list processing
+        /// period.</summary>
+        ExternalStart = 311,
+        ExternalStartConfig = 312,
+        CalibrateXPIYVelocity = 313,
+        RestoreXPIYVelocity = 314,
+        SetListProcPeriod = 315
+    }
+
+    /// <summary>First parameter of ExternalStart.</summary>
+    public enum LECExternalStartType : short
+    {
+        LEC_ES_MODE = 0
+    }
+
+    /// <summary>Parameter of CalibrateXPIYVelocity.</summary>
+    public enum LECXPIMotorVelocitySet : short
+    {
+        LEC_XPI_VELOCITY_CALIBRATE = 0
+    }
+
+    /// <summary>Hardware that WaitForIO waits on.</summary>
+    public enum LECHardware : short
+    {
+        LEC_XML_SERVO = 0
     }
     #endregion
 

@@ -59,9 +59,9 @@ namespace CalriNo.LocalManager.Pendants
 			catch(Exception e)
 			{
 				i = 0;
-				CommonLib.General.Logging.Instance.Log(CommonLib.General.Logging.LoggingLevel.Critical,
+				CommonLib.General.Logging.Instance.Log(CommonLib.General.Logging.LoggingLevels.Error,
 					string.Format("Pendant.XOffSet.UpdateValue  - Exception error = " + e.Message));
-				CommonLib.General.Logging.Instance.Log(CommonLib.General.Logging.LoggingLevel.Critical,
+				CommonLib.General.Logging.Instance.Log(CommonLib.General.Logging.LoggingLevels.Error,
 					e.ToString());
 			}
 

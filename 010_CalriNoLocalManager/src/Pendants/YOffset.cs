@@ -59,9 +59,9 @@ namespace CalriNo.LocalManager.Pendants
 			catch(Exception e)
 			{
 				i = 0;
-				CommonLib.General.Logging.Instance.Log(CommonLib.General.Logging.LoggingLevel.Critical,
+				CommonLib.General.Logging.Instance.Log(CommonLib.General.Logging.LoggingLevels.Error,
 					string.Format("Pendant.YOffSet.UpdateValue  - Exception error = " + e.Message));
-				CommonLib.General.Logging.Instance.Log(CommonLib.General.Logging.LoggingLevel.Critical,
+				CommonLib.General.Logging.Instance.Log(CommonLib.General.Logging.LoggingLevels.Error,
 					e.ToString());
 			}
 			// Clamped to ±10000, so "-15000" is stored as -10000. Input beyond the Int16 range has

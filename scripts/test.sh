@@ -1,0 +1,10 @@
+#!/bin/sh
+# Builds every part outside the network namespace (NuGet), then runs all tests inside it.
+set -e
+cd "$(dirname "$0")/.."
+dotnet build LEC.slnx
+scripts/netns.sh
+mkdir -p .run
+export MONO_IOMAP=all
+export MONO_REGISTRY_PATH="$PWD/.run/test-registry"
+exec ip netns exec "${LEC_NETNS:-lec}" dotnet test --no-build tests/Tests.csproj "$@"
