@@ -26,8 +26,8 @@ namespace CalriNo.LocalManager
 						{
 							case "a":
 								ProcessEx.TerminateProcesses();
-								LED.LED_ON(LED.LED_ID.USR1);
-								LED.LED_ON(LED.LED_ID.USR2);
+								LED.LED_ON(LED.LED_ID.ONE);
+								LED.LED_ON(LED.LED_ID.TWO);
 								return;
 							case "r":
 								Thread.Sleep(3000);

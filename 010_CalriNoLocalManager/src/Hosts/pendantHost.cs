@@ -1786,7 +1786,7 @@ namespace CalriNo.LocalManager.Hosts
 				ShowPleaseWaitMessage();
 				if ( mode.Value.CompareTo(DHCPModeType.Static.ToString())==0 )
 				{
-					mode.UpdateValue(DHCPModeType.AutoDetect.ToString());
+					mode.UpdateValue(DHCPModeType.Autodetect.ToString());
 				}
 				else
 				{
@@ -2555,7 +2555,7 @@ namespace CalriNo.LocalManager.Hosts
 			{
 				menu.UpdateTitle(1,PendantMenu.GetStringFromResource("ErrorIdle"));
 			}
-			else if ( peError == JobOpStatus.NotConfig.ToString() )
+			else if ( peError == JobOpStatus.NoJob.ToString() )
 			{
 				menu.UpdateTitle(1,PendantMenu.GetStringFromResource("ErrorNoJob"));
 			}
@@ -2563,7 +2563,7 @@ namespace CalriNo.LocalManager.Hosts
 			{
 				menu.UpdateTitle(1,PendantMenu.GetStringFromResource("ErrorBusy"));
 			}
-			else if ( peError == JobOpStatus.Exception.ToString() )
+			else if ( peError == JobOpStatus.JobException.ToString() )
 			{
 				menu.UpdateTitle(1,PendantMenu.GetStringFromResource("ErrorException"));
 			}

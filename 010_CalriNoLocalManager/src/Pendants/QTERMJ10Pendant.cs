@@ -61,7 +61,7 @@ namespace CalriNo.LocalManager.Pendants
 		/// Null until Connect runs. Every Write, Beep, ClearScreen and Disconnect uses it without a
 		/// check, so Connect must come first.
 		/// </summary>
-		private SerialPortInterface.Port COM1Port= null;
+		private Port COM1Port= null;
 		/// <summary>
 		/// Seconds. The timer periods multiply it by 1000 and cast to int, so a value of 0 gives a
 		/// zero period.
