@@ -19,11 +19,6 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 	/// </summary>
 	public class EventThread : BaseResponseThread
 	{
-		#region Delegate Definitions
-		public delegate void	AbortCompleteEventHandler();
-		public delegate void	ExceptionMessageEventHandler(uint exceptCode);
-		#endregion
-
 		#region Event Definitions
 		public event AbortCompleteEventHandler	AbortCompleteNotify;
 		public event ExceptionMessageEventHandler ExceptionMessageNotify;
@@ -548,7 +543,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 						{
 							// Raised on this worker thread for every exception event, before the
 							// packet is sent.
-							ExceptionMessageNotify( (uint)exception.ExceptionCode );
+							ExceptionMessageNotify( (int)exception.ExceptionCode );
 						}
 
 						Logging.Instance.Log("EventThread.ProcessEvents() - Send FPGA Exception Message: {0:x}, {1:x}, {2:x}, {3:x}",
@@ -680,11 +675,6 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 	/// </summary>
 	public class PriorityThread : BaseTransmitThread
 	{
-		#region Delegate definions
-		public delegate		void	AbortEventHandler( object sender, AbortEventArgs e );
-		public delegate		void	UpdateEventHandler( object sender, UpdateEventArgs e );
-		#endregion
-
 		#region Event Definitions
 		public event AbortEventHandler	AbortNotify;
 		public event UpdateEventHandler UpdateNotify;
