@@ -215,6 +215,7 @@ namespace CalriNo.LocalManager.Broadcast
 
 			Thread oThread = new Thread(new ThreadStart(this.BroadcastLoopThread));
 			oThread.Priority = ThreadPriority.Normal;
+			oThread.IsBackground = true;
 			oThread.Start();
 		}
 

@@ -49,6 +49,7 @@ namespace CalriNo.LocalManager.Hosts
         {
             socketLoopThread = new Thread(new ThreadStart(SocketLoop));
             socketLoopThread.Priority = ThreadPriority.Normal;
+            socketLoopThread.IsBackground = true;
             socketLoopThread.Start();
         }
 
@@ -68,6 +69,7 @@ namespace CalriNo.LocalManager.Hosts
         {
             // Set client address to 0.0.0.0
             connectedClientAddress = "0.0.0.0";
+            Terminated = true;
             newSock.Close();
         }
 
@@ -108,7 +110,20 @@ namespace CalriNo.LocalManager.Hosts
             String responseBuffer = "";
             while (!Terminated)
             {                
-                Socket activeSocket = newSock.Accept();
+                Socket activeSocket;
+                try
+                {
+                    activeSocket = newSock.Accept();
+                }
+                catch (Exception)
+                {
+                    // Disconnect closed the listening socket.
+                    if (Terminated)
+                    {
+                        break;
+                    }
+                    throw;
+                }
 
                 // Store the client address
                 IPEndPoint clientEndPoint = (IPEndPoint)activeSocket.RemoteEndPoint;

@@ -51,6 +51,7 @@ namespace CalriNo.LocalManager.Hosts
             // Create-start the engine monitor thread
             MonitorEngineThread = new Thread(new ThreadStart(MonitorEngine));
             MonitorEngineThread.Priority = ThreadPriority.Normal;
+            MonitorEngineThread.IsBackground = true;
             MonitorEngineThread.Start();
         }
 
