@@ -250,7 +250,7 @@ static IntPtr  hConsole = (IntPtr)0;
                     LogWrite("ERROR: " + err.ToString() + " -  LaserFile \n");
                     return;
                 case (UInt32)LMC.LMC_ERR.RemoteFile :
-                    LogWrite("ERROR: " + err.ToString() + " -  RemoteAccess \n");
+                    LogWrite("ERROR: " + err.ToString() + " -  RemoteFile \n");
                     return;
                 case (UInt32)LMC.LMC_ERR.StateError :
                     LogWrite("ERROR: " + err.ToString() + " -  StateError \n");

@@ -4,7 +4,7 @@ using System.ServiceProcess;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
 using System.Collections;
-using LECBroadcast;
+using CalriNo.LECBroadcast;
 using System.Data.OleDb;
 
 namespace LecMonitor 
