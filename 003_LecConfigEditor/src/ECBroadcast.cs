@@ -14,8 +14,8 @@ public class ECBroadcast
 
     public ECBroadcast(string strLocalAddress)
 	{
-		string  strBroadcastAddr = "224.168.100.2";
-		int    iBroadcastPort = 11000;
+		string  strBroadcastAddr = System.Configuration.ConfigurationManager.AppSettings["BroadcastAddress"] ?? "224.168.100.2";
+		int    iBroadcastPort = System.Convert.ToInt32(System.Configuration.ConfigurationManager.AppSettings["BroadcastPort"] ?? "11000");
 		strCurrECAddress = "";
 		iCurrECPortNumber = 0;
 

@@ -458,10 +458,9 @@ namespace LecConfigEditor
                 progressBar1.Value = 1;
                 progressBar1.Step = 1;
 
-                if (m_iSession == null)
-                    m_iSession = new ECSession(m_strLocalAddress,
-                                               m_iBroadcast.strCurrECAddress,
-                                               m_iBroadcast.iCurrECPortNumber);
+                m_iSession = new ECSession(m_strLocalAddress,
+                                           m_iBroadcast.strCurrECAddress,
+                                           m_iBroadcast.iCurrECPortNumber);
 
                 if (m_iSession != null && m_iSession.Attach())
 				{
@@ -813,13 +812,15 @@ namespace LecConfigEditor
             progressBar1.Value = 1;
             progressBar1.Step = 1;
 
-			if (m_iSession == null)
-				m_iSession = new ECSession(m_strLocalAddress,
-					                       oTargetData.strECAddress,
-					                       oTargetData.iECPortNumber);
+			m_iSession = new ECSession(m_strLocalAddress,
+				                       oTargetData.strECAddress,
+				                       oTargetData.iECPortNumber);
+			// The storage names of sets 2 to 7 come from this target's CONTROL set (index 1).
+			m_iSession.UpdateStorageNames(oTargetData.strFixDatas[1]);
 
 			if (m_iSession == null || m_iSession.Attach() == false) 
             {
+                bSaveEC1000sOk = false;
                 Console.WriteLine("Error: while saving fix data, unable to connect to target: " + oTargetData.TargetName);
                 MessageBox.Show("Error: while saving fix data, unable to connect to target: " + oTargetData.TargetName, "LecConfigEditor: Save data");
             }
