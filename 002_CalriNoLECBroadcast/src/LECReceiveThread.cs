@@ -740,10 +740,8 @@ namespace CalriNo.LECBroadcast
                         if (_current.ServerAddress != null && _current.ServerAddress.ToString().CompareTo(_startIP) == 0 || _serverNameMatch)
                         {
                             poData = _current;
-                            // _index counts every entry it visits across all passes, so after a
-                            // second pass it is no longer the list position. SetData and
-                            // SetClientData take list positions.
-                            return _index;
+                            // The list position, which SetData and SetClientData take.
+                            return i;
                         }
                         else
                         {
