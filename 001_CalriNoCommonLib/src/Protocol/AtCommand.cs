@@ -720,6 +720,7 @@ namespace CalriNo.CommonLib.Protocol
                 case "SetMarkDelay": return LECOpcodes.SetMarkDelay;
 		//End Trak 78
                 case "SetServoConfig": return LECOpcodes.SetServoConfig;
+                case "SetListProcPeriod": return LECOpcodes.SetListProcPeriod;
                 default: return LECOpcodes.Unknown;
             }
         }
@@ -803,6 +804,7 @@ namespace CalriNo.CommonLib.Protocol
                 case LECOpcodes.SetServoConfig:
                 case LECOpcodes.SetLaserOnDelay:
                 case LECOpcodes.WaitForMotfCount:
+                case LECOpcodes.SetListProcPeriod:
                     return (1);
 
                 case LECOpcodes.SetVariJumpDelay:

@@ -257,9 +257,10 @@ namespace CalriNo.CommonLib.Threading
                     // not starve other threads.
                     Thread.Sleep(0);
 
-                    // Checked again because StopThread may have set Shutdown during the yield.
+                    // Checked again because StopThread may have set Shutdown during the yield;
+                    // a Shutdown set while the work ran is kept.
                     if (this.Shutdown == false)
-                       this.Shutdown = !this.ExecuteWorkThread();
+                       this.Shutdown = !this.ExecuteWorkThread() || this.Shutdown;
                 } 
 
                 Logging.Instance.Log(ToString() + ".BaseThread.WorkThread() - Connection shutdown begin.");
