@@ -43,15 +43,15 @@ namespace CalriNo.LECSession
 		//=========================================================================
 		public const uint Success = 0;
 		public const uint Error_CommunicationLink = 2;
-		public const uint Error_InvalidParameter = 6;
-		public const uint Error_NetworkConnection = 7;
-		public const uint Error_RemoteAccess = 11;
-		public const uint Error_BroadCastType = 13;
-		public const uint Error_Timeout = 19;
+		public const uint Error_InvalidParameter = 9;
+		public const uint Error_NetworkConnection = 10;
+		public const uint Error_RemoteAccess = 13;
+		public const uint Error_BroadCastType = 15;
+		public const uint Error_Timeout = 24;
 		public const uint Error_Exception = 23;
-		public const uint Error_DataExists = 24;
-		public const uint Error_StateError = 27;
-		public const uint Error_NotFound = 28;
+		public const uint Error_DataExists = 26;
+		public const uint Error_StateError = 29;
+		public const uint Error_NotFound = 30;
 
 		/// <summary>
 		/// Seconds between keep-alive packets, and seconds without an answer before the alive
