@@ -134,6 +134,20 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 
 
 		/// <summary>
+		/// Answers a request on the connection it came in on: one packet with the given opcode.
+		/// </summary>
+		protected void SendAnswer(System.UInt32 puiOpcode, byte[] pbyteData)
+		{
+			TransmitPacket oPacket = new TransmitPacket();
+			oPacket.Address = m_ipConnectAddress;
+			oPacket.RequestAddress = m_ipConnectAddress;
+			oPacket.Opcode = puiOpcode;
+			oPacket.DataSize = (System.UInt32)pbyteData.Length;
+			oPacket.Data = pbyteData;
+			oConnect.Send(oPacket.ToBytes());
+		}
+
+		/// <summary>
 		/// From the BaseThread (the thread is about to execute)
 		/// </summary>
 		/// <returns>True if continue to execute, false if an error occurred</returns>

@@ -266,6 +266,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
         private bool					m_bEndOfAbortFound = false;
 		private bool					m_bAborting = false;
 		private Queue					m_oQueue = new Queue();
+		private MemoryStream			m_oRequest = new MemoryStream();
 		private bool					m_bExecuting = false;
 		private bool					m_bMessagesDisabled = false;
 		/// <summary>
@@ -718,6 +719,13 @@ namespace CalriNo.LocalManager.Hosts.Utilities
                     return bRetVal;
                 }
 
+                if (puiOpcode >= (uint)RemoteCommands.FixedDataRead && puiOpcode <= (uint)RemoteCommands.JobList)
+                {
+                    piDataSent = pbyteData.Length;
+                    RemoteRequest(puiOpcode, pbyteData);
+                    return true;
+                }
+
                 if (puiOpcode == (uint)RemoteCommands.AtAction)
                 {
                     Logging.Instance.Log((int)TraceLevels.Function, "DataThread.Action() - Detected Action Data.");
@@ -774,6 +782,166 @@ namespace CalriNo.LocalManager.Hosts.Utilities
         }
 
         /// <summary>
+        /// Collects a request of the PC session (RemoteCommands FixedDataRead .. JobList, which may
+        /// come in several chunks) and answers it once it is complete.
+        /// </summary>
+        private void RemoteRequest(uint puiOpcode, byte[] pbyteData)
+        {
+            m_oRequest.Write(pbyteData, 0, pbyteData.Length);
+            BinaryReader oRead = new BinaryReader(new MemoryStream(m_oRequest.ToArray()));
+            MemoryStream oAnswer = new MemoryStream();
+            BinaryWriter oWrite = new BinaryWriter(oAnswer);
+            string strUpdatedFile = null;
+            try
+            {
+                RemoteCommands enumRequest = (RemoteCommands)puiOpcode;
+                if (enumRequest == RemoteCommands.FixedDataRead)
+                {
+                    oRead.ReadInt32();
+                    string strPath = ConfigFilePath(ReadText(oRead));
+                    if (!File.Exists(strPath))
+                    {
+                        oWrite.Write((uint)RemoteAnswers.NotFound);
+                        WriteText(oWrite, "");
+                    }
+                    else
+                    {
+                        string strXml = File.ReadAllText(strPath);
+                        oWrite.Write((uint)RemoteAnswers.Done);
+                        WriteText(oWrite, strXml);
+                    }
+                }
+                else if (enumRequest == RemoteCommands.FixedDataWrite)
+                {
+                    string strName = ReadText(oRead);
+                    string strXml = ReadText(oRead);
+                    if (strName.Length == 0)
+                    {
+                        oWrite.Write((uint)RemoteAnswers.BadRequest);
+                    }
+                    else
+                    {
+                        File.WriteAllText(ConfigFilePath(strName), strXml);
+                        oWrite.Write((uint)RemoteAnswers.Done);
+                        strUpdatedFile = strName;
+                    }
+                }
+                else if (enumRequest == RemoteCommands.JobSave)
+                {
+                    string strFolder = JobsFolder(oRead.ReadInt32());
+                    int iOverwrite = oRead.ReadInt32();
+                    string strName = Path.GetFileName(ReadText(oRead));
+                    int iSize = oRead.ReadInt32();
+                    byte[] abyteJob = oRead.ReadBytes(iSize);
+                    if (abyteJob.Length < iSize)
+                    {
+                        throw new EndOfStreamException();
+                    }
+                    string strPath = (strFolder == null || strName.Length == 0) ? null : Path.Combine(strFolder, strName);
+                    if (strPath == null)
+                    {
+                        oWrite.Write((uint)RemoteAnswers.BadRequest);
+                    }
+                    else if (File.Exists(strPath) && iOverwrite == 0)
+                    {
+                        oWrite.Write((uint)RemoteAnswers.Exists);
+                    }
+                    else
+                    {
+                        File.WriteAllBytes(strPath, abyteJob);
+                        oWrite.Write((uint)RemoteAnswers.Done);
+                    }
+                }
+                else
+                {
+                    string strFolder = JobsFolder(oRead.ReadInt32());
+                    if (strFolder == null || !Directory.Exists(strFolder))
+                    {
+                        oWrite.Write((uint)RemoteAnswers.NotFound);
+                        oWrite.Write(0);
+                    }
+                    else
+                    {
+                        string[] astrFiles = Directory.GetFiles(strFolder);
+                        oWrite.Write((uint)RemoteAnswers.Done);
+                        oWrite.Write(astrFiles.Length);
+                        foreach (string strFile in astrFiles)
+                        {
+                            WriteText(oWrite, Path.GetFileName(strFile));
+                        }
+                    }
+                }
+            }
+            catch (EndOfStreamException)
+            {
+                // The rest of the request comes with the next chunk.
+                return;
+            }
+            catch (IOException)
+            {
+                oAnswer.SetLength(0);
+                oWrite.Write((uint)RemoteAnswers.AccessFailed);
+                if (puiOpcode == (uint)RemoteCommands.FixedDataRead)
+                {
+                    WriteText(oWrite, "");
+                }
+            }
+            m_oRequest.SetLength(0);
+            oWrite.Flush();
+            SendAnswer(puiOpcode, oAnswer.ToArray());
+
+            // The written file goes to the board like any updated configuration file; its
+            // processing raises FixDataDone on the event channel.
+            if (strUpdatedFile != null)
+            {
+                UpdateNotification(this, new UpdateEventArgs(new ArrayList(new string[] { strUpdatedFile }), ""));
+            }
+        }
+
+        /// <summary>
+        /// A configuration set's file in the Config folder; a name without extension is name.xml.
+        /// </summary>
+        private static string ConfigFilePath(string pstrName)
+        {
+            string strPath = Path.Combine(CommonSvrUtil.FullConfigPath, Path.GetFileName(pstrName));
+            if (Path.GetExtension(strPath).Length == 0)
+            {
+                strPath += ".xml";
+            }
+            return strPath;
+        }
+
+        /// <summary>
+        /// Storage 1 is the flash, 2 the USB drive; null for any other.
+        /// </summary>
+        private static string JobsFolder(int piStorage)
+        {
+            if (piStorage == 1)
+                return CommonSvrUtil.FullFlashJobsPath;
+            if (piStorage == 2)
+                return CommonSvrUtil.FullUSBJobsPath;
+            return null;
+        }
+
+        private static string ReadText(BinaryReader poRead)
+        {
+            int iLength = poRead.ReadInt32();
+            byte[] abyteText = poRead.ReadBytes(iLength);
+            if (abyteText.Length < iLength)
+            {
+                throw new EndOfStreamException();
+            }
+            return System.Text.Encoding.UTF8.GetString(abyteText);
+        }
+
+        private static void WriteText(BinaryWriter poWrite, string pstrText)
+        {
+            byte[] abyteText = System.Text.Encoding.UTF8.GetBytes(pstrText);
+            poWrite.Write(abyteText.Length);
+            poWrite.Write(abyteText);
+        }
+
+        /// <summary>
         /// Override of base class BaseTransmitThread.cs
         /// </summary>
         protected override void ConnectionEstablished(IPAddress pipAddress)
@@ -788,6 +956,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
                 // A new connection clears the last error before the host is told about it through
                 // the base class.
                 m_iLastError = 0;
+                m_oRequest.SetLength(0);
 
                 base.ConnectionEstablished(pipAddress);
 
