@@ -502,7 +502,7 @@ namespace CalriNo.LECHardwareAbstraction
                         string strPath = System.IO.Path.Combine(CommonSvrUtil.FullConfigPath, strDataFile);
                         if (System.IO.File.Exists(strPath))
                         {
-                            BaseConfig oConfig = IdentifyReader.IdentifyConfigurationFile(strDataFile);
+                            BaseConfig oConfig = IdentifyReader.IdentifyConfigurationFile(strPath);
                             if (oConfig != null)
                             {
                                 if (oConfig is ControlConfigReader)

@@ -36,7 +36,7 @@ namespace CalriNo.CommonLib.Protocol
 		protected byte []m_byteLaserFile = new ASCIIEncoding().GetBytes("LECLaser");
 		protected byte []m_byteLensFile = new ASCIIEncoding().GetBytes("LECLens");
 		protected byte []m_byteUserFile = new ASCIIEncoding().GetBytes("LECUser");
-		protected byte []m_bytePerformanceFile = new ASCIIEncoding().GetBytes("LECGLobalConfig");
+		protected byte []m_bytePerformanceFile = new ASCIIEncoding().GetBytes("LECGlobalConfig");
 		bool m_bMotfCapable = true;
 		float m_fMotfEncoderCal = 1.0f;
 		float m_fMotfCalGain = 1.0f;

@@ -172,8 +172,8 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 
                 Logging.Instance.Log("DataThread.Initialize() - ");
 
-                // Only ResetFailed stops initialization. Any other reset result counts as usable.
-                if (enumRestType == LECHAL.ResetType.ResetFailed)
+                // Only Failed stops initialization. Any other reset result counts as usable.
+                if (enumRestType == LECHAL.ResetType.Failed)
                 {
                     return false;
                 }
@@ -400,7 +400,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 
                 Logging.Instance.Log("DataThread.AbortFPGA() - " + LECHAL.Instance.FPGAMessageLog);
 
-                if (enumRestType == LECHAL.ResetType.ResetSucess)
+                if (enumRestType == LECHAL.ResetType.Complete)
                 {
                     AbortCompleteNotification();
                 }
@@ -707,7 +707,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
                         // This reads FPGAAbortState after ResetFPGA has run, so the reset's effect
                         // on that flag decides the return value.
                         bRetVal = LECHAL.Instance.FPGAAbortState && !m_bAborting;
-                        if (enumRetVal == LECHAL.ResetType.ResetSucess)
+                        if (enumRetVal == LECHAL.ResetType.Complete)
                         {
                             AbortCompleteNotification();
                         }
