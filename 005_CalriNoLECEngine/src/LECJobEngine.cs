@@ -339,7 +339,16 @@ namespace CalriNo.LECEngine
             if (idx >= 0)
                 return JobOpStatus.Success;
 
-            int status = LECJobManager.Instance.LoadFromFile(fileName);
+            int status;
+            try
+            {
+                status = LECJobManager.Instance.LoadFromFile(fileName);
+            }
+            catch (IOException)
+            {
+                // The job manager throws for a missing or unreadable file.
+                status = (int)JobOpStatus.FileException;
+            }
             // A nonzero load result is cast straight to JobOpStatus, so the job manager's codes
             // must match this enum's values.
             if (status != 0)
@@ -379,7 +388,7 @@ namespace CalriNo.LECEngine
         {
             // jobIndex is stored in a field before the Busy check, so a call made while a job runs
             // overwrites the index the running job thread is reading.
-            jobIndex = LECJobManager.Instance.IndexOf(fileName);
+            jobIndex = LECJobManager.Instance.IndexOf(Path.GetFileName(fileName));
             if (jobIndex < 0)
                 return JobOpStatus.NoJob;
             if (LECJobManager.Instance.GetObjectCount(jobIndex) == 0)
@@ -474,10 +483,18 @@ namespace CalriNo.LECEngine
             CompleteAbortProcess();
             if (jobErrorMessageHandler != null)
                 jobErrorMessageHandler(runStatus.ToString(), objectName);
-            jobLoading = false;
-            jobRunning = false;
             // force it
             messageDispatchThread.Abort();
+            messageDispatchThread.Join();
+            // What the threads queued for the failed run goes with it; a new dispatcher serves
+            // the next run, before the engine reports Idle.
+            applicationEventThread.Content.Clear();
+            exceptionEventThread.Content.Clear();
+            markerEventThread.Content.Clear();
+            messageDispatchThread = new Thread(new ThreadStart(MessageEventLoop));
+            messageDispatchThread.Start();
+            jobLoading = false;
+            jobRunning = false;
         }
 
         /// <summary>
@@ -488,18 +505,26 @@ namespace CalriNo.LECEngine
         {
             // Only raises flags; the job thread sees localJobAbort only while waiting at the end
             // of a pass, and CompleteAbortProcess clears both flags again.
-            localJobAbort = true;
-            LECHAL.Instance.FPGAAbortState = true;
+            // Locked with CompleteAbortProcess, so a job thread that reacts at once cannot clear
+            // one flag before the other is set.
+            lock (this)
+            {
+                localJobAbort = true;
+                LECHAL.Instance.FPGAAbortState = true;
+            }
             return JobOpStatus.Idle;
         }
 
         private void CompleteAbortProcess()
         {
-            LECHAL.Instance.ResetFPGA();
-            LECHAL.Instance.ClearFPGAEventQueue();
-            LECHAL.Instance.ClearFPGAExceptionEventQueue();
-            LECHAL.Instance.FPGAAbortState = false;
-            localJobAbort = false;
+            lock (this)
+            {
+                LECHAL.Instance.ResetFPGA();
+                LECHAL.Instance.ClearFPGAEventQueue();
+                LECHAL.Instance.ClearFPGAExceptionEventQueue();
+                LECHAL.Instance.FPGAAbortState = false;
+                localJobAbort = false;
+            }
         }
 
 		#endregion
