@@ -648,7 +648,9 @@ namespace CalriNo.LocalManager
                 LECHAL.Instance.CloseCOMPort(m_oCOMPort);
                 m_oCOMPort = null;
             }
-            Port oPort = LECHAL.Instance.GetCOMPort(strPort + ":", new DetailedPortSettings());
+            DetailedPortSettings oSettings = new HandshakeNone();
+            oSettings.BasicSettings.BaudRate = BaudRates.CBR_9600;
+            Port oPort = LECHAL.Instance.GetCOMPort(strPort + ":", oSettings);
             if (oPort == null)
             {
                 return Reply(APIResponses.ERROR_CANNOT_CREATE_PORT);

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using System.Configuration;
-using System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Threading.Tasks;
@@ -14,21 +12,9 @@ namespace CalriNo.Tests.HAL
         [Fact]
         public void PortMappedInTheConfigPassesBytesBothWaysThroughAPty()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "lec-pty-" + Process.GetCurrentProcess().Id);
-            Directory.CreateDirectory(dir);
-            string ours = Path.Combine(dir, "ttyA");
-            string theirs = Path.Combine(dir, "ttyB");
-            Process socat = Process.Start("socat", "pty,raw,echo=0,link=" + ours + " pty,raw,echo=0,link=" + theirs);
-            try
+            using (PtyPair pty = new PtyPair("com7"))
             {
-                Assert.True(Poll.Until(() => File.Exists(ours) && File.Exists(theirs)));
-                // The program's .exe.config names the device behind a Windows CE port name.
-                Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-                config.AppSettings.Settings.Remove("COM7:");
-                config.AppSettings.Settings.Add("COM7:", ours);
-                config.Save();
-                ConfigurationManager.RefreshSection("appSettings");
-
+                // tests/App.config maps the Windows CE port name onto the pty.
                 HandshakeNone settings = new HandshakeNone();
                 settings.BasicSettings.BaudRate = BaudRates.CBR_19200;
                 Port port = new Port("COM7:", settings);
@@ -40,8 +26,8 @@ namespace CalriNo.Tests.HAL
                 try
                 {
                     // Mono's FileStream mixes its read buffer into writes, hence one stream each way.
-                    using (FileStream other = new FileStream(theirs, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1))
-                    using (FileStream otherOut = new FileStream(theirs, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1))
+                    using (FileStream other = new FileStream(pty.Theirs, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1))
+                    using (FileStream otherOut = new FileStream(pty.Theirs, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1))
                     {
                         port.Output = Encoding.ASCII.GetBytes("ping");
                         byte[] read = new byte[4];
@@ -64,12 +50,6 @@ namespace CalriNo.Tests.HAL
                 {
                     Assert.True(port.Close());
                 }
-            }
-            finally
-            {
-                socat.Kill();
-                socat.WaitForExit();
-                Directory.Delete(dir, true);
             }
         }
     }

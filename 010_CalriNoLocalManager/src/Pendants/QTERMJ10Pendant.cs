@@ -377,6 +377,7 @@ namespace CalriNo.LocalManager.Pendants
 
 			Thread newThread= new Thread(new ThreadStart(ProcessCharacterLoop));
 			newThread.Priority= ThreadPriority.Normal;
+			newThread.IsBackground= true;
 			newThread.Start();
 
 			// The reader thread is already running when the port opens. If Open fails, that thread
