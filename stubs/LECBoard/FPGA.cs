@@ -30,9 +30,11 @@ namespace CalriNo.LECHardwareAbstraction.FPGAInterface
         private bool m_bMsgQueueEnabled = false;
         private string m_strMessageLog = "FPGA - No message available.";
 
-        private readonly Queue<byte[]> m_oMessages = new Queue<byte[]>();
-        private readonly Queue<byte[]> m_oMarkers = new Queue<byte[]>();
-        private readonly Queue<byte[]> m_oExceptions = new Queue<byte[]>();
+        // The board's message records. Every reader reads all of them (the job engine's message
+        // threads and those of the stream host's event thread both run), each from its own place.
+        private readonly RecordLog m_oMessages = new RecordLog();
+        private readonly RecordLog m_oMarkers = new RecordLog();
+        private readonly RecordLog m_oExceptions = new RecordLog();
         private readonly int[] m_aiRegisters = new int[RegisterCount];
 
         private ushort m_usInterlockProperties = 0;
@@ -200,24 +202,48 @@ namespace CalriNo.LECHardwareAbstraction.FPGAInterface
         }
 
         /// <summary>
-        /// The next job message as a MecMessage record, or null when none came within piTimeout ms.
+        /// A reader's place in the message, marker and exception records; a new reader starts with
+        /// the records that come after it was opened.
         /// </summary>
-        public byte[] ReadMessage(int piTimeout)
+        public class Reader
         {
-            return Take(m_oMessages, piTimeout);
+            internal long Message;
+            internal long Marker;
+            internal long Exception;
         }
 
-        public byte[] ReadMarkerMessage(int piTimeout)
+        public Reader OpenReader()
         {
-            return Take(m_oMarkers, piTimeout);
+            lock (m_oLock)
+            {
+                Reader oReader = new Reader();
+                oReader.Message = m_oMessages.End;
+                oReader.Marker = m_oMarkers.End;
+                oReader.Exception = m_oExceptions.End;
+                return oReader;
+            }
         }
 
         /// <summary>
-        /// The next exception as a MecExceptionMessage record, or null after piTimeout ms.
+        /// The reader's next job message as a MecMessage record, or null when none came within
+        /// piTimeout ms.
         /// </summary>
-        public byte[] ReadExceptMessage(int piTimeout)
+        public byte[] ReadMessage(Reader poReader, int piTimeout)
         {
-            return Take(m_oExceptions, piTimeout);
+            lock (m_oLock) { return Take(m_oMessages, ref poReader.Message, piTimeout); }
+        }
+
+        public byte[] ReadMarkerMessage(Reader poReader, int piTimeout)
+        {
+            lock (m_oLock) { return Take(m_oMarkers, ref poReader.Marker, piTimeout); }
+        }
+
+        /// <summary>
+        /// The reader's next exception as a MecExceptionMessage record, or null after piTimeout ms.
+        /// </summary>
+        public byte[] ReadExceptMessage(Reader poReader, int piTimeout)
+        {
+            lock (m_oLock) { return Take(m_oExceptions, ref poReader.Exception, piTimeout); }
         }
 
         public int GetRegister(MecFPGARegister penumRegister)
@@ -235,19 +261,48 @@ namespace CalriNo.LECHardwareAbstraction.FPGAInterface
             return abyteRecord;
         }
 
-        private byte[] Take(Queue<byte[]> poQueue, int piTimeout)
+        // Called with the lock held.
+        private byte[] Take(RecordLog poLog, ref long plCursor, int piTimeout)
         {
-            lock (m_oLock)
+            if (plCursor >= poLog.End)
             {
-                if (poQueue.Count == 0)
+                Monitor.Wait(m_oLock, piTimeout);
+            }
+            // Records cleared or dropped since the last read are skipped.
+            plCursor = Math.Max(plCursor, poLog.First);
+            return plCursor < poLog.End ? poLog.Records[(int)(plCursor++ - poLog.First)] : null;
+        }
+
+        private class RecordLog
+        {
+            private const int MaxRecords = 4096;
+            public readonly List<byte[]> Records = new List<byte[]>();
+            // The number of the first record kept.
+            public long First = 0;
+
+            public long End
+            {
+                get { return First + Records.Count; }
+            }
+
+            public void Enqueue(byte[] pbyteRecord)
+            {
+                Records.Add(pbyteRecord);
+                if (Records.Count > MaxRecords)
                 {
-                    Monitor.Wait(m_oLock, piTimeout);
+                    Records.RemoveAt(0);
+                    First++;
                 }
-                return poQueue.Count > 0 ? poQueue.Dequeue() : null;
+            }
+
+            public void Clear()
+            {
+                First = End;
+                Records.Clear();
             }
         }
 
-        private void PostMessage(Queue<byte[]> poQueue, int piMessageID, int piOperand)
+        private void PostMessage(RecordLog poQueue, int piMessageID, int piOperand)
         {
             if (m_bMsgQueueEnabled)
             {

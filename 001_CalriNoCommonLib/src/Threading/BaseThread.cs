@@ -235,15 +235,16 @@ namespace CalriNo.CommonLib.Threading
                 return;
             }
 
+            // Cleared before the starter is released, so a StopThread right after StartThread
+            // is not undone.
+            this.Shutdown = false;
+
             if (mainNotifyEvent.Handle.ToInt32() != -1)
             {
                 mainNotifyEvent.Set();
 
                 Logging.Instance.Log(ToString() + ".BaseThread.StartThread() - mainNotifyEvent sent.");
             }
-
-            // Cleared only after the starter has been released.
-            this.Shutdown = false;
 
             #endregion
 

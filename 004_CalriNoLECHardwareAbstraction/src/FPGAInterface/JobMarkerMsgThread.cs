@@ -11,6 +11,9 @@ namespace CalriNo.LECHardwareAbstraction.FPGAInterface
     /// </summary>
     public class JobMarkerMsgThread : BaseQueueThread
     {
+        // Where this thread is in the board's records.
+        private FPGA.Reader m_oReader = null;
+
         public JobMarkerMsgThread(AutoResetEvent poContentAvailableSignal)
             : base(poContentAvailableSignal)
         {
@@ -22,6 +25,7 @@ namespace CalriNo.LECHardwareAbstraction.FPGAInterface
             Logging.Instance.Log(Logging.LogLevelEnum.LOGLEVEL_LOG,
                         "JobMarkerMsgThread.InitializeWorkThread() called.");
 
+            m_oReader = LECHAL.Instance.fpgaInterface.OpenReader();
             bool bReturn = base.InitializeWorkThread();
             return bReturn;
         }
@@ -34,7 +38,7 @@ namespace CalriNo.LECHardwareAbstraction.FPGAInterface
             // Each read waits at most 100 ms, so Shutdown is seen within that time.
             while (false == Shutdown)
             {
-                byte[] byteRecord = LECHAL.Instance.fpgaInterface.ReadMarkerMessage(100);
+                byte[] byteRecord = LECHAL.Instance.fpgaInterface.ReadMarkerMessage(m_oReader, 100);
                 if (byteRecord != null)
                 {
                     Logging.Instance.Log(Logging.LogLevelEnum.LOGLEVEL_LOG,

@@ -12,6 +12,9 @@ namespace CalriNo.LECHardwareAbstraction.FPGAInterface
     /// </summary>
     public class JobMsgThread : BaseQueueThread
     {
+        // Where this thread is in the board's records.
+        private FPGA.Reader m_oReader = null;
+
         public JobMsgThread(AutoResetEvent poContentAvailableSignal)
             : base(poContentAvailableSignal)
         {
@@ -23,6 +26,7 @@ namespace CalriNo.LECHardwareAbstraction.FPGAInterface
             Logging.Instance.Log(Logging.LogLevelEnum.LOGLEVEL_LOG,
                         "JobMsgThread.InitializeWorkThread() called.");
 
+            m_oReader = LECHAL.Instance.fpgaInterface.OpenReader();
             bool bReturn = base.InitializeWorkThread();
             return bReturn;
         }
@@ -35,7 +39,7 @@ namespace CalriNo.LECHardwareAbstraction.FPGAInterface
             // Each read waits at most 100 ms, so Shutdown is seen within that time.
             while (false == Shutdown)
             {
-                byte[] byteRecord = LECHAL.Instance.fpgaInterface.ReadMessage(100);
+                byte[] byteRecord = LECHAL.Instance.fpgaInterface.ReadMessage(m_oReader, 100);
                 if (byteRecord != null)
                 {
                     Logging.Instance.Log(Logging.LogLevelEnum.LOGLEVEL_LOG,
