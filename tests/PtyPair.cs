@@ -6,7 +6,7 @@ namespace CalriNo.Tests
 {
     /// <summary>
     /// A pty pair made by socat: Ours is the device tests/App.config maps a Windows CE port name onto
-    /// (/tmp/lec-tests/NAME), Theirs the other end, where a test plays the device.
+    /// (pty/NAME, relative like the mapping), Theirs the other end, where a test plays the device.
     /// </summary>
     public sealed class PtyPair : IDisposable
     {
@@ -16,8 +16,8 @@ namespace CalriNo.Tests
 
         public PtyPair(string name)
         {
-            Directory.CreateDirectory("/tmp/lec-tests");
-            Ours = "/tmp/lec-tests/" + name;
+            Ours = Path.Combine(Directory.GetCurrentDirectory(), "pty", name);
+            Directory.CreateDirectory(Path.GetDirectoryName(Ours));
             Theirs = Ours + "-other";
             File.Delete(Ours);
             File.Delete(Theirs);
