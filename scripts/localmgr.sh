@@ -4,6 +4,9 @@
 # (009_CalriNoLocalManager/Flash), points the registry value HKLM\Drivers\BuiltIn\FlshDrv\FolderName
 # (Mono's registry under MONO_REGISTRY_PATH, default .run/registry) at it and runs LocalMgr.exe with
 # MONO_IOMAP=all. It runs until Ctrl-C or a HardwareReset command. Arguments go to LocalMgr.
+# With LEC_PENDANT=1 it first makes a pty pair (socat) for the QTERM-J10 pendant: COM1: (mapped in
+# LocalMgr.exe.config to ../pendant from the flash folder, i.e. .run/pendant) is one end, the
+# terminal's side is the other end, .run/pendant-term; without it COM1: has no device.
 set -e
 cd "$(dirname "$0")/.."
 ROOT=$PWD
@@ -21,4 +24,16 @@ mkdir -p "$KEY"
 printf '<values>\n<value name="FolderName"\ntype="string">%s</value>\n</values>\n' "${FLASH#/}" > "$KEY/values.xml"
 export MONO_IOMAP=all
 cd "$FLASH"
+if [ -n "$LEC_PENDANT" ]; then
+    PENDANT=$(dirname "$FLASH")/pendant
+    rm -f "$PENDANT" "$PENDANT-term"
+    socat pty,raw,echo=0,link="$PENDANT" pty,raw,echo=0,link="$PENDANT-term" &
+    SOCAT=$!
+    trap 'kill $SOCAT 2>/dev/null' EXIT
+    trap 'exit 130' INT TERM
+    while [ ! -e "$PENDANT-term" ]; do sleep 0.1; done
+    echo "pendant terminal: $PENDANT-term"
+    ip netns exec "${LEC_NETNS:-lec}" mono "$ROOT/009_CalriNoLocalManager/bin/Debug/net48/LocalMgr.exe" "$@"
+    exit $?
+fi
 exec ip netns exec "${LEC_NETNS:-lec}" mono "$ROOT/009_CalriNoLocalManager/bin/Debug/net48/LocalMgr.exe" "$@"

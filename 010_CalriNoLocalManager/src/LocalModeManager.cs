@@ -228,6 +228,12 @@ namespace CalriNo.LocalManager
                 return;
             }
             HostTypes enumOldHost = m_enumHostInControl;
+            // The hosts learn the new host first: the pendant's ReleaseControl shows it.
+            m_enumHostInControl = penumNewHost;
+            foreach (IHostControl oHost in m_aoHosts)
+            {
+                oHost.HostInControl = penumNewHost;
+            }
             IHostControl oOldHost = FindHost(enumOldHost);
             if (oOldHost != null)
             {
@@ -237,11 +243,6 @@ namespace CalriNo.LocalManager
             if (enumOldHost == HostTypes.LANStream)
             {
                 LECHAL.Instance.EnableFPGAEventQueue(true);
-            }
-            m_enumHostInControl = penumNewHost;
-            foreach (IHostControl oHost in m_aoHosts)
-            {
-                oHost.HostInControl = penumNewHost;
             }
             IHostControl oNewHost = FindHost(penumNewHost);
             if (oNewHost != null)

@@ -43,6 +43,7 @@ namespace CalriNo.LECHardwareAbstraction.SerialPortInterface
         private DetailedPortSettings m_oSettings;
         private System.IO.Ports.SerialPort m_oPort = null;
         private Stream m_oStream = null;
+        private Stream m_oOutStream = null;
         private Thread m_oReadThread = null;
         private bool m_bStopRead = false;
         private Queue<byte> m_oInput = new Queue<byte>();
@@ -98,15 +99,18 @@ namespace CalriNo.LECHardwareAbstraction.SerialPortInterface
                 m_oPort.ReadTimeout = 100;
                 m_oPort.Open();
                 m_oStream = m_oPort.BaseStream;
+                m_oOutStream = m_oStream;
             }
             catch (IOException)
             {
                 // Mono's SerialPort fails on a device without modem lines, such as one end of a
-                // pseudo-terminal pair; that device is read and written as a file.
+                // pseudo-terminal pair; that device is read and written as a file, one stream each way
+                // (Mono's FileStream writes its buffer again when a read comes in between).
                 m_oPort = null;
                 try
                 {
-                    m_oStream = new FileStream(strDevice, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
+                    m_oStream = new FileStream(strDevice, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1);
+                    m_oOutStream = new FileStream(strDevice, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1);
                 }
                 catch (Exception)
                 {
@@ -142,6 +146,7 @@ namespace CalriNo.LECHardwareAbstraction.SerialPortInterface
                 m_oPort = null;
             }
             m_oStream.Close();
+            m_oOutStream.Close();
             m_oStream = null;
             return true;
         }
@@ -155,8 +160,8 @@ namespace CalriNo.LECHardwareAbstraction.SerialPortInterface
         {
             set
             {
-                m_oStream.Write(value, 0, value.Length);
-                m_oStream.Flush();
+                m_oOutStream.Write(value, 0, value.Length);
+                m_oOutStream.Flush();
             }
         }
 

@@ -1555,7 +1555,8 @@ namespace CalriNo.LocalManager.Hosts
 							InputCommandEvent.Invoke(ThisHostType, args);
 						}
 						pleaseWait = false;
-						// Remove the current menu
+						// Remove the current menu and the remote root under it
+						MenuList.RemoveAt(MenuList.Count - 1);
 						MenuList.RemoveAt(MenuList.Count - 1);
 						MenuList.Add(MainLocalMenu);
 					}
@@ -2500,6 +2501,7 @@ namespace CalriNo.LocalManager.Hosts
 				// Remove the current menu and display a warning of potential instablility
 				// Do not authorize on skip
 				MenuList.RemoveAt(MenuList.Count - 1);
+				restartRequired = false;
 				// Skip swaps in a warning that the network change may not take effect until
 				// restart. UpdateBody(0) relabels the shared info menu's single button as
 				// Acknowledge.
