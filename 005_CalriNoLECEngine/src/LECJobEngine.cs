@@ -398,6 +398,8 @@ namespace CalriNo.LECEngine
             if (EngineStatus == JobOpStatus.Busy)
                 return JobOpStatus.Busy;
             loopMode = executeMode;
+            // Busy from here on, not only once the job thread runs.
+            jobLoading = true;
             jobLoop = new Thread(new ThreadStart(ExecuteJobLoop));
             jobLoop.Start();
 

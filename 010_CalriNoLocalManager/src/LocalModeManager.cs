@@ -90,6 +90,7 @@ namespace CalriNo.LocalManager
                 throw new InvalidOperationException("LocalModeManager.Initialize - the job engine did not start.");
             }
             LECJobEngine.Instance.OnAsyncJobErrorMessage += new AsyncJobErrorMessageHandler(OnJobErrorMessage);
+            LECJobEngine.Instance.OnAsyncFPGAExceptionEvent += new AsyncFPGAExceptionEventHandler(OnFPGAException);
 
             // The hosts; each gets its handlers before Initialize, LANStreamHost copies the
             // client-info delegate when it first creates its threads.
@@ -274,6 +275,17 @@ namespace CalriNo.LocalManager
             lock (m_oClientLock)
             {
                 m_strLastError = objMessage;
+            }
+        }
+
+        /// <summary>
+        /// A board exception during a job (0x5040 | code &lt;&lt; 16) is the last error, by its name.
+        /// </summary>
+        private void OnFPGAException(int valOpcode, int valPayload)
+        {
+            lock (m_oClientLock)
+            {
+                m_strLastError = ((CommonLib.Protocol.ServerEvents)((valOpcode >> 16) & 0xFFFF)).ToString();
             }
         }
 

@@ -43,6 +43,35 @@ namespace CalriNo.Tests.LocalMgr
         }
 
         [Fact]
+        public void BoardExceptionOfAJobIsTheLastError()
+        {
+            string path = Path.Combine(FlashFolder.JobsPath, "Bad.job");
+            // BeginJob, then an opcode the board does not know.
+            File.WriteAllBytes(path, new byte[] { 0x41, 0, 0, 0, 0x77, 0x77, 0, 0 });
+            using (LanClient lan = new LanClient())
+            {
+                try
+                {
+                    Assert.Equal("ACK", lan.Send("TakeHostControl"));
+                    Assert.Equal("ACK", lan.Send("LoadFlashJob,Bad.job"));
+                    Assert.Equal("ACK", lan.Send("ExecuteJobOnce,Bad.job"));
+                    string error = null;
+                    Assert.True(Poll.Until(() => (error = lan.Send("GetLastError")) != "ACK"));
+                    Assert.Equal("BadOpcode", error);
+                    Assert.Equal("ACK", lan.Send("Abort"));
+                    Assert.True(Poll.Until(() => lan.Send("GetJobStatus") == "Idle"));
+                }
+                finally
+                {
+                    lan.Send("ClearJobList");
+                    lan.Send("GetLastError");
+                    lan.Send("ReleaseHostControl");
+                    File.Delete(path);
+                }
+            }
+        }
+
+        [Fact]
         public void ErrorsAreAnsweredByName()
         {
             using (LanClient lan = new LanClient())
