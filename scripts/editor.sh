@@ -39,18 +39,18 @@ controller_running() {
     ip netns exec "$NS" ss -Hltn 'sport = :12200' | grep -q .
 }
 if ! controller_running; then
-    # Hook: scripts/localmgr.sh starts LocalMgr in $LEC_NETNS and returns once it is started.
-    if [ -x scripts/localmgr.sh ]; then
-        scripts/localmgr.sh
-        i=0
-        while ! controller_running && [ $i -lt 60 ]; do sleep 1; i=$((i + 1)); done
-    fi
+    # LocalMgr runs on in the background after the editor ends (its output: .run/localmgr.log).
+    scripts/localmgr.sh > .run/localmgr.log 2>&1 &
+    i=0
+    while ! controller_running && [ $i -lt 60 ]; do sleep 1; i=$((i + 1)); done
     controller_running || echo "editor.sh: no controller serves in namespace $NS" >&2
 fi
 
 # The editor listens on the multicast group and port the controller advertises on: the
-# BroadcastChannel of its Admin configuration ($LEC_ADMIN_CONFIG), when that file is there.
-ADMIN=${LEC_ADMIN_CONFIG:-$ROOT/009_CalriNoLocalManager/Flash/LEC/Config/AdminConfig.xml}
+# BroadcastChannel of its Admin configuration ($LEC_ADMIN_CONFIG; by default the copy in the flash
+# folder scripts/localmgr.sh runs LocalMgr on, else the shipped one).
+ADMIN=${LEC_ADMIN_CONFIG:-${LEC_FLASH:-$ROOT/.run/flash}/LEC/Config/AdminConfig.xml}
+[ -f "$ADMIN" ] || ADMIN=$ROOT/009_CalriNoLocalManager/Flash/LEC/Config/AdminConfig.xml
 if [ -f "$ADMIN" ]; then
     CHANNEL=$(sed -n '/<BroadcastChannel>/,/<\/BroadcastChannel>/p' "$ADMIN")
     ADDRESS=$(echo "$CHANNEL" | sed -n 's:.*<Address>\(.*\)</Address>.*:\1:p')

@@ -1,5 +1,6 @@
 #!/bin/sh
-# Builds every part outside the network namespace (NuGet), then runs all tests inside it.
+# Builds every part outside the network namespace (NuGet), then runs all tests inside it, on a
+# display of their own (xvfb-run), where the editor tests open LecConfigEditor's window.
 set -e
 cd "$(dirname "$0")/.."
 dotnet build LEC.slnx
@@ -7,4 +8,4 @@ scripts/netns.sh
 mkdir -p .run
 export MONO_IOMAP=all
 export MONO_REGISTRY_PATH="$PWD/.run/test-registry"
-exec ip netns exec "${LEC_NETNS:-lec}" dotnet test --no-build tests/Tests.csproj "$@"
+exec ip netns exec "${LEC_NETNS:-lec}" xvfb-run -a -s "-screen 0 1024x768x24" dotnet test --no-build tests/Tests.csproj "$@"

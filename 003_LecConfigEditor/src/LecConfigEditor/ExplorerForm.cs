@@ -24,6 +24,7 @@ namespace LecConfigEditor
         private bool bKillWaitDialog;
         private bool bStartLoadAllEC1000s = false;
         private bool bStartSaveAllEC1000s = false;
+        private bool bStartLoadData = false;
         public  bool m_bDataModified = false;
 
 		private string m_strLocalAddress = "192.168.101.22";
@@ -82,8 +83,8 @@ namespace LecConfigEditor
 		/// <summary>
 		/// Order matters: the local address must be read before ECBroadcast is built with it. path
 		/// is captured before any dialog can change the current directory, because openFileDialog1
-		/// does not restore it and format files are looked up under path. The search is queued on a
-		/// pool thread, so the form opens before it finishes.
+		/// does not restore it and format files are looked up under path. The search is left to the
+		/// timer, so the form opens before it starts.
 		/// </summary>
 		public ExplorerForm()
 		{
@@ -1473,7 +1474,7 @@ namespace LecConfigEditor
         }
 		
         /// <summary>
-        /// Runs on the UI thread every 1000 ms and picks up work flagged by pool threads. Each flag
+        /// Runs on the UI thread every 1000 ms and picks up flagged work. Each flag
         /// is cleared before acting, because the timer keeps ticking while a message box below is
         /// open, and clearing first keeps the work from starting again.
         /// </summary>
@@ -1522,21 +1523,27 @@ namespace LecConfigEditor
 
                 wd.Close();
             }
+
+            // Loading and saving run here, on the window's thread: under Mono a message box shown
+            // from a pool thread paints beside the window's own painting and brings the program down.
+            // The load comes last, as it may close the window.
+            if (bStartLoadData == true)
+            {
+                bStartLoadData = false;
+
+                LoadData_thread(null);
+            }
         }
 
         // Load data dialog box
         private void LoadData_click(object sender, System.EventArgs e)
         {
-            // QueueUserWorkItem returns false only when the item cannot be queued. A load already
-            // running does not make it fail.
-            if (ThreadPool.QueueUserWorkItem(new WaitCallback(LoadData_thread)) == false)
-            {
-                // Already in some kind of load data operation
-            }
+            // Tick_Event runs the load on the window's thread.
+            bStartLoadData = true;
         }
 
         /// <summary>
-        /// Runs on a pool thread. The prompt only appears when edits or imports are pending.
+        /// Runs from Tick_Event. The prompt only appears when edits or imports are pending.
         /// </summary>
         private void LoadData_thread(Object stateInfo)
         {
@@ -1591,10 +1598,7 @@ namespace LecConfigEditor
 
                 treeLabel.Text = "Please Wait while we search for EC1000 targets and write their configuration data...";
 
-                if (ThreadPool.QueueUserWorkItem(new WaitCallback(SaveData_thread)) == false)
-                {
-                    // Already in some kind of save data operation
-                }
+                bStartSaveAllEC1000s = true;
             }
         }
 
@@ -1627,7 +1631,10 @@ namespace LecConfigEditor
         private void EditParam(object sender,System.EventArgs e)
         {
             // Opened by activating a list row. It reads the hidden subitems 4 to 6, so it depends
-            // on the Details layout.
+            // on the Details layout. Mono also raises it for a double click beside the rows (or on a
+            // row's value, which does not select the row); there is then nothing to edit.
+            if (EC1000List.SelectedItems.Count == 0)
+                return;
             CustomerForm customer = new CustomerForm();
 
             // Display this data in a dialog box, where we are allowed to adjust it upto PMin and PMax

@@ -1,0 +1,218 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using CalriNo.LECHardwareAbstraction;
+using CalriNo.Tests.LocalMgr;
+using LecConfigEditor;
+using Xunit;
+
+namespace CalriNo.Tests.LecConfigEditor
+{
+    /// <summary>
+    /// The controller program and, beside it, the editor with the controller's sets loaded and no
+    /// unsaved change; an editor that was closed or holds changes is replaced by a new one.
+    /// </summary>
+    public class EditorFixture : IDisposable
+    {
+        private LocalMgrFixture m_oController;
+        private EditorWindow m_oEditor;
+
+        public EditorWindow Editor
+        {
+            get
+            {
+                if (m_oController == null)
+                    m_oController = new LocalMgrFixture();
+                if (m_oEditor != null && (!m_oEditor.Running || m_oEditor.Form.m_bDataModified))
+                {
+                    m_oEditor.Dispose();
+                    m_oEditor = null;
+                }
+                if (m_oEditor == null)
+                {
+                    m_oEditor = new EditorWindow();
+                    m_oEditor.WaitLoaded();
+                }
+                return m_oEditor;
+            }
+        }
+
+        public void Dispose()
+        {
+            if (m_oEditor != null)
+                m_oEditor.Dispose();
+            if (m_oController != null)
+                m_oController.Dispose();
+        }
+    }
+
+    [Collection("Board")]
+    public class ExplorerFormTests : IClassFixture<EditorFixture>
+    {
+        private readonly EditorFixture m_oFixture;
+
+        public ExplorerFormTests(EditorFixture fixture)
+        {
+            m_oFixture = fixture;
+        }
+
+        [Fact]
+        public void AtStartTheEditorFindsTheControllerAndLoadsItsEightSetsIntoTheTree()
+        {
+            EditorWindow editor = m_oFixture.Editor;
+            TreeNode target = editor.OnWindow(() => editor.Tree.Nodes[0].Nodes[0]);
+            Assert.Equal("LEC-1", target.Text);
+            Assert.Equal(new[] { "AdminConfig", "LECControlConfig", "LECLens", "laser00", "LecUser", "NoCorrection", "NoCorrection", "LECGlobalConfig" },
+                editor.OnWindow(() => target.Nodes.Cast<TreeNode>().Select(n => n.Text).ToArray()));
+            Assert.Equal("LEC-1", editor.Param("AdminConfig", "FriendlyName").Pvalue);
+            Assert.Equal("laser00", editor.Param("LECControlConfig", "LaserFile").Pvalue);
+            Assert.Equal("CorrTableData", editor.Param("NoCorrection", "Data").Pvalue);
+        }
+
+        [Fact]
+        public void SelectingASetListsItsParametersWithValueTypeAndRange()
+        {
+            EditorWindow editor = m_oFixture.Editor;
+            editor.SelectSet("LECControlConfig");
+            ListViewItem row = editor.Row("MotfMode");
+            // Name, value, usage, description, then type, min and max.
+            Assert.Equal(new[] { "MotfMode", "0", "Controller", "Marking on the fly mode", "UInt", "0", "65535" },
+                editor.OnWindow(() => row.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text).ToArray()));
+            Assert.Equal("Data.type", editor.OnWindow(() => editor.List.Items[0].Text));
+        }
+
+        [Fact]
+        public void EditingRefusesAValueOutsideItsRangeAndMarksAValidOneChanged()
+        {
+            EditorWindow editor = m_oFixture.Editor;
+            editor.SelectSet("LECControlConfig");
+            editor.Activate("MotfMode");
+            CustomerForm customer = (CustomerForm)editor.Dialog(f => f is CustomerForm);
+            Assert.Equal(new[] { "MotfMode", "0", "0", "65535" }, editor.OnWindow(() => new[] { customer.PName.Text, customer.PValue.Text, customer.PMin.Text, customer.PMax.Text }));
+
+            editor.OnWindow(() => { customer.PValue.Text = "65536"; customer.AcceptButton.PerformClick(); });
+            Assert.True(editor.OnWindow(() => customer.Visible));
+            Assert.Equal("0", editor.Row("MotfMode").SubItems[1].Text);
+
+            editor.OnWindow(() => { customer.PValue.Text = "3"; customer.AcceptButton.PerformClick(); });
+            Assert.True(Poll.Until(() => customer.IsDisposed));
+            ListViewItem row = editor.Row("MotfMode");
+            Assert.Equal("3", row.SubItems[1].Text);
+            Assert.Equal(Color.Red, row.ForeColor);
+            Assert.True(editor.Param("LECControlConfig", "MotfMode").Pchanged);
+            Assert.True(editor.Form.m_bDataModified);
+        }
+
+        [Fact]
+        public void ADoubleClickBesideTheRowsOpensNoEditorAndKeepsTheProgramRunning()
+        {
+            // Mono activates the list on a double click on a row's value, which selects no row.
+            EditorWindow editor = m_oFixture.Editor;
+            editor.SelectSet("laser00");
+            editor.Activate(null);
+            Assert.True(editor.Running);
+            Assert.False(editor.OnWindow(() => Application.OpenForms.OfType<CustomerForm>().Any()));
+        }
+
+        [Fact]
+        public void SaveTargetDataSendsTheChangedSetWhichTheControllerAppliesAndAReloadShows()
+        {
+            EditorWindow editor = m_oFixture.Editor;
+            string[] files = Directory.GetFiles(FlashFolder.ConfigPath);
+            string[] before = files.Select(File.ReadAllText).ToArray();
+            string laser = Path.Combine(FlashFolder.ConfigPath, "laser00.xml");
+            try
+            {
+                editor.SelectSet("laser00");
+                editor.Activate("LsrPwrDly");
+                CustomerForm customer = (CustomerForm)editor.Dialog(f => f is CustomerForm);
+                editor.OnWindow(() => { customer.PValue.Text = "777"; customer.AcceptButton.PerformClick(); });
+
+                editor.Menu("Save Target Data");
+                string text;
+                EditorWindow.Press(editor.MessageBox("LecConfigEditor: Save data", out text), "Yes");
+                Form done = editor.MessageBox("LecConfigEditor: Save data", out text);
+                Assert.Equal("Target fix data has been updated.", text);
+                EditorWindow.Press(done, "OK");
+
+                // Only the laser set went to the controller, which applied it (FixDataDone).
+                for (int i = 0; i < files.Length; i++)
+                    Assert.True(files[i] == laser || File.ReadAllText(files[i]) == before[i], files[i]);
+                Assert.Contains("<LsrPwrDly>777</LsrPwrDly>", File.ReadAllText(laser));
+                Assert.True(Poll.Until(() => LECHAL.Instance.CurrentLaser.LaserPowerDelay == 777));
+
+                TreeNode root = editor.OnWindow(() => editor.Tree.Nodes[0]);
+                editor.Menu("Load Target Data");
+                editor.WaitLoaded(root);
+                Assert.Equal("777", editor.Param("laser00", "LsrPwrDly").Pvalue);
+            }
+            finally
+            {
+                for (int i = 0; i < files.Length; i++)
+                    File.WriteAllText(files[i], before[i]);
+            }
+        }
+
+        [Fact]
+        public void SaveLocalDataWritesASetToAFileAndLoadLocalDataReadsOneBackIntoTheTree()
+        {
+            EditorWindow editor = m_oFixture.Editor;
+            string folder = Path.Combine(Path.GetTempPath(), "lec-editor-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            try
+            {
+                string file = Path.Combine(folder, "laser.xml");
+                string value = editor.Param("laser00", "LsrPwrDly").Pvalue;
+                editor.SelectSet("laser00");
+                editor.Menu("Save Local Data");
+                editor.ChooseFile(file, "Save");
+                string text;
+                EditorWindow.Press(editor.MessageBox("", out text), "OK");
+                Assert.StartsWith("Updating file '" + file + "'", text);
+                Assert.Contains("<LsrPwrDly>" + value + "</LsrPwrDly>", File.ReadAllText(file));
+
+                File.WriteAllText(file, File.ReadAllText(file).Replace("<LsrPwrDly>" + value + "<", "<LsrPwrDly>4321<"));
+                editor.SelectSet("laser00");
+                editor.Menu("Load Local Data");
+                editor.ChooseFile(file, "Open");
+                EditorWindow.Press(editor.MessageBox("", out text), "OK");
+                Assert.StartsWith("Updating 'LaserConfigData' with:", text);
+                Parameter param = editor.Param("laser00", "LsrPwrDly");
+                Assert.Equal("4321", param.Pvalue);
+                Assert.True(param.Pchanged);
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void CloseEditorEndsTheProgram()
+        {
+            EditorWindow editor = m_oFixture.Editor;
+            editor.Menu("Close Editor");
+            Assert.True(editor.Ended(10000));
+            Assert.True(editor.Form.IsDisposed);
+        }
+    }
+
+    [Collection("Board")]
+    public class ExplorerFormWithoutControllerTests
+    {
+        [Fact]
+        public void WithNoControllerTheEditorSaysSoAndCloses()
+        {
+            using (EditorWindow editor = new EditorWindow())
+            {
+                string text;
+                Form box = editor.MessageBox("LecConfigEditor: Load data", out text);
+                Assert.Equal("Error: while searching for targets. None found.", text);
+                EditorWindow.Press(box, "OK");
+                Assert.True(editor.Ended(10000));
+            }
+        }
+    }
+}
