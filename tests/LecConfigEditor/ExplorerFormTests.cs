@@ -137,7 +137,7 @@ namespace CalriNo.Tests.LecConfigEditor
                 Assert.Equal("Target fix data has been updated.", text);
                 EditorWindow.Press(done, "OK");
 
-                // Only the laser set went to the controller, which applied it (FixDataDone).
+                // Only the laser set went to the controller, which applied it.
                 for (int i = 0; i < files.Length; i++)
                     Assert.True(files[i] == laser || File.ReadAllText(files[i]) == before[i], files[i]);
                 Assert.Contains("<LsrPwrDly>777</LsrPwrDly>", File.ReadAllText(laser));
