@@ -39,6 +39,8 @@ namespace CalriNo.LocalManager.Hosts
         private ManualResetEvent threadsResetEvent = null;
         private bool maxMemReached = false;
         private bool stoppingEngine = false;
+        // Start, stop and the monitor's restart one at a time, so a restart cannot undo a stop.
+        private object engineLock = new object();
 
         #endregion
 
@@ -70,7 +72,10 @@ namespace CalriNo.LocalManager.Hosts
 
         public void AssumeControl()
         {
-            StartEngine();
+            lock (engineLock)
+            {
+                StartEngine();
+            }
         }
 
         public void ReleaseControl()
@@ -405,9 +410,12 @@ namespace CalriNo.LocalManager.Hosts
         public void StopEngine()
         {
             // Stop the engine
-            StoppingEngine = true;
-            ThreadsResetEvent.Reset();
-            ShutdownAllThreads();
+            lock (engineLock)
+            {
+                StoppingEngine = true;
+                ThreadsResetEvent.Reset();
+                ShutdownAllThreads();
+            }
             GC.Collect();
             GC.WaitForPendingFinalizers();
         }
@@ -438,17 +446,20 @@ namespace CalriNo.LocalManager.Hosts
                         ||
                         (m_oAliveThread != null && !m_oAliveThread.IsThreadRunning));
 
-                if (!StoppingEngine)
+                lock (engineLock)
                 {
-                    // Restart the engine if a thread has stopped
-                    if (bRestartEngine || RestartAllThreads)
+                    if (!StoppingEngine)
                     {
-                        // Reset the reset event for initiating a restart
-                        ThreadsResetEvent.Reset();
+                        // Restart the engine if a thread has stopped
+                        if (bRestartEngine || RestartAllThreads)
+                        {
+                            // Reset the reset event for initiating a restart
+                            ThreadsResetEvent.Reset();
 
-                        ShutdownAllThreads();
-                        StartEngine();
-                    }
+                            ShutdownAllThreads();
+                            StartEngine();
+                        }
+                }
                 }
 
                 Thread.Sleep(1000);
