@@ -459,7 +459,7 @@ namespace CalriNo.LocalManager.Hosts
                             ShutdownAllThreads();
                             StartEngine();
                         }
-                }
+                    }
                 }
 
                 Thread.Sleep(1000);
