@@ -20,5 +20,8 @@ KEY=$MONO_REGISTRY_PATH/LocalMachine/drivers/builtin/flshdrv
 mkdir -p "$KEY"
 printf '<values>\n<value name="FolderName"\ntype="string">%s</value>\n</values>\n' "${FLASH#/}" > "$KEY/values.xml"
 export MONO_IOMAP=all
+# Every BaseThread worker holds a thread-pool thread for as long as it runs; Mono would add
+# pool threads slowly beyond its minimum (threads per CPU), delaying accepts and event delivery.
+export MONO_THREADS_PER_CPU=${MONO_THREADS_PER_CPU:-50}
 cd "$FLASH"
 exec ip netns exec "${LEC_NETNS:-lec}" mono "$ROOT/009_CalriNoLocalManager/bin/Debug/net48/LocalMgr.exe" "$@"

@@ -448,7 +448,8 @@ namespace CalriNo.LECHardwareAbstraction.FPGAInterface
                     m_aiRegisters[(int)MecFPGARegister.PCYPOS] = m_aiRegisters[(int)MecFPGARegister.MCDATA] = pasWords[1];
                     break;
                 case LECHAL.FPGAOpcodes.LongDelay:
-                    Delay((uint)((ushort)pasWords[0] | ((ushort)pasWords[1] << 16)));
+                    // A zero word, then the microseconds (AtObject inserts the zero).
+                    Delay((uint)((ushort)pasWords[1] | ((ushort)pasWords[2] << 16)));
                     break;
             }
         }

@@ -163,7 +163,7 @@ namespace CalriNo.Tests.HAL
         public void AbortStopsTheJobAndAfterResetTheNextJobRuns()
         {
             JobMsgThread jobs = Started(new JobMsgThread(new AutoResetEvent(false)));
-            Assert.True(Send(new AtCommand(LECOpcodes.BeginJob), new AtCommand(LECOpcodes.LongDelay, 5000000), new AtCommand(LECOpcodes.EndJob)));
+            Assert.True(Send(new AtCommand(LECOpcodes.BeginJob), new AtCommand(LECOpcodes.LongDelay, (short)0, 5000000), new AtCommand(LECOpcodes.EndJob)));
             Assert.Equal(65, ((MecMessage)Take(jobs)).MessageID);
 
             LECHAL.Instance.FPGAAbortState = true;

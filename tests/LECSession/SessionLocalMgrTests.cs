@@ -1,0 +1,157 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using CalriNo.LECSession;
+using CalriNo.Tests.LocalMgr;
+using Xunit;
+
+namespace CalriNo.Tests.LECSession
+{
+    /// <summary>
+    /// A PC program's session with the controller program running in this process.
+    /// </summary>
+    [Collection("Board")]
+    public class SessionLocalMgrTests : IClassFixture<LocalMgrFixture>, IDisposable
+    {
+        const uint Timeout = 10;
+        const string Delay = "<Data type='JobData' rev='1.0'><LongDelay>{0}</LongDelay></Data>";
+
+        private readonly Session m_oSession = new Session();
+        private readonly List<uint[]> m_lstMessages = new List<uint[]>();
+        private readonly List<string> m_lstData = new List<string>();
+        private readonly List<bool> m_lstConnections = new List<bool>();
+
+        public SessionLocalMgrTests()
+        {
+            m_oSession.OnMessageEvent += (high, low) => { lock (m_lstMessages) m_lstMessages.Add(new[] { high, low }); };
+            m_oSession.OnDataEvent += (id, error, data) => { lock (m_lstData) m_lstData.Add(data); };
+            m_oSession.OnConnectionEvent += (name, connected) => { lock (m_lstConnections) m_lstConnections.Add(connected); };
+        }
+
+        public void Dispose()
+        {
+            m_oSession.logoutSession(Timeout);
+        }
+
+        private void Login()
+        {
+            Assert.Equal(Session.Success, m_oSession.loginSession("", "127.0.0.1", 12200, "", "", Timeout));
+        }
+
+        private bool Arrived(uint high, int count = 1)
+        {
+            return Poll.Until(() => { lock (m_lstMessages) return m_lstMessages.Count(m => m[0] == high) >= count; });
+        }
+
+        private int Count(uint high)
+        {
+            lock (m_lstMessages) return m_lstMessages.Count(m => m[0] == high);
+        }
+
+        [Fact]
+        public void LoginAndLogoutAreReportedAndALaterLoginWorks()
+        {
+            Login();
+            Assert.Equal(new[] { true }, m_lstConnections);
+            Assert.Equal(Session.Error_StateError, m_oSession.loginSession("", "127.0.0.1", 12200, "", "", Timeout));
+            Assert.Equal(Session.Success, m_oSession.logoutSession(Timeout));
+            Assert.Equal(new[] { true, false }, m_lstConnections);
+
+            Login();
+            Assert.Equal(Session.Success, m_oSession.sendStreamData(String.Format(Delay, 1000), Timeout));
+            Assert.True(Arrived(66));
+            Assert.Equal(Session.Success, m_oSession.logoutSession(Timeout));
+            Assert.Equal(new[] { true, false, true, false }, m_lstConnections);
+        }
+
+        [Theory]
+        [InlineData(0x0A, "AdminConfig", Session.Success, "AdminData")]
+        [InlineData(0x05, "LECControlConfig", Session.Success, "ControlConfigData")]
+        [InlineData(0x06, "Missing", Session.Error_NotFound, "")]
+        public void FixedDataIsReadByStorageName(int type, string name, uint expected, string content)
+        {
+            Login();
+            string xml;
+            Assert.Equal(expected, m_oSession.requestFixedData(type, name, out xml, Timeout));
+            Assert.Contains(content, xml);
+        }
+
+        [Fact]
+        public void FixedDataIsWrittenAndProcessed()
+        {
+            Login();
+            string xml;
+            Assert.Equal(Session.Success, m_oSession.requestFixedData(0x06, "laser00", out xml, Timeout));
+            xml = xml.Replace("Default Laser", "Changed Laser");
+            Assert.Equal(Session.Success, m_oSession.sendFixedData(xml, "laser00", Timeout));
+            Assert.True(Arrived(0x000F5040));
+            Assert.Contains("Changed Laser", File.ReadAllText(Path.Combine(FlashFolder.ConfigPath, "laser00.xml")));
+        }
+
+        [Fact]
+        public void StreamedJobRunsAndACorrectionTableIsRefused()
+        {
+            Login();
+            Assert.Equal(Session.Success, m_oSession.sendStreamData(String.Format(Delay, 1000), Timeout));
+            Assert.True(Arrived(66));
+            lock (m_lstMessages)
+                Assert.Equal(new uint[] { 65, 66 }, m_lstMessages.Select(m => m[0]).Where(h => h == 65 || h == 66));
+            Assert.Equal(Session.Error_BroadCastType, m_oSession.sendStreamData("<Data type='CorrTableData' rev='1.0'></Data>", Timeout));
+        }
+
+        [Fact]
+        public void RunningJobIsSuspendedResumedAndAborted()
+        {
+            Login();
+            Assert.Equal(Session.Success, m_oSession.sendStreamData(String.Format(Delay, 300000), Timeout));
+            Assert.True(Arrived(65));
+            Assert.Equal(Session.Success, m_oSession.sendPriorityData("<Data type='ServiceData'><Msg id='Suspend'/></Data>", Timeout));
+            Assert.False(Poll.Until(() => Count(66) > 0, 800));
+            Assert.Equal(Session.Success, m_oSession.sendPriorityData("<Data type='ServiceData'><Msg id='Resume'/></Data>", Timeout));
+            Assert.True(Arrived(66));
+
+            Assert.Equal(Session.Success, m_oSession.sendStreamData(String.Format(Delay, 30000000), Timeout));
+            Assert.True(Arrived(65, 2));
+            Assert.Equal(Session.Success, m_oSession.sendPriorityData("<Data type='ServiceData' rev='1.0'><Msg id='Abort' reason='Job'/></Data>", Timeout));
+            Assert.False(Poll.Until(() => Count(66) > 1, 500));
+
+            Assert.Equal(Session.Success, m_oSession.sendStreamData(String.Format(Delay, 1000), Timeout));
+            Assert.True(Arrived(66, 2));
+            Assert.Equal(3, Count(65));
+        }
+
+        [Fact]
+        public void GetRegistersBringsTheHardwareState()
+        {
+            Login();
+            Assert.Equal(Session.Success, m_oSession.sendPriorityData("<Data type='ServiceData' rev='1.0'><Msg id='GetRegisters'/></Data>", Timeout));
+            Assert.True(Poll.Until(() => { lock (m_lstData) return m_lstData.Any(d => d.Contains("HardwareState") && d.Contains("<DIO>")); }));
+        }
+
+        [Fact]
+        public void SavedJobIsListedAndRunsFromTheCommandApi()
+        {
+            Login();
+            string job = String.Format(Delay, 1000);
+            Assert.Equal(Session.Success, m_oSession.saveJobData(1, "Saved.job", job, 0, Timeout));
+            Assert.Equal(Session.Error_DataExists, m_oSession.saveJobData(1, "Saved.job", job, 0, Timeout));
+            Assert.Equal(Session.Success, m_oSession.saveJobData(1, "Saved.job", job, 1, Timeout));
+            int count;
+            string list;
+            Assert.Equal(Session.Success, m_oSession.requestJobNameList(1, out count, out list, Timeout));
+            Assert.Contains("Saved.job", list.Split('\n'));
+            Assert.Equal(count, list.Split('\n').Length);
+            Assert.Equal(Session.Success, m_oSession.logoutSession(Timeout));
+
+            using (LanClient lan = new LanClient())
+            {
+                Assert.Equal("ACK", lan.Send("TakeHostControl"));
+                Assert.Equal("ACK", lan.Send("LoadFlashJob,Saved.job"));
+                Assert.Equal("ACK", lan.Send("ExecuteJobOnce,Saved.job"));
+                Assert.True(Poll.Until(() => lan.Send("GetJobStatus") == "Idle"));
+                Assert.Equal("ACK", lan.Send("ReleaseHostControl"));
+            }
+        }
+    }
+}
