@@ -381,7 +381,9 @@ namespace CalriNo.LECHardwareAbstraction.FPGAInterface
                     if (m_bProcessing && !m_bSuspended && !m_bAbort && m_iCount >= 2)
                     {
                         ushort usOpcode = BitConverter.ToUInt16(m_abyteFIFO, m_iHead);
-                        if (!Enum.IsDefined(typeof(LECHAL.FPGAOpcodes), (int)usOpcode))
+                        // It also takes the list processing period the PC session sets before a
+                        // wobble (AtJob), which the HAL itself never sends.
+                        if (!Enum.IsDefined(typeof(LECHAL.FPGAOpcodes), (int)usOpcode) && usOpcode != (ushort)LECOpcodes.SetListProcPeriod)
                         {
                             // The board halts on an opcode it does not know, until Reset.
                             m_bProcessing = false;

@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using CalriNo.LECSession;
+using CalriNo.LocalManager.Hosts;
+using CalriNo.LocalManager.Hosts.Utilities;
 using CalriNo.Tests.LocalMgr;
 using Xunit;
 
@@ -17,13 +20,15 @@ namespace CalriNo.Tests.LECSession
         const uint Timeout = 10;
         const string Delay = "<Data type='JobData' rev='1.0'><LongDelay>{0}</LongDelay></Data>";
 
+        private readonly LocalMgrFixture m_oFixture;
         private readonly Session m_oSession = new Session();
         private readonly List<uint[]> m_lstMessages = new List<uint[]>();
         private readonly List<string> m_lstData = new List<string>();
         private readonly List<bool> m_lstConnections = new List<bool>();
 
-        public SessionLocalMgrTests()
+        public SessionLocalMgrTests(LocalMgrFixture fixture)
         {
+            m_oFixture = fixture;
             m_oSession.OnMessageEvent += (high, low) => { lock (m_lstMessages) m_lstMessages.Add(new[] { high, low }); };
             m_oSession.OnDataEvent += (id, error, data) => { lock (m_lstData) m_lstData.Add(data); };
             m_oSession.OnConnectionEvent += (name, connected) => { lock (m_lstConnections) m_lstConnections.Add(connected); };
@@ -31,12 +36,24 @@ namespace CalriNo.Tests.LECSession
 
         public void Dispose()
         {
-            m_oSession.logoutSession(Timeout);
+            if (m_oSession.logoutSession(Timeout) == Session.Success)
+                WaitForRestart();
         }
 
+        // A logout makes the controller restart its channels; host control changes wait for that.
+        private static void WaitForRestart()
+        {
+            Assert.True(Poll.Until(() => new[] { 12200, 12201, 12202, 12203 }.All(LocalMgrFixture.Listening)));
+        }
+
+        // Events flow once the controller has taken the event connection, a moment after the
+        // connects (ECSession waits a second after login).
         private void Login()
         {
             Assert.Equal(Session.Success, m_oSession.loginSession("", "127.0.0.1", 12200, "", "", Timeout));
+            LANStreamHost host = m_oFixture.Hosts.OfType<LANStreamHost>().Single();
+            EventThread events = (EventThread)typeof(LANStreamHost).GetField("m_oEventThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(host);
+            Assert.True(Poll.Until(() => events.MessagesEnabled));
         }
 
         private bool Arrived(uint high, int count = 1)
@@ -63,6 +80,21 @@ namespace CalriNo.Tests.LECSession
             Assert.True(Arrived(66));
             Assert.Equal(Session.Success, m_oSession.logoutSession(Timeout));
             Assert.Equal(new[] { true, false, true, false }, m_lstConnections);
+            WaitForRestart();
+        }
+
+        // The controller closes first here, so its ends of the channels linger while it listens again.
+        [Fact]
+        public void LoginWorksAgainAfterTheControllerDroppedTheSession()
+        {
+            Login();
+            using (LanClient lan = new LanClient())
+            {
+                Assert.Equal("ACK", lan.Send("TakeHostControl"));
+                Assert.Equal("ACK", lan.Send("ReleaseHostControl"));
+            }
+            Assert.Equal(Session.Success, m_oSession.logoutSession(Timeout));
+            Login();
         }
 
         [Theory]
@@ -89,15 +121,16 @@ namespace CalriNo.Tests.LECSession
             Assert.Contains("Changed Laser", File.ReadAllText(Path.Combine(FlashFolder.ConfigPath, "laser00.xml")));
         }
 
+        // A wobble takes its timing from the list processing period an earlier stream set.
         [Fact]
-        public void StreamedJobRunsAndACorrectionTableIsRefused()
+        public void StreamedJobsRunWithBusyThenFree()
         {
             Login();
-            Assert.Equal(Session.Success, m_oSession.sendStreamData(String.Format(Delay, 1000), Timeout));
-            Assert.True(Arrived(66));
+            Assert.Equal(Session.Success, m_oSession.sendStreamData("<Data type='JobData' rev='1.0'><Set id='ListProcPeriod'>10</Set></Data>", Timeout));
+            Assert.Equal(Session.Success, m_oSession.sendStreamData("<Data type='JobData' rev='1.0'><Set id='Wobble'>1000,100</Set><WobbleEnable>1</WobbleEnable><MarkAbs>15000,-15000</MarkAbs></Data>", Timeout));
+            Assert.True(Arrived(66, 2));
             lock (m_lstMessages)
-                Assert.Equal(new uint[] { 65, 66 }, m_lstMessages.Select(m => m[0]).Where(h => h == 65 || h == 66));
-            Assert.Equal(Session.Error_BroadCastType, m_oSession.sendStreamData("<Data type='CorrTableData' rev='1.0'></Data>", Timeout));
+                Assert.Equal(new uint[] { 65, 66, 65, 66 }, m_lstMessages.Select(m => m[0]));
         }
 
         [Fact]
@@ -143,6 +176,7 @@ namespace CalriNo.Tests.LECSession
             Assert.Contains("Saved.job", list.Split('\n'));
             Assert.Equal(count, list.Split('\n').Length);
             Assert.Equal(Session.Success, m_oSession.logoutSession(Timeout));
+            WaitForRestart();
 
             using (LanClient lan = new LanClient())
             {

@@ -10,7 +10,6 @@ namespace CalriNo.Tests.LECSession
     public class SessionTests
     {
         const string Wobble = "<Data type='JobData' rev='1.0'><Set id='Wobble'>1000,100</Set><WobbleEnable>1</WobbleEnable><MarkAbs>15000,-15000</MarkAbs></Data>";
-        const string Period = "<Data type='JobData' rev='1.0'><Set id='ListProcPeriod'>10</Set></Data>";
 
         // Documents are checked before any channel is used: one that is not a job (or not a known
         // service message) is refused as of unknown type, one that builds fails only for the
@@ -26,14 +25,6 @@ namespace CalriNo.Tests.LECSession
         {
             Session session = new Session();
             Assert.Equal(expected, priority ? session.sendPriorityData(xml, 1) : session.sendStreamData(xml, 1));
-        }
-
-        [Fact]
-        public void ListProcPeriodOfAnEarlierStreamServesALaterWobble()
-        {
-            Session session = new Session();
-            Assert.Equal(Session.Error_NetworkConnection, session.sendStreamData(Period, 1));
-            Assert.Equal(Session.Error_NetworkConnection, session.sendStreamData(Wobble, 1));
         }
 
         [Fact]

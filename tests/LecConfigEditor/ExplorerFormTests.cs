@@ -1,8 +1,11 @@
 using System;
+using System.Collections;
+using System.Reflection;
 using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using CalriNo.LECBroadcast;
 using CalriNo.LECHardwareAbstraction;
 using CalriNo.Tests.LocalMgr;
 using LecConfigEditor;
@@ -202,9 +205,13 @@ namespace CalriNo.Tests.LecConfigEditor
     [Collection("Board")]
     public class ExplorerFormWithoutControllerTests
     {
+        // LECBroadcast keeps every controller it has heard in one list per process; the editor
+        // starts as its own process would, with none heard yet.
         [Fact]
         public void WithNoControllerTheEditorSaysSoAndCloses()
         {
+            object heard = typeof(Broadcast).Assembly.GetType("CalriNo.LECBroadcast.BroadcastPacketList").GetProperty("Instance").GetValue(null);
+            ((ArrayList)heard.GetType().GetField("packetList", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(heard)).Clear();
             using (EditorWindow editor = new EditorWindow())
             {
                 string text;

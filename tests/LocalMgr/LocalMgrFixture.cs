@@ -37,7 +37,8 @@ namespace CalriNo.Tests.LocalMgr
 
         public static bool Listening(int port)
         {
-            return IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(e => e.Port == port);
+            // Mono's GetActiveTcpListeners also lists connections on the port.
+            return IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Any(c => c.LocalEndPoint.Port == port && c.State == TcpState.Listen);
         }
     }
 

@@ -224,7 +224,8 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 					{
 						return false;
 					}
-					oConnect.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ExclusiveAddressUse, 1);
+					// Not for exclusive use: that would keep the port from being listened on again while
+					// this connection lingers after the controller closed it.
 					oConnect.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.NoDelay, 1);
 
 					m_oListen.Stop();
