@@ -381,9 +381,9 @@ namespace CalriNo.LECHardwareAbstraction.FPGAInterface
                     if (m_bProcessing && !m_bSuspended && !m_bAbort && m_iCount >= 2)
                     {
                         ushort usOpcode = BitConverter.ToUInt16(m_abyteFIFO, m_iHead);
-                        // It also takes the list processing period the PC session sets before a
-                        // wobble (AtJob), which the HAL itself never sends.
-                        if (!Enum.IsDefined(typeof(LECHAL.FPGAOpcodes), (int)usOpcode) && usOpcode != (ushort)LECOpcodes.SetListProcPeriod)
+                        // It knows the HAL's opcodes and those of CommonLib's list, which also
+                        // holds the job set-up commands the PC session sends (AtJob).
+                        if (!Enum.IsDefined(typeof(LECHAL.FPGAOpcodes), (int)usOpcode) && !Enum.IsDefined(typeof(LECOpcodes), (int)usOpcode))
                         {
                             // The board halts on an opcode it does not know, until Reset.
                             m_bProcessing = false;
