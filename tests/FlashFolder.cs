@@ -8,9 +8,9 @@ namespace CalriNo.Tests
 {
     /// <summary>
     /// The controller's flash folder for tests: a fresh copy of the shipped folder
-    /// (009_CalriNoLocalManager/Flash) under .run/flash, named by the registry value
-    /// HKLM\Drivers\BuiltIn\FlshDrv\FolderName that CommonSvrUtil reads once per process. Call
-    /// Prepare() before anything reads CommonSvrUtil.
+    /// (009_CalriNoLocalManager/Flash) under .run/test-flash, apart from the start's .run/flash,
+    /// named by the registry value HKLM\Drivers\BuiltIn\FlshDrv\FolderName that CommonSvrUtil
+    /// reads once per process. Call Prepare() before anything reads CommonSvrUtil.
     /// </summary>
     public static class FlashFolder
     {
@@ -35,7 +35,7 @@ namespace CalriNo.Tests
                 string root = AppDomain.CurrentDomain.BaseDirectory;
                 while (!File.Exists(Path.Combine(root, "LEC.slnx")))
                     root = Path.GetDirectoryName(root.TrimEnd('/'));
-                string path = Path.Combine(root, ".run", "flash");
+                string path = Path.Combine(root, ".run", "test-flash");
                 if (Directory.Exists(path))
                     Directory.Delete(path, true);
                 string shipped = Path.Combine(root, "009_CalriNoLocalManager", "Flash");
