@@ -310,8 +310,9 @@ namespace CalriNo.LECEngine
                         MecMessage mmsg = evt as MecMessage;
                         // Message 65 marks the hardware as running the job and 66 as finished;
                         // ExecuteJobLoop and EngineStatus depend on these two IDs to know when a
-                        // pass ends.
-                        if (mmsg.MessageID == 65)
+                        // pass ends. A 65 counts only while the engine runs a job of its own, so a
+                        // stream host's job, which has no 66 once aborted, leaves the engine Idle.
+                        if (mmsg.MessageID == 65 && jobLoading)
                             jobRunning = true;
                         if (mmsg.MessageID == 66)
                             jobRunning = false;

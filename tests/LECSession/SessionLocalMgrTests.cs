@@ -134,7 +134,7 @@ namespace CalriNo.Tests.LECSession
         }
 
         [Fact]
-        public void RunningJobIsSuspendedResumedAndAborted()
+        public void RunningJobIsSuspendedAndResumed()
         {
             Login();
             Assert.Equal(Session.Success, m_oSession.sendStreamData(String.Format(Delay, 300000), Timeout));
@@ -143,15 +143,34 @@ namespace CalriNo.Tests.LECSession
             Assert.False(Poll.Until(() => Count(66) > 0, 800));
             Assert.Equal(Session.Success, m_oSession.sendPriorityData("<Data type='ServiceData'><Msg id='Resume'/></Data>", Timeout));
             Assert.True(Arrived(66));
+        }
 
+        // The board sends no 66 for an aborted job; the controller is still free for the next one.
+        [Fact]
+        public void AbortedJobLeavesTheControllerReadyForTheNextJob()
+        {
+            Login();
             Assert.Equal(Session.Success, m_oSession.sendStreamData(String.Format(Delay, 30000000), Timeout));
-            Assert.True(Arrived(65, 2));
+            Assert.True(Arrived(65));
             Assert.Equal(Session.Success, m_oSession.sendPriorityData("<Data type='ServiceData' rev='1.0'><Msg id='Abort' reason='Job'/></Data>", Timeout));
-            Assert.False(Poll.Until(() => Count(66) > 1, 500));
+            Assert.False(Poll.Until(() => Count(66) > 0, 500));
+            Assert.Equal(Session.Success, m_oSession.logoutSession(Timeout));
+            WaitForRestart();
 
+            using (LanClient lan = new LanClient())
+            {
+                Assert.Equal("Idle", lan.Send("GetJobStatus"));
+                Assert.Equal("ACK", lan.Send("TakeHostControl"));
+                Assert.Equal("ACK", lan.Send("LoadFlashJob,Sample.job"));
+                Assert.Equal("ACK", lan.Send("ExecuteJobOnce,Sample.job"));
+                Assert.True(Poll.Until(() => lan.Send("GetJobStatus") == "Idle"));
+                Assert.Equal("ACK", lan.Send("Abort"));
+                Assert.Equal("ACK", lan.Send("ReleaseHostControl"));
+            }
+            WaitForRestart();
+            Login();
             Assert.Equal(Session.Success, m_oSession.sendStreamData(String.Format(Delay, 1000), Timeout));
-            Assert.True(Arrived(66, 2));
-            Assert.Equal(3, Count(65));
+            Assert.True(Arrived(66));
         }
 
         [Fact]
