@@ -18,6 +18,8 @@ namespace CalriNo.LECHardwareAbstraction.FPGAInterface
         public JobMsgThread(AutoResetEvent poContentAvailableSignal)
             : base(poContentAvailableSignal)
         {
+            // This thread enqueues while a consumer drains on its own thread.
+            m_oContent = System.Collections.Queue.Synchronized(m_oContent);
         }
 
         #region Base Queue Thread Overrides

@@ -14,6 +14,8 @@ namespace CalriNo.LECHardwareAbstraction.FPGAInterface
         public RegistersThread(AutoResetEvent poContentAvailableSignal)
             : base(poContentAvailableSignal)
         {
+            // This thread enqueues while a consumer drains on its own thread.
+            m_oContent = System.Collections.Queue.Synchronized(m_oContent);
         }
 
         #region Base Queue Thread Overrides
