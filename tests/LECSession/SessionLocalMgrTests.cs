@@ -58,7 +58,7 @@ namespace CalriNo.Tests.LECSession
 
         private bool Arrived(uint high, int count = 1)
         {
-            return Poll.Until(() => { lock (m_lstMessages) return m_lstMessages.Count(m => m[0] == high) >= count; });
+            return Poll.Until(() => Count(high) >= count);
         }
 
         private int Count(uint high)

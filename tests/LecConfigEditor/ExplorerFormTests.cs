@@ -1,9 +1,9 @@
 using System;
 using System.Collections;
-using System.Reflection;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using CalriNo.LECBroadcast;
 using CalriNo.LECHardwareAbstraction;
