@@ -336,22 +336,21 @@ namespace CalriNo.CommonLib.Protocol
 									// previous move has a direction to turn from.
 									if(iCount > 2)
 									{
-										// Differences over 180 are reduced by 180, so 350 to 10
-										// degrees counts as 160.
+										// Differences over 180 are taken the other way round, so
+										// 350 to 10 degrees counts as 20.
 										double dblAngleDif = (dblStartAngle>dblAngle)?(dblStartAngle - dblAngle):(dblAngle - dblStartAngle);
 										if(dblAngleDif>180)
-											dblAngleDif-=180;
+											dblAngleDif = 360 - dblAngleDif;
 										// The corner delay is written into the previous move, at
-										// slot 5, which lies past the six parameters the previous
-										// move already has by then.
-										beginmark.Parameters[5] = (short)(CalcScaleDelay(dblAngleDif) * dblPolyDelay);
+										// its corner-delay slot 2.
+										beginmark.Parameters[2] = (short)(CalcScaleDelay(dblAngleDif) * dblPolyDelay);
 									}
 									dblStartAngle = dblAngle;
 								}
 								else
 								{
 									if(iCount>2)
-										beginmark.Parameters[5] = dblPolyDelay;
+										beginmark.Parameters[2] = dblPolyDelay;
 								}
 							}
 

@@ -1,0 +1,37 @@
+using System.Collections;
+using CalriNo.CommonLib.Protocol;
+using Xunit;
+
+namespace CalriNo.Tests.CommonLib
+{
+    public class AtObjectTests
+    {
+        private static AtCommand Cmd(LECOpcodes op, short a) { return new AtCommand(op, a); }
+        private static AtCommand Cmd(LECOpcodes op, short a, short b) { return new AtCommand(op, a, b); }
+
+        // The processed move at index idx of the object's commands.
+        private static ArrayList Move(AtObject obj, int idx) { return ((AtCommand)obj.ToCommands()[idx]).Parameters; }
+
+        [Fact]
+        public void CornerDelayGoesIntoTheTurningMovesCornerSlotByTheSmallerTurn()
+        {
+            AtObject fixedDelay = new AtObject();
+            fixedDelay.Add(Cmd(LECOpcodes.SetPolyDelay, 100));
+            fixedDelay.Add(Cmd(LECOpcodes.SetMarkDelay, 20));
+            fixedDelay.Add(Cmd(LECOpcodes.JumpAbs, 0, 0));
+            fixedDelay.Add(Cmd(LECOpcodes.MarkAbs, 10, 0));
+            fixedDelay.Add(Cmd(LECOpcodes.MarkAbs, 10, 10));
+            Assert.Equal(new short[] { 100, 20 }, new[] { (short)Move(fixedDelay, 1)[2], (short)Move(fixedDelay, 1)[5] });
+
+            // Heading 315 then 0 degrees: a 45 degree turn, 1 - cos 45 of the delay.
+            AtObject variable = new AtObject();
+            variable.Add(Cmd(LECOpcodes.SetPolyDelay, 100));
+            variable.Add(Cmd(LECOpcodes.SetVariPolyDelayFlag, 1));
+            variable.Add(Cmd(LECOpcodes.SetMarkDelay, 20));
+            variable.Add(Cmd(LECOpcodes.JumpAbs, 0, 0));
+            variable.Add(Cmd(LECOpcodes.MarkAbs, 10, -10));
+            variable.Add(Cmd(LECOpcodes.MarkAbs, 30, -10));
+            Assert.Equal(new short[] { 29, 20 }, new[] { (short)Move(variable, 1)[2], (short)Move(variable, 1)[5] });
+        }
+    }
+}
