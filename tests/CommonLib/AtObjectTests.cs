@@ -33,5 +33,30 @@ namespace CalriNo.Tests.CommonLib
             variable.Add(Cmd(LECOpcodes.MarkAbs, 30, -10));
             Assert.Equal(new short[] { 29, 20 }, new[] { (short)Move(variable, 1)[2], (short)Move(variable, 1)[5] });
         }
+
+        [Fact]
+        public void VariableJumpDelayFollowsTheLengthOfJumpsShorterThanTheSlope()
+        {
+            AtObject obj = new AtObject();
+            obj.Add(Cmd(LECOpcodes.SetJumpDelay, 50));
+            obj.Add(Cmd(LECOpcodes.SetVariJumpDelay, 0, 100));
+            obj.Add(Cmd(LECOpcodes.JumpAbs, 0, 0));
+            obj.Add(Cmd(LECOpcodes.JumpAbs, 10, 0));
+            obj.Add(Cmd(LECOpcodes.JumpAbs, -20000, 0));
+            obj.Add(Cmd(LECOpcodes.JumpAbs, 20000, 0));
+            Assert.Equal(new short[] { 50, 5, 50, 50 },
+                new[] { (short)Move(obj, 0)[5], (short)Move(obj, 1)[5], (short)Move(obj, 2)[5], (short)Move(obj, 3)[5] });
+        }
+
+        [Fact]
+        public void CommandsAddedAfterClearAreProcessedAgain()
+        {
+            AtObject obj = new AtObject();
+            obj.Add(new AtCommand(LECOpcodes.LongDelay, 200000));
+            byte[] first = obj.ToBytes();
+            obj.Clear();
+            obj.Add(new AtCommand(LECOpcodes.LongDelay, 200000));
+            Assert.Equal(first, obj.ToBytes());
+        }
     }
 }

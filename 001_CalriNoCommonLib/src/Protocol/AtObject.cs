@@ -56,8 +56,8 @@ namespace CalriNo.CommonLib.Protocol
 		public void Clear()
 		{
 			m_lstInstructions.Clear();
-            // Clear does not reset m_bProcessCommands, so commands added after a Clear are never
-            // processed.
+            // Commands added after a Clear are processed afresh.
+            m_bProcessCommands = false;
             objIndex = -1;
 		}
 
@@ -356,11 +356,12 @@ namespace CalriNo.CommonLib.Protocol
 
 							if(poCommand.Opcode==LECOpcodes.JumpAbs)
 							{
-								if((distance!=0)&&(bVariableJumpDelay!=false)&&((short)distance<dblSlope))
+								if((distance!=0)&&(bVariableJumpDelay!=false)&&(distance<dblSlope))
 								{
 									// Short jumps below the slope get a delay in proportion to
-									// their length; the ratio is integer division on shorts.
-									poCommand.Parameters.Add((short)(distance*((dblJumpDelay-dblIntercept)/dblSlope)));
+									// their length; the product is divided last, so it keeps
+									// its fraction of the delay range.
+									poCommand.Parameters.Add((short)(distance*(dblJumpDelay-dblIntercept)/dblSlope));
 								}
 								else
 								{
