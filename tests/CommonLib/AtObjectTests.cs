@@ -58,5 +58,13 @@ namespace CalriNo.Tests.CommonLib
             obj.Add(new AtCommand(LECOpcodes.LongDelay, 200000));
             Assert.Equal(first, obj.ToBytes());
         }
+
+        [Fact]
+        public void CommandBytesHoldEveryWord()
+        {
+            Assert.Equal(new byte[] { 0x2F, 0x01, 10, 0, 100, 0, 0, 0 },
+                new AtCommand(LECOpcodes.SetVariJumpDelay, new[] { "10", "100" }).ToBytes());
+            Assert.Equal(12, new AtCommand(LECOpcodes.ExternalStartConfig, (short)770, 5u, 20u).ToBytes().Length);
+        }
     }
 }

@@ -876,6 +876,8 @@ namespace CalriNo.CommonLib.Protocol
                 case LECOpcodes.ApplicationEvent:
                 case LECOpcodes.SetCorrectionTable:
                 case LECOpcodes.SetRaster:
+                case LECOpcodes.SetVariJumpDelay:
+                case LECOpcodes.ExternalStart:
                     return (8);
 
                 case LECOpcodes.MotfResetJump:
@@ -883,6 +885,8 @@ namespace CalriNo.CommonLib.Protocol
                 case LECOpcodes.SetLaserPulse:
                 case LECOpcodes.SetLaserStandby:
                 case LECOpcodes.WaitForIO:
+                case LECOpcodes.ExternalStartConfig:
+                case LECOpcodes.RestoreXPIYVelocity:
                     return (12);
 
                 case LECOpcodes.JumpAbs:
