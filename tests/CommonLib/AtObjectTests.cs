@@ -66,5 +66,16 @@ namespace CalriNo.Tests.CommonLib
                 new AtCommand(LECOpcodes.SetVariJumpDelay, new[] { "10", "100" }).ToBytes());
             Assert.Equal(12, new AtCommand(LECOpcodes.ExternalStartConfig, (short)770, 5u, 20u).ToBytes().Length);
         }
+
+        [Fact]
+        public void ServiceMessageIsReadOnlyFromItsMsg()
+        {
+            Assert.True(new AtRestart().FromXML("<Data type='ServiceData'><Msg id='Restart'/></Data>"));
+            Assert.False(new AtRestart().FromXML("<Data type='ServiceData'></Data>"));
+            Assert.False(new AtRestart().FromXML("<Data><Msg id='Restart'/></Data>"));
+            Assert.False(new AtRestart().FromXML("<Data type='ServiceData'><Msg/></Data>"));
+            Assert.False(new AtInterlocks().FromXML("<Data type='ServiceData'></Data>"));
+            Assert.False(new AtInterlocks().FromXML("<Data><Msg id='SetInterlockEnable' config='1F'/></Data>"));
+        }
     }
 }

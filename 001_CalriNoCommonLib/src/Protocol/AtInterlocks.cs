@@ -28,8 +28,8 @@ namespace CalriNo.CommonLib.Protocol
 		}
 
 		/// <summary>
-		/// Returns false when a Data element's type is not ServiceData or a Msg id is not
-		/// SetInterlockEnable; a missing attribute throws instead.
+		/// Returns false when a Data element's type is not ServiceData, a Msg id is not
+		/// SetInterlockEnable, or no SetInterlockEnable Msg comes.
 		/// </summary>
 		public bool FromXML(string pstrData)
 		{
@@ -45,7 +45,7 @@ namespace CalriNo.CommonLib.Protocol
 				{
 					if(xmlRead.Name.CompareTo("Data")==0)
 					{
-						if(xmlRead.GetAttribute("type").CompareTo("ServiceData")==0)
+						if("ServiceData".CompareTo(xmlRead.GetAttribute("type"))==0)
 						{
 						}
 						else
@@ -57,7 +57,7 @@ namespace CalriNo.CommonLib.Protocol
 					}
 					else if(xmlRead.Name.CompareTo("Msg")==0)
 					{
-						if(xmlRead.GetAttribute("id").CompareTo("SetInterlockEnable")==0)
+						if("SetInterlockEnable".CompareTo(xmlRead.GetAttribute("id"))==0)
 						{
 							bTag = true;
 						}
@@ -83,7 +83,7 @@ namespace CalriNo.CommonLib.Protocol
 
 			xmlRead.Close();
 			strRead.Close();
-			return true;
+			return bTag;
 		}
 	}
 }

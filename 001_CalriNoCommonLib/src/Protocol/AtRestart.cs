@@ -26,7 +26,7 @@ namespace CalriNo.CommonLib.Protocol
 
 		/// <summary>
 		/// Accepts ServiceData with Msg id Restart and stops at the first match; false on any other
-		/// type or id.
+		/// type or id, or with no Msg.
 		/// </summary>
 		public bool FromXML(string pstrData)
 		{
@@ -42,7 +42,7 @@ namespace CalriNo.CommonLib.Protocol
 				{
 					if(xmlRead.Name.CompareTo("Data")==0)
 					{
-						if(xmlRead.GetAttribute("type").CompareTo("ServiceData")==0)
+						if("ServiceData".CompareTo(xmlRead.GetAttribute("type"))==0)
 						{
 						}
 						else
@@ -54,7 +54,7 @@ namespace CalriNo.CommonLib.Protocol
 					}
 					else if(xmlRead.Name.CompareTo("Msg")==0)
 					{
-						if(xmlRead.GetAttribute("id").CompareTo("Restart")==0)
+						if("Restart".CompareTo(xmlRead.GetAttribute("id"))==0)
 						{
 							bTag = true;
 						}
@@ -77,7 +77,7 @@ namespace CalriNo.CommonLib.Protocol
 
 			xmlRead.Close();
 			strRead.Close();
-			return true;		
+			return bTag;		
 		}
 	}
 }
