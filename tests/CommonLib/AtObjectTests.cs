@@ -77,5 +77,17 @@ namespace CalriNo.Tests.CommonLib
             Assert.False(new AtInterlocks().FromXML("<Data type='ServiceData'></Data>"));
             Assert.False(new AtInterlocks().FromXML("<Data><Msg id='SetInterlockEnable' config='1F'/></Data>"));
         }
+
+        [Fact]
+        public void StatInfoOfStreamVersionOneReadsBackWhatItWrote()
+        {
+            StatInfoData sent = new StatInfoData();
+            sent.StreamVersion = "StreamVersion=1";
+            sent.CurrentDIO = 5;
+            sent.JobMarker = 7;
+            sent.JobDataCounter = 9;
+            StatInfoData read = new StatInfoData(sent.ToBytes());
+            Assert.Equal(new[] { 5, 7, 9 }, new[] { (int)read.CurrentDIO, read.JobMarker, read.JobDataCounter });
+        }
     }
 }

@@ -103,7 +103,7 @@ namespace CalriNo.CommonLib.Protocol
 		/// <summary>
 		/// Always writes a 20-byte version slot followed by the fields. Counting only the lengths
 		/// from the next lines, for example: 20 + 1+1+2+2+2+2+1+1+2+1+1+2 + DIO + 2 + 4. The DIO
-		/// width comes from the type of CurrentDIO, not from the stream version.
+		/// takes 2 bytes for stream version 1, as the constructor reads it, and else 4.
 		/// </summary>
 		public byte[] ToBytes()
 		{
@@ -119,7 +119,7 @@ namespace CalriNo.CommonLib.Protocol
 			byte[] bXPower = BitConverter.GetBytes(XPowerStatus);
 			byte[] bYPower = BitConverter.GetBytes(YPowerStatus);
 			byte[] bInterlock = BitConverter.GetBytes(Interlock);
-			byte[] bCurrentDIO = BitConverter.GetBytes(CurrentDIO);
+			byte[] bCurrentDIO = (StreamVersion.TrimEnd('\0') == "StreamVersion=1") ? BitConverter.GetBytes((ushort)CurrentDIO) : BitConverter.GetBytes(CurrentDIO);
 			byte[] bJobMarker = BitConverter.GetBytes(this.JobMarker);
 			byte[] bJobDataCntr = BitConverter.GetBytes(JobDataCounter);
 
