@@ -90,6 +90,33 @@ namespace CalriNo.Tests.CommonLib
         }
 
         [Fact]
+        public void TransmitPacketCutInsideAHeaderFieldKeepsTheWholeFields()
+        {
+            TransmitPacket sent = new TransmitPacket();
+            sent.Opcode = (uint)RemoteCommands.Job;
+            byte[] bytes = sent.ToBytes();
+            for (int n = 1; n < bytes.Length; n++)
+            {
+                byte[] cut = new byte[n];
+                Array.Copy(bytes, cut, n);
+                TransmitPacket read = new TransmitPacket(cut);
+                Assert.Equal(n >= 28 ? (uint)RemoteCommands.Job : 0u, read.Opcode);
+            }
+        }
+
+        [Fact]
+        public void TransmitPacketHeaderCarriesTheSizeOfItsData()
+        {
+            TransmitPacket sent = new TransmitPacket();
+            sent.Data = new byte[] { 1, 2, 3 };
+            Assert.Equal(new byte[] { 1, 2, 3 }, new TransmitPacket(sent.ToBytes()).Data);
+
+            sent.Data = null;
+            sent.DataSize = 3;
+            Assert.Equal(0u, new TransmitPacket(sent.ToBytes()).DataSize);
+        }
+
+        [Fact]
         public void ServerAdPacketRoundTripsAndRefusesWrongMagic()
         {
             ServerAdPacket sent = new ServerAdPacket();

@@ -53,14 +53,14 @@ namespace CalriNo.CommonLib.Protocol
 
             i += Protocol.Length;
 
-            if (i >= pbPacketStream.Length)
+            if (i + 4 > pbPacketStream.Length)
             {
                 return;
             }
             m_uiProtocolVersion = BitConverter.ToUInt32(pbPacketStream, i);
             i += 4;
 
-            if (i >= pbPacketStream.Length)
+            if (i + 4 > pbPacketStream.Length)
             {
                 return;
             }
@@ -74,7 +74,7 @@ namespace CalriNo.CommonLib.Protocol
             i += IPLength;
             // extra 4 byte = padding.
 
-            if (i >= pbPacketStream.Length)
+            if (i + 4 > pbPacketStream.Length)
             {
                 return;
             }
@@ -87,14 +87,14 @@ namespace CalriNo.CommonLib.Protocol
             i += IPLength;
             // extra 4 byte = padding.
 
-            if (i >= pbPacketStream.Length)
+            if (i + 4 > pbPacketStream.Length)
             {
                 return;
             }
             m_uiOpcode = (UInt32)BitConverter.ToInt32(pbPacketStream, i);
             i += 4;
 
-            if (i >= pbPacketStream.Length)
+            if (i + 4 > pbPacketStream.Length)
             {
                 return;
             }
@@ -195,7 +195,7 @@ namespace CalriNo.CommonLib.Protocol
                 bRequestAddress = BitConverter.GetBytes(m_ipRequestAddress.Address);
             }
             Byte[] bOpcode = BitConverter.GetBytes(m_uiOpcode);
-            Byte[] bDataSize = BitConverter.GetBytes(m_uiDataSize);
+            Byte[] bDataSize = BitConverter.GetBytes((Data != null) ? (UInt32)Data.Length : 0);
 
 
             Byte[] bStream = new Byte[Protocol.Length + bProtocolVersion.Length +
@@ -225,7 +225,7 @@ namespace CalriNo.CommonLib.Protocol
             Array.Copy(bDataSize, 0, bStream, i, bDataSize.Length);
             i += bDataSize.Length;
 
-            if (m_uiDataSize > 0)
+            if (Data != null)
             {
                 Array.Copy(Data, 0, bStream, i, Data.Length);
                 i += Data.Length;
