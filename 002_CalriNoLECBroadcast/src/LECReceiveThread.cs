@@ -559,7 +559,10 @@ namespace CalriNo.LECBroadcast
                                 // Update events are raised on the receiving thread while the list
                                 // is being processed, and the expiry timer raises the same kind of
                                 // event on timer threads.
-                                advertiseCallback(this, _e);
+                                if (advertiseCallback != null)
+                                {
+                                    advertiseCallback(this, _e);
+                                }
                             }
                             else
                             {
@@ -568,7 +571,10 @@ namespace CalriNo.LECBroadcast
                                     (oServer.ServerAddress == null) ? IPAddress.Parse("127.0.0.1") : oServer.ServerAddress,
                                     AdvertiseUpdateStatInfo);
 
-                                advertiseCallback(this, _e);
+                                if (advertiseCallback != null)
+                                {
+                                    advertiseCallback(this, _e);
+                                }
                             }
                         }
 
@@ -593,7 +599,15 @@ namespace CalriNo.LECBroadcast
 
             //Set backward call in DeviceBroadcastPackage in order to receive the callback
             //from timeout handling. 
-            device.OnAdvertiseEvent += new AdvertiseEventHandler(advertiseCallback);
+            // Its events go to whoever subscribes to this receiver when they are raised, so later
+            // subscribers get them too and none need be attached yet.
+            device.OnAdvertiseEvent += delegate(object sender, AdvertiseEventArgs e)
+            {
+                if (advertiseCallback != null)
+                {
+                    advertiseCallback(sender, e);
+                }
+            };
 
             // The entry is added before the add event is raised, so a subscriber can already query
             // it by name.
@@ -606,7 +620,10 @@ namespace CalriNo.LECBroadcast
                     (device.ServerAddress == null) ? IPAddress.Parse("127.0.0.1") : device.ServerAddress,
                     AdvertiseAddSysInfo);
 
-                advertiseCallback(this, _e);
+                if (advertiseCallback != null)
+                {
+                    advertiseCallback(this, _e);
+                }
             }
             else
             {
@@ -615,7 +632,10 @@ namespace CalriNo.LECBroadcast
                     (device.ServerAddress == null) ? IPAddress.Parse("127.0.0.1") : device.ServerAddress,
                     AdvertiseAddStatInfo);
 
-                advertiseCallback(this, _e);
+                if (advertiseCallback != null)
+                {
+                    advertiseCallback(this, _e);
+                }
             }
 
             Logging.Instance.Log(

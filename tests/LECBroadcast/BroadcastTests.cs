@@ -1,6 +1,12 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Xml;
 using CalriNo.CommonLib.General;
+using CalriNo.CommonLib.Protocol;
 using CalriNo.LECBroadcast;
 using CalriNo.Tests.LocalMgr;
 using Xunit;
@@ -119,6 +125,61 @@ namespace CalriNo.Tests.LECBroadcast
             }
             Assert.True(Poll.Until(() => m_oBroadcast.getBroadcastData(client, name, 1, out sysInfo) == Broadcast.Success
                 && Element(sysInfo, "StateCode") != "128", 4000));
+        }
+
+        const string ProbeMac = "02-00-00-00-00-77";
+
+        private void Advertise(int port, uint state)
+        {
+            SysInfoData data = new SysInfoData();
+            data.NodeMACAddress = ProbeMac;
+            data.FriendlyName = "Probe";
+            data.StateCode = state;
+            ServerAdPacket packet = new ServerAdPacket();
+            packet.Address = packet.RequestAddress = IPAddress.Parse("127.0.0.77");
+            packet.Opcode = ServerAdData.System;
+            packet.Data = data.ToBytes();
+            packet.DataSize = (uint)packet.Data.Length;
+            byte[] bytes = packet.ToBytes();
+            using (UdpClient udp = new UdpClient())
+                udp.Send(bytes, bytes.Length, new IPEndPoint(IPAddress.Parse(m_strGroup), port));
+        }
+
+        // A receiver takes advertisements while no handler is attached; one attached later gets
+        // the updates and the expiry of a device added before it.
+        [Fact]
+        public void HandlerAttachedLaterGetsTheUpdatesAndTheExpiryOfAnEarlierDevice()
+        {
+            UdpClient probe = new UdpClient(0);
+            int port = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
+            probe.Close();
+            LECReceiveThread receiver = new LECReceiveThread(IPAddress.Parse(m_strGroup), IPAddress.Any, port);
+            Assert.True(receiver.StartThread());
+            List<uint> events = new List<uint>();
+            string sysInfo = null;
+            try
+            {
+                Advertise(port, 0);
+                Advertise(port, 16);
+                Assert.True(Poll.Until(() => receiver.GetData("127.0.0.77", 1, out sysInfo) && Element(sysInfo, "StateCode") == "16"));
+                receiver.OnAdvertiseEvent += (sender, e) => { lock (events) events.Add(e.Status); };
+                Advertise(port, 0);
+                Assert.True(Poll.Until(() => { lock (events) return events.Count > 0; }));
+                Assert.True(Poll.Until(() => { lock (events) return events.Count == 2; }, 2 * LECReceiveThread.ExpirationTime + 4000));
+                Assert.True(receiver.GetData("127.0.0.77", 1, out sysInfo));
+                Assert.Equal("128", Element(sysInfo, "StateCode"));
+            }
+            finally
+            {
+                if (receiver.IsThreadRunning)
+                    receiver.StopThread();
+                // The devices heard are one list per process; the probe leaves it as it was.
+                object heard = typeof(Broadcast).Assembly.GetType("CalriNo.LECBroadcast.BroadcastPacketList").GetProperty("Instance").GetValue(null);
+                ArrayList list = (ArrayList)heard.GetType().GetField("packetList", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(heard);
+                foreach (object device in list.ToArray())
+                    if (((BaseConfig)device.GetType().GetProperty("ServerData").GetValue(device)).MACAddressString == ProbeMac)
+                        list.Remove(device);
+            }
         }
     }
 }
