@@ -260,41 +260,41 @@ namespace CalriNo.LECBroadcast
                     // existing receiver is reused without starting a second thread. Detach relies
                     // on the record's share count to know when the last user leaves.
                     liClientIndex = broadcastRecords.Add( piClientId );
-                }
 
-                if( liClientIndex != -1 )
-                {
-                    return( Success );
-                }
-                else
-                {
-                    // 檢查 client address 是否正確
-                    IPAddress.Parse( multicastAddress );
-
-                    locBroadcastRec = new LECReceiveThread( IPAddress.Parse( multicastAddress ),
-                                                             IPAddress.Parse( localAddress ),
-                                                             localPortNumber );
-
-                    // Hook the handler before the thread starts so no advertisement received at
-                    // startup is missed.
-                    locBroadcastRec.OnAdvertiseEvent += new AdvertiseEventHandler( this.oUDPNewRec_OnAdvertiseEvent );
-
-                    // The receiver is stored only after its thread has started, so a failed start
-                    // leaves no record behind, and the caller gets -1 as its id.
-                    if( locBroadcastRec.StartThread() == true )
+                    if( liClientIndex != -1 )
                     {
-                        lock(broadcastRecords.SyncRoot)
-                        {
-                            broadcastRecords.Add( locBroadcastRec, piClientId );
-                        }
-
                         return( Success );
                     }
                     else
                     {
-                        piClientId = -1;
+                        // 檢查 client address 是否正確
+                        IPAddress.Parse( multicastAddress );
 
-                        return( Error_NotConnected );
+                        locBroadcastRec = new LECReceiveThread( IPAddress.Parse( multicastAddress ),
+                                                                 IPAddress.Parse( localAddress ),
+                                                                 localPortNumber );
+
+                        // Hook the handler before the thread starts so no advertisement received at
+                        // startup is missed.
+                        locBroadcastRec.OnAdvertiseEvent += new AdvertiseEventHandler( this.oUDPNewRec_OnAdvertiseEvent );
+
+                        // The receiver is stored only after its thread has started, so a failed start
+                        // leaves no record behind, and the caller gets -1 as its id.
+                        if( locBroadcastRec.StartThread() == true )
+                        {
+                            lock(broadcastRecords.SyncRoot)
+                            {
+                                broadcastRecords.Add( locBroadcastRec, piClientId );
+                            }
+
+                            return( Success );
+                        }
+                        else
+                        {
+                            piClientId = -1;
+
+                            return( Error_NotConnected );
+                        }
                     }
                 }
             }
