@@ -274,11 +274,11 @@ static IntPtr  hConsole = (IntPtr)0;
     {
 
         // read the local ip address
-        // Open the key letting us modify it
+        // Open the key for reading
         Microsoft.Win32.RegistryKey adapterKeys = Microsoft.Win32.Registry.LocalMachine;
-        // The adapter key is opened with write access although only values are read here.
+        // The adapter key is opened for reading only, as only values are read here.
         adapterKeys =
-     adapterKeys.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\Tcpip\\Parameters\\Interfaces", true);
+     adapterKeys.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\Tcpip\\Parameters\\Interfaces", false);
 
         int counter = 0;            // to count the number of local IP addresses
         strLocalIPAddress = "0.0.0.0";
@@ -290,7 +290,7 @@ static IntPtr  hConsole = (IntPtr)0;
         {
             bFoundDHCPEnabled = false;  // false - DHCP is not enabled
             // Where there are ipadresses, print them out
-            Microsoft.Win32.RegistryKey partKey = adapterKeys.OpenSubKey(keyName, true);
+            Microsoft.Win32.RegistryKey partKey = adapterKeys.OpenSubKey(keyName, false);
             // A DHCP adapter counts only with a non-zero leased address, EnableDHCP equal to "1"
             // and a DhcpRetryStatus value; some interfaces keep "DhcpIPAddress" at 0.0.0.0.
             if (partKey.GetValue("DhcpIPAddress") != null &&   // Sometimes have "DhcpIPAddress") value, but IP address 0.0.0.0
@@ -496,10 +496,11 @@ static IntPtr  hConsole = (IntPtr)0;
 
                     break;
 
-                // Reaching the end tag of a matching element ends the search even if no value was
-                // found, for example an element with only child elements.
+                // Reaching the end tag of the found element ends the search even if no value was
+                // found, for example an element with only child elements; the end tags of skipped
+                // matches do not.
                 case XmlNodeType.EndElement:
-                    if (pxmlRead.Name == strSearchElement)
+                    if (bInFoundElement && pxmlRead.Name == strSearchElement)
                     {
                         continueReading = false;
                     }
