@@ -318,8 +318,8 @@ namespace CalriNo.LECSession
 
 		/// <summary>
 		/// Collects the text of each vertex element as a comma-separated pair and keeps only its
-		/// first two values. Reading stops at the closing draw element. With no vertex the method
-		/// returns false and adds no command.
+		/// first two values. Reading stops at the closing draw element. With no vertex, or a vertex
+		/// without two values, the method returns false and adds no command.
 		/// </summary>
 		private bool DrawListFromXML(CalriNo.CommonLib.Protocol.LECOpcodes oCmd,
 			ref System.Xml.XmlTextReader xmlRead, 
@@ -338,8 +338,13 @@ namespace CalriNo.LECSession
 				{
 					if (xmlRead.Name.ToLower().CompareTo("vertex") == 0)
 					{
+						if (ayPoints == null || ayPoints.Length < 2)
+						{
+							return false;
+						}
 						lstParameters.Add(ayPoints[0]);
 						lstParameters.Add(ayPoints[1]);
+						ayPoints = null;
 					}
 					else if (xmlRead.Name.ToLower().CompareTo("draw") == 0)
 					{
@@ -388,9 +393,9 @@ namespace CalriNo.LECSession
 				}
 				else if (xmlRead.NodeType == System.Xml.XmlNodeType.EndElement)
 				{
-					// The first end element met must be the set element with text before it. Any
-					// other end element fails the wobble.
-					if (ayParameters != null &&  xmlRead.Name.ToLower().CompareTo("set") == 0)
+					// The first end element met must be the set element with two values before it.
+					// Any other end element fails the wobble.
+					if (ayParameters != null && ayParameters.Length > 1 && xmlRead.Name.ToLower().CompareTo("set") == 0)
 					{
 						double dFrequency = Convert.ToDouble(ayParameters[0]);
 						double dDiameter = Convert.ToDouble(ayParameters[1]);
@@ -455,7 +460,7 @@ namespace CalriNo.LECSession
 					// matched in any case and turned into "Set" plus its id attribute.
 					if (xmlRead.Name.CompareTo("Data") == 0)
 					{
-						if (xmlRead.GetAttribute("type").CompareTo("JobData") == 0)
+						if ("JobData".CompareTo(xmlRead.GetAttribute("type")) == 0)
 						{
 							bDataValid = true;
 						}

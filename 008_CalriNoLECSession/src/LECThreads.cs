@@ -346,7 +346,17 @@ namespace CalriNo.LECSession
 					return true;
 				}
 
-				int iReadCount = tcpEventStream.Read(ayReadData, 0, ayReadData.Length);
+				// The header may come in several pieces; a read of zero means the stream closed.
+				int iReadCount = 0;
+				while (iReadCount < ayReadData.Length)
+				{
+					int iNow = tcpEventStream.Read(ayReadData, iReadCount, ayReadData.Length - iReadCount);
+					if (iNow <= 0)
+					{
+						return false;
+					}
+					iReadCount += iNow;
+				}
 
 				Logging.Instance.Log(4, "LECEvent.ExecuteWorkThread() - Read {0} bytes.", ayReadData.Length);
 
