@@ -140,6 +140,46 @@ namespace CalriNo.Tests.LocalMgr
             }
         }
 
+        [Fact]
+        public void NoReplyToTakeControlJobLoadOrRunOnceShowsAnError()
+        {
+            using (PtyPair pty = new PtyPair("com1"))
+            using (FileStream terminal = new FileStream(pty.Theirs, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1))
+            {
+                // A command handler without a reply for the three commands unless the step before
+                // needs one.
+                string[] astrReply = null;
+                PendantHost host = new PendantHost("QTERMJ10");
+                host.OnInputCommand += (h, args) => args[0] == "GetLastError" ? new[] { "ACK" } : args[0] == "GetFlashJobFileList" ? new[] { "Sample.job" }
+                    : Array.IndexOf(new[] { "TakeHostControl", "LoadFlashJob", "ExecuteJobOnce" }, args[0]) >= 0 ? astrReply : null;
+                Func<string, object> keys = s =>
+                {
+                    foreach (char c in s)
+                        host.OnInputValue((byte)c);
+                    return ((PendantMenu)host.MenuList[host.MenuList.Count - 1]).Title[0];
+                };
+                Assert.True(host.Initialize());
+                try
+                {
+                    host.HostInControl = HostTypes.LAN;
+                    host.StartHostAPI();
+                    Assert.Equal(Text("ErrorTitle"), keys("x11"));
+                    astrReply = new[] { "ACK" };
+                    Assert.Equal(Text("LocalMenuTitle"), keys("11"));
+                    astrReply = null;
+                    Assert.Equal(Text("ErrorTitle"), keys("21" + Enter));
+                    astrReply = new[] { "ACK" };
+                    keys("1" + Enter + "1");
+                    astrReply = null;
+                    Assert.Equal(Text("ErrorTitle"), keys("1"));
+                }
+                finally
+                {
+                    host.Disconnect();
+                }
+            }
+        }
+
         private static string Mode(string pstrHostKey)
         {
             return Text("InTitle") + " " + Text(pstrHostKey) + " " + Text("ModeTitle");

@@ -664,7 +664,7 @@ namespace CalriNo.LocalManager.Hosts
 				}
 				else
 				{
-					MenuList.Add(ShowRunError(lstResponse[0]));
+					MenuList.Add(ShowRunError(lstResponse != null ? lstResponse[0] : ""));
 				}
 			}
 			else if ( pbValue == Pendant.D2Key || uSelected == 2 )
@@ -746,7 +746,7 @@ namespace CalriNo.LocalManager.Hosts
 				}
 				else
 				{
-					MenuList.Add(ShowRunError(lstResponse[0]));
+					MenuList.Add(ShowRunError(lstResponse != null ? lstResponse[0] : ""));
 				}
 				// The flag is lowered only after the result screen is on the stack, so an idle
 				// tick cannot slip in between.
@@ -1078,7 +1078,7 @@ namespace CalriNo.LocalManager.Hosts
 				}
 				else
 				{
-					MenuList.Add(ShowRunError(lstResponse[0]));
+					MenuList.Add(ShowRunError(lstResponse != null ? lstResponse[0] : ""));
 				}
 			}
 			else if ( pbValue == Pendant.D2Key || menuSelected == 2 )
