@@ -141,6 +141,38 @@ namespace CalriNo.Tests.LocalMgr
         }
 
         [Fact]
+        public void NewUserPinTypedAndConfirmedIsSaved()
+        {
+            using (Terminal terminal = new Terminal())
+            {
+                string strSaved = AdminSettings.OtherSettings.UserPassword;
+                try
+                {
+                    terminal.TakeControl();
+                    terminal.Press('3', "AdminChallenge");
+                    foreach (char c in AdminSettings.OtherSettings.AdminPassword)
+                        terminal.Press(c, "AdminChallenge");
+                    terminal.Press(Enter, "SelectAdv1");
+                    terminal.Press('3', "SelectUsr1");
+                    terminal.Press('1', "ChangePasswordTitle");
+                    foreach (char c in "123456")
+                        terminal.Press(c, "ChangePasswordTitle");
+                    terminal.Press(Enter, "ConfirmPasswordTitle");
+                    foreach (char c in "123456")
+                        terminal.Press(c, "ConfirmPasswordTitle");
+                    terminal.Press(Enter, "SelectAdv3");
+                    Assert.Equal("123456", AdminSettings.OtherSettings.UserPassword);
+                }
+                finally
+                {
+                    CalriNo.CommonLib.Protocol.SettingsConfigData oSettings = AdminSettings.OtherSettings;
+                    oSettings.UserPassword = strSaved;
+                    AdminSettings.UpdateAdminSettings(oSettings);
+                }
+            }
+        }
+
+        [Fact]
         public void NoReplyToTakeControlJobLoadOrRunOnceShowsAnError()
         {
             using (PtyPair pty = new PtyPair("com1"))

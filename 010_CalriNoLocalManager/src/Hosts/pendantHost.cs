@@ -1354,7 +1354,7 @@ namespace CalriNo.LocalManager.Hosts
 				m_oDataObject = new UserPasswordData() ;
                 m_oDataObject.OnInputCommand += new InputCommandHandler(InputCommandEvent.Invoke);
                 m_oDataObject.Description = PendantMenu.GetStringFromResource("UserPassword");
-                m_strEditValue = m_oDataObject.Value;
+                m_strEditValue = "";
                 MenuList.Add(ChangePasswordMenu);
 			}
 			else if ( pbValue == Pendant.D2Key || menuSelected == 2 )
@@ -1364,7 +1364,7 @@ namespace CalriNo.LocalManager.Hosts
 				m_oDataObject = new AdminPasswordData() ;
                 m_oDataObject.OnInputCommand += new InputCommandHandler(InputCommandEvent.Invoke);
                 m_oDataObject.Description = PendantMenu.GetStringFromResource("AdminPassword");
-                m_strEditValue = m_oDataObject.Value;
+                m_strEditValue = "";
                 MenuList.Add(ChangePasswordMenu);
 			}
 			else if ( pbValue == Pendant.D3Key || menuSelected == 3 )   // Back Button
