@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -208,6 +209,33 @@ namespace CalriNo.Tests.LocalMgr
                 finally
                 {
                     host.Disconnect();
+                }
+            }
+        }
+
+        [Fact]
+        public void HyperTerminalKeysArriveAsItsKeyCodes()
+        {
+            using (PtyPair pty = new PtyPair("com1"))
+            using (FileStream terminal = new FileStream(pty.Theirs, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1))
+            {
+                HyperTerminalPendant pendant = new HyperTerminalPendant();
+                List<byte> keys = new List<byte>();
+                pendant.OnInputValue += b => { lock (keys) keys.Add(b); };
+                Assert.True(pendant.Connect());
+                try
+                {
+                    // Period and minus as the terminal sends them, then Escape, Up, Left and Delete.
+                    byte[] typed = { (byte)'.', (byte)'-', 0x1b, pendant.UpKey, pendant.LeftKey, 0x7f };
+                    terminal.Write(typed, 0, typed.Length);
+                    terminal.Flush();
+                    Poll.Until(() => { lock (keys) return keys.Count >= typed.Length; });
+                    lock (keys)
+                        Assert.Equal(new[] { pendant.PeriodKey, pendant.MinusKey, pendant.EscapeKey, pendant.UpKey, pendant.LeftKey, pendant.DeleteKey }, keys);
+                }
+                finally
+                {
+                    pendant.Disconnect();
                 }
             }
         }

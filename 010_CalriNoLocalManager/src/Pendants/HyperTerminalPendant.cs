@@ -109,7 +109,7 @@ namespace CalriNo.LocalManager.Pendants
         byte enterKey = 0x0d;
         public byte EnterKey { get { return enterKey; } }
 
-        byte deleteKey = 0x2e;
+        byte deleteKey = 0x7f;
         public byte DeleteKey { get { return deleteKey; } }
 
         byte backspaceKey = 0x08;
@@ -118,10 +118,10 @@ namespace CalriNo.LocalManager.Pendants
         byte tabKey = 0x09;
         public byte TabKey { get { return tabKey; } }
 
-        byte periodKey = 0x6e;
+        byte periodKey = 0x2e;
         public byte PeriodKey { get { return periodKey; } }
 
-        byte minusKey = 0x6d;
+        byte minusKey = 0x2d;
         public byte MinusKey { get { return minusKey; } }
 
         private CalriNo.LECHardwareAbstraction.SerialPortInterface.Port COM1Port = null;
@@ -376,6 +376,10 @@ namespace CalriNo.LocalManager.Pendants
 
             // tab
             if (testCharacter == 9) return true;
+
+            // escape, up, left and delete keys
+            if (testCharacter == this.EscapeKey || testCharacter == this.UpKey ||
+                testCharacter == this.LeftKey || testCharacter == this.DeleteKey) return true;
 
             // if we got this far we did not find a match
             return false;
