@@ -75,6 +75,10 @@ namespace CalriNo.LocalManager.Pendants
 		private byte characterCache= 0x00;
 		private bool processingCommand= false;
 		private System.Threading.ManualResetEvent NewCharacterEvent;
+		/// <summary>
+		/// Set by Disconnect to end ProcessCharacterLoop.
+		/// </summary>
+		private bool disconnected= false;
 		private Timer IdleTimer= null;
 		#endregion
 
@@ -378,13 +382,15 @@ namespace CalriNo.LocalManager.Pendants
 			Thread newThread= new Thread(new ThreadStart(ProcessCharacterLoop));
 			newThread.Priority= ThreadPriority.Normal;
 			newThread.IsBackground= true;
-			newThread.Start();
 
-			// The reader thread is already running when the port opens. If Open fails, that thread
-			// is left waiting and the method returns false.
+			// The reader thread starts only once the port is open, so a failed Open leaves no
+			// thread behind and the method returns false.
 			bool Connect= COM1Port.Open();
 			if(Connect)
+			{
+				newThread.Start();
 				InitializePendant();
+			}
 			return Connect;
 		}
 
@@ -406,7 +412,9 @@ namespace CalriNo.LocalManager.Pendants
 				IdleTimer.Dispose();
 				IdleTimer= null;
 			}
-			// Only the timer is disposed here. The reader thread started in Connect keeps waiting.
+			// The reader thread started in Connect ends.
+			disconnected= true;
+			NewCharacterEvent.Set();
 			return COM1Port.Close();
 		}
 
@@ -564,12 +572,12 @@ namespace CalriNo.LocalManager.Pendants
 		/// </summary>
 		private void ProcessCharacterLoop()
 		{
-			while(true)
+			while(!disconnected)
 			{
 				NewCharacterEvent.WaitOne();
 				// If no OnInputValue subscriber exists, the event is never reset. The loop then
 				// spins without blocking until someone subscribes.
-				if(OnInputValue != null)
+				if(OnInputValue != null && !disconnected)
 				{
 					ProcessingCommand = true;
 					OnInputValue(CharacterCache);
