@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -137,6 +138,105 @@ namespace CalriNo.Tests.LocalMgr
             finally
             {
                 LECHAL.Instance.WinCEIPSettings = oSaved;
+            }
+        }
+
+        [Fact]
+        public void NewUserPinTypedAndConfirmedIsSaved()
+        {
+            using (Terminal terminal = new Terminal())
+            {
+                string strSaved = AdminSettings.OtherSettings.UserPassword;
+                try
+                {
+                    terminal.TakeControl();
+                    terminal.Press('3', "AdminChallenge");
+                    foreach (char c in AdminSettings.OtherSettings.AdminPassword)
+                        terminal.Press(c, "AdminChallenge");
+                    terminal.Press(Enter, "SelectAdv1");
+                    terminal.Press('3', "SelectUsr1");
+                    terminal.Press('1', "ChangePasswordTitle");
+                    foreach (char c in "123456")
+                        terminal.Press(c, "ChangePasswordTitle");
+                    terminal.Press(Enter, "ConfirmPasswordTitle");
+                    foreach (char c in "123456")
+                        terminal.Press(c, "ConfirmPasswordTitle");
+                    terminal.Press(Enter, "SelectAdv3");
+                    Assert.Equal("123456", AdminSettings.OtherSettings.UserPassword);
+                }
+                finally
+                {
+                    CalriNo.CommonLib.Protocol.SettingsConfigData oSettings = AdminSettings.OtherSettings;
+                    oSettings.UserPassword = strSaved;
+                    AdminSettings.UpdateAdminSettings(oSettings);
+                }
+            }
+        }
+
+        [Fact]
+        public void NoReplyToTakeControlJobLoadOrRunOnceShowsAnError()
+        {
+            using (PtyPair pty = new PtyPair("com1"))
+            using (FileStream terminal = new FileStream(pty.Theirs, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1))
+            {
+                // A command handler without a reply for the three commands unless the step before
+                // needs one.
+                string[] astrReply = null;
+                PendantHost host = new PendantHost("QTERMJ10");
+                host.OnInputCommand += (h, args) => args[0] == "GetLastError" ? new[] { "ACK" } : args[0] == "GetFlashJobFileList" ? new[] { "Sample.job" }
+                    : Array.IndexOf(new[] { "TakeHostControl", "LoadFlashJob", "ExecuteJobOnce" }, args[0]) >= 0 ? astrReply : null;
+                Func<string, object> keys = s =>
+                {
+                    foreach (char c in s)
+                        host.OnInputValue((byte)c);
+                    return ((PendantMenu)host.MenuList[host.MenuList.Count - 1]).Title[0];
+                };
+                Assert.True(host.Initialize());
+                try
+                {
+                    host.HostInControl = HostTypes.LAN;
+                    host.StartHostAPI();
+                    Assert.Equal(Text("ErrorTitle"), keys("x11"));
+                    astrReply = new[] { "ACK" };
+                    Assert.Equal(Text("LocalMenuTitle"), keys("11"));
+                    astrReply = null;
+                    Assert.Equal(Text("ErrorTitle"), keys("21" + Enter));
+                    astrReply = new[] { "ACK" };
+                    keys("1" + Enter + "1");
+                    astrReply = null;
+                    Assert.Equal(Text("ErrorTitle"), keys("1"));
+                }
+                finally
+                {
+                    host.Disconnect();
+                }
+            }
+        }
+
+        [Fact]
+        public void HyperTerminalKeysArriveAsItsKeyCodes()
+        {
+            using (PtyPair pty = new PtyPair("com1"))
+            using (FileStream terminal = new FileStream(pty.Theirs, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1))
+            {
+                HyperTerminalPendant pendant = new HyperTerminalPendant();
+                List<byte> keys = new List<byte>();
+                pendant.OnInputValue += b => { lock (keys) keys.Add(b); };
+                Assert.True(pendant.Connect());
+                try
+                {
+                    // Period and minus as the terminal sends them, then Escape, Up, Left and Delete.
+                    byte[] typed = { (byte)'.', (byte)'-', 0x1b, pendant.UpKey, pendant.LeftKey, 0x7f };
+                    terminal.Write(typed, 0, typed.Length);
+                    terminal.Flush();
+                    Poll.Until(() => { lock (keys) return keys.Count >= typed.Length; });
+                    lock (keys)
+                        Assert.Equal(new[] { pendant.PeriodKey, pendant.MinusKey, pendant.EscapeKey, pendant.UpKey, pendant.LeftKey, pendant.DeleteKey }, keys);
+                }
+                finally
+                {
+                    pendant.Disconnect();
+                }
             }
         }
 
