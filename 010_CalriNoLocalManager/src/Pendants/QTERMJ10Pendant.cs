@@ -76,7 +76,7 @@ namespace CalriNo.LocalManager.Pendants
 		private bool processingCommand= false;
 		private System.Threading.ManualResetEvent NewCharacterEvent;
 		/// <summary>
-		/// Set by Disconnect to end ProcessCharacterLoop.
+		/// Set by Disconnect to end ProcessCharacterLoop; Connect clears it for its new loop.
 		/// </summary>
 		private bool disconnected= false;
 		private Timer IdleTimer= null;
@@ -378,6 +378,7 @@ namespace CalriNo.LocalManager.Pendants
 			// The event must exist before the port opens and the loop starts, because both
 			// OnDataReceived and ProcessCharacterLoop use it.
 			NewCharacterEvent= new System.Threading.ManualResetEvent(false);
+			disconnected= false;
 
 			Thread newThread= new Thread(new ThreadStart(ProcessCharacterLoop));
 			newThread.Priority= ThreadPriority.Normal;
