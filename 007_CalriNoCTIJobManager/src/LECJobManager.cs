@@ -181,9 +181,8 @@ namespace CalriNo.CTIJobManager
         public int LoadFromFile(string fileName)
         {
             string extension = Path.GetExtension(fileName);
-            // The extension match is case-sensitive, so ".DAT" is not rejected here and loads as a
-            // raw instruction file.
-            if (extension == ".dat")		// dat not supported
+            // The extension match ignores case, so ".DAT" is rejected as well.
+            if (String.Compare(extension, ".dat", true) == 0)		// dat not supported
                 return (int)JobStatus.NotSupported;
 
             // A missing or unreadable file throws here instead of returning a JobStatus code.

@@ -97,6 +97,9 @@ namespace CalriNo.Tests.Engine
             File.Copy(m_strSampleJob, dat, true);
 
             Assert.Equal(JobOpStatus.NotSupported, LECJobEngine.Instance.LoadJobFromFile(dat));
+            string capitals = Path.Combine(FlashFolder.JobsPath, "Capitals.DAT");
+            File.Copy(m_strSampleJob, capitals, true);
+            Assert.Equal(JobOpStatus.NotSupported, LECJobEngine.Instance.LoadJobFromFile(capitals));
             Assert.Equal(JobOpStatus.FileException, LECJobEngine.Instance.LoadJobFromFile(Path.Combine(FlashFolder.JobsPath, "Missing.job")));
             Assert.Equal(JobOpStatus.Idle, LECJobEngine.Instance.EngineStatus);
         }
