@@ -387,18 +387,19 @@ namespace CalriNo.LECEngine
         /// <returns>LECJobStatus enumeration result of the operation</returns>
         public JobOpStatus ExecuteAllObjects(string fileName, ExecuteMode executeMode)
         {
-            // jobIndex is stored in a field before the Busy check, so a call made while a job runs
-            // overwrites the index the running job thread is reading.
-            jobIndex = LECJobManager.Instance.IndexOf(Path.GetFileName(fileName));
-            if (jobIndex < 0)
+            // The job is looked up in a local and stored in jobIndex only after the Busy check, so
+            // a call made while a job runs leaves the index the running job thread reads alone.
+            int idx = LECJobManager.Instance.IndexOf(Path.GetFileName(fileName));
+            if (idx < 0)
                 return JobOpStatus.NoJob;
-            if (LECJobManager.Instance.GetObjectCount(jobIndex) == 0)
+            if (LECJobManager.Instance.GetObjectCount(idx) == 0)
                 return JobOpStatus.NoJob;
             // Checked after the lookups, so an unknown or empty job returns NoJob even while the
             // engine is busy.
             if (EngineStatus == JobOpStatus.Busy)
                 return JobOpStatus.Busy;
             loopMode = executeMode;
+            jobIndex = idx;
             // Busy from here on, not only once the job thread runs.
             jobLoading = true;
             jobLoop = new Thread(new ThreadStart(ExecuteJobLoop));
@@ -474,9 +475,10 @@ namespace CalriNo.LECEngine
                 }
             } while (loopMode == ExecuteMode.ExecuteContinuous);
             // Reached only in ExecuteOnce mode; continuous mode leaves the loop only through
-            // ProcessRunError.
-            jobLoading = false;
+            // ProcessRunError. jobIndex is cleared while the engine is still Busy, so it is not
+            // the index of a job started right after.
             jobIndex = -1;
+            jobLoading = false;
         }
 
         private void ProcessRunError(ObjectRunStatus runStatus, string objectName)

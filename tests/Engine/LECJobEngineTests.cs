@@ -121,6 +121,19 @@ namespace CalriNo.Tests.Engine
         }
 
         [Fact]
+        public void ExecuteCallOfAnotherJobLeavesTheRunningJobRunning()
+        {
+            Assert.Equal(JobOpStatus.Success, LECJobEngine.Instance.LoadJobFromFile(m_strSampleJob));
+            Assert.Equal(JobOpStatus.Busy, LECJobEngine.Instance.ExecuteAllObjects("Sample.job", LECJobEngine.ExecuteMode.ExecuteContinuous));
+            Assert.True(Poll.Until(() => Count(EndJob) >= 1));
+
+            Assert.Equal(JobOpStatus.NoJob, LECJobEngine.Instance.ExecuteAllObjects("Missing.job", LECJobEngine.ExecuteMode.ExecuteOnce));
+
+            int ended = Count(EndJob);
+            Assert.True(Poll.Until(() => Count(EndJob) >= ended + 2));
+        }
+
+        [Fact]
         public void UnknownOpcodeInTheJobReachesTheExceptionEvent()
         {
             string bad = Path.Combine(FlashFolder.JobsPath, "Bad.job");
