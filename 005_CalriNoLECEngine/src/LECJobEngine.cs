@@ -476,9 +476,15 @@ namespace CalriNo.LECEngine
             } while (loopMode == ExecuteMode.ExecuteContinuous);
             // Reached only in ExecuteOnce mode; continuous mode leaves the loop only through
             // ProcessRunError. jobIndex is cleared while the engine is still Busy, so it is not
-            // the index of a job started right after.
+            // the index of a job started right after. An abort that came after the pass ended is
+            // completed with the job, so its flags do not stay for the next job.
             jobIndex = -1;
-            jobLoading = false;
+            lock (this)
+            {
+                if (localJobAbort)
+                    CompleteAbortProcess();
+                jobLoading = false;
+            }
         }
 
         private void ProcessRunError(ObjectRunStatus runStatus, string objectName)
@@ -498,7 +504,14 @@ namespace CalriNo.LECEngine
             markerEventThread.Content.Clear();
             messageDispatchThread = new Thread(new ThreadStart(MessageEventLoop));
             messageDispatchThread.Start();
-            jobLoading = false;
+            // An abort raised while the failed run was handled is completed with it, so its flags
+            // do not stay for the next job.
+            lock (this)
+            {
+                if (localJobAbort)
+                    CompleteAbortProcess();
+                jobLoading = false;
+            }
             jobRunning = false;
         }
 
@@ -508,14 +521,20 @@ namespace CalriNo.LECEngine
         /// <returns>LECJobStatus enumeration result of the operation</returns>
         public JobOpStatus AbortJob()
         {
-            // Only raises flags; the job thread sees localJobAbort only while waiting at the end
-            // of a pass, and CompleteAbortProcess clears both flags again.
-            // Locked with CompleteAbortProcess, so a job thread that reacts at once cannot clear
-            // one flag before the other is set.
+            // Only raises flags, and only while a job of the engine runs; the job thread sees
+            // localJobAbort while waiting at the end of a pass (a send refused in the abort state
+            // ends the run as well), and CompleteAbortProcess clears both flags again, at the
+            // latest when the job thread ends.
+            // Locked with CompleteAbortProcess and the job thread's end, so a job thread that
+            // reacts at once cannot clear one flag before the other is set, and no flag is raised
+            // once the job thread has ended.
             lock (this)
             {
-                localJobAbort = true;
-                LECHAL.Instance.FPGAAbortState = true;
+                if (jobLoading)
+                {
+                    localJobAbort = true;
+                    LECHAL.Instance.FPGAAbortState = true;
+                }
             }
             return JobOpStatus.Idle;
         }

@@ -134,6 +134,18 @@ namespace CalriNo.Tests.Engine
         }
 
         [Fact]
+        public void AbortWhileIdleLeavesTheNextJobToRun()
+        {
+            Assert.Equal(JobOpStatus.Success, LECJobEngine.Instance.LoadJobFromFile(m_strSampleJob));
+            LECJobEngine.Instance.AbortJob();
+
+            Assert.Equal(JobOpStatus.Busy, LECJobEngine.Instance.ExecuteAllObjects("Sample.job", LECJobEngine.ExecuteMode.ExecuteOnce));
+
+            Assert.True(RanOnceToIdle());
+            lock (m_lstErrors) Assert.Empty(m_lstErrors);
+        }
+
+        [Fact]
         public void UnknownOpcodeInTheJobReachesTheExceptionEvent()
         {
             string bad = Path.Combine(FlashFolder.JobsPath, "Bad.job");
