@@ -445,10 +445,10 @@ namespace CalriNo.LECEngine
                                 }
                             }
                         }
-                        // After the repeat loop rpt is always 0 here, so ctr does not move past
-                        // the group and later members of the same group start the whole repeat
-                        // again when the outer loop reaches them.
-                        ctr += rpt;
+                        // ctr moves past the group's members that follow it, so they do not start
+                        // the whole repeat again when the outer loop reaches them.
+                        while (ctr + 1 < objCount && LECJobManager.Instance.GetAlignGroupMembership(jobIndex, ctr + 1) == groupID)
+                            ctr++;
                     }
                     else
                     {
