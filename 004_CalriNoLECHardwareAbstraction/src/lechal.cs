@@ -1930,6 +1930,9 @@ namespace CalriNo.LECHardwareAbstraction
                 if (tableNumber == 1)
                 {
                     PerformanceMatrixData PerformanceOffsets = new PerformanceMatrixData();
+                    // With no performance file loaded, the values of a new one (no offsets, every
+                    // factor 1) are combined, so the quadrant and offsets still go out.
+                    PerformanceMatrixData oPerformance = CurrentPerformance ?? new PerformanceMatrixData();
 
                     if (poReader.Rotation < 0)
                     {
@@ -1964,20 +1967,20 @@ namespace CalriNo.LECHardwareAbstraction
 
                     // The sum is cast to Int16, so the combined offset must fit in -32768..32767
                     // or it wraps.
-                    PerformanceOffsets.XOffset = (Int16)(CurrentPerformance.XOffset + poReader.XOffset);
+                    PerformanceOffsets.XOffset = (Int16)(oPerformance.XOffset + poReader.XOffset);
                     poReader.XOffset = 0;
 
-                    PerformanceOffsets.YOffset = (Int16)(CurrentPerformance.YOffset + poReader.YOffset);
+                    PerformanceOffsets.YOffset = (Int16)(oPerformance.YOffset + poReader.YOffset);
                     poReader.YOffset = 0;
 
 
-                    PerformanceOffsets.ZOffset = (Int16)(CurrentPerformance.ZOffset + poReader.ZOffset);
+                    PerformanceOffsets.ZOffset = (Int16)(oPerformance.ZOffset + poReader.ZOffset);
                     poReader.ZOffset = 0;
 
-                    PerformanceOffsets.LaserPowerPercent = CurrentPerformance.LaserPowerPercent;
-                    PerformanceOffsets.MarkSpeedPercent = CurrentPerformance.MarkSpeedPercent;
-                    PerformanceOffsets.PeriodPercent = CurrentPerformance.PeriodPercent;
-                    PerformanceOffsets.PulseWidthPercent = CurrentPerformance.PulseWidthPercent;
+                    PerformanceOffsets.LaserPowerPercent = oPerformance.LaserPowerPercent;
+                    PerformanceOffsets.MarkSpeedPercent = oPerformance.MarkSpeedPercent;
+                    PerformanceOffsets.PeriodPercent = oPerformance.PeriodPercent;
+                    PerformanceOffsets.PulseWidthPercent = oPerformance.PulseWidthPercent;
 
                     // The offsets and quadrant are sent here, while the table is still being
                     // prepared, so the performance stream goes out before the correction table

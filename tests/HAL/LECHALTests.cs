@@ -124,6 +124,31 @@ namespace CalriNo.Tests.HAL
         }
 
         [Fact]
+        public void CorrectionTable1WithoutAPerformanceFileStillSendsItsQuadrantAndOffsets()
+        {
+            Assert.True(LECHAL.Instance.LoadDefaultSettings());
+            int before = Settle();
+            Assert.True(LECHAL.Instance.ProcessDataFile("NoCorrection"));
+            int withFile = Settle() - before;
+            string performance = Path.Combine(FlashFolder.ConfigPath, "LECGlobalConfig.xml");
+            File.Move(performance, performance + ".off");
+            try
+            {
+                LECHAL.Instance.CurrentPerformance = null;
+                before = Settle();
+
+                Assert.True(LECHAL.Instance.ProcessDataFile("NoCorrection"));
+
+                Assert.Equal(withFile, Settle() - before);
+            }
+            finally
+            {
+                File.Move(performance + ".off", performance);
+                LECHAL.Instance.CurrentPerformance = null;
+            }
+        }
+
+        [Fact]
         public void StreamedJobInNetworkChunksReportsBeginMarkerEventAndEnd()
         {
             JobMsgThread jobs = Started(new JobMsgThread(new AutoResetEvent(false)));
