@@ -387,18 +387,19 @@ namespace CalriNo.LECEngine
         /// <returns>LECJobStatus enumeration result of the operation</returns>
         public JobOpStatus ExecuteAllObjects(string fileName, ExecuteMode executeMode)
         {
-            // jobIndex is stored in a field before the Busy check, so a call made while a job runs
-            // overwrites the index the running job thread is reading.
-            jobIndex = LECJobManager.Instance.IndexOf(Path.GetFileName(fileName));
-            if (jobIndex < 0)
+            // The job is looked up in a local and stored in jobIndex only after the Busy check, so
+            // a call made while a job runs leaves the index the running job thread reads alone.
+            int idx = LECJobManager.Instance.IndexOf(Path.GetFileName(fileName));
+            if (idx < 0)
                 return JobOpStatus.NoJob;
-            if (LECJobManager.Instance.GetObjectCount(jobIndex) == 0)
+            if (LECJobManager.Instance.GetObjectCount(idx) == 0)
                 return JobOpStatus.NoJob;
             // Checked after the lookups, so an unknown or empty job returns NoJob even while the
             // engine is busy.
             if (EngineStatus == JobOpStatus.Busy)
                 return JobOpStatus.Busy;
             loopMode = executeMode;
+            jobIndex = idx;
             // Busy from here on, not only once the job thread runs.
             jobLoading = true;
             jobLoop = new Thread(new ThreadStart(ExecuteJobLoop));
@@ -444,10 +445,10 @@ namespace CalriNo.LECEngine
                                 }
                             }
                         }
-                        // After the repeat loop rpt is always 0 here, so ctr does not move past
-                        // the group and later members of the same group start the whole repeat
-                        // again when the outer loop reaches them.
-                        ctr += rpt;
+                        // ctr moves past the group's members that follow it, so they do not start
+                        // the whole repeat again when the outer loop reaches them.
+                        while (ctr + 1 < objCount && LECJobManager.Instance.GetAlignGroupMembership(jobIndex, ctr + 1) == groupID)
+                            ctr++;
                     }
                     else
                     {
@@ -474,9 +475,16 @@ namespace CalriNo.LECEngine
                 }
             } while (loopMode == ExecuteMode.ExecuteContinuous);
             // Reached only in ExecuteOnce mode; continuous mode leaves the loop only through
-            // ProcessRunError.
-            jobLoading = false;
+            // ProcessRunError. jobIndex is cleared while the engine is still Busy, so it is not
+            // the index of a job started right after. An abort that came after the pass ended is
+            // completed with the job, so its flags do not stay for the next job.
             jobIndex = -1;
+            lock (this)
+            {
+                if (localJobAbort)
+                    CompleteAbortProcess();
+                jobLoading = false;
+            }
         }
 
         private void ProcessRunError(ObjectRunStatus runStatus, string objectName)
@@ -496,7 +504,14 @@ namespace CalriNo.LECEngine
             markerEventThread.Content.Clear();
             messageDispatchThread = new Thread(new ThreadStart(MessageEventLoop));
             messageDispatchThread.Start();
-            jobLoading = false;
+            // An abort raised while the failed run was handled is completed with it, so its flags
+            // do not stay for the next job.
+            lock (this)
+            {
+                if (localJobAbort)
+                    CompleteAbortProcess();
+                jobLoading = false;
+            }
             jobRunning = false;
         }
 
@@ -506,14 +521,20 @@ namespace CalriNo.LECEngine
         /// <returns>LECJobStatus enumeration result of the operation</returns>
         public JobOpStatus AbortJob()
         {
-            // Only raises flags; the job thread sees localJobAbort only while waiting at the end
-            // of a pass, and CompleteAbortProcess clears both flags again.
-            // Locked with CompleteAbortProcess, so a job thread that reacts at once cannot clear
-            // one flag before the other is set.
+            // Only raises flags, and only while a job of the engine runs; the job thread sees
+            // localJobAbort while waiting at the end of a pass (a send refused in the abort state
+            // ends the run as well), and CompleteAbortProcess clears both flags again, at the
+            // latest when the job thread ends.
+            // Locked with CompleteAbortProcess and the job thread's end, so a job thread that
+            // reacts at once cannot clear one flag before the other is set, and no flag is raised
+            // once the job thread has ended.
             lock (this)
             {
-                localJobAbort = true;
-                LECHAL.Instance.FPGAAbortState = true;
+                if (jobLoading)
+                {
+                    localJobAbort = true;
+                    LECHAL.Instance.FPGAAbortState = true;
+                }
             }
             return JobOpStatus.Idle;
         }

@@ -97,6 +97,9 @@ namespace CalriNo.Tests.Engine
             File.Copy(m_strSampleJob, dat, true);
 
             Assert.Equal(JobOpStatus.NotSupported, LECJobEngine.Instance.LoadJobFromFile(dat));
+            string capitals = Path.Combine(FlashFolder.JobsPath, "Capitals.DAT");
+            File.Copy(m_strSampleJob, capitals, true);
+            Assert.Equal(JobOpStatus.NotSupported, LECJobEngine.Instance.LoadJobFromFile(capitals));
             Assert.Equal(JobOpStatus.FileException, LECJobEngine.Instance.LoadJobFromFile(Path.Combine(FlashFolder.JobsPath, "Missing.job")));
             Assert.Equal(JobOpStatus.Idle, LECJobEngine.Instance.EngineStatus);
         }
@@ -115,6 +118,31 @@ namespace CalriNo.Tests.Engine
             lock (m_lstEvents) m_lstEvents.Clear();
             Assert.Equal(JobOpStatus.Busy, LECJobEngine.Instance.ExecuteAllObjects("Sample.job", LECJobEngine.ExecuteMode.ExecuteOnce));
             Assert.True(RanOnceToIdle());
+        }
+
+        [Fact]
+        public void ExecuteCallOfAnotherJobLeavesTheRunningJobRunning()
+        {
+            Assert.Equal(JobOpStatus.Success, LECJobEngine.Instance.LoadJobFromFile(m_strSampleJob));
+            Assert.Equal(JobOpStatus.Busy, LECJobEngine.Instance.ExecuteAllObjects("Sample.job", LECJobEngine.ExecuteMode.ExecuteContinuous));
+            Assert.True(Poll.Until(() => Count(EndJob) >= 1));
+
+            Assert.Equal(JobOpStatus.NoJob, LECJobEngine.Instance.ExecuteAllObjects("Missing.job", LECJobEngine.ExecuteMode.ExecuteOnce));
+
+            int ended = Count(EndJob);
+            Assert.True(Poll.Until(() => Count(EndJob) >= ended + 2));
+        }
+
+        [Fact]
+        public void AbortWhileIdleLeavesTheNextJobToRun()
+        {
+            Assert.Equal(JobOpStatus.Success, LECJobEngine.Instance.LoadJobFromFile(m_strSampleJob));
+            LECJobEngine.Instance.AbortJob();
+
+            Assert.Equal(JobOpStatus.Busy, LECJobEngine.Instance.ExecuteAllObjects("Sample.job", LECJobEngine.ExecuteMode.ExecuteOnce));
+
+            Assert.True(RanOnceToIdle());
+            lock (m_lstErrors) Assert.Empty(m_lstErrors);
         }
 
         [Fact]
