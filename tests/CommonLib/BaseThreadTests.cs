@@ -17,6 +17,45 @@ namespace CalriNo.Tests.CommonLib
             }
         }
 
+        // Work that ends its run by itself after one round.
+        class OneRoundThread : BaseThread
+        {
+            protected override bool ExecuteWorkThread()
+            {
+                return false;
+            }
+        }
+
+        // Its worker is slow to log under its name, so after each signal it sends it lags behind
+        // the caller, as a worker that loses the processor there does.
+        class LaggingThread : RoundThread
+        {
+            public int Starts;
+            private Thread m_oWorker;
+
+            protected override bool InitializeWorkThread()
+            {
+                m_oWorker = Thread.CurrentThread;
+                Starts++;
+                return true;
+            }
+
+            public override string ToString()
+            {
+                if (Thread.CurrentThread == m_oWorker)
+                    Thread.Sleep(100);
+                return base.ToString();
+            }
+        }
+
+        private static bool Stops(BaseThread thread)
+        {
+            Thread stopper = new Thread(() => thread.StopThread());
+            stopper.IsBackground = true;
+            stopper.Start();
+            return stopper.Join(5000);
+        }
+
         [Fact]
         public void StopEndsWorkThatKeepsReturningTrue()
         {
@@ -26,6 +65,27 @@ namespace CalriNo.Tests.CommonLib
             stopper.IsBackground = true;
             stopper.Start();
             Assert.True(stopper.Join(5000));
+        }
+
+        [Fact]
+        public void StopReturnsWhenNoWorkerRuns()
+        {
+            Assert.True(Stops(new RoundThread()));
+            OneRoundThread ended = new OneRoundThread();
+            Assert.True(ended.StartThread());
+            Assert.True(Poll.Until(() => !ended.IsThreadRunning));
+            Assert.True(Stops(ended));
+        }
+
+        [Fact]
+        public void StopRightAfterStartAndStartRightAfterStop()
+        {
+            LaggingThread thread = new LaggingThread();
+            Assert.True(thread.StartThread());
+            Assert.True(Stops(thread));
+            Assert.True(thread.StartThread());
+            Assert.Equal(2, thread.Starts);
+            Assert.True(Stops(thread));
         }
     }
 }

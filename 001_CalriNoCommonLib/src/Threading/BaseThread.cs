@@ -136,8 +136,10 @@ namespace CalriNo.CommonLib.Threading
                 this.Shutdown = true;
                 this.InterruptWorkThread(true);
 
-                // Waits for the worker's final signal after TerminateWorkThread.
-                mainNotifyEvent.WaitOne();
+                // Waits for the worker's final signal after TerminateWorkThread, if a worker runs;
+                // one that never started or has ended sends no more signals.
+                if (this.IsThreadRunning)
+                    mainNotifyEvent.WaitOne();
 
                 Logging.Instance.Log(ToString() + ".BaseThread.StopThread() - mainNotifyEvent detected.");
             }
@@ -288,6 +290,10 @@ namespace CalriNo.CommonLib.Threading
                 {
                     Logging.Instance.Log(ToString() + ".BaseThread.WorkThread() - Begin signal to parent.");
 
+                    // Cleared before the signal, so once StopThread returns a StartThread queues a
+                    // new worker.
+                    this.IsThreadRunning = false;
+
                     #region Child to Parent notification
                     if (mainNotifyEvent.Handle.ToInt32() != -1)
                     {
@@ -298,10 +304,6 @@ namespace CalriNo.CommonLib.Threading
                         Logging.Instance.Log(ToString() + ".BaseThread.WorkThread() - mainNotifyEvent sent.");
                     }         
                     #endregion
-
-                    // Cleared after the signal. StopThread may therefore return while this flag is
-                    // still true for a short time.
-                    this.IsThreadRunning = false;
 
                     Logging.Instance.Log(ToString() + ".BaseThread.WorkThread() - IsThreadRunning set to false.");
                     Logging.Instance.Log(ToString() + ".BaseThread.WorkThread() - Connection shutdown end.");
