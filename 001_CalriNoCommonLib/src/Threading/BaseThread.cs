@@ -262,8 +262,8 @@ namespace CalriNo.CommonLib.Threading
 
                     // Checked again because StopThread may have set Shutdown during the yield;
                     // a Shutdown set while the work ran is kept.
-                    if (this.Shutdown == false)
-                       this.Shutdown = !this.ExecuteWorkThread() || this.Shutdown;
+                    if (this.Shutdown == false && this.ExecuteWorkThread() == false)
+                       this.Shutdown = true;
                 } 
 
                 Logging.Instance.Log(ToString() + ".BaseThread.WorkThread() - Connection shutdown begin.");
