@@ -148,9 +148,9 @@ namespace CalriNo.CommonLib.General
                     poWrite.Close();
                 }
 
-                // The partial output is deleted first so the backup can be moved back under the
-                // original name.
-                if (System.IO.File.Exists(pstrFilename))
+                // The partial output, if one was opened, is deleted first so the backup can be
+                // moved back under the original name; a file that was never moved aside stays.
+                if (poWrite != null && System.IO.File.Exists(pstrFilename))
                 {
                     System.IO.File.Delete(pstrFilename);
                 }
@@ -241,12 +241,16 @@ namespace CalriNo.CommonLib.General
                     }
                     else if (iCurLevel + 1 == astrIdentElement.Length) // entering the section we want to replace, but replace it w/ what we have
                     {
-                        poRead.Read();
-                        // Skips the old contents; if the closing tag never appears this loop does
-                        // not end, since Read at end of file does not change the node type.
-                        while (poRead.NodeType != XmlNodeType.EndElement || poRead.Name.CompareTo(astrIdentElement[iCurLevel]) != 0)
+                        // An empty element (<Settings/>) has no contents and no closing tag to skip.
+                        if (!poRead.IsEmptyElement)
                         {
-                            poRead.Read(); // read until it's the end of the element section we are working with
+                            poRead.Read();
+                            // Skips the old contents; if the closing tag never appears this loop does
+                            // not end, since Read at end of file does not change the node type.
+                            while (poRead.NodeType != XmlNodeType.EndElement || poRead.Name.CompareTo(astrIdentElement[iCurLevel]) != 0)
+                            {
+                                poRead.Read(); // read until it's the end of the element section we are working with
+                            }
                         }
                         if (pstrIdentElementData != null && pstrIdentElementData.Length > 0)
                         {
