@@ -42,4 +42,28 @@ namespace CalriNo.Tests.CommonLib
             Assert.Equal("<Data><Settings><FriendlyName>LEC-2</FriendlyName></Settings><Broadcast>1</Broadcast></Data>", output.ToString());
         }
     }
+
+    public class MatrixTests
+    {
+        [Fact]
+        public void SetMatrixGivesAnInvertibleMatrix()
+        {
+            Matrix matrix = new Matrix();
+            matrix.SetMatrix(2, 0, 0, 4, 10, 20);
+            Point3D point = matrix.SetToInverse().ApplyTransform(new Point3D(12, 24, 0));
+            Assert.Equal(new double[] { 1, 1 }, new[] { point.X, point.Y });
+            matrix.SetMatrix(new double[] { 2, 0, 0, 4, 10, 20 });
+            point = matrix.SetToInverse().ApplyTransform(new Point3D(12, 24, 0));
+            Assert.Equal(new double[] { 1, 1 }, new[] { point.X, point.Y });
+        }
+
+        [Fact]
+        public void NegativeRotationTurnsTheOtherWay()
+        {
+            Matrix matrix = new Matrix();
+            matrix.ModifyMatrix(1, 1, 0, 0, -30);
+            Assert.Equal(-0.5, matrix.B, 9);
+            Assert.Equal(0.5, matrix.C, 9);
+        }
+    }
 }

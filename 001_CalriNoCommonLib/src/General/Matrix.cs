@@ -128,8 +128,7 @@ namespace CalriNo.CommonLib.General
 
         public void SetMatrix(double A, double B, double C, double D, double Xo, double Yo)
         {
-            // The homogeneous row stays zero here, unlike ModifyMatrix, so the result is not
-            // invertible until index 8 is set.
+            // The homogeneous row is 0,0,1, as in ModifyMatrix, so the result can be inverted.
             Array.Clear(m_dC, 0, 9);
             m_dC[0] = A;
             m_dC[1] = B;
@@ -137,6 +136,7 @@ namespace CalriNo.CommonLib.General
             m_dC[3] = C;
             m_dC[4] = D;
             m_dC[5] = Yo;
+            m_dC[8] = 1;
         }
 
         /// <summary>
@@ -152,6 +152,7 @@ namespace CalriNo.CommonLib.General
             m_dC[3] = affineTransform[2];
             m_dC[4] = affineTransform[3];
             m_dC[5] = affineTransform[5];
+            m_dC[8] = 1;
         }
 
         public void ModifyMatrix(double pdScaleX, double pdScaleY, double pdOffsetX, double pdOffsetY, double pdRotation)
@@ -178,7 +179,7 @@ namespace CalriNo.CommonLib.General
                 dCos = 0;
                 dSin = -1;
             }
-            else if (pdRotation > 0)
+            else if (pdRotation != 0)
             {
                 double dTheta = pdRotation * (Math.PI / 180.0);
                 dCos = Math.Cos(dTheta);
