@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using CalriNo.CommonLib.Protocol;
 using System.Threading;
+using System.Runtime.CompilerServices;
 
 namespace CalriNo.CommonLib.General
 {
@@ -16,10 +17,11 @@ namespace CalriNo.CommonLib.General
         private static readonly string m_strFixedDefaultPath = "\\LEC\\Config";
 
         /// <summary>
-        /// Starts signalled. Every read or update of the admin file waits on it, resets it for the
-        /// duration of the access, and sets it again afterwards.
+        /// Starts signalled. Every read or update of the admin file waits on it, which lets one
+        /// access through and closes it for the duration of that access, and sets it again
+        /// afterwards.
         /// </summary>
-        private static System.Threading.ManualResetEvent FileAvailableEvent = new ManualResetEvent(true);
+        private static System.Threading.AutoResetEvent FileAvailableEvent = new AutoResetEvent(true);
 
 
         private static string DefaultFilename
@@ -50,6 +52,9 @@ namespace CalriNo.CommonLib.General
 
         public static BroadcastConfigReader BroadcastSettings
         {
+            // Each getter and ClearCache run synchronized on the class, so no reload clears the
+            // cache while a getter is between its checks and its return.
+            [MethodImpl(MethodImplOptions.Synchronized)]
             get 
             {
                 // An empty cache string means nothing has been loaded. If the file could not be
@@ -76,6 +81,7 @@ namespace CalriNo.CommonLib.General
         /// </summary>
         public static SettingsConfigData OtherSettings
         {
+            [MethodImpl(MethodImplOptions.Synchronized)]
             get 
             {
                 if (xmlCacheString == "")
@@ -93,6 +99,7 @@ namespace CalriNo.CommonLib.General
         }
         public static DataConfigData DataSettings
         {
+            [MethodImpl(MethodImplOptions.Synchronized)]
             get
             {
                 if (xmlCacheString == "")
@@ -110,6 +117,7 @@ namespace CalriNo.CommonLib.General
         }
         public static PriorityConfigReader PrioritySettings
         {
+            [MethodImpl(MethodImplOptions.Synchronized)]
             get
             {
                 if (xmlCacheString == "")
@@ -127,6 +135,7 @@ namespace CalriNo.CommonLib.General
         }
         public static EventConfigReader EventSettings
         {
+            [MethodImpl(MethodImplOptions.Synchronized)]
             get
             {
                 if (xmlCacheString == "")
@@ -144,6 +153,7 @@ namespace CalriNo.CommonLib.General
         }
         public static AliveConfigReader AliveSettings
         {
+            [MethodImpl(MethodImplOptions.Synchronized)]
             get
             {
                 if (xmlCacheString == "")
@@ -172,13 +182,20 @@ namespace CalriNo.CommonLib.General
 
             FileAvailableEvent.WaitOne();
             FileAvailableEvent.Reset();
-            // Only the Data,Settings section is replaced and the rest of the file stays as it is.
-            // The path uses m_strFixedPath, so a section getter must have run first to set it.
-            XmlUtil.UpdateXML(
-                    Path.Combine(m_strFixedPath, DefaultFilename), // AdminConfig.xml
-                    "Data,Settings", // data structure to update
-                    settingsData.ToXML(1));
-            FileAvailableEvent.Set();
+            try
+            {
+                // Only the Data,Settings section is replaced and the rest of the file stays as it is.
+                // The path uses m_strFixedPath, so a section getter must have run first to set it.
+                XmlUtil.UpdateXML(
+                        Path.Combine(m_strFixedPath, DefaultFilename), // AdminConfig.xml
+                        "Data,Settings", // data structure to update
+                        settingsData.ToXML(1));
+            }
+            finally
+            {
+                // Opened again even when the update throws, so later accesses do not wait forever.
+                FileAvailableEvent.Set();
+            }
 
             // Reloads the cache from the rewritten file straight away.
             GetDataFromFile();
@@ -197,11 +214,17 @@ namespace CalriNo.CommonLib.General
             
             FileAvailableEvent.WaitOne();
             FileAvailableEvent.Reset();
-            XmlUtil.UpdateXML(
-                    Path.Combine(m_strFixedPath, DefaultFilename), // AdminConfig.xml
-                    "Data,DataChannel", // data structure to update
-                    settingsData.ToXML(1));
-            FileAvailableEvent.Set();
+            try
+            {
+                XmlUtil.UpdateXML(
+                        Path.Combine(m_strFixedPath, DefaultFilename), // AdminConfig.xml
+                        "Data,DataChannel", // data structure to update
+                        settingsData.ToXML(1));
+            }
+            finally
+            {
+                FileAvailableEvent.Set();
+            }
 
             GetDataFromFile();
 
@@ -251,10 +274,19 @@ namespace CalriNo.CommonLib.General
                 // cache.
                 FileAvailableEvent.WaitOne();
                 FileAvailableEvent.Reset();
-                StreamReader objFile = new StreamReader(Path.Combine(m_strFixedPath, DefaultFilename));
-                xmlCacheString = objFile.ReadToEnd();
-                objFile.Close();
-                FileAvailableEvent.Set();
+                StreamReader objFile = null;
+                try
+                {
+                    objFile = new StreamReader(Path.Combine(m_strFixedPath, DefaultFilename));
+                    xmlCacheString = objFile.ReadToEnd();
+                }
+                finally
+                {
+                    // Closed and opened again even when opening or reading the file fails.
+                    if (objFile != null)
+                        objFile.Close();
+                    FileAvailableEvent.Set();
+                }
             }
         }
 
@@ -329,6 +361,7 @@ namespace CalriNo.CommonLib.General
         /// <summary>
         /// Function to clear the internal cache
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private static void ClearCache()
         {
             // Resetting the string to empty is what makes the next getter reload from the file.
