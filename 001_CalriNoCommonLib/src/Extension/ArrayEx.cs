@@ -22,8 +22,8 @@ namespace CalriNo.CommonLib.Extension
 			}
 
 			// Passing the full length as the maximum makes the five-argument overload compare
-			// every byte from index zero.
-			return (CompareTo(pbCmp1, 0, pbCmp2, 0, pbCmp1.Length));
+			// every byte from index zero; two empty buffers are identical.
+			return (pbCmp1.Length == 0 || CompareTo(pbCmp1, 0, pbCmp2, 0, pbCmp1.Length));
 		}
 
 		/// <summary>

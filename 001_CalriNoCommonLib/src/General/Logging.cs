@@ -270,13 +270,14 @@ namespace CalriNo.CommonLib.General
             {
                 return;
             }
+            // Under the lock used by Log, so a writer is opened once and lines do not interleave.
+            lock (thisLock)
             try
             {
                 // Open the file
                 if (m_strLogFile.Length > 0 && m_oLog == null && piLevel == 0)
                 {
-                    // Here the file is opened and the header written only for level-0 calls, and
-                    // not under the lock used by Log.
+                    // Here the file is opened and the header written only for level-0 calls.
                     m_oLog = new StreamWriter(m_strLogFile, true); //append
                     m_oLog.AutoFlush = true;
                 }
