@@ -489,7 +489,7 @@ namespace CalriNo.LECSession
 		}
 
 		/// <summary>
-		/// StopThread waits for the worker, so it is called only while one runs, and once.
+		/// StopThread is called only while a worker runs, and once.
 		/// </summary>
 		private void StopThreads()
 		{
