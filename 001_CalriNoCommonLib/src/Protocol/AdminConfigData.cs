@@ -389,6 +389,8 @@ namespace CalriNo.CommonLib.Protocol
 			
 			StringReader oReader = new StringReader(pstrData);
 			XmlTextReader xmlRead = new XmlTextReader(oReader);
+			xmlRead.DtdProcessing = DtdProcessing.Ignore;
+			xmlRead.XmlResolver = null;
 		
 			FromXML(xmlRead);
 			xmlRead.Close();
@@ -401,6 +403,8 @@ namespace CalriNo.CommonLib.Protocol
 		public void FromXML(StreamReader poData)
 		{
 			XmlTextReader xmlRead = new XmlTextReader(poData);
+			xmlRead.DtdProcessing = DtdProcessing.Ignore;
+			xmlRead.XmlResolver = null;
 		
 			FromXML(xmlRead);
 			xmlRead.Close();

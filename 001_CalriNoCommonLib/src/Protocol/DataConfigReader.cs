@@ -132,6 +132,8 @@ namespace CalriNo.CommonLib.Protocol
 		public void FromXML(StreamReader poData)
 		{
 			XmlTextReader xmlRead = new XmlTextReader(poData);
+			xmlRead.DtdProcessing = DtdProcessing.Ignore;
+			xmlRead.XmlResolver = null;
 			FromXML(xmlRead);
 			xmlRead.Close();
 		}
@@ -144,6 +146,8 @@ namespace CalriNo.CommonLib.Protocol
 			}
 			StringReader strRead = new StringReader(pstrData);
 			XmlTextReader xmlRead = new XmlTextReader(strRead);
+			xmlRead.DtdProcessing = DtdProcessing.Ignore;
+			xmlRead.XmlResolver = null;
 			FromXML(xmlRead);
 			xmlRead.Close();
 			strRead.Close();

@@ -431,6 +431,8 @@ namespace CalriNo.CommonLib.Protocol
             // Closing an XmlTextReader also closes the TextReader it wraps, so the caller's
             // StreamReader cannot be used after this call returns.
             XmlTextReader xmlRead = new XmlTextReader(poData);
+            xmlRead.DtdProcessing = DtdProcessing.Ignore;
+            xmlRead.XmlResolver = null;
             FromXML(xmlRead);
             xmlRead.Close();
         }
@@ -453,6 +455,8 @@ namespace CalriNo.CommonLib.Protocol
             // garbage collector.
             StringReader reader = new StringReader(pstrData);
             XmlTextReader xmlRead = new XmlTextReader(reader);
+            xmlRead.DtdProcessing = DtdProcessing.Ignore;
+            xmlRead.XmlResolver = null;
             FromXML(xmlRead);
             xmlRead.Close();
             reader.Close();

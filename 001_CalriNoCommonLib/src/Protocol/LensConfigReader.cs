@@ -188,6 +188,8 @@ namespace CalriNo.CommonLib.Protocol
 		{
 			// Closes only the XML reader; the caller's StreamReader stays owned by the caller.
 			XmlTextReader loXmlRead = new XmlTextReader(poData);
+			loXmlRead.DtdProcessing = DtdProcessing.Ignore;
+			loXmlRead.XmlResolver = null;
 			FromXML(loXmlRead);
 			loXmlRead.Close();
 		}
@@ -205,6 +207,8 @@ namespace CalriNo.CommonLib.Protocol
 
 			StringReader loRead = new StringReader(pstrData);
 			XmlTextReader loXmlRead = new XmlTextReader(loRead);
+			loXmlRead.DtdProcessing = DtdProcessing.Ignore;
+			loXmlRead.XmlResolver = null;
 			FromXML(loXmlRead);
 			// Readers are closed in reverse order of creation; both are created here, so this
 			// method owns them.

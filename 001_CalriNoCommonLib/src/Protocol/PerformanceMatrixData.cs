@@ -137,6 +137,8 @@ namespace CalriNo.CommonLib.Protocol
 
 			StringReader loRead = new StringReader(pstrData);
 			XmlTextReader loXmlRead = new XmlTextReader(loRead);
+			loXmlRead.DtdProcessing = DtdProcessing.Ignore;
+			loXmlRead.XmlResolver = null;
 			FromXML(loXmlRead);
 			loXmlRead.Close();
 			loRead.Close();
@@ -149,6 +151,8 @@ namespace CalriNo.CommonLib.Protocol
 		public void FromXML(StreamReader poData)
 		{
 			XmlTextReader loXmlRead = new XmlTextReader(poData);
+			loXmlRead.DtdProcessing = DtdProcessing.Ignore;
+			loXmlRead.XmlResolver = null;
 			FromXML(loXmlRead);
 			loXmlRead.Close();
 		}

@@ -57,6 +57,8 @@ namespace CalriNo.CommonLib.Protocol
 		public void FromXML(StreamReader poData)
 		{
 			XmlTextReader aXMLRead = new XmlTextReader(poData);
+			aXMLRead.DtdProcessing = DtdProcessing.Ignore;
+			aXMLRead.XmlResolver = null;
 
 
 			FromXML(aXMLRead);
@@ -75,6 +77,8 @@ namespace CalriNo.CommonLib.Protocol
 
 			StringReader aStringReader = new StringReader(pstrData);
 			XmlTextReader aXMLRead = new XmlTextReader(aStringReader);
+			aXMLRead.DtdProcessing = DtdProcessing.Ignore;
+			aXMLRead.XmlResolver = null;
 
 
 			FromXML(aXMLRead);

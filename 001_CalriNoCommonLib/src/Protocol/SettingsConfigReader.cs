@@ -108,6 +108,8 @@ namespace CalriNo.CommonLib.Protocol
 		public void FromXML(StreamReader poData)
 		{
 			XmlTextReader aXMLRead = new XmlTextReader(poData);
+			aXMLRead.DtdProcessing = DtdProcessing.Ignore;
+			aXMLRead.XmlResolver = null;
 
 
 			FromXML(aXMLRead);
@@ -124,6 +126,8 @@ namespace CalriNo.CommonLib.Protocol
 
 			StringReader aStringReader = new StringReader(pstrData);
 			XmlTextReader aXMLRead = new XmlTextReader(aStringReader);
+			aXMLRead.DtdProcessing = DtdProcessing.Ignore;
+			aXMLRead.XmlResolver = null;
 
 
 			FromXML(aXMLRead);
