@@ -387,8 +387,8 @@ namespace CalriNo.CommonLib.Protocol
         }
 
 		/// <summary>
-		/// Each item is a byte[] holding ASCII text. There are 20 one-byte placeholders until a
-		/// document supplies InitString elements.
+		/// Each item is a byte[] holding ASCII text. There are 20 one-byte placeholders until
+		/// FromXML reads a document, which leaves only its InitString elements.
 		/// </summary>
 		public ArrayList InitStrings
 		{
@@ -397,8 +397,8 @@ namespace CalriNo.CommonLib.Protocol
 		}
 
 		/// <summary>
-		/// Each item is a byte[] holding ASCII text. There are 10 one-byte placeholders until a
-		/// document supplies DeinitString elements.
+		/// Each item is a byte[] holding ASCII text. There are 10 one-byte placeholders until
+		/// FromXML reads a document, which leaves only its DeinitString elements.
 		/// </summary>
 		public ArrayList DeinitStrings
         {
@@ -476,10 +476,10 @@ namespace CalriNo.CommonLib.Protocol
             if (CorrTable.Count!=0)
                 CorrTable.Clear();
 
-            if (InitStrings.Count == 0)
+            if (InitStrings.Count != 0)
                 InitStrings.Clear();
 
-            if (DeinitStrings.Count == 0)
+            if (DeinitStrings.Count != 0)
                 DeinitStrings.Clear();
 
             // The reader is advanced in two places. Every case in the switch calls Read() itself,
