@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Xml;
 
@@ -171,10 +172,9 @@ namespace CalriNo.CommonLib.Protocol
 					int lstVal = 0;
 					foreach (string strVal in strData)
 					{
-						// Parses in the current culture, unlike ControlConfigReader. A locale that
-						// uses ',' as the decimal separator would also collide with the ',' list
-						// separator.
-						double dVal = Convert.ToDouble(strVal.Trim());
+						// Parses in the invariant culture, like ControlConfigReader, so '.' is the
+						// decimal separator whatever the device locale is.
+						double dVal = Convert.ToDouble(strVal.Trim(), CultureInfo.InvariantCulture);
 						switch (iAxis)
 						{
 							case 1:
