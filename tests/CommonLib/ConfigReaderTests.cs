@@ -10,6 +10,28 @@ namespace CalriNo.Tests.CommonLib
     public class ConfigReaderTests
     {
         [Fact]
+        public void DecimalPointsReadTheSameInACommaCulture()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                CorrTableReader corr = new CorrTableReader();
+                corr.FromXML("<Data type=\"CorrTableData\" rev=\"1.0\"><x-axis>10.5, -3</x-axis></Data>");
+                Assert.Equal(10.5, ((Point3D)corr[0]).X);
+
+                UserConfigReader user = new UserConfigReader();
+                user.FromXML("<Data type=\"UserConfigData\" rev=\"1.0\">\r\n<XGain>1.5</XGain>\r\n<Rotation>0.25</Rotation>\r\n</Data>");
+                Assert.Equal(1.5f, user.XGain);
+                Assert.Equal(0.25f, user.Rotation);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
         public void LaserInitAndDeinitStringsAreTheDocumentsOnly()
         {
             string xml = "<Data type=\"LaserConfigData\" rev=\"1.0\">\r\n<InitString>ON</InitString>\r\n"

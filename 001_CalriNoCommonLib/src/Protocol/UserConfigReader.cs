@@ -2,6 +2,7 @@
 
 using System;
 using System.Collections;
+using System.Globalization;
 using System.Xml;
 using System.IO;
 
@@ -211,21 +212,21 @@ namespace CalriNo.CommonLib.Protocol
                         case (int)Elements.XGain:
                             pxmlRead.Read();
                             if (pxmlRead.NodeType == XmlNodeType.Text)
-                                this.XGain = Convert.ToSingle(pxmlRead.Value);
+                                this.XGain = Convert.ToSingle(pxmlRead.Value, CultureInfo.InvariantCulture);
                             break; 
                         #endregion                        
                         #region case YGain:
                         case (int)Elements.YGain:
                             pxmlRead.Read();
                             if (pxmlRead.NodeType == XmlNodeType.Text)
-                                this.YGain = Convert.ToSingle(pxmlRead.Value);
+                                this.YGain = Convert.ToSingle(pxmlRead.Value, CultureInfo.InvariantCulture);
                             break; 
                         #endregion                        
                         #region case Rotation:
                         case (int)Elements.Rotation:
                             pxmlRead.Read();
                             if (pxmlRead.NodeType == XmlNodeType.Text)
-                                this.Rotation = Convert.ToSingle(pxmlRead.Value);
+                                this.Rotation = Convert.ToSingle(pxmlRead.Value, CultureInfo.InvariantCulture);
                             break; 
                         #endregion
 
