@@ -32,6 +32,14 @@ namespace CalriNo.Tests.CommonLib
         }
 
         [Fact]
+        public void AUserSetWithoutWhitespaceKeepsItsFirstValue()
+        {
+            UserConfigReader user = new UserConfigReader();
+            user.FromXML("<Data type=\"UserConfigData\" rev=\"1.0\"><XOff>5</XOff><YOff>6</YOff></Data>");
+            Assert.Equal(new short[] { 5, 6 }, new[] { user.XOffset, user.YOffset });
+        }
+
+        [Fact]
         public void LaserInitAndDeinitStringsAreTheDocumentsOnly()
         {
             string xml = "<Data type=\"LaserConfigData\" rev=\"1.0\">\r\n<InitString>ON</InitString>\r\n"

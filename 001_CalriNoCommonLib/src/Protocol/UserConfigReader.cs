@@ -181,8 +181,10 @@ namespace CalriNo.CommonLib.Protocol
                             if (t_strData.CompareTo(this.Type) != 0)
                                 throw new FormatException("Parsing " + t_strData + " when expecting " + this.Type);
                             
+                            // Continue re-tests the node Read reached, so a first child that
+                            // directly follows the start tag is not skipped.
                             pxmlRead.Read();
-                            break; 
+                            continue;
                         #endregion
                         #region case XOffset:
                         case (int)Elements.XOffset:
