@@ -51,5 +51,16 @@ namespace CalriNo.Tests.CommonLib
             Assert.Equal(new[] { Encoding.ASCII.GetBytes("ON") }, laser.InitStrings.ToArray());
             Assert.Equal(new[] { Encoding.ASCII.GetBytes("OFF") }, laser.DeinitStrings.ToArray());
         }
+
+        [Fact]
+        public void FieldOrientationSurvivesWritingAndReadingTheMatrix()
+        {
+            PerformanceMatrixData written = new PerformanceMatrixData();
+            written.FieldOrientation = 90;
+
+            PerformanceMatrixData read = new PerformanceMatrixData();
+            read.FromXML(written.ToXML());
+            Assert.Equal((ushort)90, read.FieldOrientation);
+        }
     }
 }

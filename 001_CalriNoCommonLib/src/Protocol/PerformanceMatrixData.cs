@@ -189,6 +189,11 @@ namespace CalriNo.CommonLib.Protocol
 							if (pxmlRead.NodeType == XmlNodeType.Text)
 								ZOffset = Convert.ToInt16(pxmlRead.Value);
 							break;
+						case "FieldOrientation":
+							pxmlRead.Read();
+							if (pxmlRead.NodeType == XmlNodeType.Text)
+								FieldOrientation = Convert.ToUInt16(pxmlRead.Value);
+							break;
 						case "LaserPower":
 							pxmlRead.Read();
 							if (pxmlRead.NodeType == XmlNodeType.Text)
@@ -267,6 +272,8 @@ namespace CalriNo.CommonLib.Protocol
 			poWrite.WriteElementString("YOffset", YOffset.ToString());
 			poWrite.WriteWhitespace("\r\n" + lstrIndent + "\t");
 			poWrite.WriteElementString("ZOffset", ZOffset.ToString());
+			poWrite.WriteWhitespace("\r\n" + lstrIndent + "\t");
+			poWrite.WriteElementString("FieldOrientation", FieldOrientation.ToString());
 			// The final newline uses the outer indent so that the footer's closing tag lines up
 			// with the header.
 			poWrite.WriteWhitespace("\r\n" + lstrIndent);
