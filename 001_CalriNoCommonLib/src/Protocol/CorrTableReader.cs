@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Xml;
 
@@ -105,6 +106,8 @@ namespace CalriNo.CommonLib.Protocol
 		public void FromXML(StreamReader poData)
 		{
 			XmlTextReader xmlRead = new XmlTextReader(poData);
+			xmlRead.DtdProcessing = DtdProcessing.Ignore;
+			xmlRead.XmlResolver = null;
 			FromXML(xmlRead);
 			xmlRead.Close();
 		}
@@ -116,6 +119,8 @@ namespace CalriNo.CommonLib.Protocol
 			}
 			StringReader strRead = new StringReader(pstrData);
 			XmlTextReader xmlRead = new XmlTextReader(strRead);
+			xmlRead.DtdProcessing = DtdProcessing.Ignore;
+			xmlRead.XmlResolver = null;
 			FromXML(xmlRead);
 			xmlRead.Close();
 			strRead.Close();
@@ -167,10 +172,9 @@ namespace CalriNo.CommonLib.Protocol
 					int lstVal = 0;
 					foreach (string strVal in strData)
 					{
-						// Parses in the current culture, unlike ControlConfigReader. A locale that
-						// uses ',' as the decimal separator would also collide with the ',' list
-						// separator.
-						double dVal = Convert.ToDouble(strVal.Trim());
+						// Parses in the invariant culture, like ControlConfigReader, so '.' is the
+						// decimal separator whatever the device locale is.
+						double dVal = Convert.ToDouble(strVal.Trim(), CultureInfo.InvariantCulture);
 						switch (iAxis)
 						{
 							case 1:

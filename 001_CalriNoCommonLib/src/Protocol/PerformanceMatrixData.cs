@@ -137,6 +137,8 @@ namespace CalriNo.CommonLib.Protocol
 
 			StringReader loRead = new StringReader(pstrData);
 			XmlTextReader loXmlRead = new XmlTextReader(loRead);
+			loXmlRead.DtdProcessing = DtdProcessing.Ignore;
+			loXmlRead.XmlResolver = null;
 			FromXML(loXmlRead);
 			loXmlRead.Close();
 			loRead.Close();
@@ -149,6 +151,8 @@ namespace CalriNo.CommonLib.Protocol
 		public void FromXML(StreamReader poData)
 		{
 			XmlTextReader loXmlRead = new XmlTextReader(poData);
+			loXmlRead.DtdProcessing = DtdProcessing.Ignore;
+			loXmlRead.XmlResolver = null;
 			FromXML(loXmlRead);
 			loXmlRead.Close();
 		}
@@ -184,6 +188,11 @@ namespace CalriNo.CommonLib.Protocol
 							pxmlRead.Read();
 							if (pxmlRead.NodeType == XmlNodeType.Text)
 								ZOffset = Convert.ToInt16(pxmlRead.Value);
+							break;
+						case "FieldOrientation":
+							pxmlRead.Read();
+							if (pxmlRead.NodeType == XmlNodeType.Text)
+								FieldOrientation = Convert.ToUInt16(pxmlRead.Value);
 							break;
 						case "LaserPower":
 							pxmlRead.Read();
@@ -263,6 +272,8 @@ namespace CalriNo.CommonLib.Protocol
 			poWrite.WriteElementString("YOffset", YOffset.ToString());
 			poWrite.WriteWhitespace("\r\n" + lstrIndent + "\t");
 			poWrite.WriteElementString("ZOffset", ZOffset.ToString());
+			poWrite.WriteWhitespace("\r\n" + lstrIndent + "\t");
+			poWrite.WriteElementString("FieldOrientation", FieldOrientation.ToString());
 			// The final newline uses the outer indent so that the footer's closing tag lines up
 			// with the header.
 			poWrite.WriteWhitespace("\r\n" + lstrIndent);

@@ -2,6 +2,7 @@
 
 using System;
 using System.Collections;
+using System.Globalization;
 using System.Xml;
 using System.IO;
 
@@ -180,8 +181,10 @@ namespace CalriNo.CommonLib.Protocol
                             if (t_strData.CompareTo(this.Type) != 0)
                                 throw new FormatException("Parsing " + t_strData + " when expecting " + this.Type);
                             
+                            // Continue re-tests the node Read reached, so a first child that
+                            // directly follows the start tag is not skipped.
                             pxmlRead.Read();
-                            break; 
+                            continue;
                         #endregion
                         #region case XOffset:
                         case (int)Elements.XOffset:
@@ -211,21 +214,21 @@ namespace CalriNo.CommonLib.Protocol
                         case (int)Elements.XGain:
                             pxmlRead.Read();
                             if (pxmlRead.NodeType == XmlNodeType.Text)
-                                this.XGain = Convert.ToSingle(pxmlRead.Value);
+                                this.XGain = Convert.ToSingle(pxmlRead.Value, CultureInfo.InvariantCulture);
                             break; 
                         #endregion                        
                         #region case YGain:
                         case (int)Elements.YGain:
                             pxmlRead.Read();
                             if (pxmlRead.NodeType == XmlNodeType.Text)
-                                this.YGain = Convert.ToSingle(pxmlRead.Value);
+                                this.YGain = Convert.ToSingle(pxmlRead.Value, CultureInfo.InvariantCulture);
                             break; 
                         #endregion                        
                         #region case Rotation:
                         case (int)Elements.Rotation:
                             pxmlRead.Read();
                             if (pxmlRead.NodeType == XmlNodeType.Text)
-                                this.Rotation = Convert.ToSingle(pxmlRead.Value);
+                                this.Rotation = Convert.ToSingle(pxmlRead.Value, CultureInfo.InvariantCulture);
                             break; 
                         #endregion
 
