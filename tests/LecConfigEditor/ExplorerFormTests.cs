@@ -109,12 +109,15 @@ namespace CalriNo.Tests.LecConfigEditor
         }
 
         [Fact]
-        public void ADoubleClickBesideTheRowsOpensNoEditorAndKeepsTheProgramRunning()
+        public void ADoubleClickBesideTheRowsOrOnASetsRowOpensNoEditorAndKeepsTheProgramRunning()
         {
             // Mono activates the list on a double click on a row's value, which selects no row.
             EditorWindow editor = m_oFixture.Editor;
             editor.SelectSet("laser00");
             editor.Activate(null);
+            // The target's rows name its sets; they hold no value.
+            editor.OnWindow(() => { editor.Tree.SelectedNode = editor.Tree.Nodes[0].Nodes[0]; });
+            editor.Activate("laser00");
             Assert.True(editor.Running);
             Assert.False(editor.OnWindow(() => Application.OpenForms.OfType<CustomerForm>().Any()));
         }

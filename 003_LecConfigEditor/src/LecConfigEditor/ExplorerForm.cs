@@ -1632,8 +1632,9 @@ namespace LecConfigEditor
         {
             // Opened by activating a list row. It reads the hidden subitems 4 to 6, so it depends
             // on the Details layout. Mono also raises it for a double click beside the rows (or on a
-            // row's value, which does not select the row); there is then nothing to edit.
-            if (EC1000List.SelectedItems.Count == 0)
+            // row's value, which does not select the row), and the rows of targets and sets, like
+            // those of the other views, carry no subitems; there is then nothing to edit.
+            if (EC1000List.SelectedItems.Count == 0 || EC1000List.SelectedItems[0].SubItems.Count < 7)
                 return;
             CustomerForm customer = new CustomerForm();
 
