@@ -162,6 +162,52 @@ namespace CalriNo.Tests.LecConfigEditor
         }
 
         [Fact]
+        public void ASaveTheControllerRefusesIsReportedAsFailedAndTheNextSaveSendsTheChange()
+        {
+            EditorWindow editor = m_oFixture.Editor;
+            string laser = Path.Combine(FlashFolder.ConfigPath, "laser00.xml");
+            string before = File.ReadAllText(laser);
+            using (LanClient lan = new LanClient())
+            {
+                try
+                {
+                    editor.SelectSet("laser00");
+                    editor.Activate("LsrPwrDly");
+                    CustomerForm customer = (CustomerForm)editor.Dialog(f => f is CustomerForm);
+                    editor.OnWindow(() => { customer.PValue.Text = "778"; customer.AcceptButton.PerformClick(); });
+
+                    // With the LAN host in control the stream host takes no login.
+                    Assert.Equal("ACK", lan.Send("TakeHostControl"));
+                    Assert.True(Poll.Until(() => !LocalMgrFixture.Listening(12200)));
+                    editor.Menu("Save Target Data");
+                    string text;
+                    EditorWindow.Press(editor.MessageBox("LecConfigEditor: Save data", out text), "Yes");
+                    EditorWindow.Press(editor.MessageBox("LecSession client", out text), "OK");
+                    EditorWindow.Press(editor.MessageBox("LecConfigEditor: Save data", out text), "OK");
+                    Assert.Equal("Error: while saving fix data, unable to connect to target: LEC-1", text);
+                    Form failed = editor.MessageBox("LecConfigEditor: Save data", out text);
+                    Assert.Equal("Error: while saving fix data to the targets.", text);
+                    EditorWindow.Press(failed, "OK");
+                    Assert.Equal(before, File.ReadAllText(laser));
+
+                    Assert.Equal("ACK", lan.Send("ReleaseHostControl"));
+                    Assert.True(Poll.Until(() => LocalMgrFixture.Listening(12200)));
+                    editor.Menu("Save Target Data");
+                    EditorWindow.Press(editor.MessageBox("LecConfigEditor: Save data", out text), "Yes");
+                    Form done = editor.MessageBox("LecConfigEditor: Save data", out text);
+                    Assert.Equal("Target fix data has been updated.", text);
+                    EditorWindow.Press(done, "OK");
+                    Assert.Contains("<LsrPwrDly>778</LsrPwrDly>", File.ReadAllText(laser));
+                }
+                finally
+                {
+                    lan.Send("ReleaseHostControl");
+                    File.WriteAllText(laser, before);
+                }
+            }
+        }
+
+        [Fact]
         public void SaveLocalDataWritesASetToAFileAndLoadLocalDataReadsOneBackIntoTheTree()
         {
             EditorWindow editor = m_oFixture.Editor;

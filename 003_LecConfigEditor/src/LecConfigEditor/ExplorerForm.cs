@@ -839,10 +839,8 @@ namespace LecConfigEditor
 
                     if (oTargetData.bFixDataChanged[i])
                     {
-                        // The flag is cleared before writing, so a section whose write fails is
-                        // not sent again by a later save unless it is marked again.
-                        oTargetData.bFixDataChanged[i] = false; // clear flag
-
+                        // The flag is cleared once the section is written, so a section whose
+                        // write fails is sent again by the next save.
                         uint rc = m_iSession.WriteFixData(oTargetData.strFixDatas[i],i);
                         if (rc != 0)
                         {
@@ -850,6 +848,8 @@ namespace LecConfigEditor
                             MessageBox.Show("Error: "+rc + " while saving fix data, unable to write "+oTargetData.StorageNames[i]+" to target: "+oTargetData.TargetName,"LecConfigEditor: Save data");
                             bSaveEC1000sOk = false; // one save of fix data failed
                         }
+                        else
+                            oTargetData.bFixDataChanged[i] = false; // clear flag
                     }
 
                     // Update Progress Bar.
@@ -1504,6 +1504,9 @@ namespace LecConfigEditor
                 }
                 else
                 {
+                    // What was not written stays modified, so Save Target Data sends it again.
+                    m_bDataModified = true;
+
                     MessageBox.Show("Error: while saving fix data to the targets.", "LecConfigEditor: Save data");
                 }
             }
@@ -1584,7 +1587,8 @@ namespace LecConfigEditor
         // Save data dialog box
         private void menuItem5_Click(object sender, System.EventArgs e)
         {
-            // Save only proceeds after ValidateSaveParam or MarkAsChanged has set the flag.
+            // Save only proceeds after ValidateSaveParam, MarkAsChanged or a failed save has set
+            // the flag.
             if (m_bDataModified == false)
                 return;
 
@@ -1614,6 +1618,8 @@ namespace LecConfigEditor
             }
             else
             {
+                m_bDataModified = true;
+
                 MessageBox.Show("Error: while saving fix data to the targets.", "LecConfigEditor: Save data");
             }
         }
