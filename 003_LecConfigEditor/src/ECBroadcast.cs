@@ -29,14 +29,15 @@ public class ECBroadcast
             if( iA.clientAttachBroadcast(strBroadcastAddr, strLocalAddress, iBroadcastPort, ref piClientId) != 0 )
             {
                 ECUtils.LogWrite("\n iA.clientAttachBroadcast(" + strLocalAddress + ") FAILED. piClientId= " + piClientId);
-                return ;
+                throw new InvalidOperationException("clientAttachBroadcast(" + strLocalAddress + ") failed");
             }
 			ECUtils.LogWrite("\n iA.clientAttachBroadcast(" + strLocalAddress + ") Suceeded. piClientId= " + piClientId);
 	    }
 	    catch( Exception e )
 	    {
 	        ECUtils.LogWrite("\nUnexpected LECBroadcast server exception: " + e.Message);
-	        return ;
+	        // No object is built without an attached client; the caller keeps none.
+	        throw;
 	    }
 	}
 

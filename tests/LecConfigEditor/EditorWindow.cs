@@ -20,11 +20,11 @@ namespace CalriNo.Tests.LecConfigEditor
         private Exception m_oFault;
         public readonly ExplorerForm Form;
 
-        public EditorWindow()
+        public EditorWindow(string localAddress = "0.0.0.0")
         {
-            // ECUtils.GetLocalIPAddress reads the adapters' addresses here (scripts/editor.sh writes the same).
+            // ECUtils.GetLocalIPAddress reads the adapters' addresses here (scripts/editor.sh writes 0.0.0.0).
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters\Interfaces\lo"))
-                key.SetValue("IPAddress", new string[] { "0.0.0.0" });
+                key.SetValue("IPAddress", new string[] { localAddress });
             ExplorerForm.Instance = null;
             m_oThread = new Thread(() =>
             {
@@ -188,7 +188,7 @@ namespace CalriNo.Tests.LecConfigEditor
                 m_oThread.Join(10000);
             }
             // The editor leaves the advertisement receiver attached when it is closed.
-            Field<ECBroadcast>("m_iBroadcast").Detach();
+            Field<ECBroadcast>("m_iBroadcast")?.Detach();
         }
     }
 }

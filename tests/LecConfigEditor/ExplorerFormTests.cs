@@ -270,5 +270,21 @@ namespace CalriNo.Tests.LecConfigEditor
                 Assert.True(editor.Ended(10000));
             }
         }
+
+        // The PC's adapter setting names an address this machine does not have (a cable unplugged):
+        // no advertisement can be received, and the editor keeps no half-attached receiver.
+        [Fact]
+        public void WithALocalAddressNotOnThisMachineTheEditorHasNoReceiverSaysNoneFoundAndCloses()
+        {
+            using (EditorWindow editor = new EditorWindow("192.0.2.1"))
+            {
+                Assert.Null(editor.Field<ECBroadcast>("m_iBroadcast"));
+                string text;
+                Form box = editor.MessageBox("LecConfigEditor: Load data", out text);
+                Assert.Equal("Error: while searching for targets. None found.", text);
+                EditorWindow.Press(box, "OK");
+                Assert.True(editor.Ended(10000));
+            }
+        }
     }
 }

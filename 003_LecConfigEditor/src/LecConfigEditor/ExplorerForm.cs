@@ -100,8 +100,15 @@ namespace LecConfigEditor
             // Save our current path for later.
             path = Directory.GetCurrentDirectory();
 
-            // Attach to ECBroadcast
-            m_iBroadcast = new ECBroadcast(m_strLocalAddress);
+            // Attach to ECBroadcast; when that fails m_iBroadcast stays null, and the load below
+            // reports that no target was found.
+            try
+            {
+                m_iBroadcast = new ECBroadcast(m_strLocalAddress);
+            }
+            catch (Exception)
+            {
+            }
 
             // Go look for the ECUtils that we would be allowed to talk to.
             LoadData_click(null,null);
