@@ -3,8 +3,12 @@ using System.Collections;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Windows.Forms;
+using CalriNo.CommonLib.General;
+using CalriNo.CommonLib.Protocol;
 using CalriNo.LECBroadcast;
 using CalriNo.LECHardwareAbstraction;
 using CalriNo.Tests.LocalMgr;
@@ -207,6 +211,55 @@ namespace CalriNo.Tests.LecConfigEditor
             }
         }
 
+        // Beside LEC-1 a controller LEC-2 is advertised whose stream port nobody serves.
+        [Fact]
+        public void WithTwoControllersEachIsLoadedAndSavedThroughItsOwnSession()
+        {
+            EditorWindow editor = m_oFixture.Editor;
+            string global = Path.Combine(FlashFolder.ConfigPath, "LECGlobalConfig.xml");
+            DateTime written = File.GetLastWriteTimeUtc(global);
+            string file = Path.Combine(Path.GetTempPath(), "lec-editor-" + Guid.NewGuid().ToString("N") + ".xml");
+            File.Copy(global, file);
+            try
+            {
+                SysInfoData sysInfo = new SysInfoData { FriendlyName = "LEC-2", NodeMACAddress = "00:11:22:33:44:55", TCPPortNumber = 12300 };
+                ServerAdPacket packet = new ServerAdPacket { Address = IPAddress.Loopback, Opcode = SysInfoReader.Opcode, Data = sysInfo.ToBytes() };
+                packet.DataSize = (uint)packet.Data.Length;
+                byte[] bytes = packet.ToBytes();
+                using (UdpClient udp = new UdpClient())
+                    udp.Send(bytes, bytes.Length, new IPEndPoint(AdminSettings.BroadcastSettings.Address, AdminSettings.BroadcastSettings.Port));
+
+                TreeNode root = editor.OnWindow(() => editor.Tree.Nodes[0]);
+                editor.Menu("Load Target Data");
+                string text;
+                EditorWindow.Press(editor.MessageBox("LecSession client", out text), "OK");
+                editor.WaitLoaded(root);
+                Assert.Equal(new[] { "LEC-1" }, editor.OnWindow(() => editor.Tree.Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text).ToArray()));
+
+                // A set read back from a file keeps LEC-1's name for it, not that of the session
+                // built last (LEC-2's, with the default names), and the save reaches LEC-1.
+                editor.SelectSet("LECGlobalConfig");
+                editor.Menu("Load Local Data");
+                editor.ChooseFile(file, "Open");
+                EditorWindow.Press(editor.MessageBox("", out text), "OK");
+                Assert.True(editor.Param("LECGlobalConfig", "Data").Pchanged);
+                editor.Menu("Save Target Data");
+                EditorWindow.Press(editor.MessageBox("LecConfigEditor: Save data", out text), "Yes");
+                Form done = editor.MessageBox("LecConfigEditor: Save data", out text);
+                Assert.Equal("Target fix data has been updated.", text);
+                EditorWindow.Press(done, "OK");
+                Assert.True(File.GetLastWriteTimeUtc(global) > written);
+            }
+            finally
+            {
+                ArrayList heard = ExplorerFormWithoutControllerTests.Heard();
+                foreach (object entry in heard.ToArray())
+                    if (((BaseConfig)entry.GetType().GetProperty("ServerData").GetValue(entry)).ServerName.StartsWith("LEC-2"))
+                        heard.Remove(entry);
+                File.Delete(file);
+            }
+        }
+
         [Fact]
         public void SaveLocalDataWritesASetToAFileAndLoadLocalDataReadsOneBackIntoTheTree()
         {
@@ -254,13 +307,20 @@ namespace CalriNo.Tests.LecConfigEditor
     [Collection("Board")]
     public class ExplorerFormWithoutControllerTests
     {
-        // LECBroadcast keeps every controller it has heard in one list per process; the editor
-        // starts as its own process would, with none heard yet.
+        /// <summary>
+        /// The controllers LECBroadcast has heard: one list per process.
+        /// </summary>
+        public static ArrayList Heard()
+        {
+            object heard = typeof(Broadcast).Assembly.GetType("CalriNo.LECBroadcast.BroadcastPacketList").GetProperty("Instance").GetValue(null);
+            return (ArrayList)heard.GetType().GetField("packetList", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(heard);
+        }
+
+        // The editor starts as its own process would, with no controller heard yet.
         [Fact]
         public void WithNoControllerTheEditorSaysSoAndCloses()
         {
-            object heard = typeof(Broadcast).Assembly.GetType("CalriNo.LECBroadcast.BroadcastPacketList").GetProperty("Instance").GetValue(null);
-            ((ArrayList)heard.GetType().GetField("packetList", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(heard)).Clear();
+            Heard().Clear();
             using (EditorWindow editor = new EditorWindow())
             {
                 string text;

@@ -658,9 +658,10 @@ namespace LecConfigEditor
                 return;
 
             // The type and storage name are recorded even for empty text, so the section still
-            // shows in the tree.
+            // shows in the tree. A section read from a local file keeps its target's storage name,
+            // as m_iSession then belongs to the target loaded or saved last.
             oTargetData.FixDataType[iFixDataIndex] = m_iSession.FixDataType(iFixDataIndex);
-            oTargetData.StorageNames[iFixDataIndex] = m_iSession.StorageName(iFixDataIndex);
+            oTargetData.StorageNames[iFixDataIndex] = oTargetData.StorageNames[iFixDataIndex] ?? m_iSession.StorageName(iFixDataIndex);
 
             // Empty text leaves the section's list null, so the section shows without children.
             if (strFixData.Length == 0)
