@@ -3,8 +3,12 @@ using System.Collections;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Windows.Forms;
+using CalriNo.CommonLib.General;
+using CalriNo.CommonLib.Protocol;
 using CalriNo.LECBroadcast;
 using CalriNo.LECHardwareAbstraction;
 using CalriNo.Tests.LocalMgr;
@@ -109,12 +113,15 @@ namespace CalriNo.Tests.LecConfigEditor
         }
 
         [Fact]
-        public void ADoubleClickBesideTheRowsOpensNoEditorAndKeepsTheProgramRunning()
+        public void ADoubleClickBesideTheRowsOrOnASetsRowOpensNoEditorAndKeepsTheProgramRunning()
         {
             // Mono activates the list on a double click on a row's value, which selects no row.
             EditorWindow editor = m_oFixture.Editor;
             editor.SelectSet("laser00");
             editor.Activate(null);
+            // The target's rows name its sets; they hold no value.
+            editor.OnWindow(() => { editor.Tree.SelectedNode = editor.Tree.Nodes[0].Nodes[0]; });
+            editor.Activate("laser00");
             Assert.True(editor.Running);
             Assert.False(editor.OnWindow(() => Application.OpenForms.OfType<CustomerForm>().Any()));
         }
@@ -155,6 +162,101 @@ namespace CalriNo.Tests.LecConfigEditor
             {
                 for (int i = 0; i < files.Length; i++)
                     File.WriteAllText(files[i], before[i]);
+            }
+        }
+
+        [Fact]
+        public void ASaveTheControllerRefusesIsReportedAsFailedAndTheNextSaveSendsTheChange()
+        {
+            EditorWindow editor = m_oFixture.Editor;
+            string laser = Path.Combine(FlashFolder.ConfigPath, "laser00.xml");
+            string before = File.ReadAllText(laser);
+            using (LanClient lan = new LanClient())
+            {
+                try
+                {
+                    editor.SelectSet("laser00");
+                    editor.Activate("LsrPwrDly");
+                    CustomerForm customer = (CustomerForm)editor.Dialog(f => f is CustomerForm);
+                    editor.OnWindow(() => { customer.PValue.Text = "778"; customer.AcceptButton.PerformClick(); });
+
+                    // With the LAN host in control the stream host takes no login.
+                    Assert.Equal("ACK", lan.Send("TakeHostControl"));
+                    Assert.True(Poll.Until(() => !LocalMgrFixture.Listening(12200)));
+                    editor.Menu("Save Target Data");
+                    string text;
+                    EditorWindow.Press(editor.MessageBox("LecConfigEditor: Save data", out text), "Yes");
+                    EditorWindow.Press(editor.MessageBox("LecSession client", out text), "OK");
+                    EditorWindow.Press(editor.MessageBox("LecConfigEditor: Save data", out text), "OK");
+                    Assert.Equal("Error: while saving fix data, unable to connect to target: LEC-1", text);
+                    Form failed = editor.MessageBox("LecConfigEditor: Save data", out text);
+                    Assert.Equal("Error: while saving fix data to the targets.", text);
+                    EditorWindow.Press(failed, "OK");
+                    Assert.Equal(before, File.ReadAllText(laser));
+
+                    Assert.Equal("ACK", lan.Send("ReleaseHostControl"));
+                    Assert.True(Poll.Until(() => LocalMgrFixture.Listening(12200)));
+                    editor.Menu("Save Target Data");
+                    EditorWindow.Press(editor.MessageBox("LecConfigEditor: Save data", out text), "Yes");
+                    Form done = editor.MessageBox("LecConfigEditor: Save data", out text);
+                    Assert.Equal("Target fix data has been updated.", text);
+                    EditorWindow.Press(done, "OK");
+                    Assert.Contains("<LsrPwrDly>778</LsrPwrDly>", File.ReadAllText(laser));
+                }
+                finally
+                {
+                    lan.Send("ReleaseHostControl");
+                    File.WriteAllText(laser, before);
+                }
+            }
+        }
+
+        // Beside LEC-1 a controller LEC-2 is advertised whose stream port nobody serves.
+        [Fact]
+        public void WithTwoControllersEachIsLoadedAndSavedThroughItsOwnSession()
+        {
+            EditorWindow editor = m_oFixture.Editor;
+            string global = Path.Combine(FlashFolder.ConfigPath, "LECGlobalConfig.xml");
+            DateTime written = File.GetLastWriteTimeUtc(global);
+            string file = Path.Combine(Path.GetTempPath(), "lec-editor-" + Guid.NewGuid().ToString("N") + ".xml");
+            File.Copy(global, file);
+            try
+            {
+                SysInfoData sysInfo = new SysInfoData { FriendlyName = "LEC-2", NodeMACAddress = "00:11:22:33:44:55", TCPPortNumber = 12300 };
+                ServerAdPacket packet = new ServerAdPacket { Address = IPAddress.Loopback, Opcode = SysInfoReader.Opcode, Data = sysInfo.ToBytes() };
+                packet.DataSize = (uint)packet.Data.Length;
+                byte[] bytes = packet.ToBytes();
+                using (UdpClient udp = new UdpClient())
+                    udp.Send(bytes, bytes.Length, new IPEndPoint(AdminSettings.BroadcastSettings.Address, AdminSettings.BroadcastSettings.Port));
+
+                TreeNode root = editor.OnWindow(() => editor.Tree.Nodes[0]);
+                editor.Menu("Load Target Data");
+                string text;
+                EditorWindow.Press(editor.MessageBox("LecSession client", out text), "OK");
+                editor.WaitLoaded(root);
+                Assert.Equal(new[] { "LEC-1" }, editor.OnWindow(() => editor.Tree.Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text).ToArray()));
+
+                // A set read back from a file keeps LEC-1's name for it, not that of the session
+                // built last (LEC-2's, with the default names), and the save reaches LEC-1.
+                editor.SelectSet("LECGlobalConfig");
+                editor.Menu("Load Local Data");
+                editor.ChooseFile(file, "Open");
+                EditorWindow.Press(editor.MessageBox("", out text), "OK");
+                Assert.True(editor.Param("LECGlobalConfig", "Data").Pchanged);
+                editor.Menu("Save Target Data");
+                EditorWindow.Press(editor.MessageBox("LecConfigEditor: Save data", out text), "Yes");
+                Form done = editor.MessageBox("LecConfigEditor: Save data", out text);
+                Assert.Equal("Target fix data has been updated.", text);
+                EditorWindow.Press(done, "OK");
+                Assert.True(File.GetLastWriteTimeUtc(global) > written);
+            }
+            finally
+            {
+                ArrayList heard = ExplorerFormWithoutControllerTests.Heard();
+                foreach (object entry in heard.ToArray())
+                    if (((BaseConfig)entry.GetType().GetProperty("ServerData").GetValue(entry)).ServerName.StartsWith("LEC-2"))
+                        heard.Remove(entry);
+                File.Delete(file);
             }
         }
 
@@ -205,15 +307,38 @@ namespace CalriNo.Tests.LecConfigEditor
     [Collection("Board")]
     public class ExplorerFormWithoutControllerTests
     {
-        // LECBroadcast keeps every controller it has heard in one list per process; the editor
-        // starts as its own process would, with none heard yet.
+        /// <summary>
+        /// The controllers LECBroadcast has heard: one list per process.
+        /// </summary>
+        public static ArrayList Heard()
+        {
+            object heard = typeof(Broadcast).Assembly.GetType("CalriNo.LECBroadcast.BroadcastPacketList").GetProperty("Instance").GetValue(null);
+            return (ArrayList)heard.GetType().GetField("packetList", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(heard);
+        }
+
+        // The editor starts as its own process would, with no controller heard yet.
         [Fact]
         public void WithNoControllerTheEditorSaysSoAndCloses()
         {
-            object heard = typeof(Broadcast).Assembly.GetType("CalriNo.LECBroadcast.BroadcastPacketList").GetProperty("Instance").GetValue(null);
-            ((ArrayList)heard.GetType().GetField("packetList", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(heard)).Clear();
+            Heard().Clear();
             using (EditorWindow editor = new EditorWindow())
             {
+                string text;
+                Form box = editor.MessageBox("LecConfigEditor: Load data", out text);
+                Assert.Equal("Error: while searching for targets. None found.", text);
+                EditorWindow.Press(box, "OK");
+                Assert.True(editor.Ended(10000));
+            }
+        }
+
+        // The PC's adapter setting names an address this machine does not have (a cable unplugged):
+        // no advertisement can be received, and the editor keeps no half-attached receiver.
+        [Fact]
+        public void WithALocalAddressNotOnThisMachineTheEditorHasNoReceiverSaysNoneFoundAndCloses()
+        {
+            using (EditorWindow editor = new EditorWindow("192.0.2.1"))
+            {
+                Assert.Null(editor.Field<ECBroadcast>("m_iBroadcast"));
                 string text;
                 Form box = editor.MessageBox("LecConfigEditor: Load data", out text);
                 Assert.Equal("Error: while searching for targets. None found.", text);

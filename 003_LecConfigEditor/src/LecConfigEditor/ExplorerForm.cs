@@ -100,8 +100,15 @@ namespace LecConfigEditor
             // Save our current path for later.
             path = Directory.GetCurrentDirectory();
 
-            // Attach to ECBroadcast
-            m_iBroadcast = new ECBroadcast(m_strLocalAddress);
+            // Attach to ECBroadcast; when that fails m_iBroadcast stays null, and the load below
+            // reports that no target was found.
+            try
+            {
+                m_iBroadcast = new ECBroadcast(m_strLocalAddress);
+            }
+            catch (Exception)
+            {
+            }
 
             // Go look for the ECUtils that we would be allowed to talk to.
             LoadData_click(null,null);
@@ -651,9 +658,10 @@ namespace LecConfigEditor
                 return;
 
             // The type and storage name are recorded even for empty text, so the section still
-            // shows in the tree.
+            // shows in the tree. A section read from a local file keeps its target's storage name,
+            // as m_iSession then belongs to the target loaded or saved last.
             oTargetData.FixDataType[iFixDataIndex] = m_iSession.FixDataType(iFixDataIndex);
-            oTargetData.StorageNames[iFixDataIndex] = m_iSession.StorageName(iFixDataIndex);
+            oTargetData.StorageNames[iFixDataIndex] = oTargetData.StorageNames[iFixDataIndex] ?? m_iSession.StorageName(iFixDataIndex);
 
             // Empty text leaves the section's list null, so the section shows without children.
             if (strFixData.Length == 0)
@@ -839,10 +847,8 @@ namespace LecConfigEditor
 
                     if (oTargetData.bFixDataChanged[i])
                     {
-                        // The flag is cleared before writing, so a section whose write fails is
-                        // not sent again by a later save unless it is marked again.
-                        oTargetData.bFixDataChanged[i] = false; // clear flag
-
+                        // The flag is cleared once the section is written, so a section whose
+                        // write fails is sent again by the next save.
                         uint rc = m_iSession.WriteFixData(oTargetData.strFixDatas[i],i);
                         if (rc != 0)
                         {
@@ -850,6 +856,8 @@ namespace LecConfigEditor
                             MessageBox.Show("Error: "+rc + " while saving fix data, unable to write "+oTargetData.StorageNames[i]+" to target: "+oTargetData.TargetName,"LecConfigEditor: Save data");
                             bSaveEC1000sOk = false; // one save of fix data failed
                         }
+                        else
+                            oTargetData.bFixDataChanged[i] = false; // clear flag
                     }
 
                     // Update Progress Bar.
@@ -1504,6 +1512,9 @@ namespace LecConfigEditor
                 }
                 else
                 {
+                    // What was not written stays modified, so Save Target Data sends it again.
+                    m_bDataModified = true;
+
                     MessageBox.Show("Error: while saving fix data to the targets.", "LecConfigEditor: Save data");
                 }
             }
@@ -1584,7 +1595,8 @@ namespace LecConfigEditor
         // Save data dialog box
         private void menuItem5_Click(object sender, System.EventArgs e)
         {
-            // Save only proceeds after ValidateSaveParam or MarkAsChanged has set the flag.
+            // Save only proceeds after ValidateSaveParam, MarkAsChanged or a failed save has set
+            // the flag.
             if (m_bDataModified == false)
                 return;
 
@@ -1614,6 +1626,8 @@ namespace LecConfigEditor
             }
             else
             {
+                m_bDataModified = true;
+
                 MessageBox.Show("Error: while saving fix data to the targets.", "LecConfigEditor: Save data");
             }
         }
@@ -1632,8 +1646,9 @@ namespace LecConfigEditor
         {
             // Opened by activating a list row. It reads the hidden subitems 4 to 6, so it depends
             // on the Details layout. Mono also raises it for a double click beside the rows (or on a
-            // row's value, which does not select the row); there is then nothing to edit.
-            if (EC1000List.SelectedItems.Count == 0)
+            // row's value, which does not select the row), and the rows of targets and sets, like
+            // those of the other views, carry no subitems; there is then nothing to edit.
+            if (EC1000List.SelectedItems.Count == 0 || EC1000List.SelectedItems[0].SubItems.Count < 7)
                 return;
             CustomerForm customer = new CustomerForm();
 
