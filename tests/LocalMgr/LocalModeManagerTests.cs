@@ -1,5 +1,9 @@
+using System;
+using System.Collections;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
 using CalriNo.CommonLib.General;
 using CalriNo.CommonLib.Protocol;
 using CalriNo.LocalManager;
@@ -73,6 +77,32 @@ namespace CalriNo.Tests.LocalMgr
                 Assert.Equal(IPAddress.Loopback, sysInfo.Address);
                 Assert.Equal(12200ul, sysInfo.TCPPortNumber);
             }
+        }
+    }
+
+    public class BroadcasterTests
+    {
+        // Retransmit times of 1, 2 and 3 seconds with broadcasting disabled.
+        [Fact]
+        public void DisabledBroadcasterKeepsWaitingForItsTriggerTimes()
+        {
+            FlashFolder.Prepare();
+            Type type = typeof(LocalModeManager).Assembly.GetType("CalriNo.LocalManager.Broadcast.Broadcaster");
+            object broadcaster = Activator.CreateInstance(type);
+            ArrayList times = new ArrayList { new TransmitInfo("SysInfoData", 1), new TransmitInfo("StatInfoData", 2), new TransmitInfo("SysInfoData", 3) };
+            type.GetField("m_lstTransmitTime", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(broadcaster, times);
+            type.GetProperty("Enabled").SetValue(broadcaster, false);
+            Exception failure = null;
+            Thread loop = new Thread(() =>
+            {
+                try { type.GetMethod("BroadcastLoopThread", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(broadcaster, null); }
+                catch (Exception e) { failure = e; }
+            });
+            loop.IsBackground = true;
+            loop.Start();
+            bool ended = loop.Join(3500);
+            loop.Abort();
+            Assert.False(ended, "the broadcast loop ended: " + failure);
         }
     }
 

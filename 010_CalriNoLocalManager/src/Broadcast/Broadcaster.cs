@@ -247,6 +247,17 @@ namespace CalriNo.LocalManager.Broadcast
 					}
 					TriggerBroadcasts(iCurrentTime);
 				}
+				else
+				{
+					// The trigger times pass all the same, so the next wait stays positive.
+					foreach(TriggerNode oTriggerNode in m_lstTrigger)
+					{
+						if(oTriggerNode.Interval == iCurrentTime)
+						{
+							oTriggerNode.Interval = oTriggerNode.Interval + oTriggerNode.Duration;
+						}
+					}
+				}
 
 				if(iCurrentTime == iTempTime)
 				{
