@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Threading;
+using CalriNo.CommonLib.Protocol;
 using CalriNo.LECSession;
 using CalriNo.LocalManager.Hosts;
 using CalriNo.LocalManager.Hosts.Utilities;
@@ -179,6 +182,32 @@ namespace CalriNo.Tests.LECSession
             Login();
             Assert.Equal(Session.Success, m_oSession.sendPriorityData("<Data type='ServiceData' rev='1.0'><Msg id='GetRegisters'/></Data>", Timeout));
             Assert.True(Poll.Until(() => { lock (m_lstData) return m_lstData.Any(d => d.Contains("HardwareState") && d.Contains("<DIO>")); }));
+        }
+
+        // A header may come in pieces; a client that leaves partway through a packet frees the
+        // channels for the next session.
+        [Fact]
+        public void ChannelsServeTheNextSessionAfterAClientLeftPartwayThroughAPacket()
+        {
+            TransmitPacket alive = new TransmitPacket();
+            alive.Opcode = 3;
+            alive.Data = new AtAlive().ToBytes();
+            alive.DataSize = (uint)alive.Data.Length;
+            byte[] bytes = alive.ToBytes();
+            using (TcpClient client = new TcpClient("127.0.0.1", 12203))
+            {
+                client.NoDelay = true;
+                client.ReceiveTimeout = 5000;
+                client.GetStream().Write(bytes, 0, 10);
+                Thread.Sleep(200);
+                client.GetStream().Write(bytes, 10, bytes.Length - 10);
+                Assert.Equal(4, client.GetStream().Read(new byte[8], 0, 8));
+
+                using (TcpClient data = new TcpClient("127.0.0.1", 12200))
+                    data.GetStream().Write(bytes, 0, bytes.Length - 2);
+                WaitForRestart();
+            }
+            Login();
         }
 
         [Fact]

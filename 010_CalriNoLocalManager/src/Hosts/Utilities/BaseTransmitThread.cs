@@ -187,6 +187,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 			int i;
 			byte[] pbyteData;
 			int iRec;
+			int iPart;
 
 			try
 			{
@@ -276,7 +277,15 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 					{
 						// Block for data
 						Logging.Instance.Log(4, this.ToString() + ".BaseTransmitThread.ExecuteWorkThread() - Connection available.");
-						iRec = oConnect.Receive(pbyteData, pbyteData.Length, SocketFlags.None);
+						// The header may come in more than one segment.
+						for(iRec = 0; iRec < pbyteData.Length; iRec += iPart)
+						{
+							iPart = oConnect.Receive(pbyteData, iRec, pbyteData.Length - iRec, SocketFlags.None);
+							if(iPart == 0)
+							{
+								throw new SocketException((int)SocketError.ConnectionReset);
+							}
+						}
 						
 						// We got our initial receipt, let's go get that header!
 						TransmitPacket oRec = new TransmitPacket (pbyteData);
@@ -321,6 +330,11 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 									}
 
 									iRec = oConnect.Receive(pbyteData, iRecTotal, pbyteData.Length - iRecTotal, SocketFlags.None);
+									if(iRec == 0)
+									{
+										// The peer closed the connection before the whole packet came.
+										throw new SocketException((int)SocketError.ConnectionReset);
+									}
 									Logging.Instance.LogBytes(8, pbyteData, iRecTotal, iRec);
 
 									oRec.DataSize -= (System.UInt32)iRec;
