@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -6,6 +7,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using CalriNo.CommonLib.Protocol;
+using CalriNo.LECHardwareAbstraction;
 using CalriNo.LECSession;
 using CalriNo.LocalManager.Hosts;
 using CalriNo.LocalManager.Hosts.Utilities;
@@ -208,6 +210,24 @@ namespace CalriNo.Tests.LECSession
                 WaitForRestart();
             }
             Login();
+        }
+
+        private class PackingEventThread : EventThread
+        {
+            public byte[] Pack(params object[] events)
+            {
+                return ProcessEvents(new ArrayList(events));
+            }
+        }
+
+        [Fact]
+        public void RegistersAreSentAfterTheEventsOfTheirBatch()
+        {
+            MecMessage endJob = new MecMessage();
+            endJob.MessageID = 66;
+            byte[] packed = new PackingEventThread().Pack(endJob, new MecRegisters(new byte[0]));
+            Assert.Equal(EventData.ToBytesSize + MecRegisters.Size, packed.Length);
+            Assert.Equal(66u, new EventData(packed).PayloadHigh);
         }
 
         [Fact]

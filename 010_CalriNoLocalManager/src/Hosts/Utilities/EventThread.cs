@@ -557,10 +557,17 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 					{
 						MecRegisters	regsGET	= curEvent as MecRegisters;
 
-						// Replaces whatever was gathered so far instead of appending, so events
-						// earlier in the list are lost from this packet; continue also skips the
-						// EventData append below.
-						abyteRet = regsGET.ToBytes();
+						// Appended after whatever was gathered so far; continue skips the EventData
+						// append below.
+						byte[]		abyteRegs	= regsGET.ToBytes();
+						byte[]		abyteAll	= new byte[ ( ( abyteRet == null ) ? 0 : abyteRet.Length ) + abyteRegs.Length ];
+
+						if ( abyteRet != null )
+						{
+							System.Array.Copy( abyteRet, 0, abyteAll, 0, abyteRet.Length );
+						}
+						System.Array.Copy( abyteRegs, 0, abyteAll, abyteAll.Length - abyteRegs.Length, abyteRegs.Length );
+						abyteRet = abyteAll;
 
 						// This is not an event, so sent it on it's way...
 						continue;
