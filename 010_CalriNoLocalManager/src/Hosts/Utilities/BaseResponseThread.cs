@@ -254,7 +254,8 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 										{
 											Logging.Instance.Log(ToString() + ".BaseResponseThread.ExecuteWorkThread() - No data available.  Retry.");
 											x++;
-											Thread.Sleep(0);
+											// Each retry waits up to a second for the ACK to arrive.
+											oConnect.Poll(1000000, SelectMode.SelectRead);
 										}
 
 										if(Abort)
