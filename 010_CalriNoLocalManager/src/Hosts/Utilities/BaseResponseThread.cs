@@ -28,7 +28,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 		/// <summary>
 		/// IP address to connect
 		/// </summary>
-		private IPAddress m_ipConnectAddress = IPAddress.Parse("127.0.0.1");
+		private IPAddress m_ipConnectAddress = IPAddress.Any;
 
 		/// <summary>
 		/// Port on which to connect
@@ -143,7 +143,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 			// Open Tcp listen
 			try
 			{
-				m_oListen = new TcpListener((int)m_uiConnectPort);
+				m_oListen = new TcpListener(m_ipConnectAddress, (int)m_uiConnectPort);
 				m_oListen.Start();
 			}
 			catch(System.Exception ex)

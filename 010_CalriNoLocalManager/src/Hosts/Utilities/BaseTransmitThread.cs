@@ -37,7 +37,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 		/// <summary>
 		/// IP address to connect
 		/// </summary>
-		private IPAddress m_ipConnectAddress = IPAddress.Parse("127.0.0.1");
+		private IPAddress m_ipConnectAddress = IPAddress.Any;
 
 		/// <summary>
 		/// Port on which to connect
@@ -139,8 +139,8 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 		protected void SendAnswer(System.UInt32 puiOpcode, byte[] pbyteData)
 		{
 			TransmitPacket oPacket = new TransmitPacket();
-			oPacket.Address = m_ipConnectAddress;
-			oPacket.RequestAddress = m_ipConnectAddress;
+			oPacket.Address = IPAddress.Parse("127.0.0.1");
+			oPacket.RequestAddress = IPAddress.Parse("127.0.0.1");
 			oPacket.Opcode = puiOpcode;
 			oPacket.DataSize = (System.UInt32)pbyteData.Length;
 			oPacket.Data = pbyteData;
@@ -160,7 +160,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 			// Open Tcp listen
 			try
 			{
-				m_oListen = new TcpListener((int)m_uiConnectPort);
+				m_oListen = new TcpListener(m_ipConnectAddress, (int)m_uiConnectPort);
 				m_oListen.Start();
 				Logging.Instance.Log(4, this.ToString() + ".BaseTransmitThread.InitializeWorkThread() - TcpListener started.");
 			}

@@ -155,7 +155,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 				// the accept loop at once.
 				Abort = false;
 
-				IPEndPoint	epLocal = new IPEndPoint( IPAddress.Any, (int)ConnectPort );
+				IPEndPoint	epLocal = new IPEndPoint( ConnectAddress, (int)ConnectPort );
 				m_oListen			= new Socket( epLocal.AddressFamily, SocketType.Stream, ProtocolType.Tcp );
 
 				m_oListen.Bind( epLocal );
