@@ -212,6 +212,16 @@ namespace CalriNo.Tests.LECSession
             Login();
         }
 
+        // A client that connects and leaves without sending frees the channel for the next session.
+        [Fact]
+        public void ChannelsServeTheNextSessionAfterAClientLeftWithoutSending()
+        {
+            new TcpClient("127.0.0.1", 12200).Close();
+            Assert.True(Poll.Until(() => !LocalMgrFixture.Listening(12200)));
+            WaitForRestart();
+            Login();
+        }
+
         private class PackingEventThread : EventThread
         {
             public byte[] Pack(params object[] events)

@@ -242,7 +242,8 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 					i = 0;
 					try
 					{
-						while (oConnect.Available == 0)
+						// A peer that closed leaves the socket readable with nothing to read.
+						while (oConnect.Available == 0 && !oConnect.Poll(0, SelectMode.SelectRead))
 						{
 							// Every so often log the fact that we're listening.
 							if (i++ == 0)
@@ -268,7 +269,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 						Logging.Instance.Log(0, sockEx.ToString());
 					}
 
-					if(AbortThisThread == false && oConnect.Available < 0)
+					if(AbortThisThread == false && oConnect.Available == 0)
 					{
 						AbortThisThread = true;
 					}
