@@ -118,5 +118,18 @@ namespace CalriNo.Tests.LocalMgr
             foreach (int port in new[] { 12500, 12200, 12201, 12202, 12203 })
                 Assert.False(LocalMgrFixture.Listening(port), "still listening on " + port);
         }
+
+        // The LAN client in control leaving after Disconnect hands control back to no host.
+        [Fact]
+        public void LanClientLeavingAfterDisconnectRestartsNoChannel()
+        {
+            LocalMgrFixture fixture = new LocalMgrFixture();
+            using (LanClient lan = new LanClient())
+            {
+                Assert.Equal("ACK", lan.Send("TakeHostControl"));
+                fixture.Manager.Disconnect();
+            }
+            Assert.False(Poll.Until(() => LocalMgrFixture.Listening(12200), 2000));
+        }
     }
 }

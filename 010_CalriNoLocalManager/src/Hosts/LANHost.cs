@@ -153,7 +153,7 @@ namespace CalriNo.LocalManager.Hosts
                         // ReadLine() above.
                         if (dataBuffer == null)
                         {
-                            if (HostInControl == ThisHostType)
+                            if (HostInControl == ThisHostType && !Terminated)
                             {
                                OnInputCommand(ThisHostType, APICommands.Abort.ToString().Split(','));
                                Thread.Sleep(250);
@@ -186,7 +186,7 @@ namespace CalriNo.LocalManager.Hosts
                         "Exception thrown while waiting on a ReadLine in LANHost.");
                     Logging.Instance.Log(Logging.LoggingLevels.ERROR_MESSAGES,
                         ex.ToString());
-                    if (HostInControl == ThisHostType)
+                    if (HostInControl == ThisHostType && !Terminated)
                     {
                         OnInputCommand(ThisHostType, APICommands.Abort.ToString().Split(','));
                         Thread.Sleep(250);
