@@ -81,7 +81,12 @@ namespace CalriNo.CommonLib.Threading
                     return (true);
 
                 // Reset before queuing so the wait below only sees the signal from this worker.
-                this.mainNotifyEvent.Reset();
+                // Under the lock of a worker's final signal, so the late signal of a worker that
+                // has just ended comes before the reset and cannot end the wait early.
+                lock (this)
+                {
+                    this.mainNotifyEvent.Reset();
+                }
 
                 Logging.Instance.Log(ToString() + ".BaseThread.StartThread() - mainNotifyEvent reset.");
 
