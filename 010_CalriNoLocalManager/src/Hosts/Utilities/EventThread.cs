@@ -560,14 +560,10 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 						// Appended after whatever was gathered so far; continue skips the EventData
 						// append below.
 						byte[]		abyteRegs	= regsGET.ToBytes();
-						byte[]		abyteAll	= new byte[ ( ( abyteRet == null ) ? 0 : abyteRet.Length ) + abyteRegs.Length ];
+						int			iGathered	= ( abyteRet == null ) ? 0 : abyteRet.Length;
 
-						if ( abyteRet != null )
-						{
-							System.Array.Copy( abyteRet, 0, abyteAll, 0, abyteRet.Length );
-						}
-						System.Array.Copy( abyteRegs, 0, abyteAll, abyteAll.Length - abyteRegs.Length, abyteRegs.Length );
-						abyteRet = abyteAll;
+						abyteRet = CalriNo.CommonLib.Extension.ArrayEx.Resize( abyteRet, iGathered + abyteRegs.Length, iGathered );
+						System.Array.Copy( abyteRegs, 0, abyteRet, iGathered, abyteRegs.Length );
 
 						// This is not an event, so sent it on it's way...
 						continue;
