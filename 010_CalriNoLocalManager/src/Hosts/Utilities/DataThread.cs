@@ -119,7 +119,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 		/// <returns>true if initialized, false if error condition detected.</returns>
 		protected override bool InitializeWorkThread()
 		{
-            Logging.Instance.Log((int)TraceLevels.Function, "DataThread.IntializeWorkThread() called.");
+            Logging.Instance.Log(TraceLevels.Function, "DataThread.IntializeWorkThread() called.");
 
             bool bRetVal = true;
 
@@ -146,8 +146,8 @@ namespace CalriNo.LocalManager.Hosts.Utilities
             }
             catch (System.Exception poException)
             {
-                Logging.Instance.Log((int)TraceLevels.Error, string.Format("DataThread.InitializeWorkThread() - Exception error = " + poException.Message));
-                Logging.Instance.Log((int)TraceLevels.Error, poException.ToString());
+                Logging.Instance.Log(TraceLevels.Error, string.Format("DataThread.InitializeWorkThread() - Exception error = " + poException.Message));
+                Logging.Instance.Log(TraceLevels.Error, poException.ToString());
                 bRetVal = false;
             }
 
@@ -161,7 +161,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 		/// <returns>true if initialized, false if error condition detected.</returns>
 		public bool Initialize()
 		{
-            Logging.Instance.Log((int)TraceLevels.Function, "DataThread.Intialize() called.");
+            Logging.Instance.Log(TraceLevels.Function, "DataThread.Intialize() called.");
 
             bool bRetVal = true;
 
@@ -181,12 +181,12 @@ namespace CalriNo.LocalManager.Hosts.Utilities
                 //Flag abort completion.
                 EndOfAbortFound = true;
 
-                Logging.Instance.Log((int)TraceLevels.Function, "DataThread.Intialize() call completed.");
+                Logging.Instance.Log(TraceLevels.Function, "DataThread.Intialize() call completed.");
             }
             catch (System.Exception poException)
             {
-                Logging.Instance.Log((int)TraceLevels.Error, string.Format("DataThread.Initialize() - Exception error = " + poException.Message));
-                Logging.Instance.Log((int)TraceLevels.Error, poException.ToString());
+                Logging.Instance.Log(TraceLevels.Error, string.Format("DataThread.Initialize() - Exception error = " + poException.Message));
+                Logging.Instance.Log(TraceLevels.Error, poException.ToString());
                 bRetVal = false;
             }
 
@@ -218,8 +218,8 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 			}
             catch (System.Exception poException)
             {
-                Logging.Instance.Log((int)TraceLevels.Error, string.Format("DataThread.ExecuteWorkThread() - Exception error = " + poException.Message));
-                Logging.Instance.Log((int)TraceLevels.Error, poException.ToString());
+                Logging.Instance.Log(TraceLevels.Error, string.Format("DataThread.ExecuteWorkThread() - Exception error = " + poException.Message));
+                Logging.Instance.Log(TraceLevels.Error, poException.ToString());
                 bRetVal = false;
             }
 
@@ -374,14 +374,14 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 		/// <returns>true = success, false = failure</returns>
         public bool AbortFPGA()
         {
-            Logging.Instance.Log((int)TraceLevels.Function, "DataThread.AbortFPGA() called.");
+            Logging.Instance.Log(TraceLevels.Function, "DataThread.AbortFPGA() called.");
 
             try
             {
                 //Abort process may be already active.
                 if (LECHAL.Instance.FPGAAbortState == true)
                 {
-                    Logging.Instance.Log((int)TraceLevels.Function, "DataThread.AbortFPGA() - FPGA is already aborting.  Return true.");
+                    Logging.Instance.Log(TraceLevels.Function, "DataThread.AbortFPGA() - FPGA is already aborting.  Return true.");
                     return true;
                 }
 
@@ -391,12 +391,12 @@ namespace CalriNo.LocalManager.Hosts.Utilities
                 //FPGA may be in the middle of sending data.  Must yield for a DataSend() to complete.
                 if (LECHAL.Instance.FPGASendingData == true)
                 {
-                    Logging.Instance.Log((int)TraceLevels.Function, "DataThread.AbortFPGA() - Yield to FPGA.SendData() to abort.");
+                    Logging.Instance.Log(TraceLevels.Function, "DataThread.AbortFPGA() - Yield to FPGA.SendData() to abort.");
                     return false;
                 }
 
                 //Attempt to abort data transfer.
-                Logging.Instance.Log((int)TraceLevels.Function, "DataThread.AbortFPGA() - Attempting to abort.");
+                Logging.Instance.Log(TraceLevels.Function, "DataThread.AbortFPGA() - Attempting to abort.");
                 LECHAL.ResetType enumRestType = LECHAL.Instance.ResetFPGA();
 
                 Logging.Instance.Log("DataThread.AbortFPGA() - " + LECHAL.Instance.FPGAMessageLog);
@@ -408,8 +408,8 @@ namespace CalriNo.LocalManager.Hosts.Utilities
             }
             catch (System.Exception poException)
             {
-                Logging.Instance.Log((int)TraceLevels.Error, string.Format("DataThread.AbortFPGA() - Exception error = " + poException.Message));
-                Logging.Instance.Log((int)TraceLevels.Error, poException.ToString());
+                Logging.Instance.Log(TraceLevels.Error, string.Format("DataThread.AbortFPGA() - Exception error = " + poException.Message));
+                Logging.Instance.Log(TraceLevels.Error, poException.ToString());
                 return false;
             }
 
@@ -427,7 +427,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 		/// <param name="e">Reason for the abort, either job or cancel.</param>
 		public void AbortNotification(Object sender, AbortEventArgs e) 
 		{
-            Logging.Instance.Log((int)TraceLevels.Function, "DataThread.AbortNotification() called.");
+            Logging.Instance.Log(TraceLevels.Function, "DataThread.AbortNotification() called.");
             
             try
             {
@@ -452,8 +452,8 @@ namespace CalriNo.LocalManager.Hosts.Utilities
             }
             catch (System.Exception poException)
             {
-                Logging.Instance.Log((int)TraceLevels.Error, string.Format("DataThread.AbortNotification() - Exception error = " + poException.Message));
-                Logging.Instance.Log((int)TraceLevels.Error, poException.ToString());
+                Logging.Instance.Log(TraceLevels.Error, string.Format("DataThread.AbortNotification() - Exception error = " + poException.Message));
+                Logging.Instance.Log(TraceLevels.Error, poException.ToString());
             }
             
 		}
@@ -463,7 +463,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 		/// </summary>
         public void AbortCompleteNotification()
         {
-            Logging.Instance.Log((int)TraceLevels.Function, "DataThread.AbortCompleteNotification() called.");
+            Logging.Instance.Log(TraceLevels.Function, "DataThread.AbortCompleteNotification() called.");
             
             try
             {
@@ -483,8 +483,8 @@ namespace CalriNo.LocalManager.Hosts.Utilities
             }
             catch (System.Exception poException)
             {
-                Logging.Instance.Log((int)TraceLevels.Error, string.Format("DataThread.AbortCompleteNotification() - Exception error = " + poException.Message));
-                Logging.Instance.Log((int)TraceLevels.Error, poException.ToString());
+                Logging.Instance.Log(TraceLevels.Error, string.Format("DataThread.AbortCompleteNotification() - Exception error = " + poException.Message));
+                Logging.Instance.Log(TraceLevels.Error, poException.ToString());
             }
         }
 
@@ -494,7 +494,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 		/// <param name="piMessage">Error code.</param>
 		public void ExceptionMessageNotification(int piMessage)
 		{
-            Logging.Instance.Log((int)TraceLevels.Function, "DataThread.ExceptionMessageNotification() called.");
+            Logging.Instance.Log(TraceLevels.Function, "DataThread.ExceptionMessageNotification() called.");
 
             try
             {
@@ -504,13 +504,13 @@ namespace CalriNo.LocalManager.Hosts.Utilities
                 {
                     // The stored error code is sent again with the current status and address, so
                     // the host screen stays consistent.
-                    OnUpdateClientInfo(m_enumCurrentStatus, "Remote PC", m_strConnectAddress, (int)m_iLastError);
+                    OnUpdateClientInfo(m_enumCurrentStatus, "Remote PC", m_strConnectAddress, m_iLastError);
                 }
             }
             catch (System.Exception poException)
             {
-                Logging.Instance.Log((int)TraceLevels.Error, string.Format("DataThread.ExceptionMessageNotification() - Exception error = " + poException.Message));
-                Logging.Instance.Log((int)TraceLevels.Error, poException.ToString());
+                Logging.Instance.Log(TraceLevels.Error, string.Format("DataThread.ExceptionMessageNotification() - Exception error = " + poException.Message));
+                Logging.Instance.Log(TraceLevels.Error, poException.ToString());
             }
 		}
 		
@@ -521,7 +521,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 		/// <param name="e">Class that encapsulates arrays of files and conversion information.</param>
         public void UpdateNotification(Object sender, UpdateEventArgs e)
 		{
-            Logging.Instance.Log((int)TraceLevels.Function, "DataThread.UpdateNotification() called.");
+            Logging.Instance.Log(TraceLevels.Function, "DataThread.UpdateNotification() called.");
 
             try
             {
@@ -532,7 +532,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
                     if (e.AdditionalInfo.Length > 0)
                     {
                         m_oQueue.Enqueue(e.AdditionalInfo);
-                        Logging.Instance.Log((int)TraceLevels.Function, "DataThread.UpdateNotification() - Additional Info = " + e.AdditionalInfo);
+                        Logging.Instance.Log(TraceLevels.Function, "DataThread.UpdateNotification() - Additional Info = " + e.AdditionalInfo);
                     }
                 }
 
@@ -557,8 +557,8 @@ namespace CalriNo.LocalManager.Hosts.Utilities
             }
             catch (System.Exception poException)
             {
-                Logging.Instance.Log((int)TraceLevels.Error, string.Format("DataThread.UpdateNotification() - Exception error = " + poException.Message));
-                Logging.Instance.Log((int)TraceLevels.Error, poException.ToString());
+                Logging.Instance.Log(TraceLevels.Error, string.Format("DataThread.UpdateNotification() - Exception error = " + poException.Message));
+                Logging.Instance.Log(TraceLevels.Error, poException.ToString());
             }
 		}
 
@@ -583,8 +583,8 @@ namespace CalriNo.LocalManager.Hosts.Utilities
             }
             catch (System.Exception poException)
             {
-                Logging.Instance.Log((int)TraceLevels.Error, string.Format("DataThread.ConnectionWait() - Exception error = " + poException.Message));
-                Logging.Instance.Log((int)TraceLevels.Error, poException.ToString());
+                Logging.Instance.Log(TraceLevels.Error, string.Format("DataThread.ConnectionWait() - Exception error = " + poException.Message));
+                Logging.Instance.Log(TraceLevels.Error, poException.ToString());
             }
         }
 
@@ -607,8 +607,8 @@ namespace CalriNo.LocalManager.Hosts.Utilities
             }
             catch (System.Exception poException)
             {
-                Logging.Instance.Log((int)TraceLevels.Error, string.Format("DataThread.ActionWait() - Exception error = " + poException.Message));
-                Logging.Instance.Log((int)TraceLevels.Error, poException.ToString());
+                Logging.Instance.Log(TraceLevels.Error, string.Format("DataThread.ActionWait() - Exception error = " + poException.Message));
+                Logging.Instance.Log(TraceLevels.Error, poException.ToString());
             }
         }
 
@@ -617,7 +617,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
         /// </summary>
         protected override bool Action(uint puiOpcode, byte[] pbyteData, out int piDataSent)
         {
-            Logging.Instance.Log((int)TraceLevels.Function, "DataThread.Action() called.");
+            Logging.Instance.Log(TraceLevels.Function, "DataThread.Action() called.");
 
             piDataSent = 0;
 
@@ -632,7 +632,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
                 //Process data requests
                 if (puiOpcode == (uint)RemoteCommands.Job || puiOpcode == (uint)RemoteCommands.JobConfirm)
                 {
-                    Logging.Instance.Log((int)TraceLevels.Function, "DataThread.Action() - Detected Job Data.");
+                    Logging.Instance.Log(TraceLevels.Function, "DataThread.Action() - Detected Job Data.");
 
                     //Check and discard data if abort is in process, don't call execute external data.
                     if (LECHAL.Instance.FPGAAbortState)
@@ -643,7 +643,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
                         // PC flushes the aborted stream.
                         piDataSent = pbyteData.Length;
                         Logging.Instance.Log("DataThread.Action() - Ignoring {0} bytes.", piDataSent);
-                        Logging.Instance.Log((int)TraceLevels.Function, "DataThread.Action() called complete.");
+                        Logging.Instance.Log(TraceLevels.Function, "DataThread.Action() called complete.");
                         return true;
                     }
 
@@ -654,12 +654,12 @@ namespace CalriNo.LocalManager.Hosts.Utilities
                     {
                         piDataSent = pbyteData.Length;
 
-                        Logging.Instance.Log((int)TraceLevels.Function, "DataThread.Action() - " + LECHAL.Instance.FPGAMessageLog);
+                        Logging.Instance.Log(TraceLevels.Function, "DataThread.Action() - " + LECHAL.Instance.FPGAMessageLog);
 
                         //Can't write zero bytes...
                         if (piDataSent == 0)
                         {
-                            Logging.Instance.Log((int)TraceLevels.Function, "DataThread.Action() called complete.");
+                            Logging.Instance.Log(TraceLevels.Function, "DataThread.Action() called complete.");
                             return false;
                         }
 
@@ -714,7 +714,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
                         }
                     }
 
-                    Logging.Instance.Log((int)TraceLevels.Function, "DataThread.Action() called complete.");
+                    Logging.Instance.Log(TraceLevels.Function, "DataThread.Action() called complete.");
 
                     return bRetVal;
                 }
@@ -728,7 +728,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 
                 if (puiOpcode == (uint)RemoteCommands.AtAction)
                 {
-                    Logging.Instance.Log((int)TraceLevels.Function, "DataThread.Action() - Detected Action Data.");
+                    Logging.Instance.Log(TraceLevels.Function, "DataThread.Action() - Detected Action Data.");
 
                     // The first four bytes of an AtAction payload are read as the action ID. A
                     // payload shorter than four bytes throws, and the method then returns false.
@@ -736,7 +736,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 
                     if (liID == AtAbortReader.ID)
                     {
-                        Logging.Instance.Log((int)TraceLevels.Function, "DataThread.Action() - Detected Abort Action Data.");
+                        Logging.Instance.Log(TraceLevels.Function, "DataThread.Action() - Detected Abort Action Data.");
 
                         AtAbortReader loAbort = new AtAbortReader(pbyteData);
 
@@ -755,27 +755,27 @@ namespace CalriNo.LocalManager.Hosts.Utilities
                                 SetConnectionStatus(null, ClientConnectionStatus.Connected);
                             }
                         }
-                        Logging.Instance.Log((int)TraceLevels.Function, "DataThread.Action() called complete.");
+                        Logging.Instance.Log(TraceLevels.Function, "DataThread.Action() called complete.");
                         return true;
 
                     }
                     else
                     {
-                        Logging.Instance.Log((int)TraceLevels.Function, "DataThread.Action() - Detected Unknown Action Data.");
+                        Logging.Instance.Log(TraceLevels.Function, "DataThread.Action() - Detected Unknown Action Data.");
                     }
                 }
                 else
                 {
-                    Logging.Instance.Log((int)TraceLevels.Function, "DataThread.Action() - Detected Unknown Data.");
+                    Logging.Instance.Log(TraceLevels.Function, "DataThread.Action() - Detected Unknown Data.");
                 }
             }
             catch (System.Exception poException)
             {
-                Logging.Instance.Log((int)TraceLevels.Error, string.Format("DataThread.Action() - Exception error = " + poException.Message));
-                Logging.Instance.Log((int)TraceLevels.Error, poException.ToString());
+                Logging.Instance.Log(TraceLevels.Error, string.Format("DataThread.Action() - Exception error = " + poException.Message));
+                Logging.Instance.Log(TraceLevels.Error, poException.ToString());
             }
 
-            Logging.Instance.Log((int)TraceLevels.Function, "DataThread.Action() called complete.");
+            Logging.Instance.Log(TraceLevels.Function, "DataThread.Action() called complete.");
 
             return false;
 
@@ -946,7 +946,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
         /// </summary>
         protected override void ConnectionEstablished(IPAddress pipAddress)
         {
-            Logging.Instance.Log((int)TraceLevels.Function, "DataThread.ConnectionEstablished() called.");
+            Logging.Instance.Log(TraceLevels.Function, "DataThread.ConnectionEstablished() called.");
 
             //Override of base class method.
             try
@@ -963,8 +963,8 @@ namespace CalriNo.LocalManager.Hosts.Utilities
             }
             catch (System.Exception poException)
             {
-                Logging.Instance.Log((int)TraceLevels.Error, string.Format("DataThread.ConnectionEstablished() - Exception error = " + poException.Message));
-                Logging.Instance.Log((int)TraceLevels.Error, poException.ToString());
+                Logging.Instance.Log(TraceLevels.Error, string.Format("DataThread.ConnectionEstablished() - Exception error = " + poException.Message));
+                Logging.Instance.Log(TraceLevels.Error, poException.ToString());
             }
         }
 
@@ -973,7 +973,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
         /// </summary>
         protected override bool ConnectionLost(IPAddress pipAddress)
         {
-            Logging.Instance.Log((int)TraceLevels.Function, "DataThread.ConnectionLost() called.");
+            Logging.Instance.Log(TraceLevels.Function, "DataThread.ConnectionLost() called.");
             
 
             //Override of base class method.
@@ -988,8 +988,8 @@ namespace CalriNo.LocalManager.Hosts.Utilities
             }
             catch (System.Exception poException)
             {
-                Logging.Instance.Log((int)TraceLevels.Error, string.Format("DataThread.ConnectionLost() - Exception error = " + poException.Message));
-                Logging.Instance.Log((int)TraceLevels.Error, poException.ToString());
+                Logging.Instance.Log(TraceLevels.Error, string.Format("DataThread.ConnectionLost() - Exception error = " + poException.Message));
+                Logging.Instance.Log(TraceLevels.Error, poException.ToString());
                 return false;
             }
 
@@ -998,7 +998,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 
         public void PrepareAbortConnection()
         {
-            Logging.Instance.Log((int)TraceLevels.Function, "DataThread.PrepareAbortConnection() called.");
+            Logging.Instance.Log(TraceLevels.Function, "DataThread.PrepareAbortConnection() called.");
             //Override of base class method.
             try
             {
@@ -1010,8 +1010,8 @@ namespace CalriNo.LocalManager.Hosts.Utilities
             }
             catch (System.Exception poException)
             {
-                Logging.Instance.Log((int)TraceLevels.Error, string.Format("DataThread.PrepareAbortConnection() - Exception error = " + poException.Message));
-                Logging.Instance.Log((int)TraceLevels.Error, poException.ToString());
+                Logging.Instance.Log(TraceLevels.Error, string.Format("DataThread.PrepareAbortConnection() - Exception error = " + poException.Message));
+                Logging.Instance.Log(TraceLevels.Error, poException.ToString());
             }
         }
 
@@ -1021,7 +1021,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
         /// </summary>
         protected override void InterruptWorkThread(bool pbAbort)
         {
-            Logging.Instance.Log((int)TraceLevels.Function, "DataThread.InterruptWorkThread() called.");
+            Logging.Instance.Log(TraceLevels.Function, "DataThread.InterruptWorkThread() called.");
 
             try
             {
@@ -1041,13 +1041,13 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 
                 base.InterruptWorkThread(pbAbort);
 
-                Logging.Instance.Log((int)TraceLevels.Function, "DataThread.InterruptWorkThread() - Abort = " + AbortThisThread.ToString());
+                Logging.Instance.Log(TraceLevels.Function, "DataThread.InterruptWorkThread() - Abort = " + AbortThisThread.ToString());
 
             }
             catch (System.Exception poException)
             {
-                Logging.Instance.Log((int)TraceLevels.Error, string.Format("DataThread.InterruptWorkThread() - Exception error = " + poException.Message));
-                Logging.Instance.Log((int)TraceLevels.Error, poException.ToString());
+                Logging.Instance.Log(TraceLevels.Error, string.Format("DataThread.InterruptWorkThread() - Exception error = " + poException.Message));
+                Logging.Instance.Log(TraceLevels.Error, poException.ToString());
             }
         }
 
@@ -1062,7 +1062,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
                 //Abort condition completed.  Switch to idle state.
                 if (EndOfAbortFound && LECHAL.Instance.FPGAAbortState == false)
                 {
-                    Logging.Instance.Log((int)TraceLevels.Function, "DataThread.CheckIfCompleted() - completion detected.");
+                    Logging.Instance.Log(TraceLevels.Function, "DataThread.CheckIfCompleted() - completion detected.");
                     // The flag is cleared once it is detected, so completion is reported only once
                     // per abort.
                     EndOfAbortFound = false;
@@ -1072,8 +1072,8 @@ namespace CalriNo.LocalManager.Hosts.Utilities
             }
             catch (System.Exception poException)
             {
-                Logging.Instance.Log((int)TraceLevels.Error, string.Format("DataThread.CheckIfCompleted() - Exception error = " + poException.Message));
-                Logging.Instance.Log((int)TraceLevels.Error, poException.ToString());
+                Logging.Instance.Log(TraceLevels.Error, string.Format("DataThread.CheckIfCompleted() - Exception error = " + poException.Message));
+                Logging.Instance.Log(TraceLevels.Error, poException.ToString());
             }
 
             return false;
@@ -1106,8 +1106,8 @@ namespace CalriNo.LocalManager.Hosts.Utilities
             }
             catch (System.Exception poException)
             {
-                Logging.Instance.Log((int)TraceLevels.Error, string.Format("DataThread.CheckSendDataFiles() - Exception error = " + poException.Message));
-                Logging.Instance.Log((int)TraceLevels.Error, poException.ToString());
+                Logging.Instance.Log(TraceLevels.Error, string.Format("DataThread.CheckSendDataFiles() - Exception error = " + poException.Message));
+                Logging.Instance.Log(TraceLevels.Error, poException.ToString());
             }
 
             return false;
@@ -1118,7 +1118,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
         /// </summary>
         private bool SendFixedDataFiles()
         {
-            Logging.Instance.Log((int)TraceLevels.Function, "DataThread.SendFixedDataFiles() called.");
+            Logging.Instance.Log(TraceLevels.Function, "DataThread.SendFixedDataFiles() called.");
 
 		    bool bRetVal = true;
 
@@ -1192,12 +1192,12 @@ namespace CalriNo.LocalManager.Hosts.Utilities
             }
             catch (System.Exception poException)
             {
-                Logging.Instance.Log((int)TraceLevels.Error, string.Format("DataThread.SendDataFiles() - Exception error = " + poException.Message));
-                Logging.Instance.Log((int)TraceLevels.Error, poException.ToString());
+                Logging.Instance.Log(TraceLevels.Error, string.Format("DataThread.SendDataFiles() - Exception error = " + poException.Message));
+                Logging.Instance.Log(TraceLevels.Error, poException.ToString());
                 bRetVal = false;
             }
 
-            Logging.Instance.Log((int)TraceLevels.Function, "DataThread.SendDataFiles() called complete.");
+            Logging.Instance.Log(TraceLevels.Function, "DataThread.SendDataFiles() called complete.");
             
             return bRetVal;
         }
@@ -1236,14 +1236,14 @@ namespace CalriNo.LocalManager.Hosts.Utilities
                 // code.
                 if (this.OnUpdateClientInfo != null)
                 {
-                    OnUpdateClientInfo(m_enumCurrentStatus, "Remote PC", m_strConnectAddress, (int)m_iLastError);
+                    OnUpdateClientInfo(m_enumCurrentStatus, "Remote PC", m_strConnectAddress, m_iLastError);
                 }
 
             }
             catch (System.Exception poException)
             {
-                Logging.Instance.Log((int)TraceLevels.Error, string.Format("DataThread.SetConnectionStatus() - Exception error = " + poException.Message));
-                Logging.Instance.Log((int)TraceLevels.Error, poException.ToString());
+                Logging.Instance.Log(TraceLevels.Error, string.Format("DataThread.SetConnectionStatus() - Exception error = " + poException.Message));
+                Logging.Instance.Log(TraceLevels.Error, poException.ToString());
             }
 
         }
