@@ -268,7 +268,7 @@ namespace CalriNo.LocalManager.Hosts
 				string[] lstResults = InputCommandEvent.Invoke(ThisHostType, args);
 				if ( lstResults != null )
 				{
-					strName = (string)lstResults[0];
+					strName = lstResults[0];
 				}
 			}
 			HomeMenu.UpdateTitle(0, strName);
