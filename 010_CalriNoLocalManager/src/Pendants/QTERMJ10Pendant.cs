@@ -164,8 +164,8 @@ namespace CalriNo.LocalManager.Pendants
 			bSequence[1] = 0x49;
 			// Row and column are sent offset by 0x40, so row 0 becomes 0x40 and row 3 becomes
 			// 0x43. The cast to byte drops the high bits, so a row above 191 wraps round.
-			bSequence[2] = (byte)((uint)(puiRow + (uint)0x40));
-			bSequence[3] = (byte)((uint)(puiColumn + (uint)0x40));
+			bSequence[2] = (byte)(puiRow + 0x40);
+			bSequence[3] = (byte)(puiColumn + 0x40);
 			return bSequence;
 		}
 
