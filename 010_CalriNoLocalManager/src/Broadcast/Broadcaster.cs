@@ -331,8 +331,8 @@ namespace CalriNo.LocalManager.Broadcast
 			}
 			catch(System.Exception oEx)
 			{
-				Logging.Instance.Log(0, string.Format("LECStart.TriggerBroadcasts() - Exception error = " + oEx.Message));
-				Logging.Instance.Log(0, oEx.ToString());
+				Logging.Instance.Log(TraceLevels.Error, string.Format("LECStart.TriggerBroadcasts() - Exception error = " + oEx.Message));
+				Logging.Instance.Log(TraceLevels.Error, oEx.ToString());
 			}
 		}
 
@@ -370,8 +370,8 @@ namespace CalriNo.LocalManager.Broadcast
 			}
 			catch(System.Exception oEx)
 			{
-				Logging.Instance.Log(0, string.Format("LECStart.BroadcastNow() - Exception error = " + oEx.Message));
-				Logging.Instance.Log(0, oEx.ToString());
+				Logging.Instance.Log(TraceLevels.Error, string.Format("LECStart.BroadcastNow() - Exception error = " + oEx.Message));
+				Logging.Instance.Log(TraceLevels.Error, oEx.ToString());
 			}
 		}
 
@@ -422,8 +422,8 @@ namespace CalriNo.LocalManager.Broadcast
 			}
 			catch(System.Exception oEx)
 			{
-				Logging.Instance.Log(0, string.Format("LECStart.CalcTriggerList() - Exception error = " + oEx.Message));
-				Logging.Instance.Log(0, oEx.ToString());
+				Logging.Instance.Log(TraceLevels.Error, string.Format("LECStart.CalcTriggerList() - Exception error = " + oEx.Message));
+				Logging.Instance.Log(TraceLevels.Error, oEx.ToString());
 			}
 
 			return 5;
@@ -466,8 +466,8 @@ namespace CalriNo.LocalManager.Broadcast
 			}
 			catch(System.Exception oEx)
 			{
-				Logging.Instance.Log(0, string.Format("LECStart.CalcShortestDuration() - Exception error = " + oEx.Message));
-				Logging.Instance.Log(0, oEx.ToString());
+				Logging.Instance.Log(TraceLevels.Error, string.Format("LECStart.CalcShortestDuration() - Exception error = " + oEx.Message));
+				Logging.Instance.Log(TraceLevels.Error, oEx.ToString());
 			}
 
 			return 30;
@@ -493,8 +493,8 @@ namespace CalriNo.LocalManager.Broadcast
 			}
 			catch(System.Exception oEx)
 			{
-				Logging.Instance.Log(0, string.Format("LECStart.ResetTimeIntervals() - Exception error = " + oEx.Message));
-				Logging.Instance.Log(0, oEx.ToString());
+				Logging.Instance.Log(TraceLevels.Error, string.Format("LECStart.ResetTimeIntervals() - Exception error = " + oEx.Message));
+				Logging.Instance.Log(TraceLevels.Error, oEx.ToString());
 			}
 		}
 

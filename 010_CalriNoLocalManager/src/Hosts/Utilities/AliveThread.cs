@@ -40,7 +40,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 		/// </summary>
 		protected override void InterruptWorkThread(bool pbAbort)
 		{
-			Logging.Instance.Log(4, "AliveThread.InterruptWorkThread() called.");
+			Logging.Instance.Log(TraceLevels.Function, "AliveThread.InterruptWorkThread() called.");
 			AbortThisThread = pbAbort;
 
 			base.InterruptWorkThread(pbAbort);
@@ -56,7 +56,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 		/// <returns>True if success, false otherwise</returns>
 		protected override bool Action(uint puiOpcode, byte[] pbyteData, out int piDataSent)
 		{
-			Logging.Instance.Log(4, "AliveThread.Action() called.");
+			Logging.Instance.Log(TraceLevels.Function, "AliveThread.Action() called.");
 
 			piDataSent = 0;
 			
@@ -70,7 +70,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 					AtAliveReader oPacket = new AtAliveReader(pbyteData);
 					piDataSent = pbyteData.Length;
 
-					Logging.Instance.Log(4, "AliveThread.Action() - received KeepAlive. Enable = " + oPacket.Enable);
+					Logging.Instance.Log(TraceLevels.Function, "AliveThread.Action() - received KeepAlive. Enable = " + oPacket.Enable);
 					if(oPacket.Enable == true)
 					{
 						// May be an infinite timeout
@@ -106,7 +106,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 		{
 			m_oTimeout.Change(Timeout.Infinite, Timeout.Infinite);
 			
-			Logging.Instance.Log(4, "AliveThread.AbortNotification() - Starting the abort process.");
+			Logging.Instance.Log(TraceLevels.Function, "AliveThread.AbortNotification() - Starting the abort process.");
 			InterruptWorkThread(true);
 		}
 	}

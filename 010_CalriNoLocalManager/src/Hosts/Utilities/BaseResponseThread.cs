@@ -148,8 +148,8 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 			}
 			catch(System.Exception ex)
 			{
-				Logging.Instance.Log(0, "Exception thrown while creating new TcpListener in BaseResponseThread.");
-                Logging.Instance.Log(0, ex.ToString());
+				Logging.Instance.Log(TraceLevels.Error, "Exception thrown while creating new TcpListener in BaseResponseThread.");
+                Logging.Instance.Log(TraceLevels.Error, ex.ToString());
 				
 				m_oListen = null;
 				return false;
@@ -280,8 +280,8 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 								} // Try
 								catch(System.Exception oEx)
 								{
-									Logging.Instance.Log(0, ToString() + ".BaseResponseThread.ExecuteWorkThread() - Exception thrown. Abort.");
-									Logging.Instance.Log(0, oEx.ToString());
+									Logging.Instance.Log(TraceLevels.Error, ToString() + ".BaseResponseThread.ExecuteWorkThread() - Exception thrown. Abort.");
+									Logging.Instance.Log(TraceLevels.Error, oEx.ToString());
 								
 									Abort = true;
 								}
@@ -292,8 +292,8 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 			} // Try
 			catch(System.Exception oEx)
 			{
-				Logging.Instance.Log(0, ToString() + ".BaseResponseThread.ExecuteWorkThread() - Exception thrown. Abort.");
-				Logging.Instance.Log(0, oEx.ToString());
+				Logging.Instance.Log(TraceLevels.Error, ToString() + ".BaseResponseThread.ExecuteWorkThread() - Exception thrown. Abort.");
+				Logging.Instance.Log(TraceLevels.Error, oEx.ToString());
 			}
 
 			if(oConnect != null)
@@ -324,8 +324,8 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 				}
 				catch(System.Exception e)
 				{
-					Logging.Instance.Log(0, "Exception thrown in InterruptWorkThread while Listening.");
-					Logging.Instance.Log(0, e.ToString());
+					Logging.Instance.Log(TraceLevels.Error, "Exception thrown in InterruptWorkThread while Listening.");
+					Logging.Instance.Log(TraceLevels.Error, e.ToString());
 				
 					m_oListen = null;
 				}
@@ -351,8 +351,8 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 			}
 			catch(System.Exception e)
 			{
-				Logging.Instance.Log(0, "Exception thrown in TerminateWorkThread in BaseResponseThread.");
-				Logging.Instance.Log(0, e.ToString());
+				Logging.Instance.Log(TraceLevels.Error, "Exception thrown in TerminateWorkThread in BaseResponseThread.");
+				Logging.Instance.Log(TraceLevels.Error, e.ToString());
 				
 				m_oListen = null;
 			}

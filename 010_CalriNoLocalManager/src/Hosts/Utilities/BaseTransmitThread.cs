@@ -101,7 +101,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 		/// <param name="pipAddress"></param>
 		protected virtual void ConnectionEstablished(IPAddress pipAddress)
 		{
-			Logging.Instance.Log(4, this.ToString() + ".BaseTransmitThread.ConnectionEstablished() called.");
+			Logging.Instance.Log(TraceLevels.Function, this.ToString() + ".BaseTransmitThread.ConnectionEstablished() called.");
 		}
 		
 		
@@ -112,7 +112,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 		/// <returns>True if keep connection open, false if close</returns>
 		protected virtual bool ConnectionLost(IPAddress pipAddress)
 		{
-			Logging.Instance.Log(4, this.ToString() + ".BaseTransmitThread.ConnectionLost() called.");
+			Logging.Instance.Log(TraceLevels.Function, this.ToString() + ".BaseTransmitThread.ConnectionLost() called.");
 			return true;
 		}
 
@@ -153,7 +153,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 		/// <returns>True if continue to execute, false if an error occurred</returns>
 		protected override bool InitializeWorkThread ()
 		{
-			Logging.Instance.Log(4, this.ToString() + ".BaseTransmitThread.InitializeWorkThread() called.");
+			Logging.Instance.Log(TraceLevels.Function, this.ToString() + ".BaseTransmitThread.InitializeWorkThread() called.");
 			
 			this.AbortThisThread = false;
 				
@@ -162,12 +162,12 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 			{
 				m_oListen = new TcpListener(m_ipConnectAddress, (int)m_uiConnectPort);
 				m_oListen.Start();
-				Logging.Instance.Log(4, this.ToString() + ".BaseTransmitThread.InitializeWorkThread() - TcpListener started.");
+				Logging.Instance.Log(TraceLevels.Function, this.ToString() + ".BaseTransmitThread.InitializeWorkThread() - TcpListener started.");
 			}
 			catch(System.Net.Sockets.SocketException sockEx)
 			{
-				Logging.Instance.Log(0, this.ToString() + ".BaseTransmitThread.InitializeWorkThread() - Socket exception thrown.");
-				Logging.Instance.Log(0, sockEx.ToString());
+				Logging.Instance.Log(TraceLevels.Error, this.ToString() + ".BaseTransmitThread.InitializeWorkThread() - Socket exception thrown.");
+				Logging.Instance.Log(TraceLevels.Error, sockEx.ToString());
 			
 				m_oListen = null;
 				return false;
@@ -182,7 +182,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 		/// <returns>True if continue to execute, false if an error occurred</returns>
 		protected override bool ExecuteWorkThread()
 		{
-			Logging.Instance.Log(4, this.ToString() + ".BaseTransmitThread.ExecuteWorkThread() called.");
+			Logging.Instance.Log(TraceLevels.Function, this.ToString() + ".BaseTransmitThread.ExecuteWorkThread() called.");
 		
 			int i;
 			byte[] pbyteData;
@@ -196,7 +196,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 				{
 					if(m_oListen == null)
 					{
-						Logging.Instance.Log(4, this.ToString() + ".BaseTransmitThread.ExecuteWorkThread() - Bad listen object!");
+						Logging.Instance.Log(TraceLevels.Function, this.ToString() + ".BaseTransmitThread.ExecuteWorkThread() - Bad listen object!");
 					}
 
 					while(!m_oListen.Pending())
@@ -204,7 +204,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 						// Every so often log the fact that we're listening.
 						if (i++ == 0)
 						{
-							Logging.Instance.Log(4, this.ToString() + ".BaseTransmitThread.ExecuteWorkThread() - Listening for connection.");
+							Logging.Instance.Log(TraceLevels.Function, this.ToString() + ".BaseTransmitThread.ExecuteWorkThread() - Listening for connection.");
 						}
 						i = i == 2500 ? 0 : i;
 
@@ -219,7 +219,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 						Thread.Sleep(0);
 					}
 					
-					Logging.Instance.Log(4, this.ToString() + ".BaseTransmitThread.ExecuteWorkThread() - Accepting Socket.");
+					Logging.Instance.Log(TraceLevels.Function, this.ToString() + ".BaseTransmitThread.ExecuteWorkThread() - Accepting Socket.");
 					oConnect = m_oListen.AcceptSocket();
 					if(oConnect == null)
 					{
@@ -248,7 +248,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 							// Every so often log the fact that we're listening.
 							if (i++ == 0)
 							{
-								Logging.Instance.Log(4, this.ToString() + ".BaseTransmitThread.ExecuteWorkThread() - Listening for data.");
+								Logging.Instance.Log(TraceLevels.Function, this.ToString() + ".BaseTransmitThread.ExecuteWorkThread() - Listening for data.");
 							}
 							i = i == 2500 ? 0 : i;
 
@@ -265,8 +265,8 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 					}
 					catch(SocketException sockEx)
 					{
-						Logging.Instance.Log(0, string.Format(this.ToString() + ".BaseTransmitThread.ExecuteWorkThread() - Socket Exception error = " + sockEx.Message));
-						Logging.Instance.Log(0, sockEx.ToString());
+						Logging.Instance.Log(TraceLevels.Error, string.Format(this.ToString() + ".BaseTransmitThread.ExecuteWorkThread() - Socket Exception error = " + sockEx.Message));
+						Logging.Instance.Log(TraceLevels.Error, sockEx.ToString());
 					}
 
 					if(AbortThisThread == false && oConnect.Available == 0)
@@ -277,7 +277,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 					if(AbortThisThread == false)
 					{
 						// Block for data
-						Logging.Instance.Log(4, this.ToString() + ".BaseTransmitThread.ExecuteWorkThread() - Connection available.");
+						Logging.Instance.Log(TraceLevels.Function, this.ToString() + ".BaseTransmitThread.ExecuteWorkThread() - Connection available.");
 						// The header may come in more than one segment.
 						for(iRec = 0; iRec < pbyteData.Length; iRec += iPart)
 						{
@@ -292,7 +292,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 						TransmitPacket oRec = new TransmitPacket (pbyteData);
 						if (oRec.Opcode > 0)
 						{
-							Logging.Instance.Log(4, this.ToString() + ".BaseTransmitThread.ExecuteWorkThread() - Opcode match found.");
+							Logging.Instance.Log(TraceLevels.Function, this.ToString() + ".BaseTransmitThread.ExecuteWorkThread() - Opcode match found.");
 
 							int iRecTotal = 0;
 
@@ -341,7 +341,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 									oRec.DataSize -= (System.UInt32)iRec;
 									iRecTotal += iRec;
 
-									Logging.Instance.Log(4, this.ToString() + ".BaseTransmitThread.ExecuteWorkThread() - received " + iRec.ToString() + " bytes.");
+									Logging.Instance.Log(TraceLevels.Function, this.ToString() + ".BaseTransmitThread.ExecuteWorkThread() - received " + iRec.ToString() + " bytes.");
 								}
 
 								// Perform an action
@@ -358,17 +358,17 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 
 							if(SendResponseAck)
 							{
-								Logging.Instance.Log(4, this.ToString() + ".BaseTransmitThread.ExecuteWorkThread() - Attempting to send ACK...");
+								Logging.Instance.Log(TraceLevels.Function, this.ToString() + ".BaseTransmitThread.ExecuteWorkThread() - Attempting to send ACK...");
 
 								// Send an ACK back; pass back nothing.
 								byte[] oDataOut = new byte[4];
 								oConnect.Send(oDataOut);
 
-								Logging.Instance.Log(4, this.ToString() + ".BaseTransmitThread.ExecuteWorkThread() - ACK sent.");
+								Logging.Instance.Log(TraceLevels.Function, this.ToString() + ".BaseTransmitThread.ExecuteWorkThread() - ACK sent.");
 							}
 							else
 							{
-								Logging.Instance.Log(4, this.ToString() + ".BaseTransmitThread.ExecuteWorkThread() - ACK disabled.");
+								Logging.Instance.Log(TraceLevels.Function, this.ToString() + ".BaseTransmitThread.ExecuteWorkThread() - ACK disabled.");
 							}
 						} // Opcode > 0
 						else
@@ -381,8 +381,8 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 			}
 			catch(System.Exception exRead)
 			{
-				Logging.Instance.Log(0, string.Format(this.ToString() + ".BaseTransmitThread.ExecuteWorkThread() - Exception error = " + exRead.Message));
-				Logging.Instance.Log(0, exRead.ToString());
+				Logging.Instance.Log(TraceLevels.Error, string.Format(this.ToString() + ".BaseTransmitThread.ExecuteWorkThread() - Exception error = " + exRead.Message));
+				Logging.Instance.Log(TraceLevels.Error, exRead.ToString());
 			}
 
 			if(AbortThisThread)
@@ -417,7 +417,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 		/// <returns>True if continue to terminate, false if an internal error occurred</returns>
 		protected override bool TerminateWorkThread ()
 		{
-			Logging.Instance.Log(4, this.ToString() + ".BaseTransmitThread.TerminateWorkThread() called.");
+			Logging.Instance.Log(TraceLevels.Function, this.ToString() + ".BaseTransmitThread.TerminateWorkThread() called.");
 
 			try
 			{
@@ -437,8 +437,8 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 			}
 			catch(System.Exception e)
 			{
-				Logging.Instance.Log(0, this.ToString() + ".BaseTransmitThread.TerminateWorkThread() - Exception thrown.");
-				Logging.Instance.Log(0, e.ToString());
+				Logging.Instance.Log(TraceLevels.Error, this.ToString() + ".BaseTransmitThread.TerminateWorkThread() - Exception thrown.");
+				Logging.Instance.Log(TraceLevels.Error, e.ToString());
 			}
 			
 			m_oListen = null;
