@@ -60,7 +60,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 
 			piDataSent = 0;
 			
-			if(puiOpcode == 3u)
+			if(puiOpcode == (uint)RemoteCommands.AtAction)
 			{
 				int iSerialNumber = System.BitConverter.ToInt32(pbyteData, 0);
 				piDataSent = 4;

@@ -757,7 +757,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 			SendResponseAck	= false;
 
 			// Any opcode other than 3, or an unknown ID, returns false and so ends the action.
-			if ( puiOpcode == 3 )
+			if ( puiOpcode == (uint)RemoteCommands.AtAction )
 			{
 				// Throws if the payload is shorter than four bytes.
 				int	iAtFlag = BitConverter.ToInt32( pbyteData, 0 );
