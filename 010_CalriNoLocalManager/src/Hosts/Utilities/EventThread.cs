@@ -516,14 +516,14 @@ namespace CalriNo.LocalManager.Hosts.Utilities
                         // raises AbortCompleteNotify. 9021 rewrites LastOpcode into an interlock
                         // status for the UI.
                         switch (exception.ExceptionCode) {
-                            case 8001:
+                            case (int)ServerEvents.BufferFull:
                                 bAbort = true;
                                 break;
-                            case 9001:
+                            case (int)ServerEvents.ProcessAbort:
                                 bAbort = true;
                                 bClearEventQueue = true;
                                 break;
-                            case 9021:
+                            case (int)ServerEvents.Interlock:
                                 LECHAL.Instance.SetCachedInterlockSetting();
 
                                 //Need to pass the last interlock status to the UI so it will
