@@ -549,7 +549,7 @@ namespace CalriNo.LocalManager.Pendants
 				{
 					// The idle timer is stopped while the character is taken, then re-armed at the
 					// end, so a key press restarts the full idle interval.
-					IdleTimer.Change(-1, (int)IdleTimeout * 1000);
+					IdleTimer.Change(Timeout.Infinite, (int)IdleTimeout * 1000);
 				}
 			}
 
@@ -601,7 +601,7 @@ namespace CalriNo.LocalManager.Pendants
 			{
 				// The timer is stopped while OnInputIdle runs, so a slow handler cannot overlap
 				// with the next idle callback.
-				IdleTimer.Change(-1, (int)IdleTimeout * 1000);
+				IdleTimer.Change(Timeout.Infinite, (int)IdleTimeout * 1000);
 			}
 
 			if(OnInputIdle != null)
