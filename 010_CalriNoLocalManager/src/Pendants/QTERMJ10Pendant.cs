@@ -386,13 +386,13 @@ namespace CalriNo.LocalManager.Pendants
 
 			// The reader thread starts only once the port is open, so a failed Open leaves no
 			// thread behind and the method returns false.
-			bool Connect= COM1Port.Open();
-			if(Connect)
+			bool opened= COM1Port.Open();
+			if(opened)
 			{
 				newThread.Start();
 				InitializePendant();
 			}
-			return Connect;
+			return opened;
 		}
 
 		public void StartIdleTimer()
