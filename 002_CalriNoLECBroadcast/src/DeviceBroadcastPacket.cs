@@ -186,9 +186,9 @@ namespace CalriNo.LECBroadcast
                     // 0x80 marks the entry as expired. Writing it into the stored data means the
                     // event fires once per outage; a fresh SysInfoData assigned through ServerData
                     // rearms it.
-                    if (_sysInfoData.StateCode != 0x80)
+                    if (_sysInfoData.StateCode != SysInfoData.State_NotAvailable)
                     {
-                        _sysInfoData.StateCode        = 0x80;
+                        _sysInfoData.StateCode        = SysInfoData.State_NotAvailable;
                         _e = new AdvertiseEventArgs(
                             GetDataType().ToString(), 
                             (ServerAddress == null) ? IPAddress.Parse("127.0.0.1"): ServerAddress,

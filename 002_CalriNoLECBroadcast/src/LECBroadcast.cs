@@ -594,29 +594,29 @@ namespace CalriNo.LECBroadcast
                         locConnectIP        = IPAddress.Parse("0.0.0.0");
                         // The default of 128 is the same code as Lost, so it also covers the Null
                         // state when it reaches the new-record branch below.
-                        luiCurrentState = 128;
+                        luiCurrentState = SysInfoData.State_NotAvailable;
 
                         switch (penumState)
                         {
                             case ConnectionType.Connected:
-                                luiCurrentState = 1;
+                                luiCurrentState = SysInfoData.State_ClientTCP;
                                 locConnectIP        = IPAddressEx.CurrentAddress;
                                 break;
                             case ConnectionType.ConnectedBusy:
-                                luiCurrentState = 64;
+                                luiCurrentState = SysInfoData.State_WaitingTCP;
                                 locConnectIP        = IPAddressEx.CurrentAddress;
                                 break;
                             case ConnectionType.Disconnected:
-                                luiCurrentState = 0;
+                                luiCurrentState = SysInfoData.State_Available;
                                 break;
                             case ConnectionType.DisconnectedBusy:
-                                luiCurrentState = 16;
+                                luiCurrentState = SysInfoData.State_Waiting;
                                 break;
                             case ConnectionType.Lost:
-                                luiCurrentState = 128;
+                                luiCurrentState = SysInfoData.State_NotAvailable;
                                 break;
                             case ConnectionType.NotFound:
-                                luiCurrentState = 512;
+                                luiCurrentState = SysInfoData.State_NotFound;
                                 break;
                         }
 

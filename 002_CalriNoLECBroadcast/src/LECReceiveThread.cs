@@ -232,7 +232,7 @@ namespace CalriNo.LECBroadcast
                     IPAddress _ipConnectedAddress = IPAddress.Parse("0.0.0.0");
                     uint _uiStateCode = Convert.ToUInt32(_oServer.ClientData);
 
-                    if (_uiStateCode == 1 || _uiStateCode == 64)
+                    if (_uiStateCode == SysInfoData.State_ClientTCP || _uiStateCode == SysInfoData.State_WaitingTCP)
                     {
                         _ipConnectedAddress = IPAddressEx.CurrentAddress;
                     }
