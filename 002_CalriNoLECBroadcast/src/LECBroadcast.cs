@@ -621,7 +621,7 @@ namespace CalriNo.LECBroadcast
                         }
 
                         // A return of -1 means no record exists under this name for this receiver.
-                        liLocalSysInfoIndex = locBroadcastRec.GetLocData( pstrFriendlyName, 1, out locBaseConfig );
+                        liLocalSysInfoIndex = locBroadcastRec.GetLocData( pstrFriendlyName, (int)LECReceiveThreadCommand.GetSystemInfo, out locBaseConfig );
 
                         if( liLocalSysInfoIndex != -1 )
                         {

@@ -225,7 +225,7 @@ namespace CalriNo.LECBroadcast
 
                 //If the client sends a SysInfo-Request-Data and the client data is usable:
                 //set the state code from the client data and the connected address accordingly
-                if (_oServer.ClientData.Length > 0 && piData == 1)
+                if (_oServer.ClientData.Length > 0 && piData == (int)LECReceiveThreadCommand.GetSystemInfo)
                 {
                     SysInfoData _oSysInfo = poData as SysInfoData;
 
