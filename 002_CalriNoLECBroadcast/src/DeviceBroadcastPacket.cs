@@ -169,10 +169,10 @@ namespace CalriNo.LECBroadcast
 
             // TickCount wraps about every 24.9 days; the subtraction below still gives the right
             // elapsed time across one wrap, because int arithmetic wraps too.
-            int tied = Environment.TickCount;
+            int now = Environment.TickCount;
 
             //if time to now > expirationTime 
-            if (tied-LastUpdate >= expirationTime)
+            if (now-LastUpdate >= expirationTime)
             {
                 AdvertiseEventArgs _e = null;
                 
