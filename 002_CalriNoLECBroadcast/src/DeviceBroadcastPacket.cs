@@ -179,9 +179,7 @@ namespace CalriNo.LECBroadcast
                 //System status  
                 if(ServerData is SysInfoData)
                 {
-                    BaseConfig _dataBc = ServerData;
-
-                    SysInfoData _sysInfoData = _dataBc as SysInfoData;
+                    SysInfoData _sysInfoData = ServerData as SysInfoData;
 
                     // 0x80 marks the entry as expired. Writing it into the stored data means the
                     // event fires once per outage; a fresh SysInfoData assigned through ServerData
@@ -197,9 +195,7 @@ namespace CalriNo.LECBroadcast
                 }
                 else //Stat Info
                 {
-                    BaseConfig _dataBc = ServerData;
-
-                    StatInfoData _statInfoData = _dataBc as StatInfoData;
+                    StatInfoData _statInfoData = ServerData as StatInfoData;
 
                     // -1 plays the same one-shot expired marker role for statistics entries. Any
                     // ServerData that is not SysInfoData is taken to be StatInfoData here.
