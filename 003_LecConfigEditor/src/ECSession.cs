@@ -51,7 +51,7 @@ public class ECSession
     /// <summary>
     /// Entries 2 to 7 are replaced by UpdateStorageNames when the CONTROL set is read.
     /// </summary>
-    private string[] strStorageName = new String[8]{ "AdminConfig", 
+    private string[] strStorageName = new String[FIXDATACOUNT]{ "AdminConfig", 
                                                      "LECControlConfig",   
                                                      "LECLens",        
                                                      "laser00",  

@@ -481,12 +481,12 @@ namespace LecConfigEditor
 
                     // Eight sections per target. All four arrays use the same index as
                     // ReadFixData, WriteFixData and StorageName.
-                    oTargetData.bFixDataChanged = new bool[8];
-                    oTargetData.FixDataType = new ECSession.eFixDataType[8];
-                    oTargetData.StorageNames = new string[8];
-                    oTargetData.strFixDatas = new string[8];
+                    oTargetData.bFixDataChanged = new bool[ECSession.FIXDATACOUNT];
+                    oTargetData.FixDataType = new ECSession.eFixDataType[ECSession.FIXDATACOUNT];
+                    oTargetData.StorageNames = new string[ECSession.FIXDATACOUNT];
+                    oTargetData.strFixDatas = new string[ECSession.FIXDATACOUNT];
 
-                    for (int i=0;i<8;i++)
+                    for (int i=0;i<ECSession.FIXDATACOUNT;i++)
                     {
                         oTargetData.bFixDataChanged[i] = false;  // Set to unmodified flag
                         // An empty string stands for no data. LoadDataToXML returns early on it.
@@ -839,7 +839,7 @@ namespace LecConfigEditor
                 progressBar1.PerformStep();
                 this.Refresh();
 
-                for (int i=0;i<8;i++)
+                for (int i=0;i<ECSession.FIXDATACOUNT;i++)
                 {
                     // This runs for every section, changed or not, and rewrites strFixDatas[i] in
                     // place. Only sections with the changed flag are sent.
@@ -1217,7 +1217,7 @@ namespace LecConfigEditor
                 targetNode.Tag = "Target";
 		        districtsNode.Nodes.Add(targetNode);
 
-                for (int i=0;i<8;i++)
+                for (int i=0;i<ECSession.FIXDATACOUNT;i++)
                 {
 		            // add members and add members to treenode
                     membersNode = new TreeNode(curTarget.StorageNames[i], TARGETIMAGE, 0);
@@ -1271,7 +1271,7 @@ namespace LecConfigEditor
                             foreach (System.Windows.Forms.TreeNode filenode in devnode.Nodes)
                             {
                                 // Combine node names and only copy those descr & value
-                                for (int i=0;i<8;i++)
+                                for (int i=0;i<ECSession.FIXDATACOUNT;i++)
                                 {
                                     if (filenode.Text == curTarget.StorageNames[i])
                                     {
@@ -1943,7 +1943,7 @@ namespace LecConfigEditor
                             // The selected section's parent node text names its target.
                             if (EC1000Tree.SelectedNode.Parent.Text == curTarget.TargetName)
                             {
-                                for (i=0;i<8;i++)
+                                for (i=0;i<ECSession.FIXDATACOUNT;i++)
                                 {
                                     if (EC1000Tree.SelectedNode.Text == curTarget.StorageNames[i])
                                     {
@@ -2016,7 +2016,7 @@ namespace LecConfigEditor
                     {
                         if (EC1000Tree.SelectedNode.Parent.Text == curTarget.TargetName)
                         {
-                            for (int i=0;i<8;i++)
+                            for (int i=0;i<ECSession.FIXDATACOUNT;i++)
                             {
                                 if (EC1000Tree.SelectedNode.Text == curTarget.StorageNames[i])
                                 {
