@@ -101,7 +101,7 @@ public class ECSession
     	// Logs in with an empty user name and password; LEC_TIMEOUT is passed through to every
     	// session call.
     	uint retVal = cS.loginSession(_LocalIPAddress, _strAddress, _piPortNumber, strUserName, strPassword, LEC_TIMEOUT);
-		ECUtils.DisplayErr(retVal,"cS.loginSession",(string)_strAddress,(string)(System.Convert.ToString(_piPortNumber)),"");
+		ECUtils.DisplayErr(retVal,"cS.loginSession",_strAddress,System.Convert.ToString(_piPortNumber),"");
 
 		if(0 != retVal)
 		{
@@ -116,7 +116,7 @@ public class ECSession
     {
 		Console.WriteLine("\nAbout to logoutSession( ) .......");
 		uint retVal = cS.logoutSession(LEC_TIMEOUT);
-		ECUtils.DisplayErr(retVal,"cS.logoutSession",(string)_strAddress,(string)"",(string)"");
+		ECUtils.DisplayErr(retVal,"cS.logoutSession",_strAddress,"","");
 		return true;
     }
     public bool SessionTest()
@@ -408,7 +408,7 @@ public class ECSession
             Console.Write(" <=Free");
             break ;
         case PLS_IDLE:
-            msg = (uint)hi16 ;
+            msg = hi16 ;
             switch(msg)
             {
             case LEC_BUSY:
