@@ -22,10 +22,9 @@ public class ECBroadcast
         try
         {
             ECUtils.LogWrite("Creating BROADCAST object. ");
-            var iA1 = CalriNo.LECBroadcast.Broadcast.Instance;
+            iA = CalriNo.LECBroadcast.Broadcast.Instance;
 
             ECUtils.LogWrite("Querying BROADCAST Interface. ");
-            this.iA = iA1;
             if( iA.clientAttachBroadcast(strBroadcastAddr, strLocalAddress, iBroadcastPort, ref piClientId) != 0 )
             {
                 ECUtils.LogWrite("\n iA.clientAttachBroadcast(" + strLocalAddress + ") FAILED. piClientId= " + piClientId);
