@@ -82,7 +82,7 @@ public class ECBroadcast
         // here.
         while(retVal != 0)
         {
-            retVal =  iA.getBroadcastData(piClientId, strECName, 1, out strSysInfo);
+            retVal =  iA.getBroadcastData(piClientId, strECName, (int)CalriNo.LECBroadcast.LECReceiveThreadCommand.GetSystemInfo, out strSysInfo);
             if( 0 == retVal )
             {
                 ECUtils.LogWrite("\n\n SUCCESS iA.getBroadcastData('" + strECName + "', 0x00000001)\n");
@@ -112,7 +112,7 @@ public class ECBroadcast
         while(retVal != 0)
         {
             // Retries once a second with no limit, like ReadSysInfo.
-            retVal = iA.getBroadcastData(piClientId, strECName, 7, out strStatInfo);
+            retVal = iA.getBroadcastData(piClientId, strECName, (int)CalriNo.LECBroadcast.LECReceiveThreadCommand.GetStatisticInfo, out strStatInfo);
             if( 0 == retVal )
             {
                 ECUtils.LogWrite("\n\n SUCCESS iA.getBroadcastData('" + strECName + "', 0x00000007)\n");
