@@ -2035,18 +2035,18 @@ namespace LecConfigEditor
                                             if( (myStream = saveFileDialog1.OpenFile()) != null)
                                             {
                                                 myStream.Position = 0;
-                                                StreamWriter myReader = new StreamWriter(myStream);
+                                                StreamWriter myWriter = new StreamWriter(myStream);
 
                                                 // The writer is never flushed or closed. AutoFlush
                                                 // makes WriteLine reach the stream before
                                                 // myStream.Close.
-                                                myReader.AutoFlush = true;
+                                                myWriter.AutoFlush = true;
 
                                                 // Folds the list values into strFixDatas[i] first,
                                                 // so the file holds the values in memory rather than
                                                 // the text last read.
                                                 LoadDataToXML(curTarget, ref curTarget.strFixDatas[i],i);
-                                                myReader.WriteLine(curTarget.strFixDatas[i]);
+                                                myWriter.WriteLine(curTarget.strFixDatas[i]);
                                                 myStream.Close();
                                                 
                                                 MessageBox.Show("Updating file '"+saveFileDialog1.FileName+"' with:\n"+ curTarget.strFixDatas[i]);
