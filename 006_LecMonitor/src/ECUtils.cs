@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Xml;
 using System.IO;
 using System.Windows.Forms;
-using _NativePrinting;
+using LecMonitor;
 using Microsoft.Win32;
 using System.Runtime.InteropServices;
 

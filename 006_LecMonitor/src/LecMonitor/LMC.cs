@@ -1,4 +1,4 @@
-namespace _NativePrinting
+namespace LecMonitor
 {
     public class LMC
     {
