@@ -169,26 +169,24 @@ namespace CalriNo.LECBroadcast
 
             // TickCount wraps about every 24.9 days; the subtraction below still gives the right
             // elapsed time across one wrap, because int arithmetic wraps too.
-            int tied = Environment.TickCount;
+            int now = Environment.TickCount;
 
             //if time to now > expirationTime 
-            if (tied-LastUpdate >= expirationTime)
+            if (now-LastUpdate >= expirationTime)
             {
                 AdvertiseEventArgs _e = null;
                 
                 //System status  
                 if(ServerData is SysInfoData)
                 {
-                    BaseConfig _dataBc = ServerData;
-
-                    SysInfoData _sysInfoData = _dataBc as SysInfoData;
+                    SysInfoData _sysInfoData = ServerData as SysInfoData;
 
                     // 0x80 marks the entry as expired. Writing it into the stored data means the
                     // event fires once per outage; a fresh SysInfoData assigned through ServerData
                     // rearms it.
-                    if (_sysInfoData.StateCode != 0x80)
+                    if (_sysInfoData.StateCode != SysInfoData.State_NotAvailable)
                     {
-                        _sysInfoData.StateCode        = 0x80;
+                        _sysInfoData.StateCode        = SysInfoData.State_NotAvailable;
                         _e = new AdvertiseEventArgs(
                             GetDataType().ToString(), 
                             (ServerAddress == null) ? IPAddress.Parse("127.0.0.1"): ServerAddress,
@@ -197,9 +195,7 @@ namespace CalriNo.LECBroadcast
                 }
                 else //Stat Info
                 {
-                    BaseConfig _dataBc = ServerData;
-
-                    StatInfoData _statInfoData = _dataBc as StatInfoData;
+                    StatInfoData _statInfoData = ServerData as StatInfoData;
 
                     // -1 plays the same one-shot expired marker role for statistics entries. Any
                     // ServerData that is not SysInfoData is taken to be StatInfoData here.

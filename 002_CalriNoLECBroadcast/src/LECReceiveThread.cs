@@ -225,14 +225,14 @@ namespace CalriNo.LECBroadcast
 
                 //If the client sends a SysInfo-Request-Data and the client data is usable:
                 //set the state code from the client data and the connected address accordingly
-                if (_oServer.ClientData.Length > 0 && piData == 1)
+                if (_oServer.ClientData.Length > 0 && piData == (int)LECReceiveThreadCommand.GetSystemInfo)
                 {
                     SysInfoData _oSysInfo = poData as SysInfoData;
 
                     IPAddress _ipConnectedAddress = IPAddress.Parse("0.0.0.0");
                     uint _uiStateCode = Convert.ToUInt32(_oServer.ClientData);
 
-                    if (_uiStateCode == 1 || _uiStateCode == 64)
+                    if (_uiStateCode == SysInfoData.State_ClientTCP || _uiStateCode == SysInfoData.State_WaitingTCP)
                     {
                         _ipConnectedAddress = IPAddressEx.CurrentAddress;
                     }
