@@ -54,10 +54,10 @@ namespace CalriNo.CommonLib.Extension
 		/// <returns>true is the buffers are identical, false otherwise.</returns>
 		public static bool CompareTo(byte[] pbCmp1, int piCmp1Start, byte[] pbCmp2, int piCmp2Start, int piMaxLength)
 		{
-			int liCmpMin;
+			int liWindow;
 			int liLength1;
 			int liLength2;
-			int liCharedMins;
+			int liCmpCount;
 
 			// With no maximum, the window is the longer buffer's total length, ignoring the
 			// starts. Any pair whose remaining lengths differ then fails the checks below.
@@ -67,12 +67,12 @@ namespace CalriNo.CommonLib.Extension
 			{
 				// See if we can work out the maximum length
 				// Use the maximum size between the 2 buffers
-				liCmpMin = (pbCmp2.Length > pbCmp1.Length ? pbCmp2.Length : pbCmp1.Length);
+				liWindow = (pbCmp2.Length > pbCmp1.Length ? pbCmp2.Length : pbCmp1.Length);
 			}
 			else
 			{
 				// Use the maximum length specified
-				liCmpMin =  piMaxLength;
+				liWindow =  piMaxLength;
 			}
 
 			if (piCmp1Start < 0)
@@ -106,12 +106,12 @@ namespace CalriNo.CommonLib.Extension
 			// This is the number of bytes actually compared. It is cut to the remaining length
 			// only when both buffers fall short of the window by the same amount. Example: a
 			// window of 16 with 5 and 5 bytes left compares 5; with 5 and 7 left it returns false.
-			liCharedMins = liCmpMin;
+			liCmpCount = liWindow;
 
-			if (liLength1 < liCmpMin)
+			if (liLength1 < liWindow)
 			{
 				// The first buffer is not long enough for the comparison, see if they're equal anyway
-				if (liLength2 < liCmpMin)
+				if (liLength2 < liWindow)
 				{
 					// These can't be equal, otherwise the minimum length could have been set larger
 					if (liLength1 != liLength2)
@@ -120,7 +120,7 @@ namespace CalriNo.CommonLib.Extension
 					}
 
 					// Limit to the remaining available data
-					liCharedMins = liLength1;
+					liCmpCount = liLength1;
 				}
 				else
 				{
@@ -128,14 +128,14 @@ namespace CalriNo.CommonLib.Extension
 					return (false);
 				}
 			}
-			else if (liLength2 < liCmpMin)
+			else if (liLength2 < liWindow)
 			{
 				// A different length to the first buffer
 				return (false);
 			}
 
 			// Step through our buffers comparing them
-			for (int i = 0; i < liCharedMins; i++)
+			for (int i = 0; i < liCmpCount; i++)
 			{
 				if (pbCmp1[piCmp1Start + i] != pbCmp2[piCmp2Start + i])
 				{
