@@ -231,7 +231,7 @@ namespace CalriNo.CommonLib.Extension
 			}
 
 			byte[] lpbyteBuffer = null;
-			bool lbTryAgain = true;
+			bool lbAllocated = true;
 
 			// Step a maximum size down if we run out of space this time
 			do
@@ -241,16 +241,16 @@ namespace CalriNo.CommonLib.Extension
 				// its Length. Example: 1000 failing, then 500 succeeding, gives 500 bytes.
 				try
 				{
-					lbTryAgain = true;
+					lbAllocated = true;
 					lpbyteBuffer = new byte[piMaximumSize];
 				}
 				catch (System.OutOfMemoryException)
 				{
-					lbTryAgain = false;
+					lbAllocated = false;
 					piMaximumSize /= 2;
 				}
 			}
-			while (!lbTryAgain);
+			while (!lbAllocated);
 
 			return (lpbyteBuffer);
 		}
