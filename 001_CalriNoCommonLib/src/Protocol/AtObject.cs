@@ -222,12 +222,12 @@ namespace CalriNo.CommonLib.Protocol
 		/// </summary>
 		private void ProcessCommands()
 		{
-			short dblJumpDelay = 0;
-			short dblMarkDelay = 0;
+			short sJumpDelay = 0;
+			short sMarkDelay = 0;
 			bool bVariableJumpDelay = false;
-			short dblSlope = 0;
-			short dblIntercept = 0;
-			short dblPolyDelay = 0;
+			short sSlope = 0;
+			short sIntercept = 0;
+			short sPolyDelay = 0;
 			bool bVariableMarkDelay = false;
 			ArrayList lstDelete = new ArrayList();
 			AtCommand beginmark = null;
@@ -241,7 +241,7 @@ namespace CalriNo.CommonLib.Protocol
 				{
                     case LECOpcodes.SetPolyDelay:
 						{
-							dblPolyDelay = (short)poCommand.Parameters[0];
+							sPolyDelay = (short)poCommand.Parameters[0];
 							// Indexes are stored in rising order, so the removal loop below runs
 							// from the end to keep the earlier ones valid.
 							lstDelete.Add(idx);
@@ -255,21 +255,21 @@ namespace CalriNo.CommonLib.Protocol
 						}
 					case LECOpcodes.SetJumpDelay:
 						{
-							dblJumpDelay = (short)poCommand.Parameters[0];
+							sJumpDelay = (short)poCommand.Parameters[0];
 							lstDelete.Add(idx);
 							break;
 						}
 					case LECOpcodes.SetVariJumpDelay:
 						{
-							dblIntercept = (short)poCommand.Parameters[0];
-							dblSlope = (short)poCommand.Parameters[1];
-							bVariableJumpDelay = (dblSlope!=0);
+							sIntercept = (short)poCommand.Parameters[0];
+							sSlope = (short)poCommand.Parameters[1];
+							bVariableJumpDelay = (sSlope!=0);
 							lstDelete.Add(idx);
 							break;
 						}
 					case LECOpcodes.SetMarkDelay:
 						{
-							dblMarkDelay = (short)poCommand.Parameters[0];
+							sMarkDelay = (short)poCommand.Parameters[0];
 							lstDelete.Add(idx);
 							break;
 						}
@@ -343,34 +343,34 @@ namespace CalriNo.CommonLib.Protocol
 											dblAngleDif = 360 - dblAngleDif;
 										// The corner delay is written into the previous move, at
 										// its corner-delay slot 2.
-										beginmark.Parameters[2] = (short)(CalcScaleDelay(dblAngleDif) * dblPolyDelay);
+										beginmark.Parameters[2] = (short)(CalcScaleDelay(dblAngleDif) * sPolyDelay);
 									}
 									dblStartAngle = dblAngle;
 								}
 								else
 								{
 									if(iCount>2)
-										beginmark.Parameters[2] = dblPolyDelay;
+										beginmark.Parameters[2] = sPolyDelay;
 								}
 							}
 
 							if(poCommand.Opcode==LECOpcodes.JumpAbs)
 							{
-								if((distance!=0)&&(bVariableJumpDelay!=false)&&(distance<dblSlope))
+								if((distance!=0)&&(bVariableJumpDelay!=false)&&(distance<sSlope))
 								{
 									// Short jumps below the slope get a delay in proportion to
 									// their length; the product is divided last, so it keeps
 									// its fraction of the delay range.
-									poCommand.Parameters.Add((short)(distance*(dblJumpDelay-dblIntercept)/dblSlope));
+									poCommand.Parameters.Add((short)(distance*(sJumpDelay-sIntercept)/sSlope));
 								}
 								else
 								{
-									poCommand.Parameters.Add(dblJumpDelay);
+									poCommand.Parameters.Add(sJumpDelay);
 								}
 							}
 							else
 							{
-								poCommand.Parameters.Add(dblMarkDelay);
+								poCommand.Parameters.Add(sMarkDelay);
 							}
 							beginmark = poCommand;
 							iCount++;
