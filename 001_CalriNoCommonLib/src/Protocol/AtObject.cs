@@ -228,7 +228,7 @@ namespace CalriNo.CommonLib.Protocol
 			short sSlope = 0;
 			short sIntercept = 0;
 			short sPolyDelay = 0;
-			bool bVariableMarkDelay = false;
+			bool bVariablePolyDelay = false;
 			ArrayList lstDelete = new ArrayList();
 			AtCommand beginmark = null;
 			double dblStartAngle = 0;
@@ -249,7 +249,7 @@ namespace CalriNo.CommonLib.Protocol
 						}
 					case LECOpcodes.SetVariPolyDelayFlag:
 						{
-							bVariableMarkDelay = (((short)(poCommand.Parameters[0]))!=0);
+							bVariablePolyDelay = (((short)(poCommand.Parameters[0]))!=0);
 							lstDelete.Add(idx);
 							break;
 						}
@@ -326,7 +326,7 @@ namespace CalriNo.CommonLib.Protocol
 
 							if(beginmark != null)
 							{
-								if(bVariableMarkDelay)
+								if(bVariablePolyDelay)
 								{
 									double dblAngle = CalcAngle((short)beginmark.Parameters[0],
 										(short)beginmark.Parameters[1],
