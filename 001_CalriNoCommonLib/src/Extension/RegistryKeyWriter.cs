@@ -19,23 +19,23 @@ namespace CalriNo.CommonLib.Extension
         /// </summary>
         public void SetStringValue(RegistryKey hiveKey, string strSubKey, string strValue, string strData)
         {
-            RegistryKey regKeyCurUser = null;
+            RegistryKey subKey = null;
             RegistryKey localMachine = hiveKey;
 
             try
             {
                 // CreateSubKey opens the key if it exists and creates it otherwise.
-                regKeyCurUser = localMachine.CreateSubKey(strSubKey);
-                if (regKeyCurUser == null)
+                subKey = localMachine.CreateSubKey(strSubKey);
+                if (subKey == null)
                 {
                     strRegError = "Cannot create/open the specified sub-key";
                     localMachine.Close();
                     return;
                 }
-                regKeyCurUser.SetValue(strValue, strData);
-                regKeyCurUser.Close();
+                subKey.SetValue(strValue, strData);
+                subKey.Close();
                 // Nulled after closing so the catch block does not close these keys a second time.
-                regKeyCurUser = null;
+                subKey = null;
 
                 localMachine.Close();
                 localMachine = null;
@@ -45,8 +45,8 @@ namespace CalriNo.CommonLib.Extension
                 strRegError = x.Message;
                 // Only keys not yet closed are closed here. The error is kept and nothing is
                 // thrown to the caller.
-                if (regKeyCurUser != null)
-                    regKeyCurUser.Close();
+                if (subKey != null)
+                    subKey.Close();
                 if (localMachine != null)
                     localMachine.Close();
                 return;
@@ -59,21 +59,21 @@ namespace CalriNo.CommonLib.Extension
         /// </summary>
         public void SetDWORDValue(RegistryKey hiveKey, string strSubKey, string strValue, int dwData)
         {
-            RegistryKey regKeyCurUser = null;
+            RegistryKey subKey = null;
             RegistryKey localMachine = hiveKey;
 
             try
             {
-                regKeyCurUser = localMachine.CreateSubKey(strSubKey);
-                if (regKeyCurUser == null)
+                subKey = localMachine.CreateSubKey(strSubKey);
+                if (subKey == null)
                 {
                     strRegError = "Cannot create/open the specified sub-key";
                     localMachine.Close();
                     return;
                 }
-                regKeyCurUser.SetValue(strValue, dwData);
-                regKeyCurUser.Close();
-                regKeyCurUser = null;
+                subKey.SetValue(strValue, dwData);
+                subKey.Close();
+                subKey = null;
 
                 localMachine.Close();
                 localMachine = null;
@@ -81,8 +81,8 @@ namespace CalriNo.CommonLib.Extension
             catch (Exception x)
             {
                 strRegError = x.Message;
-                if (regKeyCurUser != null)
-                    regKeyCurUser.Close();
+                if (subKey != null)
+                    subKey.Close();
                 if (localMachine != null)
                     localMachine.Close();
                 return;
@@ -95,21 +95,21 @@ namespace CalriNo.CommonLib.Extension
         /// </summary>
         public void SetBinaryValue(RegistryKey hiveKey, string strSubKey, string strValue, byte[] nnData)
         {
-            RegistryKey regKeyCurUser = null;
+            RegistryKey subKey = null;
             RegistryKey localMachine = hiveKey;
 
             try
             {
-                regKeyCurUser = localMachine.CreateSubKey(strSubKey);
-                if (regKeyCurUser == null)
+                subKey = localMachine.CreateSubKey(strSubKey);
+                if (subKey == null)
                 {
                     strRegError = "Cannot create/open the specified sub-key";
                     localMachine.Close();
                     return;
                 }
-                regKeyCurUser.SetValue(strValue, nnData);
-                regKeyCurUser.Close();
-                regKeyCurUser = null;
+                subKey.SetValue(strValue, nnData);
+                subKey.Close();
+                subKey = null;
 
                 localMachine.Close();
                 localMachine = null;
@@ -117,8 +117,8 @@ namespace CalriNo.CommonLib.Extension
             catch (Exception x)
             {
                 strRegError = x.Message;
-                if (regKeyCurUser != null)
-                    regKeyCurUser.Close();
+                if (subKey != null)
+                    subKey.Close();
                 if (localMachine != null)
                     localMachine.Close();
                 return;
