@@ -93,7 +93,7 @@ namespace CalriNo.CommonLib.Extension
         /// <summary>
         /// Same flow as SetStringValue, writing the byte array as the value data.
         /// </summary>
-        public void SetBinaryValue(RegistryKey hiveKey, string strSubKey, string strValue, byte[] nnData)
+        public void SetBinaryValue(RegistryKey hiveKey, string strSubKey, string strValue, byte[] byteData)
         {
             RegistryKey subKey = null;
             RegistryKey localMachine = hiveKey;
@@ -107,7 +107,7 @@ namespace CalriNo.CommonLib.Extension
                     localMachine.Close();
                     return;
                 }
-                subKey.SetValue(strValue, nnData);
+                subKey.SetValue(strValue, byteData);
                 subKey.Close();
                 subKey = null;
 
