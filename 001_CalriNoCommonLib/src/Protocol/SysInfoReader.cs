@@ -16,7 +16,7 @@ namespace CalriNo.CommonLib.Protocol
 {	
     //@ ATTRIBUTES *********************************************************************
 
-		public const uint Opcode = (uint)0x0001;
+		public const uint Opcode = 0x0001;
 
 		/// <summary>
 		/// The default stream version is 2, which the status packet reader uses to read CurrentDIO
@@ -33,30 +33,30 @@ namespace CalriNo.CommonLib.Protocol
 		/// State codes are single-bit flags, so several can be combined with OR. State_Available is
 		/// 0, which means no flag is set.
 		/// </summary>
-		public const uint State_Available			= (uint)0x00;
-		public const uint State_ClientTCP			= (uint)0x01;
-		public const uint State_ClientSerial		= (uint)0x02;
-		public const uint State_ClientLocal			= (uint)0x04;
-		public const uint State_Restarting			= (uint)0x08;
-		public const uint State_Waiting				= (uint)0x10;
-		public const uint State_Pausing				= (uint)0x20;
-		public const uint State_WaitingTCP			= (uint)0x40;
-		public const uint State_NotAvailable		= (uint)0x80;
-		public const uint State_Error				= (uint)0x100;
-		public const uint State_NotFound			= (uint)0x200;
-		public const uint State_FPGAFirmwareError	= (uint)0x400;
-		private uint m_uiStateCode = (uint)0;
+		public const uint State_Available			= 0x00;
+		public const uint State_ClientTCP			= 0x01;
+		public const uint State_ClientSerial		= 0x02;
+		public const uint State_ClientLocal			= 0x04;
+		public const uint State_Restarting			= 0x08;
+		public const uint State_Waiting				= 0x10;
+		public const uint State_Pausing				= 0x20;
+		public const uint State_WaitingTCP			= 0x40;
+		public const uint State_NotAvailable		= 0x80;
+		public const uint State_Error				= 0x100;
+		public const uint State_NotFound			= 0x200;
+		public const uint State_FPGAFirmwareError	= 0x400;
+		private uint m_uiStateCode = 0;
 
-		private uint m_uiLastError = (uint)0;
+		private uint m_uiLastError = 0;
 
 		protected byte[] m_bytePermStoragePath = (new ASCIIEncoding()).GetBytes("");
 		protected byte[] m_byteUSBStoragePath = (new ASCIIEncoding()).GetBytes("");
 		/// <summary>
 		/// These are starting values only, used until they are set.
 		/// </summary>
-		private uint m_uiFreeTempStorage = (uint)24000;
-		private uint m_uiFreePermStorage = (uint)32000;
-		private uint m_uiFreeUSBStorage = (uint)0;
+		private uint m_uiFreeTempStorage = 24000;
+		private uint m_uiFreePermStorage = 32000;
+		private uint m_uiFreeUSBStorage = 0;
 
 		protected byte[] m_byteMACAddress = (new ASCIIEncoding()).GetBytes("00:00:00:00:00:00");
 		private IPAddress m_ipNetMask = IPAddress.Parse("255.255.255.255");
@@ -69,7 +69,7 @@ namespace CalriNo.CommonLib.Protocol
 		/// <summary>
 		/// The meaning of the assign-type number is not defined in this class.
 		/// </summary>
-		private uint m_uiNetAssignType = (uint)1;
+		private uint m_uiNetAssignType = 1;
 		private IPAddress m_ipAddress = IPAddress.Parse("127.0.0.1");
 		private IPAddress m_ipConnectedAddress = IPAddress.Parse("0.0.0.0");
 		/// <summary>
@@ -81,7 +81,7 @@ namespace CalriNo.CommonLib.Protocol
 		/// <summary>
 		/// The port is held as ulong. Values above 65535 are not checked here.
 		/// </summary>
-		private ulong m_ulTCPPortNumber = (ulong)8631;
+		private ulong m_ulTCPPortNumber = 8631;
 
 		protected byte[] m_byteMarkHeadSerialNumber = (new ASCIIEncoding()).GetBytes("0000000000000000");
 		
