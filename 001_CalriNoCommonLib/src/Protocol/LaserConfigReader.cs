@@ -1072,14 +1072,14 @@ namespace CalriNo.CommonLib.Protocol
         /// <summary>
         /// Stored as UTF-16, unlike the other text fields, which are stored as ASCII.
         /// </summary>
-        protected byte[] m_byteLaserName =  ((UnicodeEncoding)new UnicodeEncoding()).GetBytes("Default Laser");
+        protected byte[] m_byteLaserName =  new UnicodeEncoding().GetBytes("Default Laser");
         /// <summary>
         /// These empty arrays make the getters return an empty string until a document sets a
         /// value.
         /// </summary>
-        protected byte[] m_byteLineEnd =  ((ASCIIEncoding)new ASCIIEncoding()).GetBytes("");
-        protected byte[] m_byteDelimiter =  ((ASCIIEncoding)new ASCIIEncoding()).GetBytes("");
-        protected byte[] m_byteInterlockTxtFile =  ((ASCIIEncoding)new ASCIIEncoding()).GetBytes("");
+        protected byte[] m_byteLineEnd =  new ASCIIEncoding().GetBytes("");
+        protected byte[] m_byteDelimiter =  new ASCIIEncoding().GetBytes("");
+        protected byte[] m_byteInterlockTxtFile =  new ASCIIEncoding().GetBytes("");
         private ArrayList m_lstInitStrings = new ArrayList();
         private ArrayList m_lstDeinitStrings = new ArrayList();
         private uint m_uiLaserTiming = 49;
