@@ -120,8 +120,8 @@ namespace CalriNo.CommonLib.Protocol
 		/// </summary>
 		public int LaserOn2Cfg
 		{
-			get{return m_bLaserOn2Cfg;}
-            set{m_bLaserOn2Cfg = value;}
+			get{return m_iLaserOn2Cfg;}
+            set{m_iLaserOn2Cfg = value;}
 		}
 
         /// <summary>
@@ -1028,7 +1028,7 @@ namespace CalriNo.CommonLib.Protocol
         private bool m_bLaserEnableHigh = true;
         private bool m_bLaserOnHigh = true;
         private bool m_bLaserOn2High = true;
-        private int m_bLaserOn2Cfg = 2; //means 0b10
+        private int m_iLaserOn2Cfg = 2; //means 0b10
         private bool m_bLaserPowerMode = false;
         private bool m_bLaserMOD1High = true;
         private bool m_bLaserMOD2High = true;
