@@ -238,12 +238,12 @@ namespace CalriNo.CommonLib.Protocol
 
 		public string ToXMLHeader()
 		{
-			return XmlHelper.ToXMLHeader((object)this);
+			return XmlHelper.ToXMLHeader(this);
 		}
 
 		public string ToXMLFooter()
 		{
-			return XmlHelper.ToXMLFooter((object)this);
+			return XmlHelper.ToXMLFooter(this);
 		}
 
 		/// <summary>
