@@ -222,11 +222,11 @@ namespace CalriNo.CommonLib.Protocol
 		{
 			get
 			{
-				return m_usSysType;
+				return m_strSysType;
 			}
 			set
 			{
-				m_usSysType = value;
+				m_strSysType = value;
 			}
 		}
 		
@@ -922,7 +922,7 @@ namespace CalriNo.CommonLib.Protocol
 		private string m_strAddress = "224.168.100.2";
 		
 		private ushort m_usSysTime = 5;
-		private string m_usSysType = "SysInfoData";
+		private string m_strSysType = "SysInfoData";
 		
 		private ushort m_usStatTime = 5;
 		private string m_strStatType = "StatInfoData";
