@@ -34,10 +34,10 @@ namespace CalriNo.CommonLib.Protocol
 		private bool m_bYPowerStatus = false;
 
 		private ushort m_usInterlock = 0;
-		private uint m_usCurrentDIO = 0;
+		private uint m_uiCurrentDIO = 0;
 
 		private ushort m_usJobMarker = 0;
-		private int m_uiJobDataCounter = 0;
+		private int m_iJobDataCounter = 0;
 
 		public StatInfoReader()
 		{
@@ -187,8 +187,8 @@ namespace CalriNo.CommonLib.Protocol
 		/// </summary>
 		public uint CurrentDIO
 		{
-			get { return m_usCurrentDIO; }
-			set{ m_usCurrentDIO = value; }
+			get { return m_uiCurrentDIO; }
+			set{ m_uiCurrentDIO = value; }
 		}
 		/// <summary>
 		/// Indicates which job marker is active
@@ -203,8 +203,8 @@ namespace CalriNo.CommonLib.Protocol
 		/// </summary>
 		public int JobDataCounter
 		{
-			get { return m_uiJobDataCounter; }
-			set{ m_uiJobDataCounter = value; }
+			get { return m_iJobDataCounter; }
+			set{ m_iJobDataCounter = value; }
 		}
 
 		/// <summary>
