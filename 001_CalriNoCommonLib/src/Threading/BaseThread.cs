@@ -130,8 +130,6 @@ namespace CalriNo.CommonLib.Threading
         {           
             try
             {
-                int iEventId = mainNotifyEvent.Handle.ToInt32();
-
                 this.mainNotifyEvent.Reset();
 
                 Logging.Instance.Log(ToString() + ".BaseThread.StopThread() - mainNotifyEvent reset.");
@@ -302,8 +300,6 @@ namespace CalriNo.CommonLib.Threading
                     #region Child to Parent notification
                     if (mainNotifyEvent.Handle.ToInt32() != -1)
                     {
-                        int iEventId = mainNotifyEvent.Handle.ToInt32();
-
                         mainNotifyEvent.Set();
 
                         Logging.Instance.Log(ToString() + ".BaseThread.WorkThread() - mainNotifyEvent sent.");
