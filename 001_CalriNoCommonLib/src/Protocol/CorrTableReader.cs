@@ -169,7 +169,7 @@ namespace CalriNo.CommonLib.Protocol
 				{
 					string strValues = pxmlRead.Value;
 					string []strData = strValues.Split(',');
-					int lstVal = 0;
+					int iPoint = 0;
 					foreach (string strVal in strData)
 					{
 						// Parses in the invariant culture, like ControlConfigReader, so '.' is the
@@ -178,16 +178,16 @@ namespace CalriNo.CommonLib.Protocol
 						switch (iAxis)
 						{
 							case 1:
-								m_lstCorrectOffsets[lstVal].X = dVal;
+								m_lstCorrectOffsets[iPoint].X = dVal;
 								break;
 							case 2:
-								m_lstCorrectOffsets[lstVal].Y = dVal;
+								m_lstCorrectOffsets[iPoint].Y = dVal;
 								break;
 							case 3:
-								m_lstCorrectOffsets[lstVal].Z = dVal;
+								m_lstCorrectOffsets[iPoint].Z = dVal;
 								break;
 						}
-						lstVal++;
+						iPoint++;
 					}
 					// Resets the axis so later text outside an axis element is ignored. The reader
 					// is not advanced here; the next pass moves on because the node is no longer
