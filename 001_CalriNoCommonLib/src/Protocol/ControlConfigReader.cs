@@ -50,7 +50,7 @@ namespace CalriNo.CommonLib.Protocol
 		uint m_uiPipelineDelay = 0;
 		#endregion
 
-		#region Default Instructor
+		#region Default Constructor
 		public ControlConfigReader()
 		{
 		}

@@ -24,7 +24,7 @@ namespace CalriNo.CommonLib.Protocol
 		private string m_strVersion = "1.0";
 		#endregion
 
-		#region Default Instructor
+		#region Default Constructor
 		public CorrTableReader()
 		{
 			// 65 points per side gives 4225 grid points in all.

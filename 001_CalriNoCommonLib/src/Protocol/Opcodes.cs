@@ -42,7 +42,7 @@ namespace CalriNo.CommonLib.Protocol
         ClearOnAbort
     }
 
-    #region PrioritiyIDs
+    #region PriorityIDs
     /// <summary>
     /// PriorityIDs Enum.
     /// </summary>

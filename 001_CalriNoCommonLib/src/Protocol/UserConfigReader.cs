@@ -11,7 +11,7 @@ using CalriNo.CommonLib.Extension;
 
 namespace CalriNo.CommonLib.Protocol
 {    
-    #region BaseConfig
+    #region UserConfigReader
     /// <summary>
     /// Reads a user calibration setup (X/Y/Z offsets, X/Y gains, rotation and six free text values)
     /// from XML. A field with no matching element keeps its current value, so defaults survive
