@@ -7,7 +7,7 @@ namespace CalriNo.CommonLib.Protocol
 {
 	public class ServerAdPacket
 	{
-		public readonly byte[] Protocol = (new ASCIIEncoding().GetBytes("LECs"));
+		public readonly byte[] Protocol = (new ASCIIEncoding().GetBytes(BasePacket.ServerIdentify));
 		public static int iIPLength = 8;
 
 		private uint m_uiProtocolVersion;

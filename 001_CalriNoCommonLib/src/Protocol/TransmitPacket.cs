@@ -11,7 +11,7 @@ namespace CalriNo.CommonLib.Protocol
         public readonly byte[] Protocol = (new System.Text.ASCIIEncoding()).GetBytes(TransmitIdentify);
         public const Int32 IPLength = 8;
 
-        public const String TransmitIdentify = "LECt";
+        public const String TransmitIdentify = BasePacket.TransmitIdentify;
         public static Int32 FixedPacketSize = TransmitIdentify.Length + 4 + (2 * IPLength) + 4 + 4;
          
         private UInt32 m_uiProtocolVersion;
