@@ -594,18 +594,18 @@ namespace CalriNo.CommonLib.Protocol
         {
             switch (piOpcodeValue)
             {
-                case 12289: return LECOpcodes.LaserOn;
-                case 12290: return LECOpcodes.LongDelay;
-                case 16395: return LECOpcodes.WriteAnalog;
-                case 16396: return LECOpcodes.WriteDigital;
-                case 20: return LECOpcodes.LaserSignalOn;
-                case 21: return LECOpcodes.LaserSignalOff;
-                case 20544: return LECOpcodes.ApplicationEvent;
-                case 65: return LECOpcodes.BeginJob;
-                case 66: return LECOpcodes.EndJob;
+                case (Int32)LECOpcodes.LaserOn: return LECOpcodes.LaserOn;
+                case (Int32)LECOpcodes.LongDelay: return LECOpcodes.LongDelay;
+                case (Int32)LECOpcodes.WriteAnalog: return LECOpcodes.WriteAnalog;
+                case (Int32)LECOpcodes.WriteDigital: return LECOpcodes.WriteDigital;
+                case (Int32)LECOpcodes.LaserSignalOn: return LECOpcodes.LaserSignalOn;
+                case (Int32)LECOpcodes.LaserSignalOff: return LECOpcodes.LaserSignalOff;
+                case (Int32)LECOpcodes.ApplicationEvent: return LECOpcodes.ApplicationEvent;
+                case (Int32)LECOpcodes.BeginJob: return LECOpcodes.BeginJob;
+                case (Int32)LECOpcodes.EndJob: return LECOpcodes.EndJob;
                 case (Int32)LECOpcodes.JobMarker: return LECOpcodes.JobMarker;
-                case 16640: return LECOpcodes.SetMarkSpeed;
-                case 16641: return LECOpcodes.SetJumpSpeed;
+                case (Int32)LECOpcodes.SetMarkSpeed: return LECOpcodes.SetMarkSpeed;
+                case (Int32)LECOpcodes.SetJumpSpeed: return LECOpcodes.SetJumpSpeed;
                 case (Int32)LECOpcodes.SetLaserPower: return LECOpcodes.SetLaserPower;
                 case (Int32)LECOpcodes.SetLaserOffDelay: return LECOpcodes.SetLaserOffDelay;
                 case (Int32)LECOpcodes.SetLaserOnDelay: return LECOpcodes.SetLaserOnDelay;
