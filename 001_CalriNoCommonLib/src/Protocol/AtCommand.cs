@@ -522,67 +522,67 @@ namespace CalriNo.CommonLib.Protocol
         {
             switch (piOpcodeValue)
             {
-                case 0:
+                case (Int32)WinLaseOpcodes.JumpAbs:
                     return LECOpcodes.JumpAbs;
-                case 1:
+                case (Int32)WinLaseOpcodes.LaserOn:
                     return LECOpcodes.LaserOn;
-                case 2:
+                case (Int32)WinLaseOpcodes.LongDelay:
                     return LECOpcodes.LongDelay;
-                case 3:
+                case (Int32)WinLaseOpcodes.MarkAbs:
                     return LECOpcodes.MarkAbs;
-                case 4:
+                case (Int32)WinLaseOpcodes.PolaAbs:
                     return LECOpcodes.MarkAbs;
-                case 5:
+                case (Int32)WinLaseOpcodes.PolbAbs:
                     return LECOpcodes.MarkAbs;
-                case 6:
+                case (Int32)WinLaseOpcodes.PolcAbs:
                     return LECOpcodes.MarkAbs;
-                case 7:
+                case (Int32)WinLaseOpcodes.SetPen:
                     return LECOpcodes.SetPen;
-                case 8:
+                case (Int32)WinLaseOpcodes.EndList:
                     return LECOpcodes.Skip;
-                case 9:
+                case (Int32)WinLaseOpcodes.PlaceholdLaserOn:
                     return LECOpcodes.Skip;
-                case 10:
+                case (Int32)WinLaseOpcodes.SetSpeed:
                     return LECOpcodes.SetMarkSpeed;
-                case 11:
+                case (Int32)WinLaseOpcodes.WriteAnalog:
                     return LECOpcodes.WriteAnalog;
-                case 12:
+                case (Int32)WinLaseOpcodes.WriteDigital:
                     return LECOpcodes.WriteDigital;
-                case 13:
+                case (Int32)WinLaseOpcodes.BeginCharacter:
                     return LECOpcodes.Skip;     // Mark256 does not use this opcode, but the EZCAD transmission format for the Mark256 is the same as the Mark128.
-                case 14:
+                case (Int32)WinLaseOpcodes.EndCharacter:
                     return LECOpcodes.Skip;
-                case 15:
+                case (Int32)WinLaseOpcodes.TextRadius:
                     return LECOpcodes.Skip;
-                case 16:
+                case (Int32)WinLaseOpcodes.TextAscent:
                     return LECOpcodes.Skip;     // Mark256 does not use this opcode, but the EZCAD transmission format for the Mark256 is the same as the Mark128.
-                case 17:
+                case (Int32)WinLaseOpcodes.TextDescent:
                     return LECOpcodes.Skip;
-                case 18:
+                case (Int32)WinLaseOpcodes.BeginPixels:
                     return LECOpcodes.BeginPixels;
-                case 19:
+                case (Int32)WinLaseOpcodes.EndPixels:
                     return LECOpcodes.EndPixels;
-                case 20:
+                case (Int32)WinLaseOpcodes.LaserSignalOn:
                     return LECOpcodes.LaserSignalOn;
-                case 21:
+                case (Int32)WinLaseOpcodes.LaserSignalOff:
                     return LECOpcodes.LaserSignalOff;
-                case 22:
+                case (Int32)WinLaseOpcodes.JumpFire:
                     return LECOpcodes.JumpAbs;
-                case 23:
+                case (Int32)WinLaseOpcodes.BeginCircle:
                     return LECOpcodes.Skip;
-                case 24:
+                case (Int32)WinLaseOpcodes.EndCircle:
                     return LECOpcodes.Skip;
-                case 25:
+                case (Int32)WinLaseOpcodes.BeginText:
                     return LECOpcodes.Skip;
-                case 26:
+                case (Int32)WinLaseOpcodes.EndText:
                     return LECOpcodes.Skip;
-                case 27:
+                case (Int32)WinLaseOpcodes.JumpCircleStart:
                     return LECOpcodes.JumpCircleStart;
-                case 28:
+                case (Int32)WinLaseOpcodes.JumpCircleEnd:
                     return LECOpcodes.JumpCircleEnd;
-                case 29:
+                case (Int32)WinLaseOpcodes.StepMotor:
                     return LECOpcodes.StepMotor;
-                case 30:
+                case (Int32)WinLaseOpcodes.WaitForIO:
                     return LECOpcodes.WaitForIO;
                 default:
                     return LECOpcodes.Unknown;
