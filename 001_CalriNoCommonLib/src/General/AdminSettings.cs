@@ -353,8 +353,8 @@ namespace CalriNo.CommonLib.General
             {
                 // Every failure, including a failed copy or no file at all, ends here and is only
                 // logged. The caller finds out only because the main file is still missing.
-                Logging.Instance.Log(0, "AdminSettings.FindAdminFile()  - Exception =  " + x.Message);
-                Logging.Instance.Log(0, x.ToString());
+                Logging.Instance.Log(LogLevel.Error, "AdminSettings.FindAdminFile()  - Exception =  " + x.Message);
+                Logging.Instance.Log(LogLevel.Error, x.ToString());
             }
         }
 

@@ -112,8 +112,8 @@ namespace CalriNo.CommonLib.General
                 {
                     // Any failure is logged and treated as no flash folder, so callers fall back
                     // to paths under \LEC.
-                    Logging.Instance.Log(0, "Exception thrown in CommonSvrUtils::PermFlashStorage");
-                    Logging.Instance.Log(0, e.ToString());
+                    Logging.Instance.Log(LogLevel.Error, "Exception thrown in CommonSvrUtils::PermFlashStorage");
+                    Logging.Instance.Log(LogLevel.Error, e.ToString());
                     return "";
                 }
 
@@ -137,8 +137,8 @@ namespace CalriNo.CommonLib.General
                 }
                 catch (Exception e)
                 {
-                    Logging.Instance.Log(0, "Exception thrown in PermUSBStoragePath::PermFlashStorage");
-                    Logging.Instance.Log(0, e.ToString());
+                    Logging.Instance.Log(LogLevel.Error, "Exception thrown in PermUSBStoragePath::PermFlashStorage");
+                    Logging.Instance.Log(LogLevel.Error, e.ToString());
                     return "";
                 }
 

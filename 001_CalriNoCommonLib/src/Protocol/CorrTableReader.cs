@@ -213,7 +213,7 @@ namespace CalriNo.CommonLib.Protocol
 		public void ProcessCorrectData( CorrTableReader poCorrect, int piTableId, ref byte[] pbyteBuf, out int 
 			piBufSize, ref int piIndexOpcode, out int piTotalOpcodes)
 		{
-			Logging.Instance.Log( 4, "DataThread.ProcessCorrectData() called.");
+			Logging.Instance.Log( LogLevel.Trace, "DataThread.ProcessCorrectData() called.");
 			int iTotalRec = poCorrect.TotalPoints * 3;
 			piTotalOpcodes = 1 + iTotalRec;
 			int iIndex = 0;
@@ -283,10 +283,10 @@ namespace CalriNo.CommonLib.Protocol
 			}
 			catch (Exception e)
 			{
-				Logging.Instance.Log( 0,
+				Logging.Instance.Log( LogLevel.Error,
 					string.Format("DataThread.ProcessCorrectData() - Exception error = " + e.Message)
 					);
-				Logging.Instance.Log( 0, e.ToString()	);
+				Logging.Instance.Log( LogLevel.Error, e.ToString()	);
 			}
 		}
 

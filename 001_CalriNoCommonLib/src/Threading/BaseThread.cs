@@ -107,8 +107,8 @@ namespace CalriNo.CommonLib.Threading
             }
             catch (Exception ex)
             {
-                Logging.Instance.Log(0, ToString() + ".BaseThread.StartThread() - An Exception was detected - " + ex.Message);
-                Logging.Instance.Log(0, ex.ToString());
+                Logging.Instance.Log(LogLevel.Error, ToString() + ".BaseThread.StartThread() - An Exception was detected - " + ex.Message);
+                Logging.Instance.Log(LogLevel.Error, ex.ToString());
             }
 
             return (bRet);
@@ -148,8 +148,8 @@ namespace CalriNo.CommonLib.Threading
             }
             catch (Exception ex)
             {
-                Logging.Instance.Log(0, ToString() + ".BaseThread.StopThread() - An Exception was detected - " + ex.Message);
-                Logging.Instance.Log(0, ex.ToString());
+                Logging.Instance.Log(LogLevel.Error, ToString() + ".BaseThread.StopThread() - An Exception was detected - " + ex.Message);
+                Logging.Instance.Log(LogLevel.Error, ex.ToString());
             }
 
             // Disposes the shared Logging instance used by every thread object.
@@ -279,8 +279,8 @@ namespace CalriNo.CommonLib.Threading
             }
             catch (Exception ex)
             {
-                Logging.Instance.Log(0, ToString() + ".BaseThread.WorkThread() - Exception occurred - " + ex.Message);
-                Logging.Instance.Log(0, ex.ToString());
+                Logging.Instance.Log(LogLevel.Error, ToString() + ".BaseThread.WorkThread() - Exception occurred - " + ex.Message);
+                Logging.Instance.Log(LogLevel.Error, ex.ToString());
             }
 
             #endregion
@@ -311,8 +311,8 @@ namespace CalriNo.CommonLib.Threading
                 }
                 catch (Exception ex)
                 {
-                    Logging.Instance.Log(0, ToString() + ".BaseThread.WorkThread() - Exception thrown.");
-                    Logging.Instance.Log(0, ex.ToString());
+                    Logging.Instance.Log(LogLevel.Error, ToString() + ".BaseThread.WorkThread() - Exception thrown.");
+                    Logging.Instance.Log(LogLevel.Error, ex.ToString());
 
                     this.IsThreadRunning = false;
                 }
