@@ -15,8 +15,8 @@ namespace CalriNo.CommonLib.Protocol
 			// Config is widened to int, so the packet carries it as 4 bytes after the 4-byte ID: 8
 			// bytes in all.
 			byte[] config = BitConverter.GetBytes((int)Config);			
-			int ilg = 4+config.Length;
-			byte[] data = new byte[ilg];
+			int iLength = 4+config.Length;
+			byte[] data = new byte[iLength];
 			int idx = 0;
 
 			Array.Copy(BitConverter.GetBytes(AtInterlocksReader.ID) ,0,data,idx,4);
