@@ -54,10 +54,10 @@ namespace CalriNo.CommonLib.Protocol
 		
 		public byte[] ToBytes()
 		{
-			byte[] iRC = BitConverter.GetBytes(RepeatCount);
-			byte[] iRAR = BitConverter.GetBytes(RemoveAfterRun);
+			byte[] abyteRepeatCount = BitConverter.GetBytes(RepeatCount);
+			byte[] abyteRemoveAfterRun = BitConverter.GetBytes(RemoveAfterRun);
 			// 8 covers the ID and name length; with a 3-char name this is 8+3+4+1 = 16 bytes.
-			int All = 8 + StorageName.Length + iRC.Length + iRAR.Length;
+			int All = 8 + StorageName.Length + abyteRepeatCount.Length + abyteRemoveAfterRun.Length;
 			byte[] data = new byte[All];
 			int idx = 0;
 
@@ -69,10 +69,10 @@ namespace CalriNo.CommonLib.Protocol
 			// Uses the char count as the byte count, which holds only for ASCII text.
 			Array.Copy(asciiEncoding.GetBytes(StorageName) ,0,data,idx,StorageName.Length);
 			idx+=StorageName.Length;
-			Array.Copy(iRC, 0, data, idx, iRC.Length);
-			idx+=iRC.Length;
-			Array.Copy(iRAR, 0, data, idx, iRAR.Length);
-			idx+=iRAR.Length;
+			Array.Copy(abyteRepeatCount, 0, data, idx, abyteRepeatCount.Length);
+			idx+=abyteRepeatCount.Length;
+			Array.Copy(abyteRemoveAfterRun, 0, data, idx, abyteRemoveAfterRun.Length);
+			idx+=abyteRemoveAfterRun.Length;
 
 			return data;
 		}
