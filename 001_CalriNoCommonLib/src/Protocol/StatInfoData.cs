@@ -208,38 +208,38 @@ namespace CalriNo.CommonLib.Protocol
 		/// </summary>
 		public void ToXML(XmlTextWriter poWrite, UInt32 puiTabIndent)
 		{
-			string struiTabIndent = XmlHelper.Indent(puiTabIndent);
+			string strTabIndent = XmlHelper.Indent(puiTabIndent);
 
 			poWrite.WriteElementString("XPosAck", this.XPositionAck.ToString());
-			poWrite.WriteWhitespace("\r\n" + struiTabIndent + "\t");
+			poWrite.WriteWhitespace("\r\n" + strTabIndent + "\t");
 			poWrite.WriteElementString("YPosAck", this.YPositionAck.ToString());
-			poWrite.WriteWhitespace("\r\n" + struiTabIndent + "\t");
+			poWrite.WriteWhitespace("\r\n" + strTabIndent + "\t");
 			poWrite.WriteElementString("XPos", this.XPosition.ToString());
-			poWrite.WriteWhitespace("\r\n" + struiTabIndent + "\t");
+			poWrite.WriteWhitespace("\r\n" + strTabIndent + "\t");
 			poWrite.WriteElementString("YPos", this.YPosition.ToString());
-			poWrite.WriteWhitespace("\r\n" + struiTabIndent + "\t");
+			poWrite.WriteWhitespace("\r\n" + strTabIndent + "\t");
 			poWrite.WriteElementString("XActPos", this.XActualPosition.ToString());
-			poWrite.WriteWhitespace("\r\n" + struiTabIndent + "\t");
+			poWrite.WriteWhitespace("\r\n" + strTabIndent + "\t");
 			poWrite.WriteElementString("YActPos", this.YActualPosition.ToString());
-			poWrite.WriteWhitespace("\r\n" + struiTabIndent + "\t");
+			poWrite.WriteWhitespace("\r\n" + strTabIndent + "\t");
 			poWrite.WriteElementString("XTemp", this.XTemperatureStatus.ToString());
-			poWrite.WriteWhitespace("\r\n" + struiTabIndent + "\t");
+			poWrite.WriteWhitespace("\r\n" + strTabIndent + "\t");
 			poWrite.WriteElementString("YTemp", this.YTemperatureStatus.ToString());
-			poWrite.WriteWhitespace("\r\n" + struiTabIndent + "\t");
+			poWrite.WriteWhitespace("\r\n" + strTabIndent + "\t");
 			poWrite.WriteElementString("ContrlTemp", this.ControllerTemperatureStatus.ToString());
-			poWrite.WriteWhitespace("\r\n" + struiTabIndent + "\t");
+			poWrite.WriteWhitespace("\r\n" + strTabIndent + "\t");
 			poWrite.WriteElementString("XPower", this.XPowerStatus.ToString());
-			poWrite.WriteWhitespace("\r\n" + struiTabIndent + "\t");
+			poWrite.WriteWhitespace("\r\n" + strTabIndent + "\t");
 			poWrite.WriteElementString("YPower", this.YPowerStatus.ToString());
-			poWrite.WriteWhitespace("\r\n" + struiTabIndent + "\t");
+			poWrite.WriteWhitespace("\r\n" + strTabIndent + "\t");
 			poWrite.WriteElementString("Interlock", this.Interlock.ToString());
-			poWrite.WriteWhitespace("\r\n" + struiTabIndent);
+			poWrite.WriteWhitespace("\r\n" + strTabIndent);
 			poWrite.WriteElementString("CurrentDIO", this.CurrentDIO.ToString());
-			poWrite.WriteWhitespace("\r\n" + struiTabIndent);
+			poWrite.WriteWhitespace("\r\n" + strTabIndent);
 			poWrite.WriteElementString("JobMarker", this.JobMarker.ToString());
-			poWrite.WriteWhitespace("\r\n" + struiTabIndent);
+			poWrite.WriteWhitespace("\r\n" + strTabIndent);
 			poWrite.WriteElementString("JobDataCntr", this.JobDataCounter.ToString());
-			poWrite.WriteWhitespace("\r\n" + struiTabIndent);
+			poWrite.WriteWhitespace("\r\n" + strTabIndent);
 		}
 		/// <summary>
 		/// The header carries Type and Version, which FromXML compares against on the way back in.
