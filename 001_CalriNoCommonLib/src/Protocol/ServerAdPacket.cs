@@ -35,61 +35,61 @@ namespace CalriNo.CommonLib.Protocol
 		/// </summary>
 		public ServerAdPacket(byte[] pbPacketStream)
 		{
-			int iID = 0;
+			int idx = 0;
 
 			if (!pbPacketStream.CompareTo(Protocol, Protocol.Length))
 				return;
-			iID += Protocol.Length;
+			idx += Protocol.Length;
 
 			// BitConverter uses machine byte order, so both ends must share endianness.
-			m_uiProtocolVersion = BitConverter.ToUInt32(pbPacketStream, iID);
-			iID += 4;
+			m_uiProtocolVersion = BitConverter.ToUInt32(pbPacketStream, idx);
+			idx += 4;
 
 			// Only the first four bytes of each eight-byte address slot are read, as dotted IPv4;
 			// the remaining four are skipped.
 			String strBuffer = String.Format("{0}.{1}.{2}.{3}",
-				Convert.ToInt32(pbPacketStream[iID]),
-				Convert.ToInt32(pbPacketStream[iID + 1]),
-				Convert.ToInt32(pbPacketStream[iID + 2]),
-				Convert.ToInt32(pbPacketStream[iID + 3]));
+				Convert.ToInt32(pbPacketStream[idx]),
+				Convert.ToInt32(pbPacketStream[idx + 1]),
+				Convert.ToInt32(pbPacketStream[idx + 2]),
+				Convert.ToInt32(pbPacketStream[idx + 3]));
 
 			m_ipAddress = IPAddress.Parse(strBuffer);
 
-			iID += iIPLength;
+			idx += iIPLength;
 
 			strBuffer = String.Format("{0}.{1}.{2}.{3}",
-				Convert.ToInt32(pbPacketStream[iID]),
-				Convert.ToInt32(pbPacketStream[iID + 1]),
-				Convert.ToInt32(pbPacketStream[iID + 2]),
-				Convert.ToInt32(pbPacketStream[iID + 3]));
+				Convert.ToInt32(pbPacketStream[idx]),
+				Convert.ToInt32(pbPacketStream[idx + 1]),
+				Convert.ToInt32(pbPacketStream[idx + 2]),
+				Convert.ToInt32(pbPacketStream[idx + 3]));
 
 			m_ipRequestAddress = IPAddress.Parse(strBuffer);
 
-			iID += iIPLength;
+			idx += iIPLength;
 
 			// Header offsets: 4 protocol + 4 version + 8 + 8 address slots = 24, so PacketCount
 			// sits at 24, PacketNumber at 26, Opcode at 28, DataSize at 32, and data starts at 36.
-			m_usPacketCount = BitConverter.ToUInt16(pbPacketStream, iID);
-			iID += 2;
+			m_usPacketCount = BitConverter.ToUInt16(pbPacketStream, idx);
+			idx += 2;
 
-			m_usPacketNumber = BitConverter.ToUInt16(pbPacketStream, iID);
-			iID += 2;
+			m_usPacketNumber = BitConverter.ToUInt16(pbPacketStream, idx);
+			idx += 2;
 
-			m_uiOpcode = (uint)BitConverter.ToInt32(pbPacketStream, iID);
-			iID += 4;
+			m_uiOpcode = (uint)BitConverter.ToInt32(pbPacketStream, idx);
+			idx += 4;
 
-			m_uiDataSize = (uint)BitConverter.ToInt32(pbPacketStream, iID);
-			iID += 4;
+			m_uiDataSize = (uint)BitConverter.ToInt32(pbPacketStream, idx);
+			idx += 4;
 
 			if(m_uiDataSize > 0)
 			{
 				// Rejects a declared data size larger than the bytes that follow the header,
 				// before allocating.
-				if (m_uiDataSize > (uint)(pbPacketStream.Length - iID))
+				if (m_uiDataSize > (uint)(pbPacketStream.Length - idx))
 					throw new ArgumentException("Packet data size exceeds packet length.", "pbPacketStream");
 				Data = new byte[m_uiDataSize];
-				Array.Copy(pbPacketStream, iID, Data, 0, (int)m_uiDataSize);
-				iID += (int)m_uiDataSize;
+				Array.Copy(pbPacketStream, idx, Data, 0, (int)m_uiDataSize);
+				idx += (int)m_uiDataSize;
 			}
 		}
 
@@ -170,42 +170,42 @@ namespace CalriNo.CommonLib.Protocol
 				iOpcode.Length +
 				iDataSize.Length + (Data == null ? 0 : Data.Length)];
 
-			int iID = 0;
-			Array.Copy(Protocol, 0, Image, iID, Protocol.Length);
-			iID += Protocol.Length;
+			int idx = 0;
+			Array.Copy(Protocol, 0, Image, idx, Protocol.Length);
+			idx += Protocol.Length;
 
-			Array.Copy(iProtocolVersion, 0, Image, iID, iProtocolVersion.Length);
-			iID += iProtocolVersion.Length;
+			Array.Copy(iProtocolVersion, 0, Image, idx, iProtocolVersion.Length);
+			idx += iProtocolVersion.Length;
 
-			Array.Copy(iIPAddress, 0, Image, iID, iIPAddress.Length);
-			iID += iIPAddress.Length;
+			Array.Copy(iIPAddress, 0, Image, idx, iIPAddress.Length);
+			idx += iIPAddress.Length;
 			if (iIPAddress.Length < iIPLength)
-				iID += (iIPLength - iIPAddress.Length);
+				idx += (iIPLength - iIPAddress.Length);
 
-			Array.Copy(iIPRequestAddress, 0, Image, iID, iIPRequestAddress.Length);
-			iID += iIPRequestAddress.Length;
+			Array.Copy(iIPRequestAddress, 0, Image, idx, iIPRequestAddress.Length);
+			idx += iIPRequestAddress.Length;
 			if (iIPRequestAddress.Length < iIPLength)
-				iID += (iIPLength - iIPRequestAddress.Length);
+				idx += (iIPLength - iIPRequestAddress.Length);
 
-			Array.Copy(iPacketCount, 0, Image, iID, iPacketCount.Length);
-			iID += iPacketCount.Length;
+			Array.Copy(iPacketCount, 0, Image, idx, iPacketCount.Length);
+			idx += iPacketCount.Length;
 
-			Array.Copy(iPacketNumber, 0, Image, iID, iPacketNumber.Length);
-			iID += iPacketNumber.Length;
+			Array.Copy(iPacketNumber, 0, Image, idx, iPacketNumber.Length);
+			idx += iPacketNumber.Length;
 
-			Array.Copy(iOpcode, 0, Image, iID, iOpcode.Length);
-			iID += iOpcode.Length;
+			Array.Copy(iOpcode, 0, Image, idx, iOpcode.Length);
+			idx += iOpcode.Length;
 
-			Array.Copy(iDataSize, 0, Image, iID, iDataSize.Length);
-			iID += iDataSize.Length;
+			Array.Copy(iDataSize, 0, Image, idx, iDataSize.Length);
+			idx += iDataSize.Length;
 
 
 			// Copies Data only when DataSize is non-zero, while the buffer length follows
 			// Data.Length; the two must agree for the image to be consistent.
 			if(m_uiDataSize > 0)
 			{
-				Array.Copy(Data, 0, Image, iID, Data.Length);
-				iID += Data.Length;
+				Array.Copy(Data, 0, Image, idx, Data.Length);
+				idx += Data.Length;
 			}
 
 			return Image;
