@@ -307,8 +307,7 @@ namespace CalriNo.CommonLib.Protocol
 							// Pads the corner-delay slot when the caller gave only x and y.
 							if(poCommand.Parameters.Count==2)
 							{
-								short piDelay = 0;
-								poCommand.Parameters.Add(piDelay);
+								poCommand.Parameters.Add((short)0);
 							}
 
 							short piHiLength = 0;
