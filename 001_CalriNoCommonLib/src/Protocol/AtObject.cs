@@ -310,18 +310,18 @@ namespace CalriNo.CommonLib.Protocol
 								poCommand.Parameters.Add((short)0);
 							}
 
-							short piHiLength = 0;
-							short piLoLength = 0;
+							short sHiLength = 0;
+							short sLoLength = 0;
 							if(distance > 0)
 							{
 								// Distance is split into two shorts; 70000 gives high 1 and low
 								// 4464.
-								piHiLength = (short)((distance & 0xFFFF0000)>>16);
-								piLoLength = (short)(distance & 0x0000FFFF);
+								sHiLength = (short)((distance & 0xFFFF0000)>>16);
+								sLoLength = (short)(distance & 0x0000FFFF);
 							}
 
-							poCommand.Parameters.Add(piLoLength);
-							poCommand.Parameters.Add(piHiLength);
+							poCommand.Parameters.Add(sLoLength);
+							poCommand.Parameters.Add(sHiLength);
 
 							if(beginmark != null)
 							{
