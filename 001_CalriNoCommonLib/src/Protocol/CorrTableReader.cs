@@ -24,7 +24,7 @@ namespace CalriNo.CommonLib.Protocol
 		private string m_strVersion = "1.0";
 		#endregion
 
-		#region Default Instructor
+		#region Default Constructor
 		public CorrTableReader()
 		{
 			// 65 points per side gives 4225 grid points in all.
@@ -169,7 +169,7 @@ namespace CalriNo.CommonLib.Protocol
 				{
 					string strValues = pxmlRead.Value;
 					string []strData = strValues.Split(',');
-					int lstVal = 0;
+					int iPoint = 0;
 					foreach (string strVal in strData)
 					{
 						// Parses in the invariant culture, like ControlConfigReader, so '.' is the
@@ -178,16 +178,16 @@ namespace CalriNo.CommonLib.Protocol
 						switch (iAxis)
 						{
 							case 1:
-								m_lstCorrectOffsets[lstVal].X = dVal;
+								m_lstCorrectOffsets[iPoint].X = dVal;
 								break;
 							case 2:
-								m_lstCorrectOffsets[lstVal].Y = dVal;
+								m_lstCorrectOffsets[iPoint].Y = dVal;
 								break;
 							case 3:
-								m_lstCorrectOffsets[lstVal].Z = dVal;
+								m_lstCorrectOffsets[iPoint].Z = dVal;
 								break;
 						}
-						lstVal++;
+						iPoint++;
 					}
 					// Resets the axis so later text outside an axis element is ignored. The reader
 					// is not advanced here; the next pass moves on because the node is no longer
@@ -213,7 +213,7 @@ namespace CalriNo.CommonLib.Protocol
 		public void ProcessCorrectData( CorrTableReader poCorrect, int piTableId, ref byte[] pbyteBuf, out int 
 			piBufSize, ref int piIndexOpcode, out int piTotalOpcodes)
 		{
-			Logging.Instance.Log( 4, "DataThread.ProcessCorrectData() called.");
+			Logging.Instance.Log( LogLevel.Trace, "DataThread.ProcessCorrectData() called.");
 			int iTotalRec = poCorrect.TotalPoints * 3;
 			piTotalOpcodes = 1 + iTotalRec;
 			int iIndex = 0;
@@ -283,10 +283,10 @@ namespace CalriNo.CommonLib.Protocol
 			}
 			catch (Exception e)
 			{
-				Logging.Instance.Log( 0,
+				Logging.Instance.Log( LogLevel.Error,
 					string.Format("DataThread.ProcessCorrectData() - Exception error = " + e.Message)
 					);
-				Logging.Instance.Log( 0, e.ToString()	);
+				Logging.Instance.Log( LogLevel.Error, e.ToString()	);
 			}
 		}
 

@@ -107,8 +107,8 @@ namespace CalriNo.CommonLib.Threading
             }
             catch (Exception ex)
             {
-                Logging.Instance.Log(0, ToString() + ".BaseThread.StartThread() - An Exception was detected - " + ex.Message);
-                Logging.Instance.Log(0, ex.ToString());
+                Logging.Instance.Log(LogLevel.Error, ToString() + ".BaseThread.StartThread() - An Exception was detected - " + ex.Message);
+                Logging.Instance.Log(LogLevel.Error, ex.ToString());
             }
 
             return (bRet);
@@ -130,8 +130,6 @@ namespace CalriNo.CommonLib.Threading
         {           
             try
             {
-                int iEventId = mainNotifyEvent.Handle.ToInt32();
-
                 this.mainNotifyEvent.Reset();
 
                 Logging.Instance.Log(ToString() + ".BaseThread.StopThread() - mainNotifyEvent reset.");
@@ -150,8 +148,8 @@ namespace CalriNo.CommonLib.Threading
             }
             catch (Exception ex)
             {
-                Logging.Instance.Log(0, ToString() + ".BaseThread.StopThread() - An Exception was detected - " + ex.Message);
-                Logging.Instance.Log(0, ex.ToString());
+                Logging.Instance.Log(LogLevel.Error, ToString() + ".BaseThread.StopThread() - An Exception was detected - " + ex.Message);
+                Logging.Instance.Log(LogLevel.Error, ex.ToString());
             }
 
             // Disposes the shared Logging instance used by every thread object.
@@ -281,8 +279,8 @@ namespace CalriNo.CommonLib.Threading
             }
             catch (Exception ex)
             {
-                Logging.Instance.Log(0, ToString() + ".BaseThread.WorkThread() - Exception occurred - " + ex.Message);
-                Logging.Instance.Log(0, ex.ToString());
+                Logging.Instance.Log(LogLevel.Error, ToString() + ".BaseThread.WorkThread() - Exception occurred - " + ex.Message);
+                Logging.Instance.Log(LogLevel.Error, ex.ToString());
             }
 
             #endregion
@@ -302,8 +300,6 @@ namespace CalriNo.CommonLib.Threading
                     #region Child to Parent notification
                     if (mainNotifyEvent.Handle.ToInt32() != -1)
                     {
-                        int iEventId = mainNotifyEvent.Handle.ToInt32();
-
                         mainNotifyEvent.Set();
 
                         Logging.Instance.Log(ToString() + ".BaseThread.WorkThread() - mainNotifyEvent sent.");
@@ -315,8 +311,8 @@ namespace CalriNo.CommonLib.Threading
                 }
                 catch (Exception ex)
                 {
-                    Logging.Instance.Log(0, ToString() + ".BaseThread.WorkThread() - Exception thrown.");
-                    Logging.Instance.Log(0, ex.ToString());
+                    Logging.Instance.Log(LogLevel.Error, ToString() + ".BaseThread.WorkThread() - Exception thrown.");
+                    Logging.Instance.Log(LogLevel.Error, ex.ToString());
 
                     this.IsThreadRunning = false;
                 }
