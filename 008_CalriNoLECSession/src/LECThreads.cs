@@ -143,8 +143,8 @@ namespace CalriNo.LECSession
 				if (tcpAliveStream == null)
 					return false;
 
-				((AtAliveReader)aliveData).Enable = true;
-				((AtAliveReader)aliveData).RetryTime = RetryTime;
+				aliveData.Enable = true;
+				aliveData.RetryTime = RetryTime;
 
 				Byte[] ayAliveData = aliveData.ToBytes();
 
@@ -382,7 +382,7 @@ namespace CalriNo.LECSession
 					// Never asks for more than the bytes left in this payload, so the next
 					// packet's header is not consumed. A read of zero means the stream closed, and
 					// the size check below then fails.
-					int iWanted = (int)Math.Min((long)ayChunk.Length, (long)oTransmitData.DataSize - iActualRead);
+					int iWanted = (int)Math.Min(ayChunk.Length, oTransmitData.DataSize - iActualRead);
 					iReadCount = tcpEventStream.Read(ayChunk, 0, iWanted);
 
 					Logging.Instance.Log(4, "LECEvent.ExecuteWorkThread() - Read {0} bytes.", iReadCount);
@@ -424,7 +424,7 @@ namespace CalriNo.LECSession
 					{
 						// A data event that claims more words than remain in the buffer ends the
 						// thread instead of copying past the end.
-						if ((long)oEvent.PayloadLow > (long)(ayDataBuffer.Length - siTotal - EventData.ToBytesSize) / 4)
+						if (oEvent.PayloadLow > (ayDataBuffer.Length - siTotal - EventData.ToBytesSize) / 4)
 						{
 							return false;
 						}
@@ -566,22 +566,22 @@ namespace CalriNo.LECSession
 						xmlWrite.WriteWhitespace("\r\n\t");
 						xmlWrite.WriteElementString("DIO.IN", "0x" + temp.ToString("X"));
 
-						temp = (uint)((reg & 0x00003C00) >> 10);
+						temp = (reg & 0x00003C00) >> 10;
 						xmlWrite.WriteWhitespace("\r\n\t");
 						xmlWrite.WriteElementString("DIO.OUT", "0x" + temp.ToString("X"));
 
-						temp = (uint)((reg & 0x0001C000) >> 14);
-						temp = (uint)(temp << 1);
+						temp = (reg & 0x0001C000) >> 14;
+						temp = temp << 1;
 
 						if ((reg & 0x00000010) != 0)
 						{
-							temp = (uint)(temp | 1);
+							temp = temp | 1;
 						}
 
 						xmlWrite.WriteWhitespace("\r\n\t");
 						xmlWrite.WriteElementString("DIO.Control", "0x" + temp.ToString("X"));
 
-						temp = (uint)((reg & 0x000003C0) >> 6);
+						temp = (reg & 0x000003C0) >> 6;
 						xmlWrite.WriteWhitespace("\r\n\t");
 						xmlWrite.WriteElementString("DIO.Interlock", "0x" + temp.ToString("X"));
 
