@@ -211,7 +211,7 @@ namespace CalriNo.LECSession
 			{
 				foreach (CalriNo.CommonLib.Protocol.AtCommand objY in lstCmds)
 				{
-					if ((int)objY.Opcode == (int)CalriNo.CommonLib.Protocol.LECOpcodes.JumpAbs)
+					if (objY.Opcode == CalriNo.CommonLib.Protocol.LECOpcodes.JumpAbs)
 					{
 						m_oFirstJumpAbs = objY;
 						break;
