@@ -104,8 +104,7 @@ namespace CalriNo.LECSession
 
 				// With lingering disabled, Close returns at once instead of waiting for unsent
 				// data. The one-second value has no effect while it is off.
-				LingerOption ssLingerSetting = new LingerOption(false, 1);
-				tcpAliveChannel.LingerState = ssLingerSetting;
+				tcpAliveChannel.LingerState = new LingerOption(false, 1);
 
 				aliveData = new AtAlive();
 				transmitData = new TransmitPacket();
@@ -304,8 +303,7 @@ namespace CalriNo.LECSession
 				tcpEventChannel.Connect(remoteIPAddress, remoteIPPort);
 				tcpEventChannel.NoDelay = true;
 
-				LingerOption ssLingerSetting = new LingerOption(false, 1);
-				tcpEventChannel.LingerState = ssLingerSetting;
+				tcpEventChannel.LingerState = new LingerOption(false, 1);
 
 				tcpEventStream = tcpEventChannel.GetStream();
 			}
