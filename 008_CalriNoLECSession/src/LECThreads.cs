@@ -128,7 +128,7 @@ namespace CalriNo.LECSession
 		{
 			try
 			{
-				Logging.Instance.Log(4, "LECAlive.ExecuteWorkThread() - Start Executing Work.");
+				Logging.Instance.Log(LoggingLevels.Trace, "LECAlive.ExecuteWorkThread() - Start Executing Work.");
 
 				// An interrupt clears the flag and ends this cycle as a success without sending a
 				// heartbeat.
@@ -195,7 +195,7 @@ namespace CalriNo.LECSession
 
 					tcpAliveStream.Read(ayData, 0, ayData.Length);
 
-					Logging.Instance.Log(4, "LECAlive.ExecuteWorkThread() - Read {0} bytes.", ayData.Length);
+					Logging.Instance.Log(LoggingLevels.Trace, "LECAlive.ExecuteWorkThread() - Read {0} bytes.", ayData.Length);
 				}
 
 				// Time is counted in whole seconds. For example, with RetryTime 10, a last receipt
@@ -320,7 +320,7 @@ namespace CalriNo.LECSession
 		{
 			try
 			{
-				Logging.Instance.Log(4, "LECEvent.ExecuteWorkThread() - Start Executing Work.");
+				Logging.Instance.Log(LoggingLevels.Trace, "LECEvent.ExecuteWorkThread() - Start Executing Work.");
 
 				if (tcpEventStream == null)
 					return false;
@@ -356,7 +356,7 @@ namespace CalriNo.LECSession
 					iReadCount += iNow;
 				}
 
-				Logging.Instance.Log(4, "LECEvent.ExecuteWorkThread() - Read {0} bytes.", ayReadData.Length);
+				Logging.Instance.Log(LoggingLevels.Trace, "LECEvent.ExecuteWorkThread() - Read {0} bytes.", ayReadData.Length);
 
 				TransmitPacket oTransmitData = new TransmitPacket(ayReadData);
 
@@ -383,7 +383,7 @@ namespace CalriNo.LECSession
 					int iWanted = (int)Math.Min(ayChunk.Length, oTransmitData.DataSize - iActualRead);
 					iReadCount = tcpEventStream.Read(ayChunk, 0, iWanted);
 
-					Logging.Instance.Log(4, "LECEvent.ExecuteWorkThread() - Read {0} bytes.", iReadCount);
+					Logging.Instance.Log(LoggingLevels.Trace, "LECEvent.ExecuteWorkThread() - Read {0} bytes.", iReadCount);
 
 					if (iReadCount <= 0)
 					{
@@ -401,7 +401,7 @@ namespace CalriNo.LECSession
 
 				Byte[] ayDataBuffer = oDataStream.ToArray();
 
-				Logging.Instance.Log(4, "LECEvent.ExecuteWorkThread() - Detected an FPGA event.");
+				Logging.Instance.Log(LoggingLevels.Trace, "LECEvent.ExecuteWorkThread() - Detected an FPGA event.");
 
 				Byte[] ayEvent = new Byte[EventData.ToBytesSize];
 				int siTotal = 0;
@@ -433,7 +433,7 @@ namespace CalriNo.LECSession
 						string strData = RegistersToXml(ayData);
 						//only handles xml data events
 						OnDataNotify(oEvent.PayloadHigh, oEvent.PayloadLow, strData);
-						Logging.Instance.Log(4, "LECEvent.ExecuteWorkThread() - Data Notify Sent: {0}, {1}, {2}, {3}", (oEvent.PayloadHigh & 0x0000FFFF), (oEvent.PayloadHigh >> 16), (oEvent.PayloadLow & 0x0000FFFF), (oEvent.PayloadLow >> 16));
+						Logging.Instance.Log(LoggingLevels.Trace, "LECEvent.ExecuteWorkThread() - Data Notify Sent: {0}, {1}, {2}, {3}", (oEvent.PayloadHigh & 0x0000FFFF), (oEvent.PayloadHigh >> 16), (oEvent.PayloadLow & 0x0000FFFF), (oEvent.PayloadLow >> 16));
 					}
 					else
 					{
@@ -452,7 +452,7 @@ namespace CalriNo.LECSession
 					siTotal += EventData.ToBytesSize;
 				}
 
-				Logging.Instance.Log(4, "LECEvent.ExecuteWorkThread() - End Executing Work.");
+				Logging.Instance.Log(LoggingLevels.Trace, "LECEvent.ExecuteWorkThread() - End Executing Work.");
 				return true;
 			}
 			catch (System.Exception)
