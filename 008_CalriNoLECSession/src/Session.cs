@@ -145,7 +145,7 @@ namespace CalriNo.LECSession
 				lock (m_oPriorityLock)
 				{
 					m_oPriorityChannel.SendTimeout = Milliseconds(puiTimeout);
-					Write(m_oPriorityChannel, 3, AbortBytes(AbortReason.Terminate));
+					Write(m_oPriorityChannel, (uint)RemoteCommands.AtAction, AbortBytes(AbortReason.Terminate));
 				}
 			}
 			catch (System.Exception)
@@ -358,7 +358,7 @@ namespace CalriNo.LECSession
 				{
 					m_oPriorityChannel.SendTimeout = Milliseconds(puiTimeout);
 					m_oPriorityChannel.ReceiveTimeout = Milliseconds(puiTimeout);
-					Write(m_oPriorityChannel, 3, ayData);
+					Write(m_oPriorityChannel, (uint)RemoteCommands.AtAction, ayData);
 
 					if (bAbortJob)
 					{
