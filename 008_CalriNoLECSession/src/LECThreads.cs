@@ -439,11 +439,11 @@ namespace CalriNo.LECSession
 					{
 						// 65 and 66 are compared with the whole PayloadHigh, so these markers are
 						// logged only when its upper 16 bits are zero.
-						if (oEvent.PayloadHigh == 65)	//just a nicer way of spotting "first EOC event"
+						if (oEvent.PayloadHigh == (uint)LECOpcodes.BeginJob)	//just a nicer way of spotting "first EOC event"
 						{
 							Logging.Instance.LogTemp(0, "BeginJobEventReceived", Environment.TickCount);
 						}
-						if (oEvent.PayloadHigh == 66)	//just a nicer way of spotting "last LEOC event"
+						if (oEvent.PayloadHigh == (uint)LECOpcodes.EndJob)	//just a nicer way of spotting "last LEOC event"
 						{
 							Logging.Instance.LogTemp(0, "EndJobEventReceived", Environment.TickCount);
 						}
