@@ -149,7 +149,7 @@ namespace CalriNo.LECSession
 
 				// The wait is split into one-second sleeps so that an interrupt is seen within
 				// about a second. A period of zero or less sends at once.
-				for (int siInter = 0; siInter < HeartbeatPeriod; siInter++)
+				for (int iSecond = 0; iSecond < HeartbeatPeriod; iSecond++)
 				{
 					System.Threading.Thread.Sleep(1000);
 					if (Interrupted)
