@@ -499,7 +499,7 @@ namespace CalriNo.LECSession
 				bool word = false;
 				bool int16 = false;
 				bool int32 = false;
-				int nReg = (i == 0 ? 0 : i / 4);
+				int nReg = i / 4;
 
 				switch (nReg)
 				{
