@@ -321,7 +321,7 @@ namespace CalriNo.LECSession
 		/// first two values. Reading stops at the closing draw element. With no vertex, or a vertex
 		/// without two values, the method returns false and adds no command.
 		/// </summary>
-		private bool DrawListFromXML(CalriNo.CommonLib.Protocol.LECOpcodes oCmd,
+		private bool DrawListFromXML(CalriNo.CommonLib.Protocol.LECOpcodes penumOpcode,
 			ref System.Xml.XmlTextReader xmlRead, 
 			ref CalriNo.CommonLib.Protocol.AtObject oObject)
 		{
@@ -359,13 +359,13 @@ namespace CalriNo.LECSession
 			}
 
 			CalriNo.CommonLib.Protocol.AtCommand oCommand = 
-				new CalriNo.CommonLib.Protocol.AtCommand(oCmd, lstParameters);
+				new CalriNo.CommonLib.Protocol.AtCommand(penumOpcode, lstParameters);
 			oObject.Add(oCommand);
 
 			return true;
 		}
 
-		private bool WobbleFromXML(CalriNo.CommonLib.Protocol.LECOpcodes oCmd, 
+		private bool WobbleFromXML(CalriNo.CommonLib.Protocol.LECOpcodes penumOpcode, 
 			ref System.Xml.XmlTextReader xmlRead, 
 			ref CalriNo.CommonLib.Protocol.AtObject oObject)
 		{
@@ -430,7 +430,7 @@ namespace CalriNo.LECSession
 			}
 			
 			CalriNo.CommonLib.Protocol.AtCommand oCommand = 
-				new CalriNo.CommonLib.Protocol.AtCommand(oCmd, ayData, 257);
+				new CalriNo.CommonLib.Protocol.AtCommand(penumOpcode, ayData, 257);
 			oObject.Add(oCommand);
 
 			return true;
