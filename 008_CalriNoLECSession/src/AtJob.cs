@@ -175,19 +175,19 @@ namespace CalriNo.LECSession
 		/// </summary>
 		public byte[] ToBytes(System.Collections.ArrayList plstCommands)
 		{
-			System.Collections.ArrayList lstQByteData = new System.Collections.ArrayList();
+			System.Collections.ArrayList lstCommandBytes = new System.Collections.ArrayList();
 
 			int iTotalSize = 0;
 			foreach (CalriNo.CommonLib.Protocol.AtCommand objX in plstCommands)
 			{
-				byte[] ayQByteData = objX.ToBytes();
-				iTotalSize += ayQByteData.Length;
-				lstQByteData.Add(ayQByteData);
+				byte[] ayCommandBytes = objX.ToBytes();
+				iTotalSize += ayCommandBytes.Length;
+				lstCommandBytes.Add(ayCommandBytes);
 			}
 
 			byte[] ayJob = new byte[iTotalSize];
 			int iPos = 0;
-			foreach (byte[] ayCmd in lstQByteData)
+			foreach (byte[] ayCmd in lstCommandBytes)
 			{
 				System.Array.Copy(ayCmd, 0, ayJob, iPos, ayCmd.Length);
 				iPos += ayCmd.Length;
