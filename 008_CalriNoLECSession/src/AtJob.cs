@@ -175,19 +175,19 @@ namespace CalriNo.LECSession
 		/// </summary>
 		public byte[] ToBytes(System.Collections.ArrayList plstCommands)
 		{
-			System.Collections.ArrayList lstQByteData = new System.Collections.ArrayList();
+			System.Collections.ArrayList lstCommandBytes = new System.Collections.ArrayList();
 
 			int iTotalSize = 0;
 			foreach (CalriNo.CommonLib.Protocol.AtCommand objX in plstCommands)
 			{
-				byte[] ayQByteData = objX.ToBytes();
-				iTotalSize += ayQByteData.Length;
-				lstQByteData.Add(ayQByteData);
+				byte[] ayCommandBytes = objX.ToBytes();
+				iTotalSize += ayCommandBytes.Length;
+				lstCommandBytes.Add(ayCommandBytes);
 			}
 
 			byte[] ayJob = new byte[iTotalSize];
 			int iPos = 0;
-			foreach (byte[] ayCmd in lstQByteData)
+			foreach (byte[] ayCmd in lstCommandBytes)
 			{
 				System.Array.Copy(ayCmd, 0, ayJob, iPos, ayCmd.Length);
 				iPos += ayCmd.Length;
@@ -211,7 +211,7 @@ namespace CalriNo.LECSession
 			{
 				foreach (CalriNo.CommonLib.Protocol.AtCommand objY in lstCmds)
 				{
-					if ((int)objY.Opcode == (int)CalriNo.CommonLib.Protocol.LECOpcodes.JumpAbs)
+					if (objY.Opcode == CalriNo.CommonLib.Protocol.LECOpcodes.JumpAbs)
 					{
 						m_oFirstJumpAbs = objY;
 						break;
@@ -321,7 +321,7 @@ namespace CalriNo.LECSession
 		/// first two values. Reading stops at the closing draw element. With no vertex, or a vertex
 		/// without two values, the method returns false and adds no command.
 		/// </summary>
-		private bool DrawListFromXML(CalriNo.CommonLib.Protocol.LECOpcodes oCmd,
+		private bool DrawListFromXML(CalriNo.CommonLib.Protocol.LECOpcodes penumOpcode,
 			ref System.Xml.XmlTextReader xmlRead, 
 			ref CalriNo.CommonLib.Protocol.AtObject oObject)
 		{
@@ -359,13 +359,13 @@ namespace CalriNo.LECSession
 			}
 
 			CalriNo.CommonLib.Protocol.AtCommand oCommand = 
-				new CalriNo.CommonLib.Protocol.AtCommand(oCmd, lstParameters);
+				new CalriNo.CommonLib.Protocol.AtCommand(penumOpcode, lstParameters);
 			oObject.Add(oCommand);
 
 			return true;
 		}
 
-		private bool WobbleFromXML(CalriNo.CommonLib.Protocol.LECOpcodes oCmd, 
+		private bool WobbleFromXML(CalriNo.CommonLib.Protocol.LECOpcodes penumOpcode, 
 			ref System.Xml.XmlTextReader xmlRead, 
 			ref CalriNo.CommonLib.Protocol.AtObject oObject)
 		{
@@ -430,7 +430,7 @@ namespace CalriNo.LECSession
 			}
 			
 			CalriNo.CommonLib.Protocol.AtCommand oCommand = 
-				new CalriNo.CommonLib.Protocol.AtCommand(oCmd, ayData, 257);
+				new CalriNo.CommonLib.Protocol.AtCommand(penumOpcode, ayData, 257);
 			oObject.Add(oCommand);
 
 			return true;

@@ -104,8 +104,7 @@ namespace CalriNo.LECSession
 
 				// With lingering disabled, Close returns at once instead of waiting for unsent
 				// data. The one-second value has no effect while it is off.
-				LingerOption ssLingerSetting = new LingerOption(false, 1);
-				tcpAliveChannel.LingerState = ssLingerSetting;
+				tcpAliveChannel.LingerState = new LingerOption(false, 1);
 
 				aliveData = new AtAlive();
 				transmitData = new TransmitPacket();
@@ -129,7 +128,7 @@ namespace CalriNo.LECSession
 		{
 			try
 			{
-				Logging.Instance.Log(4, "LECAlive.ExecuteWorkThread() - Start Executing Work.");
+				Logging.Instance.Log(LoggingLevels.Trace, "LECAlive.ExecuteWorkThread() - Start Executing Work.");
 
 				// An interrupt clears the flag and ends this cycle as a success without sending a
 				// heartbeat.
@@ -143,14 +142,14 @@ namespace CalriNo.LECSession
 				if (tcpAliveStream == null)
 					return false;
 
-				((AtAliveReader)aliveData).Enable = true;
-				((AtAliveReader)aliveData).RetryTime = RetryTime;
+				aliveData.Enable = true;
+				aliveData.RetryTime = RetryTime;
 
 				Byte[] ayAliveData = aliveData.ToBytes();
 
 				// The wait is split into one-second sleeps so that an interrupt is seen within
 				// about a second. A period of zero or less sends at once.
-				for (int siInter = 0; siInter < HeartbeatPeriod; siInter++)
+				for (int iSecond = 0; iSecond < HeartbeatPeriod; iSecond++)
 				{
 					System.Threading.Thread.Sleep(1000);
 					if (Interrupted)
@@ -196,7 +195,7 @@ namespace CalriNo.LECSession
 
 					tcpAliveStream.Read(ayData, 0, ayData.Length);
 
-					Logging.Instance.Log(4, "LECAlive.ExecuteWorkThread() - Read {0} bytes.", ayData.Length);
+					Logging.Instance.Log(LoggingLevels.Trace, "LECAlive.ExecuteWorkThread() - Read {0} bytes.", ayData.Length);
 				}
 
 				// Time is counted in whole seconds. For example, with RetryTime 10, a last receipt
@@ -304,8 +303,7 @@ namespace CalriNo.LECSession
 				tcpEventChannel.Connect(remoteIPAddress, remoteIPPort);
 				tcpEventChannel.NoDelay = true;
 
-				LingerOption ssLingerSetting = new LingerOption(false, 1);
-				tcpEventChannel.LingerState = ssLingerSetting;
+				tcpEventChannel.LingerState = new LingerOption(false, 1);
 
 				tcpEventStream = tcpEventChannel.GetStream();
 			}
@@ -322,7 +320,7 @@ namespace CalriNo.LECSession
 		{
 			try
 			{
-				Logging.Instance.Log(4, "LECEvent.ExecuteWorkThread() - Start Executing Work.");
+				Logging.Instance.Log(LoggingLevels.Trace, "LECEvent.ExecuteWorkThread() - Start Executing Work.");
 
 				if (tcpEventStream == null)
 					return false;
@@ -358,7 +356,7 @@ namespace CalriNo.LECSession
 					iReadCount += iNow;
 				}
 
-				Logging.Instance.Log(4, "LECEvent.ExecuteWorkThread() - Read {0} bytes.", ayReadData.Length);
+				Logging.Instance.Log(LoggingLevels.Trace, "LECEvent.ExecuteWorkThread() - Read {0} bytes.", ayReadData.Length);
 
 				TransmitPacket oTransmitData = new TransmitPacket(ayReadData);
 
@@ -382,10 +380,10 @@ namespace CalriNo.LECSession
 					// Never asks for more than the bytes left in this payload, so the next
 					// packet's header is not consumed. A read of zero means the stream closed, and
 					// the size check below then fails.
-					int iWanted = (int)Math.Min((long)ayChunk.Length, (long)oTransmitData.DataSize - iActualRead);
+					int iWanted = (int)Math.Min(ayChunk.Length, oTransmitData.DataSize - iActualRead);
 					iReadCount = tcpEventStream.Read(ayChunk, 0, iWanted);
 
-					Logging.Instance.Log(4, "LECEvent.ExecuteWorkThread() - Read {0} bytes.", iReadCount);
+					Logging.Instance.Log(LoggingLevels.Trace, "LECEvent.ExecuteWorkThread() - Read {0} bytes.", iReadCount);
 
 					if (iReadCount <= 0)
 					{
@@ -403,7 +401,7 @@ namespace CalriNo.LECSession
 
 				Byte[] ayDataBuffer = oDataStream.ToArray();
 
-				Logging.Instance.Log(4, "LECEvent.ExecuteWorkThread() - Detected an FPGA event.");
+				Logging.Instance.Log(LoggingLevels.Trace, "LECEvent.ExecuteWorkThread() - Detected an FPGA event.");
 
 				Byte[] ayEvent = new Byte[EventData.ToBytesSize];
 				int siTotal = 0;
@@ -424,7 +422,7 @@ namespace CalriNo.LECSession
 					{
 						// A data event that claims more words than remain in the buffer ends the
 						// thread instead of copying past the end.
-						if ((long)oEvent.PayloadLow > (long)(ayDataBuffer.Length - siTotal - EventData.ToBytesSize) / 4)
+						if (oEvent.PayloadLow > (ayDataBuffer.Length - siTotal - EventData.ToBytesSize) / 4)
 						{
 							return false;
 						}
@@ -435,17 +433,17 @@ namespace CalriNo.LECSession
 						string strData = RegistersToXml(ayData);
 						//only handles xml data events
 						OnDataNotify(oEvent.PayloadHigh, oEvent.PayloadLow, strData);
-						Logging.Instance.Log(4, "LECEvent.ExecuteWorkThread() - Data Notify Sent: {0}, {1}, {2}, {3}", (oEvent.PayloadHigh & 0x0000FFFF), (oEvent.PayloadHigh >> 16), (oEvent.PayloadLow & 0x0000FFFF), (oEvent.PayloadLow >> 16));
+						Logging.Instance.Log(LoggingLevels.Trace, "LECEvent.ExecuteWorkThread() - Data Notify Sent: {0}, {1}, {2}, {3}", (oEvent.PayloadHigh & 0x0000FFFF), (oEvent.PayloadHigh >> 16), (oEvent.PayloadLow & 0x0000FFFF), (oEvent.PayloadLow >> 16));
 					}
 					else
 					{
 						// 65 and 66 are compared with the whole PayloadHigh, so these markers are
 						// logged only when its upper 16 bits are zero.
-						if (oEvent.PayloadHigh == 65)	//just a nicer way of spotting "first EOC event"
+						if (oEvent.PayloadHigh == (uint)LECOpcodes.BeginJob)	//just a nicer way of spotting "first EOC event"
 						{
 							Logging.Instance.LogTemp(0, "BeginJobEventReceived", Environment.TickCount);
 						}
-						if (oEvent.PayloadHigh == 66)	//just a nicer way of spotting "last LEOC event"
+						if (oEvent.PayloadHigh == (uint)LECOpcodes.EndJob)	//just a nicer way of spotting "last LEOC event"
 						{
 							Logging.Instance.LogTemp(0, "EndJobEventReceived", Environment.TickCount);
 						}
@@ -454,7 +452,7 @@ namespace CalriNo.LECSession
 					siTotal += EventData.ToBytesSize;
 				}
 
-				Logging.Instance.Log(4, "LECEvent.ExecuteWorkThread() - End Executing Work.");
+				Logging.Instance.Log(LoggingLevels.Trace, "LECEvent.ExecuteWorkThread() - End Executing Work.");
 				return true;
 			}
 			catch (System.Exception)
@@ -501,7 +499,7 @@ namespace CalriNo.LECSession
 				bool word = false;
 				bool int16 = false;
 				bool int32 = false;
-				int nReg = (i == 0 ? 0 : i / 4);
+				int nReg = i / 4;
 
 				switch (nReg)
 				{
@@ -566,22 +564,22 @@ namespace CalriNo.LECSession
 						xmlWrite.WriteWhitespace("\r\n\t");
 						xmlWrite.WriteElementString("DIO.IN", "0x" + temp.ToString("X"));
 
-						temp = (uint)((reg & 0x00003C00) >> 10);
+						temp = (reg & 0x00003C00) >> 10;
 						xmlWrite.WriteWhitespace("\r\n\t");
 						xmlWrite.WriteElementString("DIO.OUT", "0x" + temp.ToString("X"));
 
-						temp = (uint)((reg & 0x0001C000) >> 14);
-						temp = (uint)(temp << 1);
+						temp = (reg & 0x0001C000) >> 14;
+						temp = temp << 1;
 
 						if ((reg & 0x00000010) != 0)
 						{
-							temp = (uint)(temp | 1);
+							temp = temp | 1;
 						}
 
 						xmlWrite.WriteWhitespace("\r\n\t");
 						xmlWrite.WriteElementString("DIO.Control", "0x" + temp.ToString("X"));
 
-						temp = (uint)((reg & 0x000003C0) >> 6);
+						temp = (reg & 0x000003C0) >> 6;
 						xmlWrite.WriteWhitespace("\r\n\t");
 						xmlWrite.WriteElementString("DIO.Interlock", "0x" + temp.ToString("X"));
 
