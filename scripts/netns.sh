@@ -3,7 +3,7 @@
 # multicast on and the multicast route on lo, so TCP and multicast never leave this machine.
 # Does nothing when the namespace already exists.
 NS=${LEC_NETNS:-lec}
-if ip netns list | grep -qw "^$NS"; then
+if ip netns list | grep -q "^$NS\( \|$\)"; then
     exit 0
 fi
 set -e
