@@ -17,12 +17,28 @@ namespace CalriNo.Tests.CommonLib
             }
         }
 
-        // Work that ends its run by itself after one round.
+        // Work that ends its run by itself after one round. Its starter is slow to log once the
+        // worker has begun, so the run has ended before the start returns.
         class OneRoundThread : BaseThread
         {
+            private Thread m_oWorker;
+
+            protected override bool InitializeWorkThread()
+            {
+                m_oWorker = Thread.CurrentThread;
+                return true;
+            }
+
             protected override bool ExecuteWorkThread()
             {
                 return false;
+            }
+
+            public override string ToString()
+            {
+                if (m_oWorker != null && Thread.CurrentThread != m_oWorker)
+                    Thread.Sleep(100);
+                return base.ToString();
             }
         }
 

@@ -19,6 +19,9 @@ namespace CalriNo.CommonLib.Threading
 
         private bool m_bIsThreadRunning = false;
 
+        // The result of the last worker's InitializeWorkThread, set before it signals the starter.
+        private bool m_bInitialized = false;
+
         /// <summary>
         /// Time in milliseconds.
         /// </summary>
@@ -101,9 +104,9 @@ namespace CalriNo.CommonLib.Threading
                 else
                     return (false);
 
-                // Returns false when InitializeWorkThread failed, because the worker clears the
-                // flag before signalling.
-                bRet = this.IsThreadRunning;
+                // Returns false when InitializeWorkThread failed; a worker that succeeded may
+                // already have ended its run, so IsThreadRunning cannot tell.
+                bRet = m_bInitialized;
             }
             catch (Exception ex)
             {
@@ -227,7 +230,8 @@ namespace CalriNo.CommonLib.Threading
 
             // On a failed initialization, the starter is released and ExecuteWorkThread and
             // TerminateWorkThread never run.
-            if (InitializeWorkThread() == false)
+            m_bInitialized = InitializeWorkThread();
+            if (m_bInitialized == false)
             {
                 this.IsThreadRunning = false;
                 
