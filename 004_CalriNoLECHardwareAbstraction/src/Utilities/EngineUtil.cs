@@ -34,7 +34,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 					piIndexOpcode = liOp - 1;
 					return;
 				}
-				lbyteOpcode = BitConverter.GetBytes((ushort)12554);
+				lbyteOpcode = BitConverter.GetBytes((ushort)LECHAL.FPGAOpcodes.SetMotfCalFactor);
 				Array.Copy(lbyteOpcode, 0, pbyteBuf, piBufSize, lbyteOpcode.Length);
 				piBufSize += lbyteOpcode.Length;
 				lbyteOpcode = BitConverter.GetBytes((short)0);
@@ -55,7 +55,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 					piIndexOpcode = liOp - 1;
 					return;
 				}
-				lbyteOpcode = BitConverter.GetBytes((ushort)4361);
+				lbyteOpcode = BitConverter.GetBytes((ushort)LECHAL.FPGAOpcodes.SetMotfMode);
 				Array.Copy(lbyteOpcode, 0, pbyteBuf, piBufSize, lbyteOpcode.Length);
 				piBufSize += lbyteOpcode.Length;
 				lbyteOpcode = BitConverter.GetBytes((short)poControl.MotfMode);
@@ -70,7 +70,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 					piIndexOpcode = liOp - 1;
 					return;
 				}
-				lbyteOpcode = BitConverter.GetBytes((ushort)4363);
+				lbyteOpcode = BitConverter.GetBytes((ushort)LECHAL.FPGAOpcodes.SetMotfDirection);
 				Array.Copy(lbyteOpcode, 0, pbyteBuf, piBufSize, lbyteOpcode.Length);
 				piBufSize += lbyteOpcode.Length;
 				lbyteOpcode = BitConverter.GetBytes(poControl.MotfDirection);
@@ -85,7 +85,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 					piIndexOpcode = liOp - 1;
 					return;
 				}
-				lbyteOpcode = BitConverter.GetBytes((ushort)4381);
+				lbyteOpcode = BitConverter.GetBytes((ushort)LECHAL.FPGAOpcodes.SetGalvoDACConfig);
 				Array.Copy(lbyteOpcode, 0, pbyteBuf, piBufSize, lbyteOpcode.Length);
 				piBufSize += lbyteOpcode.Length;
 				lbyteOpcode = BitConverter.GetBytes((short)poControl.AxisDACRange);
@@ -100,7 +100,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 					piIndexOpcode = liOp - 1;
 					return;
 				}
-				lbyteOpcode = BitConverter.GetBytes((ushort)4386);
+				lbyteOpcode = BitConverter.GetBytes((ushort)LECHAL.FPGAOpcodes.SetServoConfig);
 				Array.Copy(lbyteOpcode, 0, pbyteBuf, piBufSize, lbyteOpcode.Length);
 				piBufSize += lbyteOpcode.Length;
 				lbyteOpcode = BitConverter.GetBytes((short)poControl.ServoConfig);
@@ -115,7 +115,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 					piIndexOpcode = liOp - 1;
 					return;
 				}
-				lbyteOpcode = BitConverter.GetBytes((ushort)4384);
+				lbyteOpcode = BitConverter.GetBytes((ushort)LECHAL.FPGAOpcodes.SetLaserPipelineDelay);
 				Array.Copy(lbyteOpcode, 0, pbyteBuf, piBufSize, lbyteOpcode.Length);
 				piBufSize += lbyteOpcode.Length;
 				lbyteOpcode = BitConverter.GetBytes((short)poControl.PipelineDelay);
@@ -146,7 +146,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 					piIndexOpcode = liOp - 1;
 					return;
 				}
-				lbyteOpcode = BitConverter.GetBytes((ushort)4372);
+				lbyteOpcode = BitConverter.GetBytes((ushort)LECHAL.FPGAOpcodes.SetLaserModeConfig);
 				Array.Copy(lbyteOpcode, 0, pbyteBuf, piBufSize, lbyteOpcode.Length);
 				piBufSize += lbyteOpcode.Length;
 				lbyteOpcode = BitConverter.GetBytes((short)0);
@@ -161,7 +161,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 					piIndexOpcode = liOp - 1;
 					return;
 				}
-				lbyteOpcode = BitConverter.GetBytes((ushort)4373);
+				lbyteOpcode = BitConverter.GetBytes((ushort)LECHAL.FPGAOpcodes.SetLaserTiming);
 				Array.Copy(lbyteOpcode, 0, pbyteBuf, piBufSize, lbyteOpcode.Length);
 				piBufSize += lbyteOpcode.Length;
 				lbyteOpcode = BitConverter.GetBytes((short)poLaser.LaserTiming);
@@ -176,7 +176,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 					piIndexOpcode = liOp - 1;
 					return;
 				}
-				lbyteOpcode = BitConverter.GetBytes((ushort)12553);
+				lbyteOpcode = BitConverter.GetBytes((ushort)LECHAL.FPGAOpcodes.SetLaserPowerChangeDelay);
 				Array.Copy(lbyteOpcode, 0, pbyteBuf, piBufSize, lbyteOpcode.Length);
 				piBufSize += lbyteOpcode.Length;
 				lbyteOpcode = BitConverter.GetBytes((short)0);
@@ -195,7 +195,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 					piIndexOpcode = liOp - 1;
 					return;
 				}
-				lbyteOpcode = BitConverter.GetBytes((ushort)16664);
+				lbyteOpcode = BitConverter.GetBytes((ushort)LECHAL.FPGAOpcodes.SetLaserFPK);
 				Array.Copy(lbyteOpcode, 0, pbyteBuf, piBufSize, lbyteOpcode.Length);
 				piBufSize += lbyteOpcode.Length;
 				lbyteOpcode = BitConverter.GetBytes((short)poLaser.FpsPosition);
@@ -218,7 +218,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 					piIndexOpcode = liOp - 1;
 					return;
 				}
-				lbyteOpcode = BitConverter.GetBytes((ushort)37143);
+				lbyteOpcode = BitConverter.GetBytes((ushort)LECHAL.FPGAOpcodes.SetLaserStandby);
 				Array.Copy(lbyteOpcode, 0, pbyteBuf, piBufSize, lbyteOpcode.Length);
 				piBufSize += lbyteOpcode.Length;
 				lbyteOpcode = BitConverter.GetBytes((short)1);
@@ -234,7 +234,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 				lbyteOpcode = BitConverter.GetBytes(liTicklePeriod);
 				Array.Copy(lbyteOpcode, 0, pbyteBuf, piBufSize, lbyteOpcode.Length);
 				piBufSize += lbyteOpcode.Length;
-				lbyteOpcode = BitConverter.GetBytes((ushort)37143);
+				lbyteOpcode = BitConverter.GetBytes((ushort)LECHAL.FPGAOpcodes.SetLaserStandby);
 				Array.Copy(lbyteOpcode, 0, pbyteBuf, piBufSize, lbyteOpcode.Length);
 				piBufSize += lbyteOpcode.Length;
 				lbyteOpcode = BitConverter.GetBytes((short)2);
@@ -256,7 +256,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 					piIndexOpcode = liOp - 1;
 					return;
 				}
-				lbyteOpcode = BitConverter.GetBytes((ushort)4379);
+				lbyteOpcode = BitConverter.GetBytes((ushort)LECHAL.FPGAOpcodes.SetLaserEnableDelay);
 				Array.Copy(lbyteOpcode, 0, pbyteBuf, piBufSize, lbyteOpcode.Length);
 				piBufSize += lbyteOpcode.Length;
 				lbyteOpcode = BitConverter.GetBytes((short)poLaser.EnableDelay);
@@ -273,7 +273,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 				}
 				// The timeout is floored at 10, so smaller configured values are sent as 10.
 				short liTimeout = (short)((poLaser.EnableTimeout >= 10) ? ((int)poLaser.EnableTimeout) : 10);
-				lbyteOpcode = BitConverter.GetBytes((ushort)4380);
+				lbyteOpcode = BitConverter.GetBytes((ushort)LECHAL.FPGAOpcodes.SetLaserEnableTimeout);
 				Array.Copy(lbyteOpcode, 0, pbyteBuf, piBufSize, lbyteOpcode.Length);
 				piBufSize += lbyteOpcode.Length;
 				lbyteOpcode = BitConverter.GetBytes(liTimeout);
@@ -288,7 +288,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 					piIndexOpcode = liOp - 1;
 					return;
 				}
-				lbyteOpcode = BitConverter.GetBytes((ushort)4377);
+				lbyteOpcode = BitConverter.GetBytes((ushort)LECHAL.FPGAOpcodes.SetLaserModDelay);
 				Array.Copy(lbyteOpcode, 0, pbyteBuf, piBufSize, lbyteOpcode.Length);
 				piBufSize += lbyteOpcode.Length;
 				lbyteOpcode = BitConverter.GetBytes((short)poLaser.LaserModDelay);
@@ -303,7 +303,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 					piIndexOpcode = liOp - 1;
 					return;
 				}
-				lbyteOpcode = BitConverter.GetBytes((ushort)4354);
+				lbyteOpcode = BitConverter.GetBytes((ushort)LECHAL.FPGAOpcodes.SetLaserPower);
 				Array.Copy(lbyteOpcode, 0, pbyteBuf, piBufSize, lbyteOpcode.Length);
 				piBufSize += lbyteOpcode.Length;
 				lbyteOpcode = BitConverter.GetBytes((short)poLaser.InitBits);
@@ -322,7 +322,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 				// is not active-high, bit 9 when power mode is on, and LaserOn2Cfg goes in from
 				// bit 10 upward.
 				short liData = (short)(256 | ((!poLaser.LaserEnableHigh) ? 64 : 0) | ((!poLaser.LaserFPKHigh) ? 32 : 0) | ((!poLaser.LaserMOD1High) ? 8 : 0) | ((!poLaser.LaserMOD2High) ? 16 : 0) | ((!poLaser.LaserOnHigh) ? 1 : 0) | ((!poLaser.LaserOn2High) ? 2 : 0) | ((!poLaser.LaserPowerMode) ? 0 : 512) | (poLaser.LaserOn2Cfg << 10));
-				lbyteOpcode = BitConverter.GetBytes((ushort)4372);
+				lbyteOpcode = BitConverter.GetBytes((ushort)LECHAL.FPGAOpcodes.SetLaserModeConfig);
 				Array.Copy(lbyteOpcode, 0, pbyteBuf, piBufSize, lbyteOpcode.Length);
 				piBufSize += lbyteOpcode.Length;
 				lbyteOpcode = BitConverter.GetBytes(liData);
@@ -340,7 +340,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 		public static void ProcessPerformanceData(PerformanceMatrixData poPerformance, ref byte[] pbyteBuf, out int piBufSize, ref int piIndexOpcode, out int piTotalOpcodes)
 		{
 			int piOffset = 0;
-			byte[] lbData = BitConverter.GetBytes((short)12579);
+			byte[] lbData = BitConverter.GetBytes((short)LECHAL.FPGAOpcodes.SetPMMarkSpeedPct);
 			Array.Copy(lbData, 0, pbyteBuf, piOffset, 2);
 			piOffset += 2;
 			lbData = BitConverter.GetBytes((short)0);
@@ -350,7 +350,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 			lbData = BitConverter.GetBytes((int)(poPerformance.MarkSpeedPercent * 1024.0));
 			Array.Copy(lbData, 0, pbyteBuf, piOffset, 4);
 			piOffset += 4;
-			lbData = BitConverter.GetBytes((short)12581);
+			lbData = BitConverter.GetBytes((short)LECHAL.FPGAOpcodes.SetPMPulseWidthPct);
 			Array.Copy(lbData, 0, pbyteBuf, piOffset, 2);
 			piOffset += 2;
 			lbData = BitConverter.GetBytes((short)1);
@@ -359,7 +359,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 			lbData = BitConverter.GetBytes((int)(poPerformance.PulseWidthPercent * 1024.0));
 			Array.Copy(lbData, 0, pbyteBuf, piOffset, 4);
 			piOffset += 4;
-			lbData = BitConverter.GetBytes((short)12582);
+			lbData = BitConverter.GetBytes((short)LECHAL.FPGAOpcodes.SetPMPulsePeriodPct);
 			Array.Copy(lbData, 0, pbyteBuf, piOffset, 2);
 			piOffset += 2;
 			lbData = BitConverter.GetBytes((short)1);
@@ -368,7 +368,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 			lbData = BitConverter.GetBytes((int)(poPerformance.PeriodPercent * 1024.0));
 			Array.Copy(lbData, 0, pbyteBuf, piOffset, 4);
 			piOffset += 4;
-			lbData = BitConverter.GetBytes((short)12580);
+			lbData = BitConverter.GetBytes((short)LECHAL.FPGAOpcodes.SetPMLaserPowerPct);
 			Array.Copy(lbData, 0, pbyteBuf, piOffset, 2);
 			piOffset += 2;
 			lbData = BitConverter.GetBytes((short)0);
@@ -380,7 +380,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 			lbData = BitConverter.GetBytes(liVal);
 			Array.Copy(lbData, 0, pbyteBuf, piOffset, 4);
 			piOffset += 4;
-			lbData = BitConverter.GetBytes((short)24871);
+			lbData = BitConverter.GetBytes((short)LECHAL.FPGAOpcodes.SetPMFieldOffset);
 			Array.Copy(lbData, 0, pbyteBuf, piOffset, 2);
 			piOffset += 2;
 			// The offsets go out as three 2-byte values, so they need to be 16-bit for this opcode
@@ -394,7 +394,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 			lbData = BitConverter.GetBytes(poPerformance.ZOffset);
 			Array.Copy(lbData, 0, pbyteBuf, piOffset, 2);
 			piOffset += 2;
-			lbData = BitConverter.GetBytes((short)4392);
+			lbData = BitConverter.GetBytes((short)LECHAL.FPGAOpcodes.SetPMFieldOrientation);
 			Array.Copy(lbData, 0, pbyteBuf, piOffset, 2);
 			piOffset += 2;
 			lbData = BitConverter.GetBytes((short)poPerformance.FieldOrientation);
