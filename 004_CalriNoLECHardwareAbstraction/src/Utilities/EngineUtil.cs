@@ -321,7 +321,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 				// Bit 8 is always set. Bits 0, 1, 3, 4, 5 and 6 are set when the matching output
 				// is not active-high, bit 9 when power mode is on, and LaserOn2Cfg goes in from
 				// bit 10 upward.
-				short liData = (short)(256 | ((!poLaser.LaserEnableHigh) ? 64 : 0) | ((!poLaser.LaserFPKHigh) ? 32 : 0) | ((!poLaser.LaserMOD1High) ? 8 : 0) | ((!poLaser.LaserMOD2High) ? 16 : 0) | ((!poLaser.LaserOnHigh) ? 1 : 0) | ((!poLaser.LaserOn2High) ? 2 : 0) | ((!poLaser.LaserPowerMode) ? 0 : 512) | (poLaser.LaserOn2Cfg << 10));
+				short liData = (short)(LECHAL.LsrMode_Activate | ((!poLaser.LaserEnableHigh) ? LECHAL.LsrMode_EnablePolarity : 0) | ((!poLaser.LaserFPKHigh) ? LECHAL.LsrMode_FPKPolarity : 0) | ((!poLaser.LaserMOD1High) ? LECHAL.LsrMode_Mod1Polarity : 0) | ((!poLaser.LaserMOD2High) ? LECHAL.LsrMode_Mod2Polarity : 0) | ((!poLaser.LaserOnHigh) ? LECHAL.LsrMode_On1Polarity : 0) | ((!poLaser.LaserOn2High) ? LECHAL.LsrMode_On2Polarity : 0) | ((!poLaser.LaserPowerMode) ? 0 : LECHAL.LsrMode_PowerMode) | (poLaser.LaserOn2Cfg << 10));
 				lbyteOpcode = BitConverter.GetBytes((ushort)LECHAL.FPGAOpcodes.SetLaserModeConfig);
 				Array.Copy(lbyteOpcode, 0, pbyteBuf, piBufSize, lbyteOpcode.Length);
 				piBufSize += lbyteOpcode.Length;
