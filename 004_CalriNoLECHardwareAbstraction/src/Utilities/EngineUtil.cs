@@ -422,7 +422,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 			CorrTableReader lpoDstTable = new CorrTableReader();
 			// A null poInformation applies all three transforms. Bit 2 selects offset, bit 4 gain
 			// and bit 1 rotation.
-			if (poInformation != null && ((int)poInformation.ApplyTransforms & 2) == 0)
+			if (poInformation != null && (poInformation.ApplyTransforms & AtUpdateCorrInfo.TransformType.Offset) == 0)
 			{
 				poSettings.XOffset = 0;
 				poSettings.YOffset = 0;
@@ -436,7 +436,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 				poSettings.XOffset = (short)liXOffset;
 				poSettings.YOffset = (short)liYOffset;
 			}
-			if (poInformation != null && ((int)poInformation.ApplyTransforms & 4) == 0)
+			if (poInformation != null && (poInformation.ApplyTransforms & AtUpdateCorrInfo.TransformType.Gain) == 0)
 			{
 				poSettings.XGain = 1f;
 				poSettings.YGain = 1f;
@@ -448,7 +448,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 				poSettings.XGain = lfXGain;
 				poSettings.YGain = lfYGain;
 			}
-			if (poInformation != null && ((int)poInformation.ApplyTransforms & 1) == 0)
+			if (poInformation != null && (poInformation.ApplyTransforms & AtUpdateCorrInfo.TransformType.Rotation) == 0)
 			{
 				poSettings.Rotation = 0f;
 			}
