@@ -413,9 +413,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 		public static CorrTableReader TransformCorrTable(CorrTableReader poSrcTable, UserConfigReader poSettings, AtUpdateCorrInfo poInformation)
 		{
 			Logging.Instance.Log(4, "EngineUtil.TransformCorrTable() called.");
-			// The offsets are truncated to int before the identity test, so fractional offsets
-			// alone count as zero.
-			if ((int)poSettings.XOffset == 0 && (int)poSettings.YOffset == 0 && (double)poSettings.XGain == 1.0 && (double)poSettings.YGain == 1.0 && (double)poSettings.Rotation == 0.0)
+			if (poSettings.XOffset == 0 && poSettings.YOffset == 0 && poSettings.XGain == 1.0 && poSettings.YGain == 1.0 && poSettings.Rotation == 0.0)
 			{
 				return poSrcTable;
 			}
@@ -466,9 +464,9 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 			Logging.Instance.Log(4, "Rotation=" + poSettings.Rotation.ToString());
 			CalriNo.CommonLib.General.Matrix lpoTmpMatrx = lpoBaseMatrx * lpoCurMatrx;
 			// The table is a Points × Points grid stored row-major, with index i + j * Points.
-			for (int j = 0; (uint)j < poSrcTable.Points; j++)
+			for (int j = 0; j < poSrcTable.Points; j++)
 			{
-				for (int i = 0; (uint)i < poSrcTable.Points; i++)
+				for (int i = 0; i < poSrcTable.Points; i++)
 				{
 					// The grid steps 1024 from -32768. The last column and row are pulled in by 1,
 					// so with 65 points the edge is 32767, which fits a 16-bit signed coordinate,
