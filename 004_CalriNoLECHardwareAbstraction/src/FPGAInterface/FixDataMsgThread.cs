@@ -58,10 +58,10 @@ namespace CalriNo.LECHardwareAbstraction.FPGAInterface
                                 "FixDataMsgThread.ExecuteWorkThread() - Data found. Queue.");                    
 
 
-                        mecMessage.MessageID = 0x5040;
+                        mecMessage.MessageID = (int)LECHAL.FPGAOpcodes.ApplicationEvent;
                         // The high 16 bits get 0x000F: 0x5040 | 0x000F0000 gives a MessageID of
                         // 0x000F5040.
-                        mecMessage.MessageID |= 0x000F << 16;
+                        mecMessage.MessageID |= (int)LECHAL.FPGAAppEvents.FixDataProcessed << 16;
                         mecMessage.MessageOperand = 0;
 
                         QueueContent(mecMessage);
