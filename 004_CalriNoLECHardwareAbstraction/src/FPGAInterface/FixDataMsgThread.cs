@@ -26,8 +26,7 @@ namespace CalriNo.LECHardwareAbstraction.FPGAInterface
             Logging.Instance.Log(Logging.LogLevelEnum.LOGLEVEL_LOG,
 				        "FixDataMsgThread.InitializeWorkThread() called.");
 
-            bool bReturn = base.InitializeWorkThread();
-            return bReturn;
+            return base.InitializeWorkThread();
         }
 
         protected override bool ExecuteWorkThread()
@@ -89,8 +88,7 @@ namespace CalriNo.LECHardwareAbstraction.FPGAInterface
             Logging.Instance.Log(Logging.LogLevelEnum.LOGLEVEL_LOG,
 				        "FixDataMsgThread.TerminateWorkThread() called.");
 
-            bool bRetVal = base.TerminateWorkThread();
-            return bRetVal;
+            return base.TerminateWorkThread();
         }
         #endregion Base Thread Overrides
     }

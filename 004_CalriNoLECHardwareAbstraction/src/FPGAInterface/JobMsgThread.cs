@@ -29,8 +29,7 @@ namespace CalriNo.LECHardwareAbstraction.FPGAInterface
                         "JobMsgThread.InitializeWorkThread() called.");
 
             m_oReader = LECHAL.Instance.fpgaInterface.OpenReader();
-            bool bReturn = base.InitializeWorkThread();
-            return bReturn;
+            return base.InitializeWorkThread();
         }
 
         protected override bool ExecuteWorkThread()

@@ -24,8 +24,7 @@ namespace CalriNo.LECHardwareAbstraction.FPGAInterface
             Logging.Instance.Log(Logging.LogLevelEnum.LOGLEVEL_LOG,
                         "RegistersThread.InitializeWorkThread() called.");
 
-            bool bReturn = base.InitializeWorkThread();
-            return bReturn;
+            return base.InitializeWorkThread();
         }
 
         protected override bool ExecuteWorkThread()
