@@ -497,7 +497,7 @@ namespace CalriNo.LECHardwareAbstraction
                 {
                     if (m_oCurrentControl == null && System.IO.Directory.Exists(CommonSvrUtil.FullConfigPath))
                     {
-                        string strDataFile = System.IO.Path.GetFileName(((DataConfigReader)AdminSettings.DataSettings).ControlFile);
+                        string strDataFile = System.IO.Path.GetFileName(AdminSettings.DataSettings.ControlFile);
 
                         string strPath = System.IO.Path.Combine(CommonSvrUtil.FullConfigPath, strDataFile);
                         if (System.IO.File.Exists(strPath))
@@ -980,7 +980,7 @@ namespace CalriNo.LECHardwareAbstraction
 
                 if (System.IO.Directory.Exists(CommonSvrUtil.FullConfigPath))
                 {
-                    string strDataFile = System.IO.Path.GetFileName(((DataConfigReader)AdminSettings.DataSettings).ControlFile);
+                    string strDataFile = System.IO.Path.GetFileName(AdminSettings.DataSettings.ControlFile);
 
                     if (System.IO.File.Exists(System.IO.Path.Combine(CommonSvrUtil.FullConfigPath, strDataFile)))
                     {
@@ -1801,14 +1801,14 @@ namespace CalriNo.LECHardwareAbstraction
                     }
 
                     // If this flag is set, write the data to a write file. 
-                    if (((DataConfigReader)AdminSettings.DataSettings).EnableStreamToFile)
+                    if (AdminSettings.DataSettings.EnableStreamToFile)
                     {
                         // The stream file is opened once, with FileMode.Create, and kept in
                         // m_oWriter. Every later fixed-data stream while streaming is enabled is
                         // appended to that same file.
                         if (m_oWriter == null)
                         {
-                            m_oWriter = new System.IO.BinaryWriter(System.IO.File.Open(System.IO.Path.Combine(CommonSvrUtil.FullConfigPath, "Fixed_" + ((DataConfigReader)AdminSettings.DataSettings).StreamFile),
+                            m_oWriter = new System.IO.BinaryWriter(System.IO.File.Open(System.IO.Path.Combine(CommonSvrUtil.FullConfigPath, "Fixed_" + AdminSettings.DataSettings.StreamFile),
                                                                                         System.IO.FileMode.Create));
                         }
 
@@ -1946,19 +1946,19 @@ namespace CalriNo.LECHardwareAbstraction
                     if (poReader.Rotation >= 270)
                     {
                         PerformanceOffsets.FieldOrientation = 270;
-                        poReader.Rotation -= (Single)270;
+                        poReader.Rotation -= 270;
                     }
                     // 2nd
                     else if (poReader.Rotation >= 180)
                     {
                         PerformanceOffsets.FieldOrientation = 180;
-                        poReader.Rotation -= (Single)180;
+                        poReader.Rotation -= 180;
                     }
                     // 1st
                     else if (poReader.Rotation >= 90)
                     {
                         PerformanceOffsets.FieldOrientation = 90;
-                        poReader.Rotation -= (Single)90;
+                        poReader.Rotation -= 90;
                     }
                     else
                     {
@@ -2117,7 +2117,7 @@ namespace CalriNo.LECHardwareAbstraction
         {
             // The file is named "LEC" plus the reader's default name. An existing file is deleted
             // first, so the XML is written to a fresh file.
-            string dataFile = System.IO.Path.Combine(CommonSvrUtil.FullConfigPath, "LEC" + ((BaseConfig)CurrentPerformance).DefaultFileName);
+            string dataFile = System.IO.Path.Combine(CommonSvrUtil.FullConfigPath, "LEC" + CurrentPerformance.DefaultFileName);
             if (System.IO.File.Exists(dataFile))
             {
                 System.IO.File.Delete(dataFile);
