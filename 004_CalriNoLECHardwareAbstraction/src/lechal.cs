@@ -1414,7 +1414,7 @@ namespace CalriNo.LECHardwareAbstraction
                     {
                         // Table 2 is handled only when the selection is 0 (both tables) or
                         // includes bit 2.
-                        if (piSelection == 0 || (piSelection & 2) > 0)
+                        if (piSelection == 0 || (piSelection & (int)AtUpdateCorrInfo.TableType.Correction2) > 0)
                         {
                             Logging.Instance.Log(Logging.LogFlags.Debug, "DataThread.ProcessDataFile() - detected CorrTable2 needs updating.");
                             // Assigning through the setter also clears CurrentCorr2Settings when
@@ -1438,7 +1438,7 @@ namespace CalriNo.LECHardwareAbstraction
                                 CorrTableReader oTemp = null;
                                 // Null correction info means transforms are applied to both
                                 // tables. Otherwise ApplyTable bit 0x02 decides for table 2.
-                                if (m_oCurrentCorrectionInfo == null || (((int)m_oCurrentCorrectionInfo.ApplyTable & 0x02) > 0))
+                                if (m_oCurrentCorrectionInfo == null || ((m_oCurrentCorrectionInfo.ApplyTable & AtUpdateCorrInfo.TableType.Correction2) > 0))
                                 {
 
                                     oTemp = Utilities.EngineUtil.TransformCorrTable(poConfig as CorrTableReader, oParse, m_oCurrentCorrectionInfo);
@@ -1470,7 +1470,7 @@ namespace CalriNo.LECHardwareAbstraction
                         }
                     }
 
-                    if (Corr1Match(strFileNoExt) && (piSelection == 0 || (piSelection & 1) > 0))
+                    if (Corr1Match(strFileNoExt) && (piSelection == 0 || (piSelection & (int)AtUpdateCorrInfo.TableType.Correction1) > 0))
                     {
                         Logging.Instance.Log(Logging.LogFlags.Debug, "DataThread.ProcessDataFile() - detected CorrTable1 needs updating.");
                         CurrentCorr1 = poConfig as CorrTableReader;
@@ -1486,7 +1486,7 @@ namespace CalriNo.LECHardwareAbstraction
                         if (CurrentCorr1Settings == null || !CurrentCorr1Settings.Equals(oParse))
                         {
                             CorrTableReader oTemp = null;
-                            if (m_oCurrentCorrectionInfo == null || (((int)m_oCurrentCorrectionInfo.ApplyTable & 0x01) > 0))
+                            if (m_oCurrentCorrectionInfo == null || ((m_oCurrentCorrectionInfo.ApplyTable & AtUpdateCorrInfo.TableType.Correction1) > 0))
                             {
                                 oTemp = Utilities.EngineUtil.TransformCorrTable(poConfig as CorrTableReader, oParse, m_oCurrentCorrectionInfo);
                             }
