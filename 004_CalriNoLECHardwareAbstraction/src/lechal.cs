@@ -2102,10 +2102,7 @@ namespace CalriNo.LECHardwareAbstraction
             // The product is ObjectMatrix * AlignMatrix * StepRepeatMatrix in that order. Matrix
             // products do not commute, so swapping the factors changes the mapping. Each setter
             // calls this so the hardware matrix follows any change.
-            Matrix m = new Matrix();
-
-            m = ObjectMatrix * AlignMatrix;
-            HardwareMatrix = m * StepRepeatMatrix;
+            HardwareMatrix = ObjectMatrix * AlignMatrix * StepRepeatMatrix;
         }
 
         public void UpdatePerformanceMatrix()
