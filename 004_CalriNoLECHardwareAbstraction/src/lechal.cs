@@ -1700,7 +1700,7 @@ namespace CalriNo.LECHardwareAbstraction
                             piBufSize += bCmdBuffer.Length;
 
 
-                            Int32 iByteCount = 0;
+                            Int32 iCoordinate = 0;
                             switch (iTableAxis)
                             {
                                 case 0:
@@ -1710,21 +1710,21 @@ namespace CalriNo.LECHardwareAbstraction
                                         // Int32.MaxValue or Int32.MinValue instead of throwing.
                                         // Convert.ToInt32 rounds any fraction to the nearest even
                                         // integer.
-                                        iByteCount = Convert.ToInt32(Math.Max(Math.Min(((Point3D)poCorrect[iPoint]).X,Int32.MaxValue), Int32.MinValue));
+                                        iCoordinate = Convert.ToInt32(Math.Max(Math.Min(((Point3D)poCorrect[iPoint]).X,Int32.MaxValue), Int32.MinValue));
                                     }
                                     break;
                                 case 1:
                                     {
-                                        iByteCount = Convert.ToInt32(Math.Max(Math.Min(((Point3D)poCorrect[iPoint]).Y, Int32.MaxValue), Int32.MinValue));
+                                        iCoordinate = Convert.ToInt32(Math.Max(Math.Min(((Point3D)poCorrect[iPoint]).Y, Int32.MaxValue), Int32.MinValue));
                                     }
                                     break;
                                 case 2:
                                     {
-                                        iByteCount = Convert.ToInt32(Math.Max(Math.Min(((Point3D)poCorrect[iPoint]).Z, Int32.MaxValue), Int32.MinValue));
+                                        iCoordinate = Convert.ToInt32(Math.Max(Math.Min(((Point3D)poCorrect[iPoint]).Z, Int32.MaxValue), Int32.MinValue));
                                     }
                                     break;
                             }
-                            bCmdBuffer = BitConverter.GetBytes(iByteCount);
+                            bCmdBuffer = BitConverter.GetBytes(iCoordinate);
                             Array.Copy(bCmdBuffer, 0, pbyteBuf, piBufSize, bCmdBuffer.Length);
                             piBufSize += bCmdBuffer.Length;
                         }
