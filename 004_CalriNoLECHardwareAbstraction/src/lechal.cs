@@ -1007,25 +1007,25 @@ namespace CalriNo.LECHardwareAbstraction
             // portNum counts from 1, so port 1 tests bit 0 and port 3 tests mask 4. Port 0 or
             // below gives a fractional power that truncates to mask 0, so the bit always reads
             // clear.
-            int bitPosition = intInputRegister & (int)Math.Pow(2, portNum - 1);
+            int inputBit = intInputRegister & (int)Math.Pow(2, portNum - 1);
 
             bool bitSet = false;
 
             // startWhen says which level counts as active. True means the input bit is set, and
             // false means it is clear.
-            if (startWhen == true && bitPosition > 0)
+            if (startWhen == true && inputBit > 0)
             {
                 bitSet = true;
             }
-            else if (startWhen == true && bitPosition == 0)
+            else if (startWhen == true && inputBit == 0)
             {
                 bitSet = false;
             }
-            else if (startWhen == false && bitPosition > 0)
+            else if (startWhen == false && inputBit > 0)
             {
                 bitSet = false;
             }
-            else if (startWhen == false && bitPosition == 0)
+            else if (startWhen == false && inputBit == 0)
             {
                 bitSet = true;
             }
