@@ -337,7 +337,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
         private void ToBytes(IPConfig Config, Byte[] byteIPConfig)
         {
             Byte[] byteLocal = new Byte[8];
-            Byte[] byteerr = new Byte[4];
+            Byte[] byteMode = new Byte[4];
 
 
             // IPAddress.Address is a 64-bit value holding the IPv4 bytes in network order in its
@@ -365,8 +365,8 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
             }
 
 
-            byteerr = System.BitConverter.GetBytes((UInt32)modeLocal);
-            Array.Copy(byteerr, 0, byteIPConfig, 8, 4);
+            byteMode = System.BitConverter.GetBytes((UInt32)modeLocal);
+            Array.Copy(byteMode, 0, byteIPConfig, 8, 4);
 
             byteLocal = System.BitConverter.GetBytes(Config.IPGateway.Address);
             Array.Copy(byteLocal, 0, byteIPConfig, 12, 4);
