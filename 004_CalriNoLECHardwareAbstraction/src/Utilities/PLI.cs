@@ -188,7 +188,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 
             // The result is discarded, so the caller gets no report of whether the reset request
             // was accepted.
-            bool retVal = DeviceDriver.KernelIoControl(IOCTL_HAL_BOARD_RESET, null, 0, null, 0, ref iBytesReturned);
+            DeviceDriver.KernelIoControl(IOCTL_HAL_BOARD_RESET, null, 0, null, 0, ref iBytesReturned);
         }
 
         /// <summary>
@@ -217,8 +217,6 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
         //****************************************************************************************************
         private Boolean HalWriteCommonReg(ulong pulRegister, ulong ulMask, ulong ulValue)
         {
-            Boolean boolRetVal = true;
-
             CommonRegStruct c = new CommonRegStruct();
             int iReturned = 0;
 
@@ -244,8 +242,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
             Array.Copy(BitConverter.GetBytes((int)c.ulCheckSum), 0, bytes, 16, 4);
 
 
-            boolRetVal = DeviceDriver.KernelIoControl(IOCTL_HAL_WRITE_COMMON_REG, bytes, 20, null, 0, ref iReturned);
-            return (boolRetVal);
+            return DeviceDriver.KernelIoControl(IOCTL_HAL_WRITE_COMMON_REG, bytes, 20, null, 0, ref iReturned);
            
         }
 
@@ -375,7 +372,6 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
         private void FromBytes(Byte[] byteIPConfig, IPConfig config)
         {
             Byte[] byteLocal = new Byte[8];
-            Byte[] byteError = new Byte[4];
             PLI_IPMode mode = PLI_IPMode.ILLEGAL;
 
             // The upper 4 bytes stay zero for all three ToInt64 calls below, since each copy only
