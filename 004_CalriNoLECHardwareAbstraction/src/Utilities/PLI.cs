@@ -352,7 +352,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
             {
                 modeLocal = PLI_IPMode.AUTO;
             }
-            else if ((Int32)DHCPModeType.Static == (Int32)Config.IPMode)
+            else if (DHCPModeType.Static == Config.IPMode)
             {
                 modeLocal = PLI_IPMode.STATIC;
             }
@@ -390,7 +390,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
             {
                 config.IPMode = DHCPModeType.Autodetect;
             }
-            else if ((Int32)PLI_IPMode.STATIC == (Int32)mode)
+            else if (PLI_IPMode.STATIC == mode)
             {
                 config.IPMode = DHCPModeType.Static;
             }
