@@ -145,7 +145,6 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
                 Logging.Instance.Log(4, "SystemInfo.SerialNumber Property called()");
                 try
                 {
-                    byte[] bfrInBuff = new byte[4]; //Buffer used for writing
                     byte[] bfrOutBuff = new byte[LEC_SERIAL_NUMBER_LENGTH]; //Buffer used for reading
                     int lpBytesReturned = 0;
                     bool nativReturn = DeviceDriver.KernelIoControl(IOCTL_HAL_GET_SERIAL_NUMBER, null, 0, bfrOutBuff, bfrOutBuff.Length, ref lpBytesReturned);
@@ -185,8 +184,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
                         return m_strDeviceName;
                     }
                     
-                    string strDeviceName = Dns.GetHostName();
-                    return strDeviceName;
+                    return Dns.GetHostName();
                 }
                 catch (Exception err)
                 {
@@ -254,7 +252,6 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
                 try
                 {
                     string strDeviceMAC = "11:22:33:44:55:66";
-                    byte[] bfrInBuff = new byte[4];  //Buffer used for writing
                     byte[] bfrOutBuff = new byte[6]; //Buffer used for reading
                     int lpBytesReturned = 0;
                     bool nativReturn = DeviceDriver.KernelIoControl(IOCTL_HAL_GET_MAC_ADDRESS, null, 0, bfrOutBuff, bfrOutBuff.Length, ref lpBytesReturned);
@@ -294,8 +291,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
                 {
                     if (m_oDeviceAdapters.Count > 0)
                     {
-                        string szMask = m_oDeviceAdapters.Item(0).CurrentSubnetMask;
-                        return IPAddress.Parse(szMask);
+                        return IPAddress.Parse(m_oDeviceAdapters.Item(0).CurrentSubnetMask);
                     }
 
                     // With no adapter, an all-ones mask is reported so that the reply still
