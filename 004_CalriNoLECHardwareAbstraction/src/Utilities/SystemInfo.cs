@@ -267,7 +267,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
                     // "0a" and the text is always 17 characters long. The starting value of
                     // strDeviceMAC is never returned, because it is overwritten here or the method
                     // exits earlier.
-                    strDeviceMAC = String.Format("{0:x2}:{1:x2}:{2:x2}:{3:x2}:{4:x2}:{5:x2}", (int)bfrOutBuff[0], (int)bfrOutBuff[1], (int)bfrOutBuff[2], (int)bfrOutBuff[3], (int)bfrOutBuff[4], (int)bfrOutBuff[5]);
+                    strDeviceMAC = String.Format("{0:x2}:{1:x2}:{2:x2}:{3:x2}:{4:x2}:{5:x2}", bfrOutBuff[0], bfrOutBuff[1], bfrOutBuff[2], bfrOutBuff[3], bfrOutBuff[4], bfrOutBuff[5]);
                     Logging.Instance.Log(8, "SystemInfo.DeviceMAC: MAC Address = " + strDeviceMAC);
                     return strDeviceMAC;
                 }
