@@ -156,8 +156,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
             {
                 try
                 {
-                    int mkdata = LECHAL.Instance.fpgaInterface.GetRegister(MecFPGARegister.MLPC);
-                    return mkdata;
+                    return LECHAL.Instance.fpgaInterface.GetRegister(MecFPGARegister.MLPC);
                 }
                 catch (System.Exception ex)
                 {
