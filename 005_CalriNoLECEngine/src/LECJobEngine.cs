@@ -295,12 +295,12 @@ namespace CalriNo.LECEngine
                     if (evt is MecExceptionMessage)
                     {
                         MecExceptionMessage emsg = evt as MecExceptionMessage;
-                        if (emsg.ExceptionCode == 8001)
+                        if (emsg.ExceptionCode == (int)LECHAL.FPGAExceptMessage.QueueFull)
                             abortInvalid = true;
-                        if (emsg.ExceptionCode == 9001)
+                        if (emsg.ExceptionCode == (int)LECHAL.FPGAExceptMessage.ProcessAbort)
                             abortInvalid = true;
                         // the exception code goes in the upper word of the opcode
-                        int opCode = 20544 | (int)((emsg.ExceptionCode<<16) & 0xFFFF0000L);
+                        int opCode = (int)LECHAL.FPGAOpcodes.ApplicationEvent | (int)((emsg.ExceptionCode<<16) & 0xFFFF0000L);
                         int intPayload = (int)emsg.LastOpcode;
                         if (fpgaExceptionEventHandler != null)
                             fpgaExceptionEventHandler(opCode, intPayload);
@@ -312,9 +312,9 @@ namespace CalriNo.LECEngine
                         // ExecuteJobLoop and EngineStatus depend on these two IDs to know when a
                         // pass ends. A 65 counts only while the engine runs a job of its own, so a
                         // stream host's job, which has no 66 once aborted, leaves the engine Idle.
-                        if (mmsg.MessageID == 65 && jobLoading)
+                        if (mmsg.MessageID == (int)LECHAL.FPGAOpcodes.BeginJob && jobLoading)
                             jobRunning = true;
-                        if (mmsg.MessageID == 66)
+                        if (mmsg.MessageID == (int)LECHAL.FPGAOpcodes.EndJob)
                             jobRunning = false;
                         if (fpgaEventHandler != null)
                             fpgaEventHandler(mmsg.MessageID, mmsg.MessageOperand);
