@@ -53,8 +53,7 @@ namespace CalriNo.CTIJobManager
             {
                 // Sends the whole list as one stream; the hardware layer's return value decides
                 // the run status.
-                bool returnVal = LECHAL.Instance.SendFPGAStreamData(fpgaFinalInstructionList);
-                return returnVal;
+                return LECHAL.Instance.SendFPGAStreamData(fpgaFinalInstructionList);
             }
 
             return false;
