@@ -465,8 +465,8 @@ namespace CalriNo.LECHardwareAbstraction
                 }
                 catch(Exception oEx)
                 {
-                    Logging.Instance.Log(0, String.Format("DataThread.CurrentUser Property - Exception error = " + oEx.Message));
-                    Logging.Instance.Log(0, oEx.ToString());
+                    Logging.Instance.Log(LogLevel.Error, String.Format("DataThread.CurrentUser Property - Exception error = " + oEx.Message));
+                    Logging.Instance.Log(LogLevel.Error, oEx.ToString());
                 }
 
                 return null;
@@ -517,8 +517,8 @@ namespace CalriNo.LECHardwareAbstraction
                 }
                 catch (Exception oEx)
                 {
-                    Logging.Instance.Log(0, String.Format("DataThread.CurrentControl Property - Exception error = " + oEx.Message));
-                    Logging.Instance.Log(0, oEx.ToString());
+                    Logging.Instance.Log(LogLevel.Error, String.Format("DataThread.CurrentControl Property - Exception error = " + oEx.Message));
+                    Logging.Instance.Log(LogLevel.Error, oEx.ToString());
                 }
 
                 return null;
@@ -583,8 +583,8 @@ namespace CalriNo.LECHardwareAbstraction
                 }
                 catch (Exception oEx)
                 {
-                    Logging.Instance.Log(0, String.Format("DataThread.CurrentLaser Property - Exception error = " + oEx.Message));
-                    Logging.Instance.Log(0, oEx.ToString());
+                    Logging.Instance.Log(LogLevel.Error, String.Format("DataThread.CurrentLaser Property - Exception error = " + oEx.Message));
+                    Logging.Instance.Log(LogLevel.Error, oEx.ToString());
                 }
 
                 return null;
@@ -653,8 +653,8 @@ namespace CalriNo.LECHardwareAbstraction
                 }
                 catch (Exception oEx)
                 {
-                    Logging.Instance.Log(0, String.Format("DataThread.CurrentLens Property - Exception error = " + oEx.Message));
-                    Logging.Instance.Log(0, oEx.ToString());
+                    Logging.Instance.Log(LogLevel.Error, String.Format("DataThread.CurrentLens Property - Exception error = " + oEx.Message));
+                    Logging.Instance.Log(LogLevel.Error, oEx.ToString());
                 }
 
                 return null;
@@ -735,8 +735,8 @@ namespace CalriNo.LECHardwareAbstraction
                 }
                 catch (Exception oEx)
                 {
-                    Logging.Instance.Log(0, String.Format("DataThread.CurrentCorr1 Property - Exception error = " + oEx.Message));
-                    Logging.Instance.Log(0, oEx.ToString());
+                    Logging.Instance.Log(LogLevel.Error, String.Format("DataThread.CurrentCorr1 Property - Exception error = " + oEx.Message));
+                    Logging.Instance.Log(LogLevel.Error, oEx.ToString());
                 }
 
                 return null;
@@ -813,8 +813,8 @@ namespace CalriNo.LECHardwareAbstraction
                 }
                 catch (Exception oEx)
                 {
-                    Logging.Instance.Log(0, String.Format("DataThread.CurrentCorr2 Property - Exception error = " + oEx.Message));
-                    Logging.Instance.Log(0, oEx.ToString());
+                    Logging.Instance.Log(LogLevel.Error, String.Format("DataThread.CurrentCorr2 Property - Exception error = " + oEx.Message));
+                    Logging.Instance.Log(LogLevel.Error, oEx.ToString());
                 }
 
                 return null;
@@ -869,8 +869,8 @@ namespace CalriNo.LECHardwareAbstraction
                 }
                 catch (Exception oEx)
                 {
-                    Logging.Instance.Log(0, String.Format("DataThread.CurrentPerformance Property - Exception error = " + oEx.Message));
-                    Logging.Instance.Log(0, oEx.ToString());
+                    Logging.Instance.Log(LogLevel.Error, String.Format("DataThread.CurrentPerformance Property - Exception error = " + oEx.Message));
+                    Logging.Instance.Log(LogLevel.Error, oEx.ToString());
                 }
 
                 return null;
@@ -992,8 +992,8 @@ namespace CalriNo.LECHardwareAbstraction
             }
             catch (Exception oEx)
             {
-                Logging.Instance.Log(0, String.Format("DataThread.LoadDefaultSettings() - Exception error = " + oEx.Message));
-                Logging.Instance.Log(0, oEx.ToString());
+                Logging.Instance.Log(LogLevel.Error, String.Format("DataThread.LoadDefaultSettings() - Exception error = " + oEx.Message));
+                Logging.Instance.Log(LogLevel.Error, oEx.ToString());
             }
 
             return false;
@@ -1098,8 +1098,8 @@ namespace CalriNo.LECHardwareAbstraction
             }
             catch (Exception oEx)
             {
-                Logging.Instance.Log(0, String.Format("DataThread.UserMatch() - Exception error = " + oEx.Message));
-                Logging.Instance.Log(0, oEx.ToString());
+                Logging.Instance.Log(LogLevel.Error, String.Format("DataThread.UserMatch() - Exception error = " + oEx.Message));
+                Logging.Instance.Log(LogLevel.Error, oEx.ToString());
             }
 
             return false;
@@ -1143,8 +1143,8 @@ namespace CalriNo.LECHardwareAbstraction
             }
             catch (Exception oEx)
             {
-                Logging.Instance.Log(0, String.Format("DataThread.LensMatch() - Exception error = " + oEx.Message));
-                Logging.Instance.Log(0, oEx.ToString());
+                Logging.Instance.Log(LogLevel.Error, String.Format("DataThread.LensMatch() - Exception error = " + oEx.Message));
+                Logging.Instance.Log(LogLevel.Error, oEx.ToString());
             }
 
             return false;
@@ -1174,8 +1174,8 @@ namespace CalriNo.LECHardwareAbstraction
             }
             catch (Exception oEx)
             {
-                Logging.Instance.Log(0, String.Format("DataThread.LaserMatch() - Exception error = " + oEx.Message));
-                Logging.Instance.Log(0, oEx.ToString());
+                Logging.Instance.Log(LogLevel.Error, String.Format("DataThread.LaserMatch() - Exception error = " + oEx.Message));
+                Logging.Instance.Log(LogLevel.Error, oEx.ToString());
             }
 
             return false;
@@ -1211,8 +1211,8 @@ namespace CalriNo.LECHardwareAbstraction
             }
             catch (Exception oEx)
             {
-                Logging.Instance.Log(0, String.Format("DataThread.Corr1Match() - Exception error = " + oEx.Message));
-                Logging.Instance.Log(0, oEx.ToString());
+                Logging.Instance.Log(LogLevel.Error, String.Format("DataThread.Corr1Match() - Exception error = " + oEx.Message));
+                Logging.Instance.Log(LogLevel.Error, oEx.ToString());
             }
 
             return false;
@@ -1250,8 +1250,8 @@ namespace CalriNo.LECHardwareAbstraction
             }
             catch (Exception oEx)
             {
-                Logging.Instance.Log(0, String.Format("DataThread.Corr2Match() - Exception error = " + oEx.Message));
-                Logging.Instance.Log(0, oEx.ToString());
+                Logging.Instance.Log(LogLevel.Error, String.Format("DataThread.Corr2Match() - Exception error = " + oEx.Message));
+                Logging.Instance.Log(LogLevel.Error, oEx.ToString());
             }
 
             return false;
@@ -1322,8 +1322,8 @@ namespace CalriNo.LECHardwareAbstraction
             }
             catch (Exception oEx)
             {
-                Logging.Instance.Log(0, String.Format("DataThread.ProcessDataFile() - Exception error = " + oEx.Message));
-                Logging.Instance.Log(0, oEx.ToString());
+                Logging.Instance.Log(LogLevel.Error, String.Format("DataThread.ProcessDataFile() - Exception error = " + oEx.Message));
+                Logging.Instance.Log(LogLevel.Error, oEx.ToString());
             }
 
             return false;
@@ -1603,8 +1603,8 @@ namespace CalriNo.LECHardwareAbstraction
             }
             catch (Exception oEx)
             {
-                Logging.Instance.Log(0, String.Format("DataThread.ProcessDataFile() - Exception error = " + oEx.Message));
-                Logging.Instance.Log(0, oEx.ToString());
+                Logging.Instance.Log(LogLevel.Error, String.Format("DataThread.ProcessDataFile() - Exception error = " + oEx.Message));
+                Logging.Instance.Log(LogLevel.Error, oEx.ToString());
                 return false;
             }
         }
@@ -1737,8 +1737,8 @@ namespace CalriNo.LECHardwareAbstraction
             }
             catch (Exception oEx)
             {
-                Logging.Instance.Log(0, String.Format("DataThread.ProcessCorrectData() - Exception error = " + oEx.Message));
-                Logging.Instance.Log(0, oEx.ToString());
+                Logging.Instance.Log(LogLevel.Error, String.Format("DataThread.ProcessCorrectData() - Exception error = " + oEx.Message));
+                Logging.Instance.Log(LogLevel.Error, oEx.ToString());
             }
         }
 
@@ -1836,8 +1836,8 @@ namespace CalriNo.LECHardwareAbstraction
             }
             catch (Exception oEx)
             {
-                Logging.Instance.Log(0, String.Format("DataThread.ProcessData() - Exception error = " + oEx.Message));
-                Logging.Instance.Log(0, oEx.ToString());
+                Logging.Instance.Log(LogLevel.Error, String.Format("DataThread.ProcessData() - Exception error = " + oEx.Message));
+                Logging.Instance.Log(LogLevel.Error, oEx.ToString());
             }
 
             return false;
@@ -1862,8 +1862,8 @@ namespace CalriNo.LECHardwareAbstraction
             }
             catch (Exception oEx)
             {
-                Logging.Instance.Log(0, String.Format("DataThread.ProcessInformation() - Exception error = " + oEx.Message));
-                Logging.Instance.Log(0, oEx.ToString());
+                Logging.Instance.Log(LogLevel.Error, String.Format("DataThread.ProcessInformation() - Exception error = " + oEx.Message));
+                Logging.Instance.Log(LogLevel.Error, oEx.ToString());
             }
 
             return false;
@@ -1909,8 +1909,8 @@ namespace CalriNo.LECHardwareAbstraction
             }
             catch (Exception oEx)
             {
-                Logging.Instance.Log(0, String.Format("DataThread.CorrTransformValues() - Exception error = " + oEx.Message));
-                Logging.Instance.Log(0, oEx.ToString());
+                Logging.Instance.Log(LogLevel.Error, String.Format("DataThread.CorrTransformValues() - Exception error = " + oEx.Message));
+                Logging.Instance.Log(LogLevel.Error, oEx.ToString());
             }
 
             ExtractOrientationandOffset(oRetVal, piTableNumber);
@@ -1994,8 +1994,8 @@ namespace CalriNo.LECHardwareAbstraction
             }
             catch (Exception oEx)
             {
-                Logging.Instance.Log(0, String.Format("DataThread.ExtractOrientationandOffset() - Exception error = " + oEx.Message));
-                Logging.Instance.Log(0, oEx.ToString());
+                Logging.Instance.Log(LogLevel.Error, String.Format("DataThread.ExtractOrientationandOffset() - Exception error = " + oEx.Message));
+                Logging.Instance.Log(LogLevel.Error, oEx.ToString());
             }
 
         }
@@ -2052,8 +2052,8 @@ namespace CalriNo.LECHardwareAbstraction
             }
             catch (Exception oEx)
             {
-                Logging.Instance.Log(0, String.Format("LECHAL.CombineLensTable1Values() - Exception error = " + oEx.Message));
-                Logging.Instance.Log(0, oEx.ToString());
+                Logging.Instance.Log(LogLevel.Error, String.Format("LECHAL.CombineLensTable1Values() - Exception error = " + oEx.Message));
+                Logging.Instance.Log(LogLevel.Error, oEx.ToString());
                 return null;
             }
  

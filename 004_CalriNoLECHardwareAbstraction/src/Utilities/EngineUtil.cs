@@ -17,7 +17,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 		/// </summary>
 		public static void ProcessControlData(ControlConfigReader poControl, ref byte[] pbyteBuf, out int piBufSize, ref int piIndexOpcode, out int piTotalOpcodes)
 		{
-			Logging.Instance.Log(4, "EngineUtil.ProcessControlData() called.");
+			Logging.Instance.Log(LogLevel.Trace, "EngineUtil.ProcessControlData() called.");
 			piTotalOpcodes = 6;
 			int liOp = 0;
 			piBufSize = 0;
@@ -132,7 +132,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 		/// </summary>
 		public static void ProcessLaserData(LaserConfigReader poLaser, ref byte[] pbyteBuf, out int piBufSize, ref int piIndexOpcode, out int piTotalOpcodes)
 		{
-			Logging.Instance.Log(4, "EngineUtil.ProcessLaserData() called.");
+			Logging.Instance.Log(LogLevel.Trace, "EngineUtil.ProcessLaserData() called.");
 			piTotalOpcodes = 10;
 			int liOp = 0;
 			piBufSize = 0;
@@ -412,7 +412,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 		/// </summary>
 		public static CorrTableReader TransformCorrTable(CorrTableReader poSrcTable, UserConfigReader poSettings, AtUpdateCorrInfo poInformation)
 		{
-			Logging.Instance.Log(4, "EngineUtil.TransformCorrTable() called.");
+			Logging.Instance.Log(LogLevel.Trace, "EngineUtil.TransformCorrTable() called.");
 			if (poSettings.XOffset == 0 && poSettings.YOffset == 0 && poSettings.XGain == 1.0 && poSettings.YGain == 1.0 && poSettings.Rotation == 0.0)
 			{
 				return poSrcTable;
@@ -459,9 +459,9 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 			lpoBaseMatrx.SetToIdentity();
 			CalriNo.CommonLib.General.Matrix lpoCurMatrx = new CalriNo.CommonLib.General.Matrix();
 			lpoCurMatrx.ModifyMatrix(poSettings.XGain, poSettings.YGain, poSettings.XOffset, poSettings.YOffset, poSettings.Rotation);
-			Logging.Instance.Log(4, "EngineUtil.TransformCorrTable() - Scale X=" + poSettings.XGain.ToString() + " Scale Y=" + poSettings.YGain.ToString());
-			Logging.Instance.Log(4, "Offset X=" + poSettings.XOffset.ToString() + " Offset Y=" + poSettings.YOffset.ToString());
-			Logging.Instance.Log(4, "Rotation=" + poSettings.Rotation.ToString());
+			Logging.Instance.Log(LogLevel.Trace, "EngineUtil.TransformCorrTable() - Scale X=" + poSettings.XGain.ToString() + " Scale Y=" + poSettings.YGain.ToString());
+			Logging.Instance.Log(LogLevel.Trace, "Offset X=" + poSettings.XOffset.ToString() + " Offset Y=" + poSettings.YOffset.ToString());
+			Logging.Instance.Log(LogLevel.Trace, "Rotation=" + poSettings.Rotation.ToString());
 			CalriNo.CommonLib.General.Matrix lpoTmpMatrx = lpoBaseMatrx * lpoCurMatrx;
 			// The table is a Points × Points grid stored row-major, with index i + j * Points.
 			for (int j = 0; j < poSrcTable.Points; j++)

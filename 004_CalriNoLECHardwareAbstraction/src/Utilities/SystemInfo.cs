@@ -126,8 +126,8 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
                 }
                 catch (Exception err)
                 {
-                    Logging.Instance.Log(0, string.Format("SystemInfo.Data Property - Exception error = " + err.Message));
-                    Logging.Instance.Log(0, err.ToString());
+                    Logging.Instance.Log(LogLevel.Error, string.Format("SystemInfo.Data Property - Exception error = " + err.Message));
+                    Logging.Instance.Log(LogLevel.Error, err.ToString());
                 }
 
                 return null;
@@ -142,7 +142,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
             get
             {
                 // Calling the IOCTL to get the serial number from the device driver
-                Logging.Instance.Log(4, "SystemInfo.SerialNumber Property called()");
+                Logging.Instance.Log(LogLevel.Trace, "SystemInfo.SerialNumber Property called()");
                 try
                 {
                     byte[] bfrOutBuff = new byte[LEC_SERIAL_NUMBER_LENGTH]; //Buffer used for reading
@@ -162,8 +162,8 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
                 }
                 catch (Exception err)
                 {
-                    Logging.Instance.Log(0, string.Format("SystemInfo.SerialNumber Property - Exception error = " + err.Message));
-                    Logging.Instance.Log(0, err.ToString());
+                    Logging.Instance.Log(LogLevel.Error, string.Format("SystemInfo.SerialNumber Property - Exception error = " + err.Message));
+                    Logging.Instance.Log(LogLevel.Error, err.ToString());
                 }
 
                 return "";
@@ -174,7 +174,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
         {
             get
             {
-				Logging.Instance.Log(4, "SystemInfo.DeviceName Property called()");
+				Logging.Instance.Log(LogLevel.Trace, "SystemInfo.DeviceName Property called()");
          	    try
                 {
                     // A name set through the constructor or the setter takes priority. Without
@@ -188,8 +188,8 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
                 }
                 catch (Exception err)
                 {
-                    Logging.Instance.Log(0, string.Format("SystemInfo.DeviceName Property - Exception error = " + err.Message));
-                    Logging.Instance.Log(0, err.ToString());
+                    Logging.Instance.Log(LogLevel.Error, string.Format("SystemInfo.DeviceName Property - Exception error = " + err.Message));
+                    Logging.Instance.Log(LogLevel.Error, err.ToString());
                 }
 
                 return "";
@@ -202,7 +202,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 
         public string HeadSerialNumber {
             get{
-                Logging.Instance.Log(4, "SystemInfo.HeadSerialNumber Property called()");
+                Logging.Instance.Log(LogLevel.Trace, "SystemInfo.HeadSerialNumber Property called()");
                 return m_strHeadSerialNumber;
             }
             set{
@@ -214,7 +214,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
         {
             get
             {
-				Logging.Instance.Log(4, "SystemInfo.DeviceIP Property called()");
+				Logging.Instance.Log(LogLevel.Trace, "SystemInfo.DeviceIP Property called()");
                 try
                 {
                     if (m_oDeviceAdapters.Count > 0)
@@ -226,8 +226,8 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
                 }
                 catch (Exception err)
                 {
-                    Logging.Instance.Log(0, string.Format("SystemInfo.DeviceIP Property - Exception error = " + err.Message));
-                    Logging.Instance.Log(0, err.ToString());
+                    Logging.Instance.Log(LogLevel.Error, string.Format("SystemInfo.DeviceIP Property - Exception error = " + err.Message));
+                    Logging.Instance.Log(LogLevel.Error, err.ToString());
                 }
 
                 return IPAddress.Parse("127.0.0.1");
@@ -238,7 +238,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
         {
             get
             {
-				Logging.Instance.Log(4, "SystemInfo.DevicePort Property called()");
+				Logging.Instance.Log(LogLevel.Trace, "SystemInfo.DevicePort Property called()");
                 // The reported port is fixed and does not come from any socket.
                 return 12200;
             }
@@ -248,7 +248,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
         {
             get
             {
-            	Logging.Instance.Log(4, "SystemInfo.DeviceMAC Property called()");
+            	Logging.Instance.Log(LogLevel.Trace, "SystemInfo.DeviceMAC Property called()");
                 try
                 {
                     string strDeviceMAC = "11:22:33:44:55:66";
@@ -268,13 +268,13 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
                     // strDeviceMAC is never returned, because it is overwritten here or the method
                     // exits earlier.
                     strDeviceMAC = String.Format("{0:x2}:{1:x2}:{2:x2}:{3:x2}:{4:x2}:{5:x2}", bfrOutBuff[0], bfrOutBuff[1], bfrOutBuff[2], bfrOutBuff[3], bfrOutBuff[4], bfrOutBuff[5]);
-                    Logging.Instance.Log(8, "SystemInfo.DeviceMAC: MAC Address = " + strDeviceMAC);
+                    Logging.Instance.Log(LogLevel.Detailed, "SystemInfo.DeviceMAC: MAC Address = " + strDeviceMAC);
                     return strDeviceMAC;
                 }
                 catch (Exception err)
                 {
-                    Logging.Instance.Log(0, string.Format("SystemInfo.DeviceMAC Property - Exception error = " + err.Message));
-                    Logging.Instance.Log(0, err.ToString());
+                    Logging.Instance.Log(LogLevel.Error, string.Format("SystemInfo.DeviceMAC Property - Exception error = " + err.Message));
+                    Logging.Instance.Log(LogLevel.Error, err.ToString());
                 }
 
                 return "00:00:00:00:00:00";
@@ -285,7 +285,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
         {
             get
             {
-                Logging.Instance.Log(4, "SystemInfo.DeviceMask Property called()");
+                Logging.Instance.Log(LogLevel.Trace, "SystemInfo.DeviceMask Property called()");
 
                 try
                 {
@@ -300,8 +300,8 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
                 }
                 catch (Exception err)
                 {
-                    Logging.Instance.Log(0, string.Format("SystemInfo.DeviceMask Property - Exception error = " + err.Message));
-                    Logging.Instance.Log(0, err.ToString());
+                    Logging.Instance.Log(LogLevel.Error, string.Format("SystemInfo.DeviceMask Property - Exception error = " + err.Message));
+                    Logging.Instance.Log(LogLevel.Error, err.ToString());
                 }
 
                 return IPAddress.Parse("255.255.255.255");
@@ -312,7 +312,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
         {
             get 
             {
-				Logging.Instance.Log(4, "SystemInfo.TempStorageAvailable Property called()");
+				Logging.Instance.Log(LogLevel.Trace, "SystemInfo.TempStorageAvailable Property called()");
                 try
                 {
                     RAMMemoryProperties memProps = MemoryStatus.FreeRAMSpace();
@@ -325,8 +325,8 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
                 }
                 catch (Exception err)
                 {
-                    Logging.Instance.Log(0, string.Format("SystemInfo.TempStorageAvailable Property - Exception error = " + err.Message));
-                    Logging.Instance.Log(0, err.ToString());
+                    Logging.Instance.Log(LogLevel.Error, string.Format("SystemInfo.TempStorageAvailable Property - Exception error = " + err.Message));
+                    Logging.Instance.Log(LogLevel.Error, err.ToString());
                 }
 
                 return 0;
@@ -337,7 +337,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
         {
             get 
             {
-				Logging.Instance.Log(4, "SystemInfo.PermStorageAvailable Property called()");
+				Logging.Instance.Log(LogLevel.Trace, "SystemInfo.PermStorageAvailable Property called()");
                 try
                 {
                     // With no permanent storage path configured, 0 is reported and the disk is not
@@ -360,8 +360,8 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
                 }
                 catch (Exception err)
                 {
-                    Logging.Instance.Log(0, string.Format("SystemInfo.PermStorageAvailable Property - Exception error = " + err.Message));
-                    Logging.Instance.Log(0, err.ToString());
+                    Logging.Instance.Log(LogLevel.Error, string.Format("SystemInfo.PermStorageAvailable Property - Exception error = " + err.Message));
+                    Logging.Instance.Log(LogLevel.Error, err.ToString());
                 }
 
                 return 0;
@@ -372,7 +372,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
         {
             get
             {
-                Logging.Instance.Log(4, "SystemInfo.USBStorageAvailable Property called()");
+                Logging.Instance.Log(LogLevel.Trace, "SystemInfo.USBStorageAvailable Property called()");
                 try
                 {
                     DiskMemoryProperties diskStats = DiskSpace.FreeDiskSpace(CommonSvrUtil.PermUSBStoragePath);
@@ -387,8 +387,8 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
                 }
                 catch (Exception err)
                 {
-                    Logging.Instance.Log(0, string.Format("SystemInfo.USBStorageAvailable Property - Exception error = " + err.Message));
-                    Logging.Instance.Log(0, err.ToString());
+                    Logging.Instance.Log(LogLevel.Error, string.Format("SystemInfo.USBStorageAvailable Property - Exception error = " + err.Message));
+                    Logging.Instance.Log(LogLevel.Error, err.ToString());
                 }
 
                 return 0;
@@ -399,7 +399,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
         {
             get
             {
-				Logging.Instance.Log(4, "SystemInfo.FPGAFirmwareVersion Property called()");
+				Logging.Instance.Log(LogLevel.Trace, "SystemInfo.FPGAFirmwareVersion Property called()");
 
                 try
                 {
@@ -415,8 +415,8 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
                 }
                 catch (Exception err)
                 {
-                    Logging.Instance.Log(0, string.Format("SystemInfo.FPGAFirmwareVersion Property - Exception error = " + err.Message));
-                    Logging.Instance.Log(0, err.ToString());
+                    Logging.Instance.Log(LogLevel.Error, string.Format("SystemInfo.FPGAFirmwareVersion Property - Exception error = " + err.Message));
+                    Logging.Instance.Log(LogLevel.Error, err.ToString());
                 }
 
                 return "";
@@ -427,7 +427,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
         {
             get
             {
-				Logging.Instance.Log(4, "SystemInfo.ApplicationVersion Property called()");
+				Logging.Instance.Log(LogLevel.Trace, "SystemInfo.ApplicationVersion Property called()");
                 try
                 {
                     if (m_strApplicationVersion.Length > 0)
@@ -444,8 +444,8 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
                 }
                 catch (Exception err)
                 {
-                    Logging.Instance.Log(0, string.Format("SystemInfo.ApplicationVersion Property - Exception error = " + err.Message));
-                    Logging.Instance.Log(0, err.ToString());
+                    Logging.Instance.Log(LogLevel.Error, string.Format("SystemInfo.ApplicationVersion Property - Exception error = " + err.Message));
+                    Logging.Instance.Log(LogLevel.Error, err.ToString());
                 }
 
                 return "";
