@@ -465,8 +465,8 @@ namespace CalriNo.LECHardwareAbstraction
                 }
                 catch(Exception oEx)
                 {
-                    Logging.Instance.Log(0, String.Format("DataThread.CurrentUser Property - Exception error = " + oEx.Message));
-                    Logging.Instance.Log(0, oEx.ToString());
+                    Logging.Instance.Log(LogLevel.Error, String.Format("DataThread.CurrentUser Property - Exception error = " + oEx.Message));
+                    Logging.Instance.Log(LogLevel.Error, oEx.ToString());
                 }
 
                 return null;
@@ -497,7 +497,7 @@ namespace CalriNo.LECHardwareAbstraction
                 {
                     if (m_oCurrentControl == null && System.IO.Directory.Exists(CommonSvrUtil.FullConfigPath))
                     {
-                        string strDataFile = System.IO.Path.GetFileName(((DataConfigReader)AdminSettings.DataSettings).ControlFile);
+                        string strDataFile = System.IO.Path.GetFileName(AdminSettings.DataSettings.ControlFile);
 
                         string strPath = System.IO.Path.Combine(CommonSvrUtil.FullConfigPath, strDataFile);
                         if (System.IO.File.Exists(strPath))
@@ -517,8 +517,8 @@ namespace CalriNo.LECHardwareAbstraction
                 }
                 catch (Exception oEx)
                 {
-                    Logging.Instance.Log(0, String.Format("DataThread.CurrentControl Property - Exception error = " + oEx.Message));
-                    Logging.Instance.Log(0, oEx.ToString());
+                    Logging.Instance.Log(LogLevel.Error, String.Format("DataThread.CurrentControl Property - Exception error = " + oEx.Message));
+                    Logging.Instance.Log(LogLevel.Error, oEx.ToString());
                 }
 
                 return null;
@@ -583,8 +583,8 @@ namespace CalriNo.LECHardwareAbstraction
                 }
                 catch (Exception oEx)
                 {
-                    Logging.Instance.Log(0, String.Format("DataThread.CurrentLaser Property - Exception error = " + oEx.Message));
-                    Logging.Instance.Log(0, oEx.ToString());
+                    Logging.Instance.Log(LogLevel.Error, String.Format("DataThread.CurrentLaser Property - Exception error = " + oEx.Message));
+                    Logging.Instance.Log(LogLevel.Error, oEx.ToString());
                 }
 
                 return null;
@@ -653,8 +653,8 @@ namespace CalriNo.LECHardwareAbstraction
                 }
                 catch (Exception oEx)
                 {
-                    Logging.Instance.Log(0, String.Format("DataThread.CurrentLens Property - Exception error = " + oEx.Message));
-                    Logging.Instance.Log(0, oEx.ToString());
+                    Logging.Instance.Log(LogLevel.Error, String.Format("DataThread.CurrentLens Property - Exception error = " + oEx.Message));
+                    Logging.Instance.Log(LogLevel.Error, oEx.ToString());
                 }
 
                 return null;
@@ -735,8 +735,8 @@ namespace CalriNo.LECHardwareAbstraction
                 }
                 catch (Exception oEx)
                 {
-                    Logging.Instance.Log(0, String.Format("DataThread.CurrentCorr1 Property - Exception error = " + oEx.Message));
-                    Logging.Instance.Log(0, oEx.ToString());
+                    Logging.Instance.Log(LogLevel.Error, String.Format("DataThread.CurrentCorr1 Property - Exception error = " + oEx.Message));
+                    Logging.Instance.Log(LogLevel.Error, oEx.ToString());
                 }
 
                 return null;
@@ -813,8 +813,8 @@ namespace CalriNo.LECHardwareAbstraction
                 }
                 catch (Exception oEx)
                 {
-                    Logging.Instance.Log(0, String.Format("DataThread.CurrentCorr2 Property - Exception error = " + oEx.Message));
-                    Logging.Instance.Log(0, oEx.ToString());
+                    Logging.Instance.Log(LogLevel.Error, String.Format("DataThread.CurrentCorr2 Property - Exception error = " + oEx.Message));
+                    Logging.Instance.Log(LogLevel.Error, oEx.ToString());
                 }
 
                 return null;
@@ -869,8 +869,8 @@ namespace CalriNo.LECHardwareAbstraction
                 }
                 catch (Exception oEx)
                 {
-                    Logging.Instance.Log(0, String.Format("DataThread.CurrentPerformance Property - Exception error = " + oEx.Message));
-                    Logging.Instance.Log(0, oEx.ToString());
+                    Logging.Instance.Log(LogLevel.Error, String.Format("DataThread.CurrentPerformance Property - Exception error = " + oEx.Message));
+                    Logging.Instance.Log(LogLevel.Error, oEx.ToString());
                 }
 
                 return null;
@@ -980,7 +980,7 @@ namespace CalriNo.LECHardwareAbstraction
 
                 if (System.IO.Directory.Exists(CommonSvrUtil.FullConfigPath))
                 {
-                    string strDataFile = System.IO.Path.GetFileName(((DataConfigReader)AdminSettings.DataSettings).ControlFile);
+                    string strDataFile = System.IO.Path.GetFileName(AdminSettings.DataSettings.ControlFile);
 
                     if (System.IO.File.Exists(System.IO.Path.Combine(CommonSvrUtil.FullConfigPath, strDataFile)))
                     {
@@ -992,8 +992,8 @@ namespace CalriNo.LECHardwareAbstraction
             }
             catch (Exception oEx)
             {
-                Logging.Instance.Log(0, String.Format("DataThread.LoadDefaultSettings() - Exception error = " + oEx.Message));
-                Logging.Instance.Log(0, oEx.ToString());
+                Logging.Instance.Log(LogLevel.Error, String.Format("DataThread.LoadDefaultSettings() - Exception error = " + oEx.Message));
+                Logging.Instance.Log(LogLevel.Error, oEx.ToString());
             }
 
             return false;
@@ -1007,25 +1007,25 @@ namespace CalriNo.LECHardwareAbstraction
             // portNum counts from 1, so port 1 tests bit 0 and port 3 tests mask 4. Port 0 or
             // below gives a fractional power that truncates to mask 0, so the bit always reads
             // clear.
-            int bitPosition = intInputRegister & (int)Math.Pow(2, portNum - 1);
+            int inputBit = intInputRegister & (int)Math.Pow(2, portNum - 1);
 
             bool bitSet = false;
 
             // startWhen says which level counts as active. True means the input bit is set, and
             // false means it is clear.
-            if (startWhen == true && bitPosition > 0)
+            if (startWhen == true && inputBit > 0)
             {
                 bitSet = true;
             }
-            else if (startWhen == true && bitPosition == 0)
+            else if (startWhen == true && inputBit == 0)
             {
                 bitSet = false;
             }
-            else if (startWhen == false && bitPosition > 0)
+            else if (startWhen == false && inputBit > 0)
             {
                 bitSet = false;
             }
-            else if (startWhen == false && bitPosition == 0)
+            else if (startWhen == false && inputBit == 0)
             {
                 bitSet = true;
             }
@@ -1098,8 +1098,8 @@ namespace CalriNo.LECHardwareAbstraction
             }
             catch (Exception oEx)
             {
-                Logging.Instance.Log(0, String.Format("DataThread.UserMatch() - Exception error = " + oEx.Message));
-                Logging.Instance.Log(0, oEx.ToString());
+                Logging.Instance.Log(LogLevel.Error, String.Format("DataThread.UserMatch() - Exception error = " + oEx.Message));
+                Logging.Instance.Log(LogLevel.Error, oEx.ToString());
             }
 
             return false;
@@ -1143,8 +1143,8 @@ namespace CalriNo.LECHardwareAbstraction
             }
             catch (Exception oEx)
             {
-                Logging.Instance.Log(0, String.Format("DataThread.LensMatch() - Exception error = " + oEx.Message));
-                Logging.Instance.Log(0, oEx.ToString());
+                Logging.Instance.Log(LogLevel.Error, String.Format("DataThread.LensMatch() - Exception error = " + oEx.Message));
+                Logging.Instance.Log(LogLevel.Error, oEx.ToString());
             }
 
             return false;
@@ -1174,8 +1174,8 @@ namespace CalriNo.LECHardwareAbstraction
             }
             catch (Exception oEx)
             {
-                Logging.Instance.Log(0, String.Format("DataThread.LaserMatch() - Exception error = " + oEx.Message));
-                Logging.Instance.Log(0, oEx.ToString());
+                Logging.Instance.Log(LogLevel.Error, String.Format("DataThread.LaserMatch() - Exception error = " + oEx.Message));
+                Logging.Instance.Log(LogLevel.Error, oEx.ToString());
             }
 
             return false;
@@ -1211,8 +1211,8 @@ namespace CalriNo.LECHardwareAbstraction
             }
             catch (Exception oEx)
             {
-                Logging.Instance.Log(0, String.Format("DataThread.Corr1Match() - Exception error = " + oEx.Message));
-                Logging.Instance.Log(0, oEx.ToString());
+                Logging.Instance.Log(LogLevel.Error, String.Format("DataThread.Corr1Match() - Exception error = " + oEx.Message));
+                Logging.Instance.Log(LogLevel.Error, oEx.ToString());
             }
 
             return false;
@@ -1250,8 +1250,8 @@ namespace CalriNo.LECHardwareAbstraction
             }
             catch (Exception oEx)
             {
-                Logging.Instance.Log(0, String.Format("DataThread.Corr2Match() - Exception error = " + oEx.Message));
-                Logging.Instance.Log(0, oEx.ToString());
+                Logging.Instance.Log(LogLevel.Error, String.Format("DataThread.Corr2Match() - Exception error = " + oEx.Message));
+                Logging.Instance.Log(LogLevel.Error, oEx.ToString());
             }
 
             return false;
@@ -1322,8 +1322,8 @@ namespace CalriNo.LECHardwareAbstraction
             }
             catch (Exception oEx)
             {
-                Logging.Instance.Log(0, String.Format("DataThread.ProcessDataFile() - Exception error = " + oEx.Message));
-                Logging.Instance.Log(0, oEx.ToString());
+                Logging.Instance.Log(LogLevel.Error, String.Format("DataThread.ProcessDataFile() - Exception error = " + oEx.Message));
+                Logging.Instance.Log(LogLevel.Error, oEx.ToString());
             }
 
             return false;
@@ -1414,7 +1414,7 @@ namespace CalriNo.LECHardwareAbstraction
                     {
                         // Table 2 is handled only when the selection is 0 (both tables) or
                         // includes bit 2.
-                        if (piSelection == 0 || (piSelection & 2) > 0)
+                        if (piSelection == 0 || (piSelection & (int)AtUpdateCorrInfo.TableType.Correction2) > 0)
                         {
                             Logging.Instance.Log(Logging.LogFlags.Debug, "DataThread.ProcessDataFile() - detected CorrTable2 needs updating.");
                             // Assigning through the setter also clears CurrentCorr2Settings when
@@ -1438,7 +1438,7 @@ namespace CalriNo.LECHardwareAbstraction
                                 CorrTableReader oTemp = null;
                                 // Null correction info means transforms are applied to both
                                 // tables. Otherwise ApplyTable bit 0x02 decides for table 2.
-                                if (m_oCurrentCorrectionInfo == null || (((int)m_oCurrentCorrectionInfo.ApplyTable & 0x02) > 0))
+                                if (m_oCurrentCorrectionInfo == null || ((m_oCurrentCorrectionInfo.ApplyTable & AtUpdateCorrInfo.TableType.Correction2) > 0))
                                 {
 
                                     oTemp = Utilities.EngineUtil.TransformCorrTable(poConfig as CorrTableReader, oParse, m_oCurrentCorrectionInfo);
@@ -1470,7 +1470,7 @@ namespace CalriNo.LECHardwareAbstraction
                         }
                     }
 
-                    if (Corr1Match(strFileNoExt) && (piSelection == 0 || (piSelection & 1) > 0))
+                    if (Corr1Match(strFileNoExt) && (piSelection == 0 || (piSelection & (int)AtUpdateCorrInfo.TableType.Correction1) > 0))
                     {
                         Logging.Instance.Log(Logging.LogFlags.Debug, "DataThread.ProcessDataFile() - detected CorrTable1 needs updating.");
                         CurrentCorr1 = poConfig as CorrTableReader;
@@ -1486,7 +1486,7 @@ namespace CalriNo.LECHardwareAbstraction
                         if (CurrentCorr1Settings == null || !CurrentCorr1Settings.Equals(oParse))
                         {
                             CorrTableReader oTemp = null;
-                            if (m_oCurrentCorrectionInfo == null || (((int)m_oCurrentCorrectionInfo.ApplyTable & 0x01) > 0))
+                            if (m_oCurrentCorrectionInfo == null || ((m_oCurrentCorrectionInfo.ApplyTable & AtUpdateCorrInfo.TableType.Correction1) > 0))
                             {
                                 oTemp = Utilities.EngineUtil.TransformCorrTable(poConfig as CorrTableReader, oParse, m_oCurrentCorrectionInfo);
                             }
@@ -1603,8 +1603,8 @@ namespace CalriNo.LECHardwareAbstraction
             }
             catch (Exception oEx)
             {
-                Logging.Instance.Log(0, String.Format("DataThread.ProcessDataFile() - Exception error = " + oEx.Message));
-                Logging.Instance.Log(0, oEx.ToString());
+                Logging.Instance.Log(LogLevel.Error, String.Format("DataThread.ProcessDataFile() - Exception error = " + oEx.Message));
+                Logging.Instance.Log(LogLevel.Error, oEx.ToString());
                 return false;
             }
         }
@@ -1700,7 +1700,7 @@ namespace CalriNo.LECHardwareAbstraction
                             piBufSize += bCmdBuffer.Length;
 
 
-                            Int32 iByteCount = 0;
+                            Int32 iCoordinate = 0;
                             switch (iTableAxis)
                             {
                                 case 0:
@@ -1710,21 +1710,21 @@ namespace CalriNo.LECHardwareAbstraction
                                         // Int32.MaxValue or Int32.MinValue instead of throwing.
                                         // Convert.ToInt32 rounds any fraction to the nearest even
                                         // integer.
-                                        iByteCount = Convert.ToInt32(Math.Max(Math.Min(((Point3D)poCorrect[iPoint]).X,Int32.MaxValue), Int32.MinValue));
+                                        iCoordinate = Convert.ToInt32(Math.Max(Math.Min(((Point3D)poCorrect[iPoint]).X,Int32.MaxValue), Int32.MinValue));
                                     }
                                     break;
                                 case 1:
                                     {
-                                        iByteCount = Convert.ToInt32(Math.Max(Math.Min(((Point3D)poCorrect[iPoint]).Y, Int32.MaxValue), Int32.MinValue));
+                                        iCoordinate = Convert.ToInt32(Math.Max(Math.Min(((Point3D)poCorrect[iPoint]).Y, Int32.MaxValue), Int32.MinValue));
                                     }
                                     break;
                                 case 2:
                                     {
-                                        iByteCount = Convert.ToInt32(Math.Max(Math.Min(((Point3D)poCorrect[iPoint]).Z, Int32.MaxValue), Int32.MinValue));
+                                        iCoordinate = Convert.ToInt32(Math.Max(Math.Min(((Point3D)poCorrect[iPoint]).Z, Int32.MaxValue), Int32.MinValue));
                                     }
                                     break;
                             }
-                            bCmdBuffer = BitConverter.GetBytes(iByteCount);
+                            bCmdBuffer = BitConverter.GetBytes(iCoordinate);
                             Array.Copy(bCmdBuffer, 0, pbyteBuf, piBufSize, bCmdBuffer.Length);
                             piBufSize += bCmdBuffer.Length;
                         }
@@ -1737,8 +1737,8 @@ namespace CalriNo.LECHardwareAbstraction
             }
             catch (Exception oEx)
             {
-                Logging.Instance.Log(0, String.Format("DataThread.ProcessCorrectData() - Exception error = " + oEx.Message));
-                Logging.Instance.Log(0, oEx.ToString());
+                Logging.Instance.Log(LogLevel.Error, String.Format("DataThread.ProcessCorrectData() - Exception error = " + oEx.Message));
+                Logging.Instance.Log(LogLevel.Error, oEx.ToString());
             }
         }
 
@@ -1801,14 +1801,14 @@ namespace CalriNo.LECHardwareAbstraction
                     }
 
                     // If this flag is set, write the data to a write file. 
-                    if (((DataConfigReader)AdminSettings.DataSettings).EnableStreamToFile)
+                    if (AdminSettings.DataSettings.EnableStreamToFile)
                     {
                         // The stream file is opened once, with FileMode.Create, and kept in
                         // m_oWriter. Every later fixed-data stream while streaming is enabled is
                         // appended to that same file.
                         if (m_oWriter == null)
                         {
-                            m_oWriter = new System.IO.BinaryWriter(System.IO.File.Open(System.IO.Path.Combine(CommonSvrUtil.FullConfigPath, "Fixed_" + ((DataConfigReader)AdminSettings.DataSettings).StreamFile),
+                            m_oWriter = new System.IO.BinaryWriter(System.IO.File.Open(System.IO.Path.Combine(CommonSvrUtil.FullConfigPath, "Fixed_" + AdminSettings.DataSettings.StreamFile),
                                                                                         System.IO.FileMode.Create));
                         }
 
@@ -1836,8 +1836,8 @@ namespace CalriNo.LECHardwareAbstraction
             }
             catch (Exception oEx)
             {
-                Logging.Instance.Log(0, String.Format("DataThread.ProcessData() - Exception error = " + oEx.Message));
-                Logging.Instance.Log(0, oEx.ToString());
+                Logging.Instance.Log(LogLevel.Error, String.Format("DataThread.ProcessData() - Exception error = " + oEx.Message));
+                Logging.Instance.Log(LogLevel.Error, oEx.ToString());
             }
 
             return false;
@@ -1862,8 +1862,8 @@ namespace CalriNo.LECHardwareAbstraction
             }
             catch (Exception oEx)
             {
-                Logging.Instance.Log(0, String.Format("DataThread.ProcessInformation() - Exception error = " + oEx.Message));
-                Logging.Instance.Log(0, oEx.ToString());
+                Logging.Instance.Log(LogLevel.Error, String.Format("DataThread.ProcessInformation() - Exception error = " + oEx.Message));
+                Logging.Instance.Log(LogLevel.Error, oEx.ToString());
             }
 
             return false;
@@ -1909,8 +1909,8 @@ namespace CalriNo.LECHardwareAbstraction
             }
             catch (Exception oEx)
             {
-                Logging.Instance.Log(0, String.Format("DataThread.CorrTransformValues() - Exception error = " + oEx.Message));
-                Logging.Instance.Log(0, oEx.ToString());
+                Logging.Instance.Log(LogLevel.Error, String.Format("DataThread.CorrTransformValues() - Exception error = " + oEx.Message));
+                Logging.Instance.Log(LogLevel.Error, oEx.ToString());
             }
 
             ExtractOrientationandOffset(oRetVal, piTableNumber);
@@ -1946,19 +1946,19 @@ namespace CalriNo.LECHardwareAbstraction
                     if (poReader.Rotation >= 270)
                     {
                         PerformanceOffsets.FieldOrientation = 270;
-                        poReader.Rotation -= (Single)270;
+                        poReader.Rotation -= 270;
                     }
                     // 2nd
                     else if (poReader.Rotation >= 180)
                     {
                         PerformanceOffsets.FieldOrientation = 180;
-                        poReader.Rotation -= (Single)180;
+                        poReader.Rotation -= 180;
                     }
                     // 1st
                     else if (poReader.Rotation >= 90)
                     {
                         PerformanceOffsets.FieldOrientation = 90;
-                        poReader.Rotation -= (Single)90;
+                        poReader.Rotation -= 90;
                     }
                     else
                     {
@@ -1994,8 +1994,8 @@ namespace CalriNo.LECHardwareAbstraction
             }
             catch (Exception oEx)
             {
-                Logging.Instance.Log(0, String.Format("DataThread.ExtractOrientationandOffset() - Exception error = " + oEx.Message));
-                Logging.Instance.Log(0, oEx.ToString());
+                Logging.Instance.Log(LogLevel.Error, String.Format("DataThread.ExtractOrientationandOffset() - Exception error = " + oEx.Message));
+                Logging.Instance.Log(LogLevel.Error, oEx.ToString());
             }
 
         }
@@ -2052,8 +2052,8 @@ namespace CalriNo.LECHardwareAbstraction
             }
             catch (Exception oEx)
             {
-                Logging.Instance.Log(0, String.Format("LECHAL.CombineLensTable1Values() - Exception error = " + oEx.Message));
-                Logging.Instance.Log(0, oEx.ToString());
+                Logging.Instance.Log(LogLevel.Error, String.Format("LECHAL.CombineLensTable1Values() - Exception error = " + oEx.Message));
+                Logging.Instance.Log(LogLevel.Error, oEx.ToString());
                 return null;
             }
  
@@ -2102,10 +2102,7 @@ namespace CalriNo.LECHardwareAbstraction
             // The product is ObjectMatrix * AlignMatrix * StepRepeatMatrix in that order. Matrix
             // products do not commute, so swapping the factors changes the mapping. Each setter
             // calls this so the hardware matrix follows any change.
-            Matrix m = new Matrix();
-
-            m = ObjectMatrix * AlignMatrix;
-            HardwareMatrix = m * StepRepeatMatrix;
+            HardwareMatrix = ObjectMatrix * AlignMatrix * StepRepeatMatrix;
         }
 
         public void UpdatePerformanceMatrix()
@@ -2117,7 +2114,7 @@ namespace CalriNo.LECHardwareAbstraction
         {
             // The file is named "LEC" plus the reader's default name. An existing file is deleted
             // first, so the XML is written to a fresh file.
-            string dataFile = System.IO.Path.Combine(CommonSvrUtil.FullConfigPath, "LEC" + ((BaseConfig)CurrentPerformance).DefaultFileName);
+            string dataFile = System.IO.Path.Combine(CommonSvrUtil.FullConfigPath, "LEC" + CurrentPerformance.DefaultFileName);
             if (System.IO.File.Exists(dataFile))
             {
                 System.IO.File.Delete(dataFile);

@@ -26,8 +26,7 @@ namespace CalriNo.LECHardwareAbstraction.FPGAInterface
             Logging.Instance.Log(Logging.LogLevelEnum.LOGLEVEL_LOG,
 				        "FixDataMsgThread.InitializeWorkThread() called.");
 
-            bool bReturn = base.InitializeWorkThread();
-            return bReturn;
+            return base.InitializeWorkThread();
         }
 
         protected override bool ExecuteWorkThread()
@@ -58,10 +57,10 @@ namespace CalriNo.LECHardwareAbstraction.FPGAInterface
                                 "FixDataMsgThread.ExecuteWorkThread() - Data found. Queue.");                    
 
 
-                        mecMessage.MessageID = 0x5040;
+                        mecMessage.MessageID = (int)LECHAL.FPGAOpcodes.ApplicationEvent;
                         // The high 16 bits get 0x000F: 0x5040 | 0x000F0000 gives a MessageID of
                         // 0x000F5040.
-                        mecMessage.MessageID |= 0x000F << 16;
+                        mecMessage.MessageID |= (int)LECHAL.FPGAAppEvents.FixDataProcessed << 16;
                         mecMessage.MessageOperand = 0;
 
                         QueueContent(mecMessage);
@@ -89,8 +88,7 @@ namespace CalriNo.LECHardwareAbstraction.FPGAInterface
             Logging.Instance.Log(Logging.LogLevelEnum.LOGLEVEL_LOG,
 				        "FixDataMsgThread.TerminateWorkThread() called.");
 
-            bool bRetVal = base.TerminateWorkThread();
-            return bRetVal;
+            return base.TerminateWorkThread();
         }
         #endregion Base Thread Overrides
     }

@@ -17,7 +17,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 		/// </summary>
 		public static void ProcessControlData(ControlConfigReader poControl, ref byte[] pbyteBuf, out int piBufSize, ref int piIndexOpcode, out int piTotalOpcodes)
 		{
-			Logging.Instance.Log(4, "EngineUtil.ProcessControlData() called.");
+			Logging.Instance.Log(LogLevel.Trace, "EngineUtil.ProcessControlData() called.");
 			piTotalOpcodes = 6;
 			int liOp = 0;
 			piBufSize = 0;
@@ -34,7 +34,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 					piIndexOpcode = liOp - 1;
 					return;
 				}
-				lbyteOpcode = BitConverter.GetBytes((ushort)12554);
+				lbyteOpcode = BitConverter.GetBytes((ushort)LECHAL.FPGAOpcodes.SetMotfCalFactor);
 				Array.Copy(lbyteOpcode, 0, pbyteBuf, piBufSize, lbyteOpcode.Length);
 				piBufSize += lbyteOpcode.Length;
 				lbyteOpcode = BitConverter.GetBytes((short)0);
@@ -55,7 +55,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 					piIndexOpcode = liOp - 1;
 					return;
 				}
-				lbyteOpcode = BitConverter.GetBytes((ushort)4361);
+				lbyteOpcode = BitConverter.GetBytes((ushort)LECHAL.FPGAOpcodes.SetMotfMode);
 				Array.Copy(lbyteOpcode, 0, pbyteBuf, piBufSize, lbyteOpcode.Length);
 				piBufSize += lbyteOpcode.Length;
 				lbyteOpcode = BitConverter.GetBytes((short)poControl.MotfMode);
@@ -70,7 +70,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 					piIndexOpcode = liOp - 1;
 					return;
 				}
-				lbyteOpcode = BitConverter.GetBytes((ushort)4363);
+				lbyteOpcode = BitConverter.GetBytes((ushort)LECHAL.FPGAOpcodes.SetMotfDirection);
 				Array.Copy(lbyteOpcode, 0, pbyteBuf, piBufSize, lbyteOpcode.Length);
 				piBufSize += lbyteOpcode.Length;
 				lbyteOpcode = BitConverter.GetBytes(poControl.MotfDirection);
@@ -85,7 +85,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 					piIndexOpcode = liOp - 1;
 					return;
 				}
-				lbyteOpcode = BitConverter.GetBytes((ushort)4381);
+				lbyteOpcode = BitConverter.GetBytes((ushort)LECHAL.FPGAOpcodes.SetGalvoDACConfig);
 				Array.Copy(lbyteOpcode, 0, pbyteBuf, piBufSize, lbyteOpcode.Length);
 				piBufSize += lbyteOpcode.Length;
 				lbyteOpcode = BitConverter.GetBytes((short)poControl.AxisDACRange);
@@ -100,7 +100,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 					piIndexOpcode = liOp - 1;
 					return;
 				}
-				lbyteOpcode = BitConverter.GetBytes((ushort)4386);
+				lbyteOpcode = BitConverter.GetBytes((ushort)LECHAL.FPGAOpcodes.SetServoConfig);
 				Array.Copy(lbyteOpcode, 0, pbyteBuf, piBufSize, lbyteOpcode.Length);
 				piBufSize += lbyteOpcode.Length;
 				lbyteOpcode = BitConverter.GetBytes((short)poControl.ServoConfig);
@@ -115,7 +115,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 					piIndexOpcode = liOp - 1;
 					return;
 				}
-				lbyteOpcode = BitConverter.GetBytes((ushort)4384);
+				lbyteOpcode = BitConverter.GetBytes((ushort)LECHAL.FPGAOpcodes.SetLaserPipelineDelay);
 				Array.Copy(lbyteOpcode, 0, pbyteBuf, piBufSize, lbyteOpcode.Length);
 				piBufSize += lbyteOpcode.Length;
 				lbyteOpcode = BitConverter.GetBytes((short)poControl.PipelineDelay);
@@ -132,7 +132,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 		/// </summary>
 		public static void ProcessLaserData(LaserConfigReader poLaser, ref byte[] pbyteBuf, out int piBufSize, ref int piIndexOpcode, out int piTotalOpcodes)
 		{
-			Logging.Instance.Log(4, "EngineUtil.ProcessLaserData() called.");
+			Logging.Instance.Log(LogLevel.Trace, "EngineUtil.ProcessLaserData() called.");
 			piTotalOpcodes = 10;
 			int liOp = 0;
 			piBufSize = 0;
@@ -146,7 +146,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 					piIndexOpcode = liOp - 1;
 					return;
 				}
-				lbyteOpcode = BitConverter.GetBytes((ushort)4372);
+				lbyteOpcode = BitConverter.GetBytes((ushort)LECHAL.FPGAOpcodes.SetLaserModeConfig);
 				Array.Copy(lbyteOpcode, 0, pbyteBuf, piBufSize, lbyteOpcode.Length);
 				piBufSize += lbyteOpcode.Length;
 				lbyteOpcode = BitConverter.GetBytes((short)0);
@@ -161,7 +161,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 					piIndexOpcode = liOp - 1;
 					return;
 				}
-				lbyteOpcode = BitConverter.GetBytes((ushort)4373);
+				lbyteOpcode = BitConverter.GetBytes((ushort)LECHAL.FPGAOpcodes.SetLaserTiming);
 				Array.Copy(lbyteOpcode, 0, pbyteBuf, piBufSize, lbyteOpcode.Length);
 				piBufSize += lbyteOpcode.Length;
 				lbyteOpcode = BitConverter.GetBytes((short)poLaser.LaserTiming);
@@ -176,7 +176,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 					piIndexOpcode = liOp - 1;
 					return;
 				}
-				lbyteOpcode = BitConverter.GetBytes((ushort)12553);
+				lbyteOpcode = BitConverter.GetBytes((ushort)LECHAL.FPGAOpcodes.SetLaserPowerChangeDelay);
 				Array.Copy(lbyteOpcode, 0, pbyteBuf, piBufSize, lbyteOpcode.Length);
 				piBufSize += lbyteOpcode.Length;
 				lbyteOpcode = BitConverter.GetBytes((short)0);
@@ -195,7 +195,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 					piIndexOpcode = liOp - 1;
 					return;
 				}
-				lbyteOpcode = BitConverter.GetBytes((ushort)16664);
+				lbyteOpcode = BitConverter.GetBytes((ushort)LECHAL.FPGAOpcodes.SetLaserFPK);
 				Array.Copy(lbyteOpcode, 0, pbyteBuf, piBufSize, lbyteOpcode.Length);
 				piBufSize += lbyteOpcode.Length;
 				lbyteOpcode = BitConverter.GetBytes((short)poLaser.FpsPosition);
@@ -218,7 +218,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 					piIndexOpcode = liOp - 1;
 					return;
 				}
-				lbyteOpcode = BitConverter.GetBytes((ushort)37143);
+				lbyteOpcode = BitConverter.GetBytes((ushort)LECHAL.FPGAOpcodes.SetLaserStandby);
 				Array.Copy(lbyteOpcode, 0, pbyteBuf, piBufSize, lbyteOpcode.Length);
 				piBufSize += lbyteOpcode.Length;
 				lbyteOpcode = BitConverter.GetBytes((short)1);
@@ -234,7 +234,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 				lbyteOpcode = BitConverter.GetBytes(liTicklePeriod);
 				Array.Copy(lbyteOpcode, 0, pbyteBuf, piBufSize, lbyteOpcode.Length);
 				piBufSize += lbyteOpcode.Length;
-				lbyteOpcode = BitConverter.GetBytes((ushort)37143);
+				lbyteOpcode = BitConverter.GetBytes((ushort)LECHAL.FPGAOpcodes.SetLaserStandby);
 				Array.Copy(lbyteOpcode, 0, pbyteBuf, piBufSize, lbyteOpcode.Length);
 				piBufSize += lbyteOpcode.Length;
 				lbyteOpcode = BitConverter.GetBytes((short)2);
@@ -256,7 +256,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 					piIndexOpcode = liOp - 1;
 					return;
 				}
-				lbyteOpcode = BitConverter.GetBytes((ushort)4379);
+				lbyteOpcode = BitConverter.GetBytes((ushort)LECHAL.FPGAOpcodes.SetLaserEnableDelay);
 				Array.Copy(lbyteOpcode, 0, pbyteBuf, piBufSize, lbyteOpcode.Length);
 				piBufSize += lbyteOpcode.Length;
 				lbyteOpcode = BitConverter.GetBytes((short)poLaser.EnableDelay);
@@ -273,7 +273,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 				}
 				// The timeout is floored at 10, so smaller configured values are sent as 10.
 				short liTimeout = (short)((poLaser.EnableTimeout >= 10) ? ((int)poLaser.EnableTimeout) : 10);
-				lbyteOpcode = BitConverter.GetBytes((ushort)4380);
+				lbyteOpcode = BitConverter.GetBytes((ushort)LECHAL.FPGAOpcodes.SetLaserEnableTimeout);
 				Array.Copy(lbyteOpcode, 0, pbyteBuf, piBufSize, lbyteOpcode.Length);
 				piBufSize += lbyteOpcode.Length;
 				lbyteOpcode = BitConverter.GetBytes(liTimeout);
@@ -288,7 +288,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 					piIndexOpcode = liOp - 1;
 					return;
 				}
-				lbyteOpcode = BitConverter.GetBytes((ushort)4377);
+				lbyteOpcode = BitConverter.GetBytes((ushort)LECHAL.FPGAOpcodes.SetLaserModDelay);
 				Array.Copy(lbyteOpcode, 0, pbyteBuf, piBufSize, lbyteOpcode.Length);
 				piBufSize += lbyteOpcode.Length;
 				lbyteOpcode = BitConverter.GetBytes((short)poLaser.LaserModDelay);
@@ -303,7 +303,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 					piIndexOpcode = liOp - 1;
 					return;
 				}
-				lbyteOpcode = BitConverter.GetBytes((ushort)4354);
+				lbyteOpcode = BitConverter.GetBytes((ushort)LECHAL.FPGAOpcodes.SetLaserPower);
 				Array.Copy(lbyteOpcode, 0, pbyteBuf, piBufSize, lbyteOpcode.Length);
 				piBufSize += lbyteOpcode.Length;
 				lbyteOpcode = BitConverter.GetBytes((short)poLaser.InitBits);
@@ -321,8 +321,8 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 				// Bit 8 is always set. Bits 0, 1, 3, 4, 5 and 6 are set when the matching output
 				// is not active-high, bit 9 when power mode is on, and LaserOn2Cfg goes in from
 				// bit 10 upward.
-				short liData = (short)(256 | ((!poLaser.LaserEnableHigh) ? 64 : 0) | ((!poLaser.LaserFPKHigh) ? 32 : 0) | ((!poLaser.LaserMOD1High) ? 8 : 0) | ((!poLaser.LaserMOD2High) ? 16 : 0) | ((!poLaser.LaserOnHigh) ? 1 : 0) | ((!poLaser.LaserOn2High) ? 2 : 0) | ((!poLaser.LaserPowerMode) ? 0 : 512) | (poLaser.LaserOn2Cfg << 10));
-				lbyteOpcode = BitConverter.GetBytes((ushort)4372);
+				short liData = (short)(LECHAL.LsrMode_Activate | ((!poLaser.LaserEnableHigh) ? LECHAL.LsrMode_EnablePolarity : 0) | ((!poLaser.LaserFPKHigh) ? LECHAL.LsrMode_FPKPolarity : 0) | ((!poLaser.LaserMOD1High) ? LECHAL.LsrMode_Mod1Polarity : 0) | ((!poLaser.LaserMOD2High) ? LECHAL.LsrMode_Mod2Polarity : 0) | ((!poLaser.LaserOnHigh) ? LECHAL.LsrMode_On1Polarity : 0) | ((!poLaser.LaserOn2High) ? LECHAL.LsrMode_On2Polarity : 0) | ((!poLaser.LaserPowerMode) ? 0 : LECHAL.LsrMode_PowerMode) | (poLaser.LaserOn2Cfg << 10));
+				lbyteOpcode = BitConverter.GetBytes((ushort)LECHAL.FPGAOpcodes.SetLaserModeConfig);
 				Array.Copy(lbyteOpcode, 0, pbyteBuf, piBufSize, lbyteOpcode.Length);
 				piBufSize += lbyteOpcode.Length;
 				lbyteOpcode = BitConverter.GetBytes(liData);
@@ -340,7 +340,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 		public static void ProcessPerformanceData(PerformanceMatrixData poPerformance, ref byte[] pbyteBuf, out int piBufSize, ref int piIndexOpcode, out int piTotalOpcodes)
 		{
 			int piOffset = 0;
-			byte[] lbData = BitConverter.GetBytes((short)12579);
+			byte[] lbData = BitConverter.GetBytes((short)LECHAL.FPGAOpcodes.SetPMMarkSpeedPct);
 			Array.Copy(lbData, 0, pbyteBuf, piOffset, 2);
 			piOffset += 2;
 			lbData = BitConverter.GetBytes((short)0);
@@ -350,7 +350,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 			lbData = BitConverter.GetBytes((int)(poPerformance.MarkSpeedPercent * 1024.0));
 			Array.Copy(lbData, 0, pbyteBuf, piOffset, 4);
 			piOffset += 4;
-			lbData = BitConverter.GetBytes((short)12581);
+			lbData = BitConverter.GetBytes((short)LECHAL.FPGAOpcodes.SetPMPulseWidthPct);
 			Array.Copy(lbData, 0, pbyteBuf, piOffset, 2);
 			piOffset += 2;
 			lbData = BitConverter.GetBytes((short)1);
@@ -359,7 +359,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 			lbData = BitConverter.GetBytes((int)(poPerformance.PulseWidthPercent * 1024.0));
 			Array.Copy(lbData, 0, pbyteBuf, piOffset, 4);
 			piOffset += 4;
-			lbData = BitConverter.GetBytes((short)12582);
+			lbData = BitConverter.GetBytes((short)LECHAL.FPGAOpcodes.SetPMPulsePeriodPct);
 			Array.Copy(lbData, 0, pbyteBuf, piOffset, 2);
 			piOffset += 2;
 			lbData = BitConverter.GetBytes((short)1);
@@ -368,7 +368,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 			lbData = BitConverter.GetBytes((int)(poPerformance.PeriodPercent * 1024.0));
 			Array.Copy(lbData, 0, pbyteBuf, piOffset, 4);
 			piOffset += 4;
-			lbData = BitConverter.GetBytes((short)12580);
+			lbData = BitConverter.GetBytes((short)LECHAL.FPGAOpcodes.SetPMLaserPowerPct);
 			Array.Copy(lbData, 0, pbyteBuf, piOffset, 2);
 			piOffset += 2;
 			lbData = BitConverter.GetBytes((short)0);
@@ -380,7 +380,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 			lbData = BitConverter.GetBytes(liVal);
 			Array.Copy(lbData, 0, pbyteBuf, piOffset, 4);
 			piOffset += 4;
-			lbData = BitConverter.GetBytes((short)24871);
+			lbData = BitConverter.GetBytes((short)LECHAL.FPGAOpcodes.SetPMFieldOffset);
 			Array.Copy(lbData, 0, pbyteBuf, piOffset, 2);
 			piOffset += 2;
 			// The offsets go out as three 2-byte values, so they need to be 16-bit for this opcode
@@ -394,7 +394,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 			lbData = BitConverter.GetBytes(poPerformance.ZOffset);
 			Array.Copy(lbData, 0, pbyteBuf, piOffset, 2);
 			piOffset += 2;
-			lbData = BitConverter.GetBytes((short)4392);
+			lbData = BitConverter.GetBytes((short)LECHAL.FPGAOpcodes.SetPMFieldOrientation);
 			Array.Copy(lbData, 0, pbyteBuf, piOffset, 2);
 			piOffset += 2;
 			lbData = BitConverter.GetBytes((short)poPerformance.FieldOrientation);
@@ -412,17 +412,15 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 		/// </summary>
 		public static CorrTableReader TransformCorrTable(CorrTableReader poSrcTable, UserConfigReader poSettings, AtUpdateCorrInfo poInformation)
 		{
-			Logging.Instance.Log(4, "EngineUtil.TransformCorrTable() called.");
-			// The offsets are truncated to int before the identity test, so fractional offsets
-			// alone count as zero.
-			if ((int)poSettings.XOffset == 0 && (int)poSettings.YOffset == 0 && (double)poSettings.XGain == 1.0 && (double)poSettings.YGain == 1.0 && (double)poSettings.Rotation == 0.0)
+			Logging.Instance.Log(LogLevel.Trace, "EngineUtil.TransformCorrTable() called.");
+			if (poSettings.XOffset == 0 && poSettings.YOffset == 0 && poSettings.XGain == 1.0 && poSettings.YGain == 1.0 && poSettings.Rotation == 0.0)
 			{
 				return poSrcTable;
 			}
 			CorrTableReader lpoDstTable = new CorrTableReader();
 			// A null poInformation applies all three transforms. Bit 2 selects offset, bit 4 gain
 			// and bit 1 rotation.
-			if (poInformation != null && ((int)poInformation.ApplyTransforms & 2) == 0)
+			if (poInformation != null && (poInformation.ApplyTransforms & AtUpdateCorrInfo.TransformType.Offset) == 0)
 			{
 				poSettings.XOffset = 0;
 				poSettings.YOffset = 0;
@@ -436,7 +434,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 				poSettings.XOffset = (short)liXOffset;
 				poSettings.YOffset = (short)liYOffset;
 			}
-			if (poInformation != null && ((int)poInformation.ApplyTransforms & 4) == 0)
+			if (poInformation != null && (poInformation.ApplyTransforms & AtUpdateCorrInfo.TransformType.Gain) == 0)
 			{
 				poSettings.XGain = 1f;
 				poSettings.YGain = 1f;
@@ -448,7 +446,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 				poSettings.XGain = lfXGain;
 				poSettings.YGain = lfYGain;
 			}
-			if (poInformation != null && ((int)poInformation.ApplyTransforms & 1) == 0)
+			if (poInformation != null && (poInformation.ApplyTransforms & AtUpdateCorrInfo.TransformType.Rotation) == 0)
 			{
 				poSettings.Rotation = 0f;
 			}
@@ -461,14 +459,14 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 			lpoBaseMatrx.SetToIdentity();
 			CalriNo.CommonLib.General.Matrix lpoCurMatrx = new CalriNo.CommonLib.General.Matrix();
 			lpoCurMatrx.ModifyMatrix(poSettings.XGain, poSettings.YGain, poSettings.XOffset, poSettings.YOffset, poSettings.Rotation);
-			Logging.Instance.Log(4, "EngineUtil.TransformCorrTable() - Scale X=" + poSettings.XGain.ToString() + " Scale Y=" + poSettings.YGain.ToString());
-			Logging.Instance.Log(4, "Offset X=" + poSettings.XOffset.ToString() + " Offset Y=" + poSettings.YOffset.ToString());
-			Logging.Instance.Log(4, "Rotation=" + poSettings.Rotation.ToString());
+			Logging.Instance.Log(LogLevel.Trace, "EngineUtil.TransformCorrTable() - Scale X=" + poSettings.XGain.ToString() + " Scale Y=" + poSettings.YGain.ToString());
+			Logging.Instance.Log(LogLevel.Trace, "Offset X=" + poSettings.XOffset.ToString() + " Offset Y=" + poSettings.YOffset.ToString());
+			Logging.Instance.Log(LogLevel.Trace, "Rotation=" + poSettings.Rotation.ToString());
 			CalriNo.CommonLib.General.Matrix lpoTmpMatrx = lpoBaseMatrx * lpoCurMatrx;
 			// The table is a Points × Points grid stored row-major, with index i + j * Points.
-			for (int j = 0; (uint)j < poSrcTable.Points; j++)
+			for (int j = 0; j < poSrcTable.Points; j++)
 			{
-				for (int i = 0; (uint)i < poSrcTable.Points; i++)
+				for (int i = 0; i < poSrcTable.Points; i++)
 				{
 					// The grid steps 1024 from -32768. The last column and row are pulled in by 1,
 					// so with 65 points the edge is 32767, which fits a 16-bit signed coordinate,

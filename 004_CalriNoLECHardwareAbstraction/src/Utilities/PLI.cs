@@ -188,7 +188,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 
             // The result is discarded, so the caller gets no report of whether the reset request
             // was accepted.
-            bool retVal = DeviceDriver.KernelIoControl(IOCTL_HAL_BOARD_RESET, null, 0, null, 0, ref iBytesReturned);
+            DeviceDriver.KernelIoControl(IOCTL_HAL_BOARD_RESET, null, 0, null, 0, ref iBytesReturned);
         }
 
         /// <summary>
@@ -217,8 +217,6 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
         //****************************************************************************************************
         private Boolean HalWriteCommonReg(ulong pulRegister, ulong ulMask, ulong ulValue)
         {
-            Boolean boolRetVal = true;
-
             CommonRegStruct c = new CommonRegStruct();
             int iReturned = 0;
 
@@ -244,8 +242,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
             Array.Copy(BitConverter.GetBytes((int)c.ulCheckSum), 0, bytes, 16, 4);
 
 
-            boolRetVal = DeviceDriver.KernelIoControl(IOCTL_HAL_WRITE_COMMON_REG, bytes, 20, null, 0, ref iReturned);
-            return (boolRetVal);
+            return DeviceDriver.KernelIoControl(IOCTL_HAL_WRITE_COMMON_REG, bytes, 20, null, 0, ref iReturned);
            
         }
 
@@ -337,7 +334,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
         private void ToBytes(IPConfig Config, Byte[] byteIPConfig)
         {
             Byte[] byteLocal = new Byte[8];
-            Byte[] byteerr = new Byte[4];
+            Byte[] byteMode = new Byte[4];
 
 
             // IPAddress.Address is a 64-bit value holding the IPv4 bytes in network order in its
@@ -355,7 +352,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
             {
                 modeLocal = PLI_IPMode.AUTO;
             }
-            else if ((Int32)DHCPModeType.Static == (Int32)Config.IPMode)
+            else if (DHCPModeType.Static == Config.IPMode)
             {
                 modeLocal = PLI_IPMode.STATIC;
             }
@@ -365,8 +362,8 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
             }
 
 
-            byteerr = System.BitConverter.GetBytes((UInt32)modeLocal);
-            Array.Copy(byteerr, 0, byteIPConfig, 8, 4);
+            byteMode = System.BitConverter.GetBytes((UInt32)modeLocal);
+            Array.Copy(byteMode, 0, byteIPConfig, 8, 4);
 
             byteLocal = System.BitConverter.GetBytes(Config.IPGateway.Address);
             Array.Copy(byteLocal, 0, byteIPConfig, 12, 4);
@@ -375,7 +372,6 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
         private void FromBytes(Byte[] byteIPConfig, IPConfig config)
         {
             Byte[] byteLocal = new Byte[8];
-            Byte[] byteError = new Byte[4];
             PLI_IPMode mode = PLI_IPMode.ILLEGAL;
 
             // The upper 4 bytes stay zero for all three ToInt64 calls below, since each copy only
@@ -394,7 +390,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
             {
                 config.IPMode = DHCPModeType.Autodetect;
             }
-            else if ((Int32)PLI_IPMode.STATIC == (Int32)mode)
+            else if (PLI_IPMode.STATIC == mode)
             {
                 config.IPMode = DHCPModeType.Static;
             }

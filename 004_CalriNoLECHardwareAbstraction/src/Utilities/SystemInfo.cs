@@ -126,8 +126,8 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
                 }
                 catch (Exception err)
                 {
-                    Logging.Instance.Log(0, string.Format("SystemInfo.Data Property - Exception error = " + err.Message));
-                    Logging.Instance.Log(0, err.ToString());
+                    Logging.Instance.Log(LogLevel.Error, string.Format("SystemInfo.Data Property - Exception error = " + err.Message));
+                    Logging.Instance.Log(LogLevel.Error, err.ToString());
                 }
 
                 return null;
@@ -142,10 +142,9 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
             get
             {
                 // Calling the IOCTL to get the serial number from the device driver
-                Logging.Instance.Log(4, "SystemInfo.SerialNumber Property called()");
+                Logging.Instance.Log(LogLevel.Trace, "SystemInfo.SerialNumber Property called()");
                 try
                 {
-                    byte[] bfrInBuff = new byte[4]; //Buffer used for writing
                     byte[] bfrOutBuff = new byte[LEC_SERIAL_NUMBER_LENGTH]; //Buffer used for reading
                     int lpBytesReturned = 0;
                     bool nativReturn = DeviceDriver.KernelIoControl(IOCTL_HAL_GET_SERIAL_NUMBER, null, 0, bfrOutBuff, bfrOutBuff.Length, ref lpBytesReturned);
@@ -163,8 +162,8 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
                 }
                 catch (Exception err)
                 {
-                    Logging.Instance.Log(0, string.Format("SystemInfo.SerialNumber Property - Exception error = " + err.Message));
-                    Logging.Instance.Log(0, err.ToString());
+                    Logging.Instance.Log(LogLevel.Error, string.Format("SystemInfo.SerialNumber Property - Exception error = " + err.Message));
+                    Logging.Instance.Log(LogLevel.Error, err.ToString());
                 }
 
                 return "";
@@ -175,7 +174,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
         {
             get
             {
-				Logging.Instance.Log(4, "SystemInfo.DeviceName Property called()");
+				Logging.Instance.Log(LogLevel.Trace, "SystemInfo.DeviceName Property called()");
          	    try
                 {
                     // A name set through the constructor or the setter takes priority. Without
@@ -185,13 +184,12 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
                         return m_strDeviceName;
                     }
                     
-                    string strDeviceName = Dns.GetHostName();
-                    return strDeviceName;
+                    return Dns.GetHostName();
                 }
                 catch (Exception err)
                 {
-                    Logging.Instance.Log(0, string.Format("SystemInfo.DeviceName Property - Exception error = " + err.Message));
-                    Logging.Instance.Log(0, err.ToString());
+                    Logging.Instance.Log(LogLevel.Error, string.Format("SystemInfo.DeviceName Property - Exception error = " + err.Message));
+                    Logging.Instance.Log(LogLevel.Error, err.ToString());
                 }
 
                 return "";
@@ -204,7 +202,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 
         public string HeadSerialNumber {
             get{
-                Logging.Instance.Log(4, "SystemInfo.HeadSerialNumber Property called()");
+                Logging.Instance.Log(LogLevel.Trace, "SystemInfo.HeadSerialNumber Property called()");
                 return m_strHeadSerialNumber;
             }
             set{
@@ -216,7 +214,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
         {
             get
             {
-				Logging.Instance.Log(4, "SystemInfo.DeviceIP Property called()");
+				Logging.Instance.Log(LogLevel.Trace, "SystemInfo.DeviceIP Property called()");
                 try
                 {
                     if (m_oDeviceAdapters.Count > 0)
@@ -228,8 +226,8 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
                 }
                 catch (Exception err)
                 {
-                    Logging.Instance.Log(0, string.Format("SystemInfo.DeviceIP Property - Exception error = " + err.Message));
-                    Logging.Instance.Log(0, err.ToString());
+                    Logging.Instance.Log(LogLevel.Error, string.Format("SystemInfo.DeviceIP Property - Exception error = " + err.Message));
+                    Logging.Instance.Log(LogLevel.Error, err.ToString());
                 }
 
                 return IPAddress.Parse("127.0.0.1");
@@ -240,7 +238,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
         {
             get
             {
-				Logging.Instance.Log(4, "SystemInfo.DevicePort Property called()");
+				Logging.Instance.Log(LogLevel.Trace, "SystemInfo.DevicePort Property called()");
                 // The reported port is fixed and does not come from any socket.
                 return 12200;
             }
@@ -250,11 +248,10 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
         {
             get
             {
-            	Logging.Instance.Log(4, "SystemInfo.DeviceMAC Property called()");
+            	Logging.Instance.Log(LogLevel.Trace, "SystemInfo.DeviceMAC Property called()");
                 try
                 {
                     string strDeviceMAC = "11:22:33:44:55:66";
-                    byte[] bfrInBuff = new byte[4];  //Buffer used for writing
                     byte[] bfrOutBuff = new byte[6]; //Buffer used for reading
                     int lpBytesReturned = 0;
                     bool nativReturn = DeviceDriver.KernelIoControl(IOCTL_HAL_GET_MAC_ADDRESS, null, 0, bfrOutBuff, bfrOutBuff.Length, ref lpBytesReturned);
@@ -270,14 +267,14 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
                     // "0a" and the text is always 17 characters long. The starting value of
                     // strDeviceMAC is never returned, because it is overwritten here or the method
                     // exits earlier.
-                    strDeviceMAC = String.Format("{0:x2}:{1:x2}:{2:x2}:{3:x2}:{4:x2}:{5:x2}", (int)bfrOutBuff[0], (int)bfrOutBuff[1], (int)bfrOutBuff[2], (int)bfrOutBuff[3], (int)bfrOutBuff[4], (int)bfrOutBuff[5]);
-                    Logging.Instance.Log(8, "SystemInfo.DeviceMAC: MAC Address = " + strDeviceMAC);
+                    strDeviceMAC = String.Format("{0:x2}:{1:x2}:{2:x2}:{3:x2}:{4:x2}:{5:x2}", bfrOutBuff[0], bfrOutBuff[1], bfrOutBuff[2], bfrOutBuff[3], bfrOutBuff[4], bfrOutBuff[5]);
+                    Logging.Instance.Log(LogLevel.Detailed, "SystemInfo.DeviceMAC: MAC Address = " + strDeviceMAC);
                     return strDeviceMAC;
                 }
                 catch (Exception err)
                 {
-                    Logging.Instance.Log(0, string.Format("SystemInfo.DeviceMAC Property - Exception error = " + err.Message));
-                    Logging.Instance.Log(0, err.ToString());
+                    Logging.Instance.Log(LogLevel.Error, string.Format("SystemInfo.DeviceMAC Property - Exception error = " + err.Message));
+                    Logging.Instance.Log(LogLevel.Error, err.ToString());
                 }
 
                 return "00:00:00:00:00:00";
@@ -288,14 +285,13 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
         {
             get
             {
-                Logging.Instance.Log(4, "SystemInfo.DeviceMask Property called()");
+                Logging.Instance.Log(LogLevel.Trace, "SystemInfo.DeviceMask Property called()");
 
                 try
                 {
                     if (m_oDeviceAdapters.Count > 0)
                     {
-                        string szMask = m_oDeviceAdapters.Item(0).CurrentSubnetMask;
-                        return IPAddress.Parse(szMask);
+                        return IPAddress.Parse(m_oDeviceAdapters.Item(0).CurrentSubnetMask);
                     }
 
                     // With no adapter, an all-ones mask is reported so that the reply still
@@ -304,8 +300,8 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
                 }
                 catch (Exception err)
                 {
-                    Logging.Instance.Log(0, string.Format("SystemInfo.DeviceMask Property - Exception error = " + err.Message));
-                    Logging.Instance.Log(0, err.ToString());
+                    Logging.Instance.Log(LogLevel.Error, string.Format("SystemInfo.DeviceMask Property - Exception error = " + err.Message));
+                    Logging.Instance.Log(LogLevel.Error, err.ToString());
                 }
 
                 return IPAddress.Parse("255.255.255.255");
@@ -316,7 +312,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
         {
             get 
             {
-				Logging.Instance.Log(4, "SystemInfo.TempStorageAvailable Property called()");
+				Logging.Instance.Log(LogLevel.Trace, "SystemInfo.TempStorageAvailable Property called()");
                 try
                 {
                     RAMMemoryProperties memProps = MemoryStatus.FreeRAMSpace();
@@ -329,8 +325,8 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
                 }
                 catch (Exception err)
                 {
-                    Logging.Instance.Log(0, string.Format("SystemInfo.TempStorageAvailable Property - Exception error = " + err.Message));
-                    Logging.Instance.Log(0, err.ToString());
+                    Logging.Instance.Log(LogLevel.Error, string.Format("SystemInfo.TempStorageAvailable Property - Exception error = " + err.Message));
+                    Logging.Instance.Log(LogLevel.Error, err.ToString());
                 }
 
                 return 0;
@@ -341,7 +337,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
         {
             get 
             {
-				Logging.Instance.Log(4, "SystemInfo.PermStorageAvailable Property called()");
+				Logging.Instance.Log(LogLevel.Trace, "SystemInfo.PermStorageAvailable Property called()");
                 try
                 {
                     // With no permanent storage path configured, 0 is reported and the disk is not
@@ -364,8 +360,8 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
                 }
                 catch (Exception err)
                 {
-                    Logging.Instance.Log(0, string.Format("SystemInfo.PermStorageAvailable Property - Exception error = " + err.Message));
-                    Logging.Instance.Log(0, err.ToString());
+                    Logging.Instance.Log(LogLevel.Error, string.Format("SystemInfo.PermStorageAvailable Property - Exception error = " + err.Message));
+                    Logging.Instance.Log(LogLevel.Error, err.ToString());
                 }
 
                 return 0;
@@ -376,7 +372,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
         {
             get
             {
-                Logging.Instance.Log(4, "SystemInfo.USBStorageAvailable Property called()");
+                Logging.Instance.Log(LogLevel.Trace, "SystemInfo.USBStorageAvailable Property called()");
                 try
                 {
                     DiskMemoryProperties diskStats = DiskSpace.FreeDiskSpace(CommonSvrUtil.PermUSBStoragePath);
@@ -391,8 +387,8 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
                 }
                 catch (Exception err)
                 {
-                    Logging.Instance.Log(0, string.Format("SystemInfo.USBStorageAvailable Property - Exception error = " + err.Message));
-                    Logging.Instance.Log(0, err.ToString());
+                    Logging.Instance.Log(LogLevel.Error, string.Format("SystemInfo.USBStorageAvailable Property - Exception error = " + err.Message));
+                    Logging.Instance.Log(LogLevel.Error, err.ToString());
                 }
 
                 return 0;
@@ -403,7 +399,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
         {
             get
             {
-				Logging.Instance.Log(4, "SystemInfo.FPGAFirmwareVersion Property called()");
+				Logging.Instance.Log(LogLevel.Trace, "SystemInfo.FPGAFirmwareVersion Property called()");
 
                 try
                 {
@@ -419,8 +415,8 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
                 }
                 catch (Exception err)
                 {
-                    Logging.Instance.Log(0, string.Format("SystemInfo.FPGAFirmwareVersion Property - Exception error = " + err.Message));
-                    Logging.Instance.Log(0, err.ToString());
+                    Logging.Instance.Log(LogLevel.Error, string.Format("SystemInfo.FPGAFirmwareVersion Property - Exception error = " + err.Message));
+                    Logging.Instance.Log(LogLevel.Error, err.ToString());
                 }
 
                 return "";
@@ -431,7 +427,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
         {
             get
             {
-				Logging.Instance.Log(4, "SystemInfo.ApplicationVersion Property called()");
+				Logging.Instance.Log(LogLevel.Trace, "SystemInfo.ApplicationVersion Property called()");
                 try
                 {
                     if (m_strApplicationVersion.Length > 0)
@@ -448,8 +444,8 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
                 }
                 catch (Exception err)
                 {
-                    Logging.Instance.Log(0, string.Format("SystemInfo.ApplicationVersion Property - Exception error = " + err.Message));
-                    Logging.Instance.Log(0, err.ToString());
+                    Logging.Instance.Log(LogLevel.Error, string.Format("SystemInfo.ApplicationVersion Property - Exception error = " + err.Message));
+                    Logging.Instance.Log(LogLevel.Error, err.ToString());
                 }
 
                 return "";
