@@ -45,8 +45,8 @@ namespace CalriNo.CommonLib.Protocol
 		uint m_uiAxisDACRange = 1;
 		int m_iJumpPeriodOffset = 0;
 		int m_iMarkPeriodOffset = 0;
-		uint m_iServoConfig = 0x0;
-		ushort m_iInterlockConfig = 0x0;
+		uint m_uiServoConfig = 0x0;
+		ushort m_usInterlockConfig = 0x0;
 		uint m_uiPipelineDelay = 0;
 		#endregion
 
@@ -260,22 +260,22 @@ namespace CalriNo.CommonLib.Protocol
 		{
 			get
 			{
-				return m_iServoConfig;
+				return m_uiServoConfig;
 			}
 			set
 			{
-				m_iServoConfig = value;
+				m_uiServoConfig = value;
 			}
 		}
 		public ushort InterlockConfig
 		{
 			get
 			{
-				return m_iInterlockConfig;
+				return m_usInterlockConfig;
 			}
 			set
 			{
-				m_iInterlockConfig = value;
+				m_usInterlockConfig = value;
 			}
 		}
 		public uint PipelineDelay
