@@ -4,7 +4,7 @@ namespace CalriNo.CommonLib.Protocol
 	{
 		public static readonly int ID = 1119;
 
-		private byte m_uiConfig = 0;
+		private byte m_byteConfig = 0;
 
 		public AtInterlocksReader()
 		{
@@ -25,12 +25,12 @@ namespace CalriNo.CommonLib.Protocol
 		{
 			get
 			{
-				return m_uiConfig;
+				return m_byteConfig;
 			}
 
 			set
 			{
-				m_uiConfig = value;
+				m_byteConfig = value;
 			}
 		}
 	}
