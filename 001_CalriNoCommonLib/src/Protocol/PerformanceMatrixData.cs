@@ -32,11 +32,11 @@ namespace CalriNo.CommonLib.Protocol
 		/// All scale factors default to 1, so a file without these elements leaves each factor at
 		/// 1.
 		/// </summary>
-		private double m_sMarkSpeed = 1d;
-		private double m_sLaserPower = 1d;
-		private double m_sLaserPowerComp = 1d;
-		private double m_sPulseWidth = 1d;
-		private double m_sPeriod = 1d;
+		private double m_dblMarkSpeed = 1d;
+		private double m_dblLaserPower = 1d;
+		private double m_dblLaserPowerComp = 1d;
+		private double m_dblPulseWidth = 1d;
+		private double m_dblPeriod = 1d;
 		private ushort m_Orientation = 0;
 		private short m_sXOffset = 0;
 		private short m_sYOffset = 0;
@@ -71,32 +71,32 @@ namespace CalriNo.CommonLib.Protocol
 
 		public double MarkSpeedPercent
 		{
-			get { return m_sMarkSpeed; }
-			set { m_sMarkSpeed = value; }
+			get { return m_dblMarkSpeed; }
+			set { m_dblMarkSpeed = value; }
 		}
 
 		public double LaserPowerPercent
 		{
-			get { return m_sLaserPower; }
-			set { m_sLaserPower = value; }
+			get { return m_dblLaserPower; }
+			set { m_dblLaserPower = value; }
 		}
 
 		public double LaserPowerCompPercent
 		{
-			get { return m_sLaserPowerComp; }
-			set { m_sLaserPowerComp = value; }
+			get { return m_dblLaserPowerComp; }
+			set { m_dblLaserPowerComp = value; }
 		}
 
 		public double PulseWidthPercent
 		{
-			get { return m_sPulseWidth; }
-			set { m_sPulseWidth = value; }
+			get { return m_dblPulseWidth; }
+			set { m_dblPulseWidth = value; }
 		}
 
 		public double PeriodPercent
 		{
-			get { return m_sPeriod; }
-			set { m_sPeriod = value; }
+			get { return m_dblPeriod; }
+			set { m_dblPeriod = value; }
 		}
 
 		public ushort FieldOrientation
