@@ -326,41 +326,41 @@ namespace CalriNo.CommonLib.Protocol
                 else if (bConvertAsUInt)
                 {
                     // convert string parameter to a 16-bit value
-                    Int16 uiTemp = Convert.ToInt16(sParam);
+                    Int16 sTemp = Convert.ToInt16(sParam);
                     // The text must fit in Int16. For example, "40000" throws here, even though
                     // the flag name suggests an unsigned value.
                     if (pusOpcode == LECOpcodes.SetActiveCorrectionTable)
                     {
                         // backward compatibility! before 4.x, 0 or 1 was no correction, and 2-5 was 1-4
                         // translate incoming parameters to be a 0-based index
-                        if (uiTemp <= 1)
-                            uiTemp = 0;
-                        else if (uiTemp <= 4)
-                            uiTemp -= 1;
+                        if (sTemp <= 1)
+                            sTemp = 0;
+                        else if (sTemp <= 4)
+                            sTemp -= 1;
                     }
-                    Parameters.Add((short)uiTemp);
+                    Parameters.Add((short)sTemp);
                 }
                 else
                 {
                     // "true" and "false" are matched in any letter case and become 1 and 0. Other
                     // text is read as an unsigned 16-bit value (0 to 65535) and reinterpreted as a
                     // short, so "65535" is stored as -1.
-                    Int16 uiTemp;
-                    if (sParam.ToLower() == ("true")) uiTemp = 1;
-                    else if (sParam.ToLower() == ("false")) uiTemp = 0;
-                    else uiTemp = (Int16)Convert.ToUInt16(sParam);
+                    Int16 sTemp;
+                    if (sParam.ToLower() == ("true")) sTemp = 1;
+                    else if (sParam.ToLower() == ("false")) sTemp = 0;
+                    else sTemp = (Int16)Convert.ToUInt16(sParam);
                     // Maps the correction-table index: 0 and 1 become 0, and 2 to 4 drop by one.
                     // For example, 3 becomes 2. Values of 5 and above pass through unchanged.
                     if (pusOpcode == LECOpcodes.SetActiveCorrectionTable)
                     {
                         // backward compatibility! before 4.x, 0 or 1 was no correction, and 2-5 was 1-4
                         // translate incoming parameters to be a 0-based index
-                        if (uiTemp <= 1)
-                            uiTemp = 0;
-                        else if (uiTemp <= 4)
-                            uiTemp -= 1;
+                        if (sTemp <= 1)
+                            sTemp = 0;
+                        else if (sTemp <= 4)
+                            sTemp -= 1;
                     }
-                    Parameters.Add((short)(uiTemp));
+                    Parameters.Add((short)(sTemp));
                 }
                 // Counts text parameters, not words. The position tests above depend on this.
                 ++iCounter;
