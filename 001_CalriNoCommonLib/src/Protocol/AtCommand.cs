@@ -338,7 +338,7 @@ namespace CalriNo.CommonLib.Protocol
                         else if (sTemp <= 4)
                             sTemp -= 1;
                     }
-                    Parameters.Add((short)sTemp);
+                    Parameters.Add(sTemp);
                 }
                 else
                 {
@@ -360,7 +360,7 @@ namespace CalriNo.CommonLib.Protocol
                         else if (sTemp <= 4)
                             sTemp -= 1;
                     }
-                    Parameters.Add((short)(sTemp));
+                    Parameters.Add(sTemp);
                 }
                 // Counts text parameters, not words. The position tests above depend on this.
                 ++iCounter;
