@@ -247,7 +247,7 @@ namespace CalriNo.CommonLib.Protocol
 								return;
 							}
 							//Command
-							byteData = BitConverter.GetBytes((ushort)0x5111);
+							byteData = BitConverter.GetBytes((ushort)LECOpcodes.SetCorrectionTable);
 							Array.Copy(byteData, 0, pbyteBuf, piBufSize, byteData.Length);
 							piBufSize += byteData.Length;
 
