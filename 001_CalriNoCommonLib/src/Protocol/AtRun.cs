@@ -21,11 +21,11 @@ namespace CalriNo.CommonLib.Protocol
 		public AtRun(byte[] pbyteData)
 		{
 			int idx = 4;
-			int iSN = BitConverter.ToInt32(pbyteData,idx);
+			int iNameLength = BitConverter.ToInt32(pbyteData,idx);
 			idx+=4;
 
-			StorageName = Encoding.ASCII.GetString(pbyteData, idx, iSN);
-			idx+=iSN;
+			StorageName = Encoding.ASCII.GetString(pbyteData, idx, iNameLength);
+			idx+=iNameLength;
 
 			RepeatCount = BitConverter.ToInt32(pbyteData,idx);
 			idx+=4;
