@@ -61,9 +61,9 @@ namespace CalriNo.CommonLib.Protocol
             FreeTempStorage = (UInt32)BitConverter.ToInt32(pbPacketStream, i);
             i += 4;
 
-            Int32 iCount2 = ArrayEx.ValueLength(pbPacketStream, i, 64);
-            m_bytePermStoragePath = new Byte[iCount2];
-            Array.Copy(pbPacketStream, i, m_bytePermStoragePath, 0, iCount2);
+            Int32 iPathLength = ArrayEx.ValueLength(pbPacketStream, i, 64);
+            m_bytePermStoragePath = new Byte[iPathLength];
+            Array.Copy(pbPacketStream, i, m_bytePermStoragePath, 0, iPathLength);
             i += 64;
 
             FreePermStorage = (UInt32)BitConverter.ToInt32(pbPacketStream, i);
