@@ -387,16 +387,16 @@ namespace CalriNo.CommonLib.Protocol
 		public void FromXML(StreamReader poData)
 		{
 			// The reader is closed after parsing, and that closes the given StreamReader as well.
-			XmlTextReader pxmlRead = new XmlTextReader(poData);
-			FromXML(pxmlRead);
-			pxmlRead.Close();
+			XmlTextReader xmlRead = new XmlTextReader(poData);
+			FromXML(xmlRead);
+			xmlRead.Close();
 		}
 		public void FromXML(string pstrData)
 		{
 			StringReader sr = new StringReader(pstrData);
-			XmlTextReader pxmlRead = new XmlTextReader(sr);
-			FromXML(pxmlRead);
-			pxmlRead.Close();
+			XmlTextReader xmlRead = new XmlTextReader(sr);
+			FromXML(xmlRead);
+			xmlRead.Close();
 			sr.Close();
 		}
 		/// <summary>
