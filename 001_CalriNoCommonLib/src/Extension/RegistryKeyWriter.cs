@@ -20,16 +20,15 @@ namespace CalriNo.CommonLib.Extension
         public void SetStringValue(RegistryKey hiveKey, string strSubKey, string strValue, string strData)
         {
             RegistryKey subKey = null;
-            RegistryKey localMachine = hiveKey;
 
             try
             {
                 // CreateSubKey opens the key if it exists and creates it otherwise.
-                subKey = localMachine.CreateSubKey(strSubKey);
+                subKey = hiveKey.CreateSubKey(strSubKey);
                 if (subKey == null)
                 {
                     strRegError = "Cannot create/open the specified sub-key";
-                    localMachine.Close();
+                    hiveKey.Close();
                     return;
                 }
                 subKey.SetValue(strValue, strData);
@@ -37,8 +36,8 @@ namespace CalriNo.CommonLib.Extension
                 // Nulled after closing so the catch block does not close these keys a second time.
                 subKey = null;
 
-                localMachine.Close();
-                localMachine = null;
+                hiveKey.Close();
+                hiveKey = null;
             }
             catch (Exception x)
             {
@@ -47,8 +46,8 @@ namespace CalriNo.CommonLib.Extension
                 // thrown to the caller.
                 if (subKey != null)
                     subKey.Close();
-                if (localMachine != null)
-                    localMachine.Close();
+                if (hiveKey != null)
+                    hiveKey.Close();
                 return;
             }
             strRegError = null;
@@ -60,31 +59,30 @@ namespace CalriNo.CommonLib.Extension
         public void SetDWORDValue(RegistryKey hiveKey, string strSubKey, string strValue, int dwData)
         {
             RegistryKey subKey = null;
-            RegistryKey localMachine = hiveKey;
 
             try
             {
-                subKey = localMachine.CreateSubKey(strSubKey);
+                subKey = hiveKey.CreateSubKey(strSubKey);
                 if (subKey == null)
                 {
                     strRegError = "Cannot create/open the specified sub-key";
-                    localMachine.Close();
+                    hiveKey.Close();
                     return;
                 }
                 subKey.SetValue(strValue, dwData);
                 subKey.Close();
                 subKey = null;
 
-                localMachine.Close();
-                localMachine = null;
+                hiveKey.Close();
+                hiveKey = null;
             }
             catch (Exception x)
             {
                 strRegError = x.Message;
                 if (subKey != null)
                     subKey.Close();
-                if (localMachine != null)
-                    localMachine.Close();
+                if (hiveKey != null)
+                    hiveKey.Close();
                 return;
             }
             strRegError = null;
@@ -96,31 +94,30 @@ namespace CalriNo.CommonLib.Extension
         public void SetBinaryValue(RegistryKey hiveKey, string strSubKey, string strValue, byte[] byteData)
         {
             RegistryKey subKey = null;
-            RegistryKey localMachine = hiveKey;
 
             try
             {
-                subKey = localMachine.CreateSubKey(strSubKey);
+                subKey = hiveKey.CreateSubKey(strSubKey);
                 if (subKey == null)
                 {
                     strRegError = "Cannot create/open the specified sub-key";
-                    localMachine.Close();
+                    hiveKey.Close();
                     return;
                 }
                 subKey.SetValue(strValue, byteData);
                 subKey.Close();
                 subKey = null;
 
-                localMachine.Close();
-                localMachine = null;
+                hiveKey.Close();
+                hiveKey = null;
             }
             catch (Exception x)
             {
                 strRegError = x.Message;
                 if (subKey != null)
                     subKey.Close();
-                if (localMachine != null)
-                    localMachine.Close();
+                if (hiveKey != null)
+                    hiveKey.Close();
                 return;
             }
             strRegError = null;
