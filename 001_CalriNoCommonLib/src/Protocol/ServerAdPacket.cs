@@ -151,53 +151,53 @@ namespace CalriNo.CommonLib.Protocol
 		/// </summary>
 		public byte[] ToBytes()
 		{
-			byte[] iProtocolVersion = BitConverter.GetBytes(m_uiProtocolVersion); 
-			byte[] iIPAddress = new byte[iIPLength];
+			byte[] bProtocolVersion = BitConverter.GetBytes(m_uiProtocolVersion); 
+			byte[] bIPAddress = new byte[iIPLength];
 			if (m_ipAddress != null)
-				iIPAddress = BitConverter.GetBytes(m_ipAddress.Address);
-			byte[] iIPRequestAddress = new byte[iIPLength];
+				bIPAddress = BitConverter.GetBytes(m_ipAddress.Address);
+			byte[] bIPRequestAddress = new byte[iIPLength];
 			if (m_ipRequestAddress != null)
-				iIPRequestAddress = BitConverter.GetBytes(m_ipRequestAddress.Address);
-			byte[] iPacketCount = BitConverter.GetBytes(m_usPacketCount);
-			byte[] iPacketNumber = BitConverter.GetBytes(m_usPacketNumber);
-			byte[] iOpcode = BitConverter.GetBytes(m_uiOpcode);
-			byte[] iDataSize = BitConverter.GetBytes(m_uiDataSize);
+				bIPRequestAddress = BitConverter.GetBytes(m_ipRequestAddress.Address);
+			byte[] bPacketCount = BitConverter.GetBytes(m_usPacketCount);
+			byte[] bPacketNumber = BitConverter.GetBytes(m_usPacketNumber);
+			byte[] bOpcode = BitConverter.GetBytes(m_uiOpcode);
+			byte[] bDataSize = BitConverter.GetBytes(m_uiDataSize);
 
-			byte[] Image = new byte[Protocol.Length + iProtocolVersion.Length +
-				iIPAddress.Length + (iIPAddress.Length < iIPLength ? (iIPLength - iIPAddress.Length) : 0) + 
-				iIPRequestAddress.Length + (iIPRequestAddress.Length < iIPLength ? (iIPLength - iIPRequestAddress.Length) : 0) + 
-				iPacketCount.Length + iPacketNumber.Length +
-				iOpcode.Length +
-				iDataSize.Length + (Data == null ? 0 : Data.Length)];
+			byte[] Image = new byte[Protocol.Length + bProtocolVersion.Length +
+				bIPAddress.Length + (bIPAddress.Length < iIPLength ? (iIPLength - bIPAddress.Length) : 0) + 
+				bIPRequestAddress.Length + (bIPRequestAddress.Length < iIPLength ? (iIPLength - bIPRequestAddress.Length) : 0) + 
+				bPacketCount.Length + bPacketNumber.Length +
+				bOpcode.Length +
+				bDataSize.Length + (Data == null ? 0 : Data.Length)];
 
 			int idx = 0;
 			Array.Copy(Protocol, 0, Image, idx, Protocol.Length);
 			idx += Protocol.Length;
 
-			Array.Copy(iProtocolVersion, 0, Image, idx, iProtocolVersion.Length);
-			idx += iProtocolVersion.Length;
+			Array.Copy(bProtocolVersion, 0, Image, idx, bProtocolVersion.Length);
+			idx += bProtocolVersion.Length;
 
-			Array.Copy(iIPAddress, 0, Image, idx, iIPAddress.Length);
-			idx += iIPAddress.Length;
-			if (iIPAddress.Length < iIPLength)
-				idx += (iIPLength - iIPAddress.Length);
+			Array.Copy(bIPAddress, 0, Image, idx, bIPAddress.Length);
+			idx += bIPAddress.Length;
+			if (bIPAddress.Length < iIPLength)
+				idx += (iIPLength - bIPAddress.Length);
 
-			Array.Copy(iIPRequestAddress, 0, Image, idx, iIPRequestAddress.Length);
-			idx += iIPRequestAddress.Length;
-			if (iIPRequestAddress.Length < iIPLength)
-				idx += (iIPLength - iIPRequestAddress.Length);
+			Array.Copy(bIPRequestAddress, 0, Image, idx, bIPRequestAddress.Length);
+			idx += bIPRequestAddress.Length;
+			if (bIPRequestAddress.Length < iIPLength)
+				idx += (iIPLength - bIPRequestAddress.Length);
 
-			Array.Copy(iPacketCount, 0, Image, idx, iPacketCount.Length);
-			idx += iPacketCount.Length;
+			Array.Copy(bPacketCount, 0, Image, idx, bPacketCount.Length);
+			idx += bPacketCount.Length;
 
-			Array.Copy(iPacketNumber, 0, Image, idx, iPacketNumber.Length);
-			idx += iPacketNumber.Length;
+			Array.Copy(bPacketNumber, 0, Image, idx, bPacketNumber.Length);
+			idx += bPacketNumber.Length;
 
-			Array.Copy(iOpcode, 0, Image, idx, iOpcode.Length);
-			idx += iOpcode.Length;
+			Array.Copy(bOpcode, 0, Image, idx, bOpcode.Length);
+			idx += bOpcode.Length;
 
-			Array.Copy(iDataSize, 0, Image, idx, iDataSize.Length);
-			idx += iDataSize.Length;
+			Array.Copy(bDataSize, 0, Image, idx, bDataSize.Length);
+			idx += bDataSize.Length;
 
 
 			// Copies Data only when DataSize is non-zero, while the buffer length follows
