@@ -23,17 +23,17 @@ namespace CalriNo.CommonLib.Protocol
 		/// </summary>
 		public StatInfoData(byte[] pbPacketStream)
 		{
-			int uiIndex = 0;
+			int iIndex = 0;
 
 			// Stream version major
 			int streamversion = 0;
 
 			// Get the GCS Stream
-			int nLen = Extension.ArrayEx.ValueLength(pbPacketStream, uiIndex, 20, Encoding.ASCII);
+			int nLen = Extension.ArrayEx.ValueLength(pbPacketStream, iIndex, 20, Encoding.ASCII);
 			// Keeps only the leading value bytes of the 20-byte version slot, so ToBytes can write
 			// back a version string shorter than 20 bytes.
 			m_byteStreamVersion = new byte[nLen];
-			Array.Copy(pbPacketStream, uiIndex, m_byteStreamVersion, 0, nLen);
+			Array.Copy(pbPacketStream, iIndex, m_byteStreamVersion, 0, nLen);
 
 			// 1.0.0 packets didn't have the Stream version along with the PC counter, so only worry about this data if
 			// there is data in this variable
@@ -49,53 +49,53 @@ namespace CalriNo.CommonLib.Protocol
 					strStreamVersion.Length - (strStreamVersion.IndexOf('=') + 1)));
 
 				// Skips the whole fixed 20-byte slot, whatever the length of the text in it.
-				uiIndex += 20;
+				iIndex += 20;
 			}
 
 			// Each flag takes one byte, and any nonzero byte reads as true.
-			XPositionAck  = BitConverter.ToBoolean(pbPacketStream, uiIndex);
-			uiIndex++;
-			YPositionAck  = BitConverter.ToBoolean(pbPacketStream, uiIndex);
-			uiIndex++;
-			XPosition = BitConverter.ToInt16(pbPacketStream, uiIndex);
-			uiIndex += 2;
-			YPosition = BitConverter.ToInt16(pbPacketStream, uiIndex);
-			uiIndex += 2;
-			XActualPosition = BitConverter.ToInt16(pbPacketStream, uiIndex);
-			uiIndex += 2;
-			YActualPosition = BitConverter.ToInt16(pbPacketStream, uiIndex);
-			uiIndex += 2;
-			XTemperatureStatus  = BitConverter.ToBoolean(pbPacketStream, uiIndex);
-			uiIndex++;
-			YTemperatureStatus = BitConverter.ToBoolean(pbPacketStream, uiIndex);
-			uiIndex++;
-			ControllerTemperatureStatus = BitConverter.ToInt16(pbPacketStream, uiIndex);
-			uiIndex += 2;
-			XPowerStatus = BitConverter.ToBoolean(pbPacketStream, uiIndex);
-			uiIndex++;
-			YPowerStatus = BitConverter.ToBoolean(pbPacketStream, uiIndex);
-			uiIndex++;
-			Interlock = BitConverter.ToUInt16(pbPacketStream, uiIndex);
-			uiIndex += 2;
+			XPositionAck  = BitConverter.ToBoolean(pbPacketStream, iIndex);
+			iIndex++;
+			YPositionAck  = BitConverter.ToBoolean(pbPacketStream, iIndex);
+			iIndex++;
+			XPosition = BitConverter.ToInt16(pbPacketStream, iIndex);
+			iIndex += 2;
+			YPosition = BitConverter.ToInt16(pbPacketStream, iIndex);
+			iIndex += 2;
+			XActualPosition = BitConverter.ToInt16(pbPacketStream, iIndex);
+			iIndex += 2;
+			YActualPosition = BitConverter.ToInt16(pbPacketStream, iIndex);
+			iIndex += 2;
+			XTemperatureStatus  = BitConverter.ToBoolean(pbPacketStream, iIndex);
+			iIndex++;
+			YTemperatureStatus = BitConverter.ToBoolean(pbPacketStream, iIndex);
+			iIndex++;
+			ControllerTemperatureStatus = BitConverter.ToInt16(pbPacketStream, iIndex);
+			iIndex += 2;
+			XPowerStatus = BitConverter.ToBoolean(pbPacketStream, iIndex);
+			iIndex++;
+			YPowerStatus = BitConverter.ToBoolean(pbPacketStream, iIndex);
+			iIndex++;
+			Interlock = BitConverter.ToUInt16(pbPacketStream, iIndex);
+			iIndex += 2;
 
 			// The width of CurrentDIO depends on the stream version: 2 bytes for version 1 and 4
 			// bytes for version 2. For any other version the field is absent and CurrentDIO keeps
 			// its previous value.
 			if (streamversion == 1)
 			{
-				CurrentDIO = BitConverter.ToUInt16(pbPacketStream, uiIndex);
-				uiIndex += 2;
+				CurrentDIO = BitConverter.ToUInt16(pbPacketStream, iIndex);
+				iIndex += 2;
 			}
 			else if (streamversion == 2)
 			{
-				CurrentDIO = BitConverter.ToUInt32(pbPacketStream, uiIndex);
-				uiIndex += 4;
+				CurrentDIO = BitConverter.ToUInt32(pbPacketStream, iIndex);
+				iIndex += 4;
 			}
 			
-			JobMarker = BitConverter.ToUInt16(pbPacketStream, uiIndex);
-			uiIndex += 2;
-			JobDataCounter = BitConverter.ToInt32(pbPacketStream, uiIndex);
-			uiIndex += 4;
+			JobMarker = BitConverter.ToUInt16(pbPacketStream, iIndex);
+			iIndex += 2;
+			JobDataCounter = BitConverter.ToInt32(pbPacketStream, iIndex);
+			iIndex += 4;
 		}
 
 		#region IByteData Members
