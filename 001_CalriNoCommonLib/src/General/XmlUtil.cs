@@ -15,8 +15,8 @@ namespace CalriNo.CommonLib.General
         /// </summary>
         public static bool CreateXML(string pstrFilename, string pstrIdentElementData)
         {
-            System.IO.StreamWriter poWrite = null;
-            XmlTextWriter poXmlWrite = null;
+            System.IO.StreamWriter oWrite = null;
+            XmlTextWriter oXmlWrite = null;
 
             try
             {
@@ -27,25 +27,25 @@ namespace CalriNo.CommonLib.General
 
                 // Creating the file before writing means a failure partway leaves a partial file,
                 // which the catch deletes.
-                poWrite = new System.IO.StreamWriter(pstrFilename);
-                poXmlWrite = new XmlTextWriter(poWrite);
+                oWrite = new System.IO.StreamWriter(pstrFilename);
+                oXmlWrite = new XmlTextWriter(oWrite);
 
-                poXmlWrite.WriteRaw(pstrIdentElementData);
+                oXmlWrite.WriteRaw(pstrIdentElementData);
 
-                poXmlWrite.Close();
-                poWrite.Close();
+                oXmlWrite.Close();
+                oWrite.Close();
             }
             catch (Exception ex)
             {
                 Logging.Instance.Log(LogLevel.Error, "Exception thrown in XmlUtil::CreateXML");
                 Logging.Instance.Log(LogLevel.Error, ex.ToString());
-                if (poXmlWrite != null)
+                if (oXmlWrite != null)
                 {
-                    poXmlWrite.Close();
+                    oXmlWrite.Close();
                 }
-                if (poWrite != null)
+                if (oWrite != null)
                 {
-                    poWrite.Close();
+                    oWrite.Close();
                 }
 
                 // Removes any partial file so a later call can retry.
@@ -61,11 +61,11 @@ namespace CalriNo.CommonLib.General
 
         public static bool UpdateXML(string pstrFilename, string pstrIdentElement, string pstrIdentElementData)
         {
-            System.IO.StreamReader poRead = null;
-            XmlTextReader poXmlRead = null;
+            System.IO.StreamReader oRead = null;
+            XmlTextReader oXmlRead = null;
             string strNewFileName = "";
-            System.IO.StreamWriter poWrite = null;
-            XmlTextWriter poXmlWrite = null;
+            System.IO.StreamWriter oWrite = null;
+            XmlTextWriter oXmlWrite = null;
 
             try
             {
@@ -82,34 +82,34 @@ namespace CalriNo.CommonLib.General
                 // A leftover name_Read from an earlier failed run makes this move throw, and the
                 // update returns false.
                 System.IO.File.Move(pstrFilename, strNewFileName);
-                poRead = new System.IO.StreamReader(strNewFileName);
-                poXmlRead = new XmlTextReader(poRead);
+                oRead = new System.IO.StreamReader(strNewFileName);
+                oXmlRead = new XmlTextReader(oRead);
                 // External entities and DTDs are not fetched while reading the settings file.
-                poXmlRead.XmlResolver = null;
+                oXmlRead.XmlResolver = null;
 
-                poWrite = new System.IO.StreamWriter(pstrFilename);
-                poXmlWrite = new XmlTextWriter(poWrite);
+                oWrite = new System.IO.StreamWriter(pstrFilename);
+                oXmlWrite = new XmlTextWriter(oWrite);
 
 
-                UpdateXML(poXmlRead, poXmlWrite, pstrIdentElement, pstrIdentElementData);
+                UpdateXML(oXmlRead, oXmlWrite, pstrIdentElement, pstrIdentElementData);
 
                 // Readers and writers must be closed before the files are deleted or moved.
-                if (poXmlRead != null)
+                if (oXmlRead != null)
                 {
-                    poXmlRead.Close();
+                    oXmlRead.Close();
                 }
-                if (poRead != null)
+                if (oRead != null)
                 {
-                    poRead.Close();
+                    oRead.Close();
                 }
 
-                if (poXmlWrite != null)
+                if (oXmlWrite != null)
                 {
-                    poXmlWrite.Close();
+                    oXmlWrite.Close();
                 }
-                if (poWrite != null)
+                if (oWrite != null)
                 {
-                    poWrite.Close();
+                    oWrite.Close();
                 }
 
                 if (strNewFileName.Length > 0)
@@ -131,26 +131,26 @@ namespace CalriNo.CommonLib.General
             {
                 Logging.Instance.Log(LogLevel.Error, "Exception thrown in XmlUtil::UpdateXML");
                 Logging.Instance.Log(LogLevel.Error, ex.ToString());
-                if (poXmlRead != null)
+                if (oXmlRead != null)
                 {
-                    poXmlRead.Close();
+                    oXmlRead.Close();
                 }
-                if (poRead != null)
+                if (oRead != null)
                 {
-                    poRead.Close();
+                    oRead.Close();
                 }
-                if (poXmlWrite != null)
+                if (oXmlWrite != null)
                 {
-                    poXmlWrite.Close();
+                    oXmlWrite.Close();
                 }
-                if (poWrite != null)
+                if (oWrite != null)
                 {
-                    poWrite.Close();
+                    oWrite.Close();
                 }
 
                 // The partial output, if one was opened, is deleted first so the backup can be
                 // moved back under the original name; a file that was never moved aside stays.
-                if (poWrite != null && System.IO.File.Exists(pstrFilename))
+                if (oWrite != null && System.IO.File.Exists(pstrFilename))
                 {
                     System.IO.File.Delete(pstrFilename);
                 }
