@@ -106,7 +106,7 @@ namespace CalriNo.CommonLib.General
 
         public void Log(string pstrMessage, int piParameter1)
         {
-            Log(1, pstrMessage, piParameter1);
+            Log(LogLevel.WARNING_MESSAGES, pstrMessage, piParameter1);
         }
 
         /// <summary>
@@ -123,7 +123,7 @@ namespace CalriNo.CommonLib.General
 
         public void Log(string pstrMessage, int piParameter1, int piParameter2)
         {
-            Log(1, pstrMessage, piParameter1, piParameter2);
+            Log(LogLevel.WARNING_MESSAGES, pstrMessage, piParameter1, piParameter2);
         }
 
         public void Log(int piLevel, string pstrMessage, int piParameter1, int piParameter2)
@@ -136,7 +136,7 @@ namespace CalriNo.CommonLib.General
 
         public void Log(string pstrMessage, int piParameter1, int piParameter2, int piParameter3)
         {
-            Log(1, pstrMessage, piParameter1, piParameter2, piParameter3);
+            Log(LogLevel.WARNING_MESSAGES, pstrMessage, piParameter1, piParameter2, piParameter3);
         }
 
         public void Log(int piLevel, string pstrMessage, int piParameter1, int piParameter2, int piParameter3)
@@ -149,7 +149,7 @@ namespace CalriNo.CommonLib.General
 
         public void Log(string pstrMessage, int piParameter1, int piParameter2, int piParameter3, int piParameter4)
         {
-            Log(1, pstrMessage, piParameter1, piParameter2, piParameter3, piParameter4);
+            Log(LogLevel.WARNING_MESSAGES, pstrMessage, piParameter1, piParameter2, piParameter3, piParameter4);
         }
 
         public void Log(int piLevel, string pstrMessage, int piParameter1, int piParameter2, int piParameter3, int piParameter4)
@@ -165,7 +165,7 @@ namespace CalriNo.CommonLib.General
         /// </summary>
         public void Log(string pstrMessage, params object[] poParameters)
         {
-            Log(1, pstrMessage, poParameters);
+            Log(LogLevel.WARNING_MESSAGES, pstrMessage, poParameters);
         }
 
         public void Log(int piLevel, string pstrMessage, params object[] poParameters)
@@ -177,12 +177,12 @@ namespace CalriNo.CommonLib.General
         {
             // Overloads without a level log at level 1, which the default LoggingLevel of 0
             // filters out.
-            Log(1, pstrMessage);
+            Log(LogLevel.WARNING_MESSAGES, pstrMessage);
         }
 
         public void LogBytes(byte[] pbyteData, int piStart, int piLength)
         {
-            LogBytes(1, pbyteData, piStart, piLength);
+            LogBytes(LogLevel.WARNING_MESSAGES, pbyteData, piStart, piLength);
         }
 
         public void LogTemp(int piLevel, string opCode, int intValue)
@@ -275,7 +275,7 @@ namespace CalriNo.CommonLib.General
             try
             {
                 // Open the file
-                if (m_strLogFile.Length > 0 && m_oLog == null && piLevel == 0)
+                if (m_strLogFile.Length > 0 && m_oLog == null && piLevel == LogLevel.Error)
                 {
                     // Here the file is opened and the header written only for level-0 calls.
                     m_oLog = new StreamWriter(m_strLogFile, true); //append
@@ -284,7 +284,7 @@ namespace CalriNo.CommonLib.General
 
                 StringBuilder sb = new StringBuilder(piLength);
 
-                if (m_oLog != null && piLevel == 0)
+                if (m_oLog != null && piLevel == LogLevel.Error)
                 {
                     // The header uses the wall-clock time rather than the tick count used by Log.
                     m_oLog.WriteLine(
