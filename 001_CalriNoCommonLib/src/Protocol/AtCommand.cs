@@ -151,20 +151,20 @@ namespace CalriNo.CommonLib.Protocol
             Parameters.Add(sTemp);
         }
 
-        public AtCommand(LECOpcodes pusOpcode, short psParam1, uint piParam2, uint piParam3)
+        public AtCommand(LECOpcodes pusOpcode, short psParam1, uint puiParam2, uint puiParam3)
         {
             Opcode = pusOpcode;
             Parameters.Add(psParam1);
             // unsigned long value is encoded in a super-strange way! :)
             short sTemp;
-            sTemp = (short)(piParam2 & 0xFFFF);
+            sTemp = (short)(puiParam2 & 0xFFFF);
             Parameters.Add(sTemp);
-            sTemp = (short)((piParam2 & 0xFFFF0000) >> 16);
+            sTemp = (short)((puiParam2 & 0xFFFF0000) >> 16);
             Parameters.Add(sTemp);
             // unsigned long value is encoded in a super-strange way! :)
-            sTemp = (short)(piParam3 & 0xFFFF);
+            sTemp = (short)(puiParam3 & 0xFFFF);
             Parameters.Add(sTemp);
-            sTemp = (short)((piParam3 & 0xFFFF0000) >> 16);
+            sTemp = (short)((puiParam3 & 0xFFFF0000) >> 16);
             Parameters.Add(sTemp);
         }
 
