@@ -69,13 +69,13 @@ namespace CalriNo.CommonLib.Protocol
 			{
                 if (!m_bProcessCommands)
                     ProcessCommands();
-				int idx = 0;
+				int iSize = 0;
 				foreach(AtCommand poCommand in m_lstInstructions)
 				{
-					 idx+=poCommand.CommandSize;
+					 iSize+=poCommand.CommandSize;
 				}
 				// Adds room for two job markers, one before and one after the commands.
-				return idx + AtCommand.OpcodeSize(LECOpcodes.JobMarker) + AtCommand.OpcodeSize(LECOpcodes.JobMarker);
+				return iSize + AtCommand.OpcodeSize(LECOpcodes.JobMarker) + AtCommand.OpcodeSize(LECOpcodes.JobMarker);
 			}
 		}
 
