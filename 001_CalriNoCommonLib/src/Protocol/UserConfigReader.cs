@@ -167,19 +167,19 @@ namespace CalriNo.CommonLib.Protocol
             {
                 if (pxmlRead.NodeType == XmlNodeType.Element)
                 {
-                    String t_strType = pxmlRead.Name;
-                    String t_strData;
+                    String strName = pxmlRead.Name;
+                    String strType;
 
                     // Names not in the table map to -1 and match no case, so unknown elements are
                     // skipped.
-                    switch (enumStrings[t_strType] == null ? -1 : (int)enumStrings[t_strType])
+                    switch (enumStrings[strName] == null ? -1 : (int)enumStrings[strName])
                     {
                         #region case Type:
                         case (int)Elements.Type:
-                            t_strData = pxmlRead.GetAttribute("type");
+                            strType = pxmlRead.GetAttribute("type");
 
-                            if (t_strData.CompareTo(this.Type) != 0)
-                                throw new FormatException("Parsing " + t_strData + " when expecting " + this.Type);
+                            if (strType.CompareTo(this.Type) != 0)
+                                throw new FormatException("Parsing " + strType + " when expecting " + this.Type);
                             
                             // Continue re-tests the node Read reached, so a first child that
                             // directly follows the start tag is not skipped.
