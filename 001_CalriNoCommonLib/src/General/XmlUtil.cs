@@ -170,8 +170,8 @@ namespace CalriNo.CommonLib.General
         /// </summary>
         public static void UpdateXML(XmlTextReader poRead, XmlTextWriter poWrite, string pstrIdentElement, string pstrIdentElementData)
         {
-            char[] acNames = { ',' };
-            string[] astrIdentElement = pstrIdentElement.Split(acNames);
+            char[] acSeparators = { ',' };
+            string[] astrIdentElement = pstrIdentElement.Split(acSeparators);
             int iCurLevel = 0;
             int iFoundElement = -1;
             bool bFoundData = false;
