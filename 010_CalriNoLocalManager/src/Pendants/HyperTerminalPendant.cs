@@ -145,7 +145,7 @@ namespace CalriNo.LocalManager.Pendants
 
         #region Idle Timeout
 
-        byte[] m_strInputCacheLine = new byte[256];
+        byte[] m_abyteInputCacheLine = new byte[256];
         int m_iInputCacheLength = 0;
         System.Threading.Timer IdleTimer = null;
 
@@ -405,7 +405,7 @@ namespace CalriNo.LocalManager.Pendants
             {
                 // Sends the cached bytes up to m_iInputCacheLength as ASCII. Nothing shown here
                 // fills the cache, so the text may be empty.
-                string strInput = System.Text.Encoding.ASCII.GetString(this.m_strInputCacheLine, 0, this.m_iInputCacheLength);
+                string strInput = System.Text.Encoding.ASCII.GetString(this.m_abyteInputCacheLine, 0, this.m_iInputCacheLength);
                 m_oInputIdle(strInput);
             }
 
