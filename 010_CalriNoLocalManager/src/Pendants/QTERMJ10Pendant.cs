@@ -426,27 +426,27 @@ namespace CalriNo.LocalManager.Pendants
 		/// </summary>
 		private void InitializePendant()
 		{
-			byte[] strInitMessages;
+			byte[] abyteInitMessage;
 			// PIN to be sent as Command
-			strInitMessages= new byte[3] {0x1B, 0x6C, 0x40};
-			Write(strInitMessages);
+			abyteInitMessage= new byte[3] {0x1B, 0x6C, 0x40};
+			Write(abyteInitMessage);
 			// Timer to be sent as Command
-			strInitMessages= new byte[3] {0x1B, 0x52, 0x40};
-			Write(strInitMessages);
+			abyteInitMessage= new byte[3] {0x1B, 0x52, 0x40};
+			Write(abyteInitMessage);
 			// SS to be sent as Command
-			strInitMessages= new byte[3] {0x1B, 0x53, 0x40};
-			Write(strInitMessages);
+			abyteInitMessage= new byte[3] {0x1B, 0x53, 0x40};
+			Write(abyteInitMessage);
 			// Hardware speed to be sent as Command
-			strInitMessages= new byte[3] {0x1B, 0x63, 0x40};
-			Write(strInitMessages);
+			abyteInitMessage= new byte[3] {0x1B, 0x63, 0x40};
+			Write(abyteInitMessage);
 			// Send as Command to make Term Keys UPPER/LOWER Case
-			strInitMessages= new byte[3] {0x1B, 0x61, 0x42};
-			Write(strInitMessages);
-			strInitMessages= new byte[2] {0x1B, 0x69};
-			Write(strInitMessages);
+			abyteInitMessage= new byte[3] {0x1B, 0x61, 0x42};
+			Write(abyteInitMessage);
+			abyteInitMessage= new byte[2] {0x1B, 0x69};
+			Write(abyteInitMessage);
 			ClearScreen();
-			strInitMessages= new byte[3] {0x1B, 0x56, 0x41};
-			Write(strInitMessages);
+			abyteInitMessage= new byte[3] {0x1B, 0x56, 0x41};
+			Write(abyteInitMessage);
 			Write(BeepSequence);
 			WriteLine("Sample Devices Co");
 			Thread.Sleep(200);
