@@ -443,26 +443,26 @@ namespace CalriNo.LocalManager.Broadcast
 					return 30;
 				}
 
-				int lTempVal = 0;
+				int iShortestDuration = 0;
 
 				foreach(object oObj in m_lstTrigger)
 				{
 					TriggerNode oTrigger = (TriggerNode)oObj;
 					int iTempVal = oTrigger.Interval - piCurrentTime;
 
-					if(lTempVal == 0)
+					if(iShortestDuration == 0)
 					{
-						lTempVal = iTempVal;
+						iShortestDuration = iTempVal;
 					}
 					else
 					{
-						if(lTempVal > iTempVal)
+						if(iShortestDuration > iTempVal)
 						{
-							lTempVal = iTempVal;
+							iShortestDuration = iTempVal;
 						} // Do nothing yet
 					}
 				}
-				return lTempVal;
+				return iShortestDuration;
 			}
 			catch(System.Exception oEx)
 			{
