@@ -336,7 +336,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 										// The peer closed the connection before the whole packet came.
 										throw new SocketException((int)SocketError.ConnectionReset);
 									}
-									Logging.Instance.LogBytes(8, pbyteData, iRecTotal, iRec);
+									Logging.Instance.LogBytes(TraceLevels.Detailed, pbyteData, iRecTotal, iRec);
 
 									oRec.DataSize -= (System.UInt32)iRec;
 									iRecTotal += iRec;
