@@ -318,7 +318,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 								// Now that the data is moved, we are ready to write 2 buffers ahead of processed data.
 								if(oRec.DataSize < iMaxBufferSize)
 								{
-									iMaxBufferSize = (int)oRec.DataSize+(int)iRecTotal;
+									iMaxBufferSize = (int)oRec.DataSize+iRecTotal;
 									pbyteData = (byte[])ArrayEx.Resize(pbyteData, Math.Min(iMaxBufferSize, pbyteData.Length), iRecTotal);
 								}
 
