@@ -543,7 +543,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 						{
 							// Raised on this worker thread for every exception event, before the
 							// packet is sent.
-							ExceptionMessageNotify( (int)exception.ExceptionCode );
+							ExceptionMessageNotify( exception.ExceptionCode );
 						}
 
 						Logging.Instance.Log("EventThread.ProcessEvents() - Send FPGA Exception Message: {0:x}, {1:x}, {2:x}, {3:x}",
