@@ -168,12 +168,12 @@ namespace CalriNo.LocalManager.Hosts.Utilities
             try
             {
                 //Clear the FPGA abort state, etc.
-                LECHAL.ResetType enumRestType = LECHAL.Instance.ResetFPGA();
+                LECHAL.ResetType enumResetType = LECHAL.Instance.ResetFPGA();
 
                 Logging.Instance.Log("DataThread.Initialize() - ");
 
                 // Only Failed stops initialization. Any other reset result counts as usable.
-                if (enumRestType == LECHAL.ResetType.Failed)
+                if (enumResetType == LECHAL.ResetType.Failed)
                 {
                     return false;
                 }
@@ -397,11 +397,11 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 
                 //Attempt to abort data transfer.
                 Logging.Instance.Log(TraceLevels.Function, "DataThread.AbortFPGA() - Attempting to abort.");
-                LECHAL.ResetType enumRestType = LECHAL.Instance.ResetFPGA();
+                LECHAL.ResetType enumResetType = LECHAL.Instance.ResetFPGA();
 
                 Logging.Instance.Log("DataThread.AbortFPGA() - " + LECHAL.Instance.FPGAMessageLog);
 
-                if (enumRestType == LECHAL.ResetType.Complete)
+                if (enumResetType == LECHAL.ResetType.Complete)
                 {
                     AbortCompleteNotification();
                 }
