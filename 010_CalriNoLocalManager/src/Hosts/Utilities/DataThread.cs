@@ -1214,7 +1214,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
                 {
                     if (pstrIPAddress.Length > 0)
                     {
-                        m_strConnectAddress = pstrIPAddress.ToString();
+                        m_strConnectAddress = pstrIPAddress;
                     }
                     else
                     {
