@@ -110,10 +110,10 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 				}
 			}
 						
-			Socket ss = m_oListen.AcceptSocket();
+			Socket oAccepted = m_oListen.AcceptSocket();
 			m_oListen.Stop();
 			m_oListen = null;
-			return ss;
+			return oAccepted;
 		}
 		
 		
