@@ -33,7 +33,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 
 		private Socket								m_oListen			= null;
 		private Socket								m_oListenResult		= null;
-		private	IAsyncResult						m_iListenResult		= null;
+		private	IAsyncResult						m_oPendingAccept		= null;
 
 		private eFPGAModule.JobMsgThread			m_oJobMsg			= null;
 		private eFPGAModule.JobExceptMsgThread		m_oJobExceptMsg		= null;
@@ -222,7 +222,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 				m_oListen.Close();
 
 				m_oListen			= null;
-				m_iListenResult	    = null;
+				m_oPendingAccept	    = null;
 			}
 
 			// Stops the hardware from queueing events once nothing is left to drain them.
@@ -247,9 +247,9 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 				}
                 // A pending accept is kept across calls; BeginAccept is issued only when none is
                 // outstanding, so repeated waits never stack accepts.
-                if (m_iListenResult==null) {
+                if (m_oPendingAccept==null) {
                     m_oListenResult = null;
-				    m_iListenResult = m_oListen.BeginAccept( new AsyncCallback( ListenCallback ), m_oListen );
+				    m_oPendingAccept = m_oListen.BeginAccept( new AsyncCallback( ListenCallback ), m_oListen );
                 }
 				//otherwise, continue listening, until something comes in...
 				while( m_oListenResult == null )
@@ -271,7 +271,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 						m_oListen.Close();
 
 						m_oListen			= null;
-						m_iListenResult	    = null;
+						m_oPendingAccept	    = null;
 						return null;
 					}
 				}
@@ -280,7 +280,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 				// InitializeWorkThread.
 				m_oListen.Close();
 				m_oListen			= null;
-				m_iListenResult	    = null;
+				m_oPendingAccept	    = null;
 			}
 			catch(System.Exception e)
 			{
@@ -659,7 +659,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 				m_oListenResult		= oListen.EndAccept( ar );
 				
 				// Cleared so the next PerformActionWhileWaiting call issues a fresh BeginAccept.
-				m_iListenResult		= null;
+				m_oPendingAccept		= null;
 
 				m_oContentAvailable.Set();
 			}
