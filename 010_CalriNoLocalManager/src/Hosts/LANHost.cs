@@ -101,9 +101,9 @@ namespace CalriNo.LocalManager.Hosts
 
         public void SocketLoop()
         {
-            IPEndPoint l_EPoint = new IPEndPoint(IPAddress.Any, 12500);
+            IPEndPoint listenEndPoint = new IPEndPoint(IPAddress.Any, 12500);
 
-            newSock.Bind(l_EPoint);
+            newSock.Bind(listenEndPoint);
             newSock.Listen(10);
 
             String dataBuffer = "";
