@@ -536,7 +536,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 						// Low 16 bits carry the 0x5040 exception tag and the high 16 bits carry
 						// the code; for example, code 9001 (0x2329) gives 0x23295040. Bits of the
 						// code above 16 are dropped.
-						evtData.PayloadHigh	= (uint)0x5040 | ( (uint)( exception.ExceptionCode <<16 ) & 0xffff0000 );
+						evtData.PayloadHigh	= (uint)LECHAL.FPGAOpcodes.ApplicationEvent | ( (uint)( exception.ExceptionCode <<16 ) & 0xffff0000 );
 						evtData.PayloadLow	= exception.LastOpcode;
 
 						if ( ExceptionMessageNotify != null )
