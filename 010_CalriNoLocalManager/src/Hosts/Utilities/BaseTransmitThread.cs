@@ -305,7 +305,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 
 							// The buffer grows as the data arrives, up to iMaxBufferSize.
 							int iGrowSize = pbyteData.Length;
-							pbyteData = (byte[])ArrayEx.Create(Math.Min(iMaxBufferSize, iGrowSize));
+							pbyteData = ArrayEx.Create(Math.Min(iMaxBufferSize, iGrowSize));
 
 							while(oRec.DataSize > 0)
 							{
@@ -319,7 +319,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 								if(oRec.DataSize < iMaxBufferSize)
 								{
 									iMaxBufferSize = (int)oRec.DataSize+iRecTotal;
-									pbyteData = (byte[])ArrayEx.Resize(pbyteData, Math.Min(iMaxBufferSize, pbyteData.Length), iRecTotal);
+									pbyteData = ArrayEx.Resize(pbyteData, Math.Min(iMaxBufferSize, pbyteData.Length), iRecTotal);
 								}
 
 								while (iRecTotal != iMaxBufferSize)
@@ -327,7 +327,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 									if(iRecTotal == pbyteData.Length)
 									{
 										int iNewLength = (int)Math.Min((long)iMaxBufferSize, (long)pbyteData.Length + Math.Max(pbyteData.Length, iGrowSize));
-										pbyteData = (byte[])ArrayEx.Resize(pbyteData, iNewLength, iRecTotal);
+										pbyteData = ArrayEx.Resize(pbyteData, iNewLength, iRecTotal);
 									}
 
 									iRec = oConnect.Receive(pbyteData, iRecTotal, pbyteData.Length - iRecTotal, SocketFlags.None);
