@@ -305,7 +305,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 
 							// The buffer grows as the data arrives, up to iMaxBufferSize.
 							int iGrowSize = pbyteData.Length;
-							pbyteData = (byte[])ArrayEx.Create(Math.Min(iMaxBufferSize, iGrowSize));
+							pbyteData = ArrayEx.Create(Math.Min(iMaxBufferSize, iGrowSize));
 
 							while(oRec.DataSize > 0)
 							{
@@ -318,8 +318,8 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 								// Now that the data is moved, we are ready to write 2 buffers ahead of processed data.
 								if(oRec.DataSize < iMaxBufferSize)
 								{
-									iMaxBufferSize = (int)oRec.DataSize+(int)iRecTotal;
-									pbyteData = (byte[])ArrayEx.Resize(pbyteData, Math.Min(iMaxBufferSize, pbyteData.Length), iRecTotal);
+									iMaxBufferSize = (int)oRec.DataSize+iRecTotal;
+									pbyteData = ArrayEx.Resize(pbyteData, Math.Min(iMaxBufferSize, pbyteData.Length), iRecTotal);
 								}
 
 								while (iRecTotal != iMaxBufferSize)
@@ -327,7 +327,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 									if(iRecTotal == pbyteData.Length)
 									{
 										int iNewLength = (int)Math.Min((long)iMaxBufferSize, (long)pbyteData.Length + Math.Max(pbyteData.Length, iGrowSize));
-										pbyteData = (byte[])ArrayEx.Resize(pbyteData, iNewLength, iRecTotal);
+										pbyteData = ArrayEx.Resize(pbyteData, iNewLength, iRecTotal);
 									}
 
 									iRec = oConnect.Receive(pbyteData, iRecTotal, pbyteData.Length - iRecTotal, SocketFlags.None);
@@ -336,7 +336,7 @@ namespace CalriNo.LocalManager.Hosts.Utilities
 										// The peer closed the connection before the whole packet came.
 										throw new SocketException((int)SocketError.ConnectionReset);
 									}
-									Logging.Instance.LogBytes(8, pbyteData, iRecTotal, iRec);
+									Logging.Instance.LogBytes(TraceLevels.Detailed, pbyteData, iRecTotal, iRec);
 
 									oRec.DataSize -= (System.UInt32)iRec;
 									iRecTotal += iRec;
