@@ -21,11 +21,11 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
         {
             get
             {
-                return m_iIPAddr;
+                return m_oIPAddr;
             }
             set
             {
-                m_iIPAddr = value;
+                m_oIPAddr = value;
             }
         }
 
@@ -33,11 +33,11 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
         {
             get
             {
-                return m_iIPSubnetMask;
+                return m_oIPSubnetMask;
             }
             set
             {
-                m_iIPSubnetMask = value;
+                m_oIPSubnetMask = value;
             }
         }
 
@@ -45,11 +45,11 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
         {
             get
             {
-                return m_iIPMode;
+                return m_eIPMode;
             }
             set
             {
-                m_iIPMode = value;
+                m_eIPMode = value;
             }
         }
 
@@ -57,11 +57,11 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
         {
             get
             {
-                return m_iIPGateway;
+                return m_oIPGateway;
             }
             set
             {
-                m_iIPGateway = value;
+                m_oIPGateway = value;
             }
         }
 
@@ -70,9 +70,9 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
         /// The defaults apply until getIPConfig fills the object: no address, a /24 mask, DHCP
         /// autodetect and no gateway.
         /// </summary>
-        IPAddress m_iIPAddr = IPAddress.Parse("0.0.0.0");
-        IPAddress m_iIPSubnetMask = IPAddress.Parse("255.255.255.0");
-        DHCPModeType m_iIPMode = DHCPModeType.Autodetect;
-        IPAddress m_iIPGateway = IPAddress.Parse("0.0.0.0");
+        IPAddress m_oIPAddr = IPAddress.Parse("0.0.0.0");
+        IPAddress m_oIPSubnetMask = IPAddress.Parse("255.255.255.0");
+        DHCPModeType m_eIPMode = DHCPModeType.Autodetect;
+        IPAddress m_oIPGateway = IPAddress.Parse("0.0.0.0");
     }
 }
