@@ -22,7 +22,7 @@ namespace CalriNo.LECHardwareAbstraction
         /// </summary>
         public const int Size = 64;
         int m_iExceptionCode;
-        uint m_iLastOpcode;
+        uint m_uiLastOpcode;
         int m_iFIFOCount;
         int m_iFIFOLastData;
         int m_iFIFOCSReg;
@@ -43,7 +43,7 @@ namespace CalriNo.LECHardwareAbstraction
         public MecExceptionMessage(byte[] pbyteRecord)
         {
             m_iExceptionCode = 0;
-            m_iLastOpcode = 0;
+            m_uiLastOpcode = 0;
             m_iFIFOCount = 0;
             m_iFIFOLastData = 0;
             m_iFIFOCSReg = 0;
@@ -64,7 +64,7 @@ namespace CalriNo.LECHardwareAbstraction
 
             if (iCount < pbyteRecord.Length)
             {
-                m_iLastOpcode = BitConverter.ToUInt32(pbyteRecord, iCount);
+                m_uiLastOpcode = BitConverter.ToUInt32(pbyteRecord, iCount);
                 iCount += 4;
             }
 
@@ -103,8 +103,8 @@ namespace CalriNo.LECHardwareAbstraction
 
         public uint LastOpcode
         {
-            get { return m_iLastOpcode; }
-            set { m_iLastOpcode = value; }
+            get { return m_uiLastOpcode; }
+            set { m_uiLastOpcode = value; }
         }
 
         public int FIFOCount
