@@ -320,7 +320,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
                     // AvailPhys is divided by 1024, so the value sent is in kilobytes: 3,145,728
                     // free bytes gives 3072. Convert.ToUInt32 throws on values above
                     // uint.MaxValue, and the catch below turns that into 0.
-                    long memSize = Math.Abs((long)(memProps.AvailPhys / 1024)); // This is in kalobytes
+                    long memSize = Math.Abs(memProps.AvailPhys / 1024); // This is in kalobytes
                     return Convert.ToUInt32(memSize);
                 }
                 catch (Exception err)
