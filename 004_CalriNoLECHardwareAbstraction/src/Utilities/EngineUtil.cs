@@ -272,11 +272,11 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 					return;
 				}
 				// The timeout is floored at 10, so smaller configured values are sent as 10.
-				short liTimeout = (short)((poLaser.EnableTimeout >= 10) ? ((int)poLaser.EnableTimeout) : 10);
+				short lsTimeout = (short)((poLaser.EnableTimeout >= 10) ? ((int)poLaser.EnableTimeout) : 10);
 				lbyteOpcode = BitConverter.GetBytes((ushort)LECHAL.FPGAOpcodes.SetLaserEnableTimeout);
 				Array.Copy(lbyteOpcode, 0, pbyteBuf, piBufSize, lbyteOpcode.Length);
 				piBufSize += lbyteOpcode.Length;
-				lbyteOpcode = BitConverter.GetBytes(liTimeout);
+				lbyteOpcode = BitConverter.GetBytes(lsTimeout);
 				Array.Copy(lbyteOpcode, 0, pbyteBuf, piBufSize, lbyteOpcode.Length);
 				piBufSize += lbyteOpcode.Length;
 			}
@@ -321,11 +321,11 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 				// Bit 8 is always set. Bits 0, 1, 3, 4, 5 and 6 are set when the matching output
 				// is not active-high, bit 9 when power mode is on, and LaserOn2Cfg goes in from
 				// bit 10 upward.
-				short liData = (short)(LECHAL.LsrMode_Activate | ((!poLaser.LaserEnableHigh) ? LECHAL.LsrMode_EnablePolarity : 0) | ((!poLaser.LaserFPKHigh) ? LECHAL.LsrMode_FPKPolarity : 0) | ((!poLaser.LaserMOD1High) ? LECHAL.LsrMode_Mod1Polarity : 0) | ((!poLaser.LaserMOD2High) ? LECHAL.LsrMode_Mod2Polarity : 0) | ((!poLaser.LaserOnHigh) ? LECHAL.LsrMode_On1Polarity : 0) | ((!poLaser.LaserOn2High) ? LECHAL.LsrMode_On2Polarity : 0) | ((!poLaser.LaserPowerMode) ? 0 : LECHAL.LsrMode_PowerMode) | (poLaser.LaserOn2Cfg << 10));
+				short lsData = (short)(LECHAL.LsrMode_Activate | ((!poLaser.LaserEnableHigh) ? LECHAL.LsrMode_EnablePolarity : 0) | ((!poLaser.LaserFPKHigh) ? LECHAL.LsrMode_FPKPolarity : 0) | ((!poLaser.LaserMOD1High) ? LECHAL.LsrMode_Mod1Polarity : 0) | ((!poLaser.LaserMOD2High) ? LECHAL.LsrMode_Mod2Polarity : 0) | ((!poLaser.LaserOnHigh) ? LECHAL.LsrMode_On1Polarity : 0) | ((!poLaser.LaserOn2High) ? LECHAL.LsrMode_On2Polarity : 0) | ((!poLaser.LaserPowerMode) ? 0 : LECHAL.LsrMode_PowerMode) | (poLaser.LaserOn2Cfg << 10));
 				lbyteOpcode = BitConverter.GetBytes((ushort)LECHAL.FPGAOpcodes.SetLaserModeConfig);
 				Array.Copy(lbyteOpcode, 0, pbyteBuf, piBufSize, lbyteOpcode.Length);
 				piBufSize += lbyteOpcode.Length;
-				lbyteOpcode = BitConverter.GetBytes(liData);
+				lbyteOpcode = BitConverter.GetBytes(lsData);
 				Array.Copy(lbyteOpcode, 0, pbyteBuf, piBufSize, lbyteOpcode.Length);
 				piBufSize += lbyteOpcode.Length;
 			}
