@@ -272,7 +272,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
 					return;
 				}
 				// The timeout is floored at 10, so smaller configured values are sent as 10.
-				short lsTimeout = (short)((poLaser.EnableTimeout >= 10) ? ((int)poLaser.EnableTimeout) : 10);
+				short lsTimeout = (short)((poLaser.EnableTimeout >= 10) ? poLaser.EnableTimeout : 10);
 				lbyteOpcode = BitConverter.GetBytes((ushort)LECHAL.FPGAOpcodes.SetLaserEnableTimeout);
 				Array.Copy(lbyteOpcode, 0, pbyteBuf, piBufSize, lbyteOpcode.Length);
 				piBufSize += lbyteOpcode.Length;
