@@ -287,7 +287,7 @@ namespace CalriNo.LECEngine
         {
             if (plstEvents.Count == 0)
                 return;
-            bool abortInvalid = false;
+            bool stopCommandProcessing = false;
             foreach (object evt in plstEvents)
             {
                 if (evt != null)
@@ -296,9 +296,9 @@ namespace CalriNo.LECEngine
                     {
                         MecExceptionMessage emsg = evt as MecExceptionMessage;
                         if (emsg.ExceptionCode == (int)LECHAL.FPGAExceptMessage.QueueFull)
-                            abortInvalid = true;
+                            stopCommandProcessing = true;
                         if (emsg.ExceptionCode == (int)LECHAL.FPGAExceptMessage.ProcessAbort)
-                            abortInvalid = true;
+                            stopCommandProcessing = true;
                         // the exception code goes in the upper word of the opcode
                         int opCode = (int)LECHAL.FPGAOpcodes.ApplicationEvent | (int)((emsg.ExceptionCode<<16) & 0xFFFF0000L);
                         int intPayload = (int)emsg.LastOpcode;
@@ -324,7 +324,7 @@ namespace CalriNo.LECEngine
             // Command processing is stopped only once, after every collected message has been
             // passed on, so the host still receives the events that followed an 8001 or 9001
             // exception.
-            if (abortInvalid)
+            if (stopCommandProcessing)
                 LECHAL.Instance.StartCommandProcessing(false);
         }
         /// <summary>
