@@ -352,7 +352,7 @@ namespace CalriNo.LECEngine
             }
             // A nonzero load result is cast straight to JobOpStatus, so the job manager's codes
             // must match this enum's values.
-            if (status != 0)
+            if (status != (int)JobOpStatus.Success)
                 return (JobOpStatus)status;
             return JobOpStatus.Success;
         }
