@@ -51,7 +51,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
         {
             get
             {
-                return 7;
+                return ServerAdData.StatList;
             }
         }
 

@@ -68,7 +68,7 @@ namespace CalriNo.LECHardwareAbstraction.Utilities
         {
             get 
             { 
-                return 1; 
+                return ServerAdData.System; 
             }
         }
 
