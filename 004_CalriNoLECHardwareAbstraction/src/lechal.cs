@@ -1751,8 +1751,8 @@ namespace CalriNo.LECHardwareAbstraction
         /// commands. Will only export one tables worth of commands at a time.
         /// </summary>
         /// <param name="poConfig"></param>
-        /// <param name="piParameter"></param>
-        private bool ProcessFixedData(BaseConfig poConfig, int piParameter)
+        /// <param name="piTableId"></param>
+        private bool ProcessFixedData(BaseConfig poConfig, int piTableId)
         {
             Logging.Instance.Log(Logging.LogFlags.Debug, "DataThread.ProcessData() called.");
             try
@@ -1787,7 +1787,7 @@ namespace CalriNo.LECHardwareAbstraction
                     }
                     else if (poConfig is CorrTableReader)
                     {
-                        ProcessCorrectData((CorrTableReader)poConfig, piParameter,
+                        ProcessCorrectData((CorrTableReader)poConfig, piTableId,
                                             ref pBuffer, out iBufferSize, ref iIndexOpcode, out iNumExportedOpcodes);
                     }
                     else if (poConfig is PerformanceMatrixData)
