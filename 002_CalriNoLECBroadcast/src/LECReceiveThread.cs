@@ -440,7 +440,7 @@ namespace CalriNo.LECBroadcast
             catch (Exception e)
             {
                     Logging.Instance.Log("LECReceive.ExecuteWorkThread() - Exception =  " + e.Message);
-                    Logging.Instance.Log(0, e.ToString());
+                    Logging.Instance.Log(LoggingLevels.Error, e.ToString());
             }
 
 	        return false;
@@ -579,7 +579,7 @@ namespace CalriNo.LECBroadcast
                         }
 
                         Logging.Instance.Log(
-                                4, 
+                                LoggingLevels.Trace, 
                                 "LECReceive.UpdateServerList() - Server " 
                                 + ((pipAddress == null) ? "127.0.0.1" : pipAddress.ToString()) 
                                 + " holding " 
@@ -639,7 +639,7 @@ namespace CalriNo.LECBroadcast
             }
 
             Logging.Instance.Log(
-                4,
+                LoggingLevels.Trace,
                 "LECReceive.UpdateServerList() - Server "
                 + ((pipAddress == null) ? "127.0.0.1" : pipAddress.ToString())
                 + " holding "
