@@ -32,7 +32,7 @@ namespace CalriNo.LECBroadcast
 
         private BaseConfig m_oServerData;
         private string m_strClientData = "";
-        private int m_dtLastUpdate;
+        private int m_iLastUpdate;
         private IPAddress m_ipServerAddress;
         private uint m_uiContactRetry;
 
@@ -92,7 +92,7 @@ namespace CalriNo.LECBroadcast
                 // Every assignment counts as contact: LastUpdate takes the current tick count and
                 // the retry counter returns to zero, even when the same data is set again.
                 m_oServerData = value;
-                m_dtLastUpdate = Environment.TickCount;
+                m_iLastUpdate = Environment.TickCount;
                 m_uiContactRetry = 0;
             }
         }
@@ -111,7 +111,7 @@ namespace CalriNo.LECBroadcast
 		/// </summary>
 		public int LastUpdate
 		{
-			get{ return m_dtLastUpdate; }
+			get{ return m_iLastUpdate; }
 		}
 
 		/// <summary>
