@@ -57,11 +57,9 @@ namespace CalriNo.LECBroadcast
             ServerData = serverData;
             this.expirationTime = expirationTime;
 
-            TimerCallback _delegate = new TimerCallback(ValidateTimeoutCallback);
-
             // The timer first fires ValidateTimeout after construction and then at that period;
             // the instance itself is passed as state but the callback does not read it.
-            validateTimer = new Timer(_delegate, this, ValidateTimeout, ValidateTimeout);
+            validateTimer = new Timer(new TimerCallback(ValidateTimeoutCallback), this, ValidateTimeout, ValidateTimeout);
         }
 
         
