@@ -15,7 +15,7 @@ namespace CalriNo.LECBroadcast
         /// Default lifetime in milliseconds without an update; the three-argument constructor
         /// overwrites it, and the receive thread passes 8000.
         /// </summary>
-        private int expirationTime = 8000;
+        private int expirationTime = LECReceiveThread.ExpirationTime;
 
         /// <summary>
         /// Advertise event for callback
