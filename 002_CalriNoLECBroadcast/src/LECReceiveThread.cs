@@ -670,25 +670,25 @@ namespace CalriNo.LECBroadcast
         
                 // A device without an address falls back to its server name, and a device with
                 // neither falls back to its node MAC.
-                string name  = (device.ServerAddress == null) ? "" : device.ServerAddress.ToString();
-                string sname = (device.ServerData.ServerName.Length > 0) ? device.ServerData.ServerName : name;
+                string sip   = (device.ServerAddress == null) ? "" : device.ServerAddress.ToString();
+                string sname = (device.ServerData.ServerName.Length > 0) ? device.ServerData.ServerName : sip;
                 string smac  = (device.ServerData is SysInfoData)? ((SysInfoData)(device.ServerData)).NodeMACAddress : "";
 
-                if (name.Length > 0 || sname.Length > 0 || smac.Length > 0)
+                if (sip.Length > 0 || sname.Length > 0 || smac.Length > 0)
                 {
                     // An entry is added when the list is still empty or when either its address or
                     // its name has not been seen yet.
-                    if (lecList.Length == 0 || (name.Length > 0 && lecList.IndexOf(name) == -1) || (sname.Length > 0 && lecList.IndexOf(sname) == -1))
+                    if (lecList.Length == 0 || (sip.Length > 0 && lecList.IndexOf(sip) == -1) || (sname.Length > 0 && lecList.IndexOf(sname) == -1))
                     {
-                        if (name.Length > 0)
+                        if (sip.Length > 0)
                         {
-                            lecList = lecList + " " + name;
+                            lecList = lecList + " " + sip;
                         }
                         else
                         {
                             lecList = lecList + " " + sname;
                         }
-                        list.Add(new BroadcastNameData(sname, name, smac));
+                        list.Add(new BroadcastNameData(sname, sip, smac));
                     }
                 }
             }
