@@ -16,7 +16,7 @@ namespace CalriNo.LECSession
 		private bool m_bExternalStart = false;
 		private int m_iExternalPort;
 		private int m_iExternalDebounce;
-		private uint m_iExternalStartTimeout;
+		private uint m_uiExternalStartTimeout;
 		private int cacheSize;
 		private int m_iTriggerMode = 3;
 		private string m_strJobName = "";
@@ -67,8 +67,8 @@ namespace CalriNo.LECSession
 
 		public uint ExternalStartTimeout
 		{
-			get { return m_iExternalStartTimeout; }
-			set { m_iExternalStartTimeout = value; }
+			get { return m_uiExternalStartTimeout; }
+			set { m_uiExternalStartTimeout = value; }
 		}
 
 		public int CacheSize
