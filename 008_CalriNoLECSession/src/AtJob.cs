@@ -245,12 +245,12 @@ namespace CalriNo.LECSession
 				// ExternalPort fills the low byte. For example, mode 3 with port 2 gives 3*256+2 =
 				// 770 (0x0302). A port above 255 carries into the trigger byte. A mode of 128 or
 				// more gives a negative short with the same bit pattern.
-				short usTriggerMode = (short)((byte)TriggerMode * 256);	//trigger multiplied by 256 to fit to jump table max usage 65535
-				usTriggerMode += (short)ExternalPort;
+				short sTriggerMode = (short)((byte)TriggerMode * 256);	//trigger multiplied by 256 to fit to jump table max usage 65535
+				sTriggerMode += (short)ExternalPort;
 				
 				oCmd = new CalriNo.CommonLib.Protocol.AtCommand(
 					CommonLib.Protocol.LECOpcodes.ExternalStartConfig,
-					usTriggerMode,
+					sTriggerMode,
 					ExternalStartTimeout,
 					(uint)ExternalStartDebounce);
 				lstCmds.Add(oCmd);
@@ -403,16 +403,16 @@ namespace CalriNo.LECSession
 						// This reduces to 1024 * stepPeriod / frequency. For example, a step
 						// period of 10 with a frequency of 100 gives 102.4, which rounds to 102. A
 						// result above 32767 makes Convert.ToInt16 throw.
-						short usPeriod = Convert.ToInt16((256.0 / 
+						short sPeriod = Convert.ToInt16((256.0 / 
 							(((dFrequency/1000000.0)/4.0)/(m_dMarkSpeedStepPeriod/1000000.0)) ));
-						ayData[0] = usPeriod;
+						ayData[0] = sPeriod;
 
 						for(int sCount = 0; sCount < 256; sCount++)
 						{
 							// The amplitude is sin times the diameter, rounded to a short. A
 							// diameter beyond the short range throws.
-							short usAmplitude = Convert.ToInt16( ( Math.Sin( dStepSin * sCount ) * dDiameter ) );
-							ayData[sCount+1] = usAmplitude;
+							short sAmplitude = Convert.ToInt16( ( Math.Sin( dStepSin * sCount ) * dDiameter ) );
+							ayData[sCount+1] = sAmplitude;
 						}
 
 						break;
