@@ -407,12 +407,12 @@ namespace CalriNo.LECSession
 							(((dFrequency/1000000.0)/4.0)/(m_dMarkSpeedStepPeriod/1000000.0)) ));
 						ayData[0] = sPeriod;
 
-						for(int sCount = 0; sCount < 256; sCount++)
+						for(int iStep = 0; iStep < 256; iStep++)
 						{
 							// The amplitude is sin times the diameter, rounded to a short. A
 							// diameter beyond the short range throws.
-							short sAmplitude = Convert.ToInt16( ( Math.Sin( dStepSin * sCount ) * dDiameter ) );
-							ayData[sCount+1] = sAmplitude;
+							short sAmplitude = Convert.ToInt16( ( Math.Sin( dStepSin * iStep ) * dDiameter ) );
+							ayData[iStep+1] = sAmplitude;
 						}
 
 						break;
