@@ -404,32 +404,32 @@ namespace CalriNo.LECSession
 				Logging.Instance.Log(LoggingLevels.Trace, "LECEvent.ExecuteWorkThread() - Detected an FPGA event.");
 
 				Byte[] ayEvent = new Byte[EventData.ToBytesSize];
-				int siTotal = 0;
+				int iOffset = 0;
 				// The payload is a run of events, each of EventData.ToBytesSize bytes. An event
 				// whose low 16 bits of PayloadHigh are below 65 is followed by PayloadLow 32-bit
 				// register words, so a PayloadLow of 40 skips 160 extra bytes.
-				while (siTotal < ayDataBuffer.Length)
+				while (iOffset < ayDataBuffer.Length)
 				{
-					if (ayDataBuffer.Length - siTotal < EventData.ToBytesSize)
+					if (ayDataBuffer.Length - iOffset < EventData.ToBytesSize)
 					{
 						return false;
 					}
 
-					Array.Copy(ayDataBuffer, siTotal, ayEvent, 0, EventData.ToBytesSize);
+					Array.Copy(ayDataBuffer, iOffset, ayEvent, 0, EventData.ToBytesSize);
 					EventData oEvent = new EventData(ayEvent);
 
 					if ((oEvent.PayloadHigh & 0x0000FFFF) < 65)
 					{
 						// A data event that claims more words than remain in the buffer ends the
 						// thread instead of copying past the end.
-						if (oEvent.PayloadLow > (ayDataBuffer.Length - siTotal - EventData.ToBytesSize) / 4)
+						if (oEvent.PayloadLow > (ayDataBuffer.Length - iOffset - EventData.ToBytesSize) / 4)
 						{
 							return false;
 						}
 
 						Byte[] ayData = new Byte[oEvent.PayloadLow * 4];
-						Array.Copy(ayDataBuffer, siTotal + EventData.ToBytesSize, ayData, 0, oEvent.PayloadLow * 4);
-						siTotal += ((int)(oEvent.PayloadLow) * 4);
+						Array.Copy(ayDataBuffer, iOffset + EventData.ToBytesSize, ayData, 0, oEvent.PayloadLow * 4);
+						iOffset += ((int)(oEvent.PayloadLow) * 4);
 						string strData = RegistersToXml(ayData);
 						//only handles xml data events
 						OnDataNotify(oEvent.PayloadHigh, oEvent.PayloadLow, strData);
@@ -449,7 +449,7 @@ namespace CalriNo.LECSession
 						}
 						OnEventNotify(oEvent.PayloadHigh, oEvent.PayloadLow);
 					}
-					siTotal += EventData.ToBytesSize;
+					iOffset += EventData.ToBytesSize;
 				}
 
 				Logging.Instance.Log(LoggingLevels.Trace, "LECEvent.ExecuteWorkThread() - End Executing Work.");
