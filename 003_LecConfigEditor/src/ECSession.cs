@@ -62,7 +62,7 @@ public class ECSession
     public  eFixDataType  FixDataType(int i) { return (eFixDataType)iFixDataType[i]; }
     public  String StorageName(int i) { return strStorageName[i]; }
 
-    public string m_LocalIPAddress
+    public string LocalIPAddress
     {
         get { return _LocalIPAddress; }
         set { _LocalIPAddress = value; }
