@@ -1684,10 +1684,10 @@ namespace LecConfigEditor
 
                 case "ReadOnly":
                 default:
-                    string szStrParsed = "This item can not be modified by user:  " + EC1000List.SelectedItems[0].Text + "\n" +
+                    string strMessage = "This item can not be modified by user:  " + EC1000List.SelectedItems[0].Text + "\n" +
                         EC1000List.SelectedItems[0].SubItems[1].Text + "\n" +
                         EC1000List.SelectedItems[0].SubItems[3].Text;
-                    MessageBox.Show(szStrParsed);
+                    MessageBox.Show(strMessage);
                     return;
             }
 
