@@ -1655,13 +1655,13 @@ namespace LecConfigEditor
             // Display this data in a dialog box, where we are allowed to adjust it upto PMin and PMax
             customer.PValue.Visible = true;
             customer.TrueFalse.Visible = false;
-            customer.PMin.Text = EC1000List.SelectedItems[0].SubItems[5].Text;
-            customer.PMax.Text = EC1000List.SelectedItems[0].SubItems[6].Text;
+            customer.PMin.Text = EC1000List.SelectedItems[0].SubItems[(int)eParam.Pmin].Text;
+            customer.PMax.Text = EC1000List.SelectedItems[0].SubItems[(int)eParam.Pmax].Text;
             
             // String and Bool show N/A limits. Numeric types keep the min and max text. ReadOnly,
             // an empty type (grouping elements) and any unknown type only show the entry and never
             // open the editor.
-            switch (EC1000List.SelectedItems[0].SubItems[4].Text)
+            switch (EC1000List.SelectedItems[0].SubItems[(int)eParam.Ptype].Text)
             {
                 case "String":
                     customer.PMin.Text = "N/A";
@@ -1671,7 +1671,7 @@ namespace LecConfigEditor
                 case "Bool":
                     customer.PValue.Visible = false;
                     customer.TrueFalse.Visible = true;
-                    customer.TrueFalse.Text = EC1000List.SelectedItems[0].SubItems[1].Text;
+                    customer.TrueFalse.Text = EC1000List.SelectedItems[0].SubItems[(int)eParam.Pvalue].Text;
                     customer.PMin.Text = "N/A";
                     customer.PMax.Text = "N/A";
                     break;
@@ -1685,15 +1685,15 @@ namespace LecConfigEditor
                 case "ReadOnly":
                 default:
                     string strMessage = "This item can not be modified by user:  " + EC1000List.SelectedItems[0].Text + "\n" +
-                        EC1000List.SelectedItems[0].SubItems[1].Text + "\n" +
-                        EC1000List.SelectedItems[0].SubItems[3].Text;
+                        EC1000List.SelectedItems[0].SubItems[(int)eParam.Pvalue].Text + "\n" +
+                        EC1000List.SelectedItems[0].SubItems[(int)eParam.Pdescr].Text;
                     MessageBox.Show(strMessage);
                     return;
             }
 
-            customer.PName.Text = EC1000List.SelectedItems[0].SubItems[0].Text;
-            customer.PValue.Text = EC1000List.SelectedItems[0].SubItems[1].Text;
-            customer.PDescr.Text = EC1000List.SelectedItems[0].SubItems[3].Text;
+            customer.PName.Text = EC1000List.SelectedItems[0].SubItems[(int)eParam.Pname].Text;
+            customer.PValue.Text = EC1000List.SelectedItems[0].SubItems[(int)eParam.Pvalue].Text;
+            customer.PDescr.Text = EC1000List.SelectedItems[0].SubItems[(int)eParam.Pdescr].Text;
             // Show does not block, so this method returns before any value is entered.
             customer.Show();
         }
@@ -1703,12 +1703,12 @@ namespace LecConfigEditor
         {
             bool bInvalidValue = false;
             bool bReturnValue;
-            string strParsed = EC1000List.SelectedItems[0].SubItems[1].Text;
+            string strParsed = EC1000List.SelectedItems[0].SubItems[(int)eParam.Pvalue].Text;
             
             Console.WriteLine("\nLecConfigEditor: Parsing data  value= " + strPvalue + 
-                                                        " type= " + EC1000List.SelectedItems[0].SubItems[4].Text +
-                                                        " min= " + EC1000List.SelectedItems[0].SubItems[5].Text + 
-                                                        " max= " + EC1000List.SelectedItems[0].SubItems[6].Text);
+                                                        " type= " + EC1000List.SelectedItems[0].SubItems[(int)eParam.Ptype].Text +
+                                                        " min= " + EC1000List.SelectedItems[0].SubItems[(int)eParam.Pmin].Text + 
+                                                        " max= " + EC1000List.SelectedItems[0].SubItems[(int)eParam.Pmax].Text);
 
             try 
             {
@@ -1716,7 +1716,7 @@ namespace LecConfigEditor
                 {
                     // String, Bool and ReadOnly get no range check, and bTrueFalse true skips this
                     // whole switch.
-                    switch (EC1000List.SelectedItems[0].SubItems[4].Text)
+                    switch (EC1000List.SelectedItems[0].SubItems[(int)eParam.Ptype].Text)
                     {
                         case "ReadOnly":
                             break;
@@ -1737,8 +1737,8 @@ namespace LecConfigEditor
                             // of that Int, UInt, Float or Hex parameter invalid. Example: min 0,
                             // max 100, value 150 is rejected, and abc throws.
                             iIntValue = Convert.ToInt32(strPvalue);
-                            iIntMin = Convert.ToInt32(EC1000List.SelectedItems[0].SubItems[5].Text);
-                            iIntMax = Convert.ToInt32(EC1000List.SelectedItems[0].SubItems[6].Text);
+                            iIntMin = Convert.ToInt32(EC1000List.SelectedItems[0].SubItems[(int)eParam.Pmin].Text);
+                            iIntMax = Convert.ToInt32(EC1000List.SelectedItems[0].SubItems[(int)eParam.Pmax].Text);
                             
                             if ((iIntMin > iIntValue) || (iIntMax < iIntValue))
                                 bInvalidValue = true;
@@ -1751,8 +1751,8 @@ namespace LecConfigEditor
                             uint iUIntMax;
 
                             iUIntValue = Convert.ToUInt32(strPvalue);
-                            iUIntMin = Convert.ToUInt32(EC1000List.SelectedItems[0].SubItems[5].Text);
-                            iUIntMax = Convert.ToUInt32(EC1000List.SelectedItems[0].SubItems[6].Text);
+                            iUIntMin = Convert.ToUInt32(EC1000List.SelectedItems[0].SubItems[(int)eParam.Pmin].Text);
+                            iUIntMax = Convert.ToUInt32(EC1000List.SelectedItems[0].SubItems[(int)eParam.Pmax].Text);
 
                             if ((iUIntMin > iUIntValue) || (iUIntMax < iUIntValue))
                                 bInvalidValue = true;
@@ -1765,8 +1765,8 @@ namespace LecConfigEditor
                             double dFloatMax;
 
                             dFloatValue = Convert.ToDouble(strPvalue);
-                            dFloatMin   = Convert.ToDouble(EC1000List.SelectedItems[0].SubItems[5].Text);
-                            dFloatMax   = Convert.ToDouble(EC1000List.SelectedItems[0].SubItems[6].Text);
+                            dFloatMin   = Convert.ToDouble(EC1000List.SelectedItems[0].SubItems[(int)eParam.Pmin].Text);
+                            dFloatMax   = Convert.ToDouble(EC1000List.SelectedItems[0].SubItems[(int)eParam.Pmax].Text);
 
                             if ((dFloatMin > dFloatValue) || (dFloatMax < dFloatValue))
                                 bInvalidValue = true;
@@ -1781,8 +1781,8 @@ namespace LecConfigEditor
                             // Value and limits are parsed as base 16, with an optional 0x prefix,
                             // e.g. 1F is 31.
                             iHexValue = Convert.ToUInt32(strPvalue,16);
-                            iHexMin = Convert.ToUInt32(EC1000List.SelectedItems[0].SubItems[5].Text,16);
-                            iHexMax = Convert.ToUInt32(EC1000List.SelectedItems[0].SubItems[6].Text,16);
+                            iHexMin = Convert.ToUInt32(EC1000List.SelectedItems[0].SubItems[(int)eParam.Pmin].Text,16);
+                            iHexMax = Convert.ToUInt32(EC1000List.SelectedItems[0].SubItems[(int)eParam.Pmax].Text,16);
 
                             if ((iHexMin > iHexValue) || (iHexMax < iHexValue))
                                 bInvalidValue = true;
@@ -1798,14 +1798,14 @@ namespace LecConfigEditor
                 }
 
                 // If the values have not changed, dont bother with the rest.
-                if (EC1000List.SelectedItems[0].SubItems[1].Text == strPvalue)
+                if (EC1000List.SelectedItems[0].SubItems[(int)eParam.Pvalue].Text == strPvalue)
                     return false;
 
                 m_bDataModified = true;
 
                 // If this is a valid value, submit the string we parsed above
                 strParsed = strPvalue;
-                EC1000List.SelectedItems[0].SubItems[1].Text = strParsed;
+                EC1000List.SelectedItems[0].SubItems[(int)eParam.Pvalue].Text = strParsed;
 
                 // Mark dramatic modified value, so user sees a change from initial load, Red Font
                 EC1000List.SelectedItems[0].ForeColor = Color.Red;
@@ -1841,9 +1841,9 @@ namespace LecConfigEditor
                     {
                         Parameter param = (Parameter)treenode.Tag;
 
-                        if (param.Pvalue != EC1000List.Items[i].SubItems[1].Text)
+                        if (param.Pvalue != EC1000List.Items[i].SubItems[(int)eParam.Pvalue].Text)
                         {
-                            param.Pvalue = EC1000List.Items[i].SubItems[1].Text;
+                            param.Pvalue = EC1000List.Items[i].SubItems[(int)eParam.Pvalue].Text;
                             Console.WriteLine("Updating " + param.Pname + " with " + ((Parameter)treenode.Tag).Pvalue);
                             param.Pchanged = true;
                             treenode.Tag = param;
