@@ -73,16 +73,16 @@ public class ECSession
     }
     public int PortNumber
     {
-        get { return _piPortNumber; }
+        get { return _iPortNumber; }
     }
     string _LocalIPAddress;
     string _strAddress;
-    Int32 _piPortNumber;
+    Int32 _iPortNumber;
 
     public ECSession(string strLocalIPAddress, string strAddress, int piPortNumber)
     {
         _strAddress = strAddress;
-        _piPortNumber = piPortNumber;
+        _iPortNumber = piPortNumber;
         _LocalIPAddress = strLocalIPAddress;
         Console.WriteLine("\n\nCreating SESSION object. ");
         cS = new Session();
@@ -100,8 +100,8 @@ public class ECSession
         Console.WriteLine("\nAbout to loginSession( ) .......");
     	// Logs in with an empty user name and password; LEC_TIMEOUT is passed through to every
     	// session call.
-    	uint retVal = cS.loginSession(_LocalIPAddress, _strAddress, _piPortNumber, strUserName, strPassword, LEC_TIMEOUT);
-		ECUtils.DisplayErr(retVal,"cS.loginSession",_strAddress,System.Convert.ToString(_piPortNumber),"");
+    	uint retVal = cS.loginSession(_LocalIPAddress, _strAddress, _iPortNumber, strUserName, strPassword, LEC_TIMEOUT);
+		ECUtils.DisplayErr(retVal,"cS.loginSession",_strAddress,System.Convert.ToString(_iPortNumber),"");
 
 		if(0 != retVal)
 		{
