@@ -135,7 +135,7 @@ static IntPtr  hConsole = (IntPtr)0;
 
     // Display the and report the LMC error condition
     public static void DisplayErr(UInt32 err,
-        string strFnctionName,
+        string strFunctionName,
         string strParam1,
         string strParam2,
         string strRawData)
@@ -147,12 +147,12 @@ static IntPtr  hConsole = (IntPtr)0;
         {
             // The name and both parameters must be non-null, because ToString() is called on each
             // of them.
-            LogWrite("\n SUCCESS " + strFnctionName.ToString() + "( " + strParam1.ToString()
+            LogWrite("\n SUCCESS " + strFunctionName.ToString() + "( " + strParam1.ToString()
                 + ", " + strParam2.ToString() + " )  SUCCESS\n");
         }
         else
         {
-            LogWrite("FAILED  " + strFnctionName.ToString() + "( " + strParam1.ToString()
+            LogWrite("FAILED  " + strFunctionName.ToString() + "( " + strParam1.ToString()
                 + ", " + strParam2.ToString() + " ) FAILED err= " + err.ToString() + "\n");
 
             switch (err)
