@@ -579,18 +579,18 @@ static IntPtr  hConsole = (IntPtr)0;
      string strInString)  // found result
     {
         // Elements are matched by tag name across the whole document, at any depth.
-        System.Xml.XmlNodeList root = xmlDoc.GetElementsByTagName(strSearchElement);
+        System.Xml.XmlNodeList lstElements = xmlDoc.GetElementsByTagName(strSearchElement);
 
-        if (root.Count == 0)
+        if (lstElements.Count == 0)
             return;
 
         // An empty parent name accepts the first candidate at the skip index; otherwise the index
         // moves forward until an element whose direct parent has that name is found, and returns
         // silently when the list runs out.
-        while ("" != strSearchParent && root.Item(iElementSkipCount).ParentNode.Name != strSearchParent)
+        while ("" != strSearchParent && lstElements.Item(iElementSkipCount).ParentNode.Name != strSearchParent)
         {
             // Early termination condition
-            if (++iElementSkipCount >= root.Count)
+            if (++iElementSkipCount >= lstElements.Count)
                 return;
         }
 
@@ -598,11 +598,11 @@ static IntPtr  hConsole = (IntPtr)0;
 
         if (strSearchAttribute == null)
         {
-            if (root != null)
+            if (lstElements != null)
             {
                 // An empty parent name with a skip index past the last match gives a null item
                 // here.
-                root.Item(iElementSkipCount).InnerText = strInString;
+                lstElements.Item(iElementSkipCount).InnerText = strInString;
             }
             else
             {
@@ -613,10 +613,10 @@ static IntPtr  hConsole = (IntPtr)0;
         {
             // An existing attribute is overwritten; a missing one is only logged and never
             // created.
-            if (root.Item(iElementSkipCount) != null &&
-                         root.Item(iElementSkipCount).Attributes != null &&
-                          root.Item(iElementSkipCount).Attributes[strSearchAttribute] != null)
-                root.Item(iElementSkipCount).Attributes[strSearchAttribute].Value = strInString;
+            if (lstElements.Item(iElementSkipCount) != null &&
+                         lstElements.Item(iElementSkipCount).Attributes != null &&
+                          lstElements.Item(iElementSkipCount).Attributes[strSearchAttribute] != null)
+                lstElements.Item(iElementSkipCount).Attributes[strSearchAttribute].Value = strInString;
             else
                 LogWrite("Has No Attrib<" + strSearchAttribute.ToString() + "> ");
         }
