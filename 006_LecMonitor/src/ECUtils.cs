@@ -47,11 +47,11 @@ public class ECUtils
 /// Console handle shared by all colour calls; zero means ConsoleInit has not run or ConsoleEnd has
 /// released it, and the colour calls then do nothing and report true.
 /// </summary>
-static IntPtr  hConsole = (IntPtr)0;
+static IntPtr  hConsole = IntPtr.Zero;
     public static int ConsoleInit()
     {
         // Only the first call fetches the handle; later calls leave it unchanged.
-        if ((IntPtr)0 == hConsole) // static so it stays = 0 ie NULL
+        if (IntPtr.Zero == hConsole) // static so it stays = 0 ie NULL
         {
              // -11 selects the standard output handle for GetStdHandle.
              int STD_OUTPUT_HANDLE = -11;
@@ -62,12 +62,12 @@ static IntPtr  hConsole = (IntPtr)0;
 
     public static int ConsoleEnd()
     {
-        if ((IntPtr)0 != hConsole)
+        if (IntPtr.Zero != hConsole)
         {
             // White is restored before the handle is cleared so the console is not left in red
             // after exit.
             SetConsoleTextAttribute(hConsole, ECUtils.CharacterAttributes.FOREGROUND_WHITE);
-            hConsole = (IntPtr)0;
+            hConsole = IntPtr.Zero;
         }
         return 0;
     }
@@ -79,7 +79,7 @@ static IntPtr  hConsole = (IntPtr)0;
     public static bool ConsoleChangeColor()
     {
         bool bStatus = true;
-        if ((IntPtr)0 != hConsole)
+        if (IntPtr.Zero != hConsole)
         {
             bStatus = SetConsoleTextAttribute(hConsole,
      ECUtils.CharacterAttributes.FOREGROUND_INTENSITY | ECUtils.CharacterAttributes.FOREGROUND_RED);
@@ -90,7 +90,7 @@ static IntPtr  hConsole = (IntPtr)0;
     public static bool ConsoleRestoreColor()
     {
         bool bStatus = true;
-        if ((IntPtr)0 != hConsole)
+        if (IntPtr.Zero != hConsole)
         {
             bStatus = SetConsoleTextAttribute(hConsole, ECUtils.CharacterAttributes.FOREGROUND_WHITE);
         }
