@@ -276,7 +276,7 @@ namespace CalriNo.LECBroadcast
 
                         // Hook the handler before the thread starts so no advertisement received at
                         // startup is missed.
-                        locBroadcastRec.OnAdvertiseEvent += new AdvertiseEventHandler( this.oUDPNewRec_OnAdvertiseEvent );
+                        locBroadcastRec.OnAdvertiseEvent += new AdvertiseEventHandler( this.locBroadcastRec_OnAdvertiseEvent );
 
                         // The receiver is stored only after its thread has started, so a failed start
                         // leaves no record behind, and the caller gets -1 as its id.
@@ -683,7 +683,7 @@ namespace CalriNo.LECBroadcast
         }
 
         /// AdvertiseEvent Handler
-        private void oUDPNewRec_OnAdvertiseEvent(object sender, AdvertiseEventArgs e)
+        private void locBroadcastRec_OnAdvertiseEvent(object sender, AdvertiseEventArgs e)
         {
             // Copy the delegate first so that an unsubscribe on another thread between the null
             // test and the call cannot cause a null invocation. The handler runs on whichever
