@@ -188,7 +188,7 @@ namespace CalriNo.Tests.LecConfigEditor
                 m_oThread.Join(10000);
             }
             // The editor leaves the advertisement receiver attached when it is closed.
-            Field<ECBroadcast>("m_iBroadcast")?.Detach();
+            Field<ECBroadcast>("m_oBroadcast")?.Detach();
         }
     }
 }

@@ -338,7 +338,7 @@ namespace CalriNo.Tests.LecConfigEditor
         {
             using (EditorWindow editor = new EditorWindow("192.0.2.1"))
             {
-                Assert.Null(editor.Field<ECBroadcast>("m_iBroadcast"));
+                Assert.Null(editor.Field<ECBroadcast>("m_oBroadcast"));
                 string text;
                 Form box = editor.MessageBox("LecConfigEditor: Load data", out text);
                 Assert.Equal("Error: while searching for targets. None found.", text);

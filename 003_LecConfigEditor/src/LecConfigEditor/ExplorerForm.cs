@@ -29,7 +29,7 @@ namespace LecConfigEditor
 
 		private string m_strLocalAddress = "192.168.101.22";
 
-        private ECBroadcast m_iBroadcast;
+        private ECBroadcast m_oBroadcast;
         private ECSession m_iSession;
 
         private ArrayList m_oTargetDataList = new ArrayList();
@@ -100,11 +100,11 @@ namespace LecConfigEditor
             // Save our current path for later.
             path = Directory.GetCurrentDirectory();
 
-            // Attach to ECBroadcast; when that fails m_iBroadcast stays null, and the load below
+            // Attach to ECBroadcast; when that fails m_oBroadcast stays null, and the load below
             // reports that no target was found.
             try
             {
-                m_iBroadcast = new ECBroadcast(m_strLocalAddress);
+                m_oBroadcast = new ECBroadcast(m_strLocalAddress);
             }
             catch (Exception)
             {
@@ -372,8 +372,8 @@ namespace LecConfigEditor
 
         private void LecEC100Closing()
         {
-            if (m_iBroadcast != null)
-                m_iBroadcast.Detach();
+            if (m_oBroadcast != null)
+                m_oBroadcast.Detach();
         }
 
         // Detect all EC1000s on LAN and read the matching XML formated configuration files
@@ -384,7 +384,7 @@ namespace LecConfigEditor
             uint    rc = 0;
             uint okTargetCnt = 0;
 
-            if (m_iBroadcast == null)
+            if (m_oBroadcast == null)
             {
                 Console.WriteLine("\nLecConfigEditor: ERROR iBroadcast not created. ");
                 return 0;
@@ -404,7 +404,7 @@ namespace LecConfigEditor
             {
                 // All ten searches run, and only the last one's result code, count and list are
                 // kept.
-                rc = m_iBroadcast.SearchEC1000s(out targetCount, out strEC1000List, 1);
+                rc = m_oBroadcast.SearchEC1000s(out targetCount, out strEC1000List, 1);
 
                 // Update Progress Bar.
                 progressBar1.PerformStep();
@@ -451,13 +451,13 @@ namespace LecConfigEditor
         // Load all data from an EC1000
         private bool GetEC1000Data(TargetData oTargetData)
         {
-            if (m_iBroadcast != null)
+            if (m_oBroadcast != null)
             {
                 string strEC1000Data;
 
                 // ReadSysInfo comes before the session is built, because the session takes
-                // strCurrECAddress and iCurrECPortNumber from m_iBroadcast.
-                m_iBroadcast.ReadSysInfo(oTargetData.TargetName, out strEC1000Data);
+                // strCurrECAddress and iCurrECPortNumber from m_oBroadcast.
+                m_oBroadcast.ReadSysInfo(oTargetData.TargetName, out strEC1000Data);
 
                 // Set Progress Bar.
                 progressBar1.Visible = true;
@@ -467,8 +467,8 @@ namespace LecConfigEditor
                 progressBar1.Step = 1;
 
                 m_iSession = new ECSession(m_strLocalAddress,
-                                           m_iBroadcast.strCurrECAddress,
-                                           m_iBroadcast.iCurrECPortNumber);
+                                           m_oBroadcast.strCurrECAddress,
+                                           m_oBroadcast.iCurrECPortNumber);
 
                 if (m_iSession != null && m_iSession.Attach())
 				{
@@ -476,8 +476,8 @@ namespace LecConfigEditor
                     progressBar1.PerformStep();
                     this.Refresh();
 
-                    oTargetData.strECAddress = m_iBroadcast.strCurrECAddress;
-                    oTargetData.iECPortNumber = m_iBroadcast.iCurrECPortNumber;
+                    oTargetData.strECAddress = m_oBroadcast.strCurrECAddress;
+                    oTargetData.iECPortNumber = m_oBroadcast.iCurrECPortNumber;
 
                     // Eight sections per target. All four arrays use the same index as
                     // ReadFixData, WriteFixData and StorageName.
