@@ -30,7 +30,7 @@ namespace LecConfigEditor
 		private string m_strLocalAddress = "192.168.101.22";
 
         private ECBroadcast m_oBroadcast;
-        private ECSession m_iSession;
+        private ECSession m_oSession;
 
         private ArrayList m_oTargetDataList = new ArrayList();
         private ArrayList curList = null;        
@@ -466,11 +466,11 @@ namespace LecConfigEditor
                 progressBar1.Value = 1;
                 progressBar1.Step = 1;
 
-                m_iSession = new ECSession(m_strLocalAddress,
+                m_oSession = new ECSession(m_strLocalAddress,
                                            m_oBroadcast.strCurrECAddress,
                                            m_oBroadcast.iCurrECPortNumber);
 
-                if (m_iSession != null && m_iSession.Attach())
+                if (m_oSession != null && m_oSession.Attach())
 				{
                     // Update Progress Bar.
                     progressBar1.PerformStep();
@@ -492,7 +492,7 @@ namespace LecConfigEditor
                         // An empty string stands for no data. LoadDataToXML returns early on it.
                         oTargetData.strFixDatas[i] = "";
                     
-                        uint rc = m_iSession.ReadFixData(out oTargetData.strFixDatas[i], i);
+                        uint rc = m_oSession.ReadFixData(out oTargetData.strFixDatas[i], i);
                         if (rc == 0)
                         {
                             // A failed read skips this, so that section's type and storage name
@@ -501,8 +501,8 @@ namespace LecConfigEditor
                         }
                         else
                         {
-                            Console.WriteLine("Error: "+rc + " while reading fix data, unable to read '"+m_iSession.StorageName(i)+"' from target: "+oTargetData.TargetName);
-                            MessageBox.Show("Error: "+rc + " while reading fix data, unable to read '"+m_iSession.StorageName(i)+"' from target: "+oTargetData.TargetName,"LecConfigEditor: Load data");
+                            Console.WriteLine("Error: "+rc + " while reading fix data, unable to read '"+m_oSession.StorageName(i)+"' from target: "+oTargetData.TargetName);
+                            MessageBox.Show("Error: "+rc + " while reading fix data, unable to read '"+m_oSession.StorageName(i)+"' from target: "+oTargetData.TargetName,"LecConfigEditor: Load data");
                         }
 
                         // Update Progress Bar.
@@ -510,7 +510,7 @@ namespace LecConfigEditor
                         this.Refresh();
                     }
 
-                    m_iSession.Detach();
+                    m_oSession.Detach();
 
                     // Update Progress Bar.
                     progressBar1.PerformStep();
@@ -654,14 +654,14 @@ namespace LecConfigEditor
         // Load an XML formated configuration file for a particular fix data of a target
         private void LoadDataFromXML(TargetData oTargetData, string strFixData, int iFixDataIndex)
         {
-            if (m_iSession == null)
+            if (m_oSession == null)
                 return;
 
             // The type and storage name are recorded even for empty text, so the section still
             // shows in the tree. A section read from a local file keeps its target's storage name,
-            // as m_iSession then belongs to the target loaded or saved last.
-            oTargetData.FixDataType[iFixDataIndex] = m_iSession.FixDataType(iFixDataIndex);
-            oTargetData.StorageNames[iFixDataIndex] = oTargetData.StorageNames[iFixDataIndex] ?? m_iSession.StorageName(iFixDataIndex);
+            // as m_oSession then belongs to the target loaded or saved last.
+            oTargetData.FixDataType[iFixDataIndex] = m_oSession.FixDataType(iFixDataIndex);
+            oTargetData.StorageNames[iFixDataIndex] = oTargetData.StorageNames[iFixDataIndex] ?? m_oSession.StorageName(iFixDataIndex);
 
             // Empty text leaves the section's list null, so the section shows without children.
             if (strFixData.Length == 0)
@@ -821,13 +821,13 @@ namespace LecConfigEditor
             progressBar1.Value = 1;
             progressBar1.Step = 1;
 
-			m_iSession = new ECSession(m_strLocalAddress,
+			m_oSession = new ECSession(m_strLocalAddress,
 				                       oTargetData.strECAddress,
 				                       oTargetData.iECPortNumber);
 			// The storage names of sets 2 to 7 come from this target's CONTROL set (index 1).
-			m_iSession.UpdateStorageNames(oTargetData.strFixDatas[1]);
+			m_oSession.UpdateStorageNames(oTargetData.strFixDatas[1]);
 
-			if (m_iSession == null || m_iSession.Attach() == false) 
+			if (m_oSession == null || m_oSession.Attach() == false) 
             {
                 bSaveEC1000sOk = false;
                 Console.WriteLine("Error: while saving fix data, unable to connect to target: " + oTargetData.TargetName);
@@ -849,7 +849,7 @@ namespace LecConfigEditor
                     {
                         // The flag is cleared once the section is written, so a section whose
                         // write fails is sent again by the next save.
-                        uint rc = m_iSession.WriteFixData(oTargetData.strFixDatas[i],i);
+                        uint rc = m_oSession.WriteFixData(oTargetData.strFixDatas[i],i);
                         if (rc != 0)
                         {
                             Console.WriteLine("Error: "+rc + " while saving fix data, unable to write "+oTargetData.StorageNames[i] +" to target: "+oTargetData.TargetName);
@@ -865,7 +865,7 @@ namespace LecConfigEditor
                     this.Refresh();
                 }
 
-                m_iSession.Detach();
+                m_oSession.Detach();
             }
         
             // Update Progress Bar.
@@ -880,7 +880,7 @@ namespace LecConfigEditor
         // Create an XML formated configuration file for a particular fix data of a target
         private void LoadDataToXML(TargetData oTargetData, ref string strFixData, int iFixDataIndex)
         {
-            if (m_iSession == null){
+            if (m_oSession == null){
                  return;
             }
 
@@ -1957,7 +1957,7 @@ namespace LecConfigEditor
                                         // being appended.
                                         RemoveConfigList(curTarget, i);
                                         curTarget.strFixDatas[i] = formatData;
-                                        // LoadDataFromXML returns before parsing when m_iSession
+                                        // LoadDataFromXML returns before parsing when m_oSession
                                         // is null, so an import only yields parameters after a
                                         // session has been created by a target load.
                                         LoadDataFromXML(curTarget,formatData,i);
