@@ -370,7 +370,7 @@ namespace LecConfigEditor
 		}
 		#endregion
 
-        private void LecEC100Closing()
+        private void LecEC1000Closing()
         {
             if (m_oBroadcast != null)
                 m_oBroadcast.Detach();
@@ -1582,7 +1582,7 @@ namespace LecConfigEditor
                 if (LoadAllEC1000s() == 0) 
                 {
                     MessageBox.Show("Error: while searching for targets. None found.", "LecConfigEditor: Load data");
-                    LecEC100Closing();
+                    LecEC1000Closing();
                     Close();
                 }
 
