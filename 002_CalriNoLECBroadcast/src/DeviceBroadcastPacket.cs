@@ -15,7 +15,7 @@ namespace CalriNo.LECBroadcast
         /// Default lifetime in milliseconds without an update; the three-argument constructor
         /// overwrites it, and the receive thread passes 8000.
         /// </summary>
-        private int expirationTime = 8000;
+        private int expirationTime = LECReceiveThread.ExpirationTime;
 
         /// <summary>
         /// Advertise event for callback
@@ -32,7 +32,7 @@ namespace CalriNo.LECBroadcast
 
         private BaseConfig m_oServerData;
         private string m_strClientData = "";
-        private int m_dtLastUpdate;
+        private int m_iLastUpdate;
         private IPAddress m_ipServerAddress;
         private uint m_uiContactRetry;
 
@@ -57,11 +57,9 @@ namespace CalriNo.LECBroadcast
             ServerData = serverData;
             this.expirationTime = expirationTime;
 
-            TimerCallback _delegate = new TimerCallback(ValidateTimeoutCallback);
-
             // The timer first fires ValidateTimeout after construction and then at that period;
             // the instance itself is passed as state but the callback does not read it.
-            validateTimer = new Timer(_delegate, this, ValidateTimeout, ValidateTimeout);
+            validateTimer = new Timer(new TimerCallback(ValidateTimeoutCallback), this, ValidateTimeout, ValidateTimeout);
         }
 
         
@@ -92,7 +90,7 @@ namespace CalriNo.LECBroadcast
                 // Every assignment counts as contact: LastUpdate takes the current tick count and
                 // the retry counter returns to zero, even when the same data is set again.
                 m_oServerData = value;
-                m_dtLastUpdate = Environment.TickCount;
+                m_iLastUpdate = Environment.TickCount;
                 m_uiContactRetry = 0;
             }
         }
@@ -111,7 +109,7 @@ namespace CalriNo.LECBroadcast
 		/// </summary>
 		public int LastUpdate
 		{
-			get{ return m_dtLastUpdate; }
+			get{ return m_iLastUpdate; }
 		}
 
 		/// <summary>

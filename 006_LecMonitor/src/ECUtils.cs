@@ -47,11 +47,11 @@ public class ECUtils
 /// Console handle shared by all colour calls; zero means ConsoleInit has not run or ConsoleEnd has
 /// released it, and the colour calls then do nothing and report true.
 /// </summary>
-static IntPtr  hConsole = (IntPtr)0;
+static IntPtr  hConsole = IntPtr.Zero;
     public static int ConsoleInit()
     {
         // Only the first call fetches the handle; later calls leave it unchanged.
-        if ((IntPtr)0 == hConsole) // static so it stays = 0 ie NULL
+        if (IntPtr.Zero == hConsole) // static so it stays = 0 ie NULL
         {
              // -11 selects the standard output handle for GetStdHandle.
              int STD_OUTPUT_HANDLE = -11;
@@ -62,12 +62,12 @@ static IntPtr  hConsole = (IntPtr)0;
 
     public static int ConsoleEnd()
     {
-        if ((IntPtr)0 != hConsole)
+        if (IntPtr.Zero != hConsole)
         {
             // White is restored before the handle is cleared so the console is not left in red
             // after exit.
             SetConsoleTextAttribute(hConsole, ECUtils.CharacterAttributes.FOREGROUND_WHITE);
-            hConsole = (IntPtr)0;
+            hConsole = IntPtr.Zero;
         }
         return 0;
     }
@@ -79,7 +79,7 @@ static IntPtr  hConsole = (IntPtr)0;
     public static bool ConsoleChangeColor()
     {
         bool bStatus = true;
-        if ((IntPtr)0 != hConsole)
+        if (IntPtr.Zero != hConsole)
         {
             bStatus = SetConsoleTextAttribute(hConsole,
      ECUtils.CharacterAttributes.FOREGROUND_INTENSITY | ECUtils.CharacterAttributes.FOREGROUND_RED);
@@ -90,7 +90,7 @@ static IntPtr  hConsole = (IntPtr)0;
     public static bool ConsoleRestoreColor()
     {
         bool bStatus = true;
-        if ((IntPtr)0 != hConsole)
+        if (IntPtr.Zero != hConsole)
         {
             bStatus = SetConsoleTextAttribute(hConsole, ECUtils.CharacterAttributes.FOREGROUND_WHITE);
         }
@@ -135,7 +135,7 @@ static IntPtr  hConsole = (IntPtr)0;
 
     // Display the and report the LMC error condition
     public static void DisplayErr(UInt32 err,
-        string strFnctionName,
+        string strFunctionName,
         string strParam1,
         string strParam2,
         string strRawData)
@@ -147,12 +147,12 @@ static IntPtr  hConsole = (IntPtr)0;
         {
             // The name and both parameters must be non-null, because ToString() is called on each
             // of them.
-            LogWrite("\n SUCCESS " + strFnctionName.ToString() + "( " + strParam1.ToString()
+            LogWrite("\n SUCCESS " + strFunctionName.ToString() + "( " + strParam1.ToString()
                 + ", " + strParam2.ToString() + " )  SUCCESS\n");
         }
         else
         {
-            LogWrite("FAILED  " + strFnctionName.ToString() + "( " + strParam1.ToString()
+            LogWrite("FAILED  " + strFunctionName.ToString() + "( " + strParam1.ToString()
                 + ", " + strParam2.ToString() + " ) FAILED err= " + err.ToString() + "\n");
 
             switch (err)
@@ -579,18 +579,18 @@ static IntPtr  hConsole = (IntPtr)0;
      string strInString)  // found result
     {
         // Elements are matched by tag name across the whole document, at any depth.
-        System.Xml.XmlNodeList root = xmlDoc.GetElementsByTagName(strSearchElement);
+        System.Xml.XmlNodeList lstElements = xmlDoc.GetElementsByTagName(strSearchElement);
 
-        if (root.Count == 0)
+        if (lstElements.Count == 0)
             return;
 
         // An empty parent name accepts the first candidate at the skip index; otherwise the index
         // moves forward until an element whose direct parent has that name is found, and returns
         // silently when the list runs out.
-        while ("" != strSearchParent && root.Item(iElementSkipCount).ParentNode.Name != strSearchParent)
+        while ("" != strSearchParent && lstElements.Item(iElementSkipCount).ParentNode.Name != strSearchParent)
         {
             // Early termination condition
-            if (++iElementSkipCount >= root.Count)
+            if (++iElementSkipCount >= lstElements.Count)
                 return;
         }
 
@@ -598,11 +598,11 @@ static IntPtr  hConsole = (IntPtr)0;
 
         if (strSearchAttribute == null)
         {
-            if (root != null)
+            if (lstElements != null)
             {
                 // An empty parent name with a skip index past the last match gives a null item
                 // here.
-                root.Item(iElementSkipCount).InnerText = strInString;
+                lstElements.Item(iElementSkipCount).InnerText = strInString;
             }
             else
             {
@@ -613,10 +613,10 @@ static IntPtr  hConsole = (IntPtr)0;
         {
             // An existing attribute is overwritten; a missing one is only logged and never
             // created.
-            if (root.Item(iElementSkipCount) != null &&
-                         root.Item(iElementSkipCount).Attributes != null &&
-                          root.Item(iElementSkipCount).Attributes[strSearchAttribute] != null)
-                root.Item(iElementSkipCount).Attributes[strSearchAttribute].Value = strInString;
+            if (lstElements.Item(iElementSkipCount) != null &&
+                         lstElements.Item(iElementSkipCount).Attributes != null &&
+                          lstElements.Item(iElementSkipCount).Attributes[strSearchAttribute] != null)
+                lstElements.Item(iElementSkipCount).Attributes[strSearchAttribute].Value = strInString;
             else
                 LogWrite("Has No Attrib<" + strSearchAttribute.ToString() + "> ");
         }

@@ -29,8 +29,8 @@ namespace LecConfigEditor
 
 		private string m_strLocalAddress = "192.168.101.22";
 
-        private ECBroadcast m_iBroadcast;
-        private ECSession m_iSession;
+        private ECBroadcast m_oBroadcast;
+        private ECSession m_oSession;
 
         private ArrayList m_oTargetDataList = new ArrayList();
         private ArrayList curList = null;        
@@ -100,11 +100,11 @@ namespace LecConfigEditor
             // Save our current path for later.
             path = Directory.GetCurrentDirectory();
 
-            // Attach to ECBroadcast; when that fails m_iBroadcast stays null, and the load below
+            // Attach to ECBroadcast; when that fails m_oBroadcast stays null, and the load below
             // reports that no target was found.
             try
             {
-                m_iBroadcast = new ECBroadcast(m_strLocalAddress);
+                m_oBroadcast = new ECBroadcast(m_strLocalAddress);
             }
             catch (Exception)
             {
@@ -370,10 +370,10 @@ namespace LecConfigEditor
 		}
 		#endregion
 
-        private void LecEC100Closing()
+        private void LecEC1000Closing()
         {
-            if (m_iBroadcast != null)
-                m_iBroadcast.Detach();
+            if (m_oBroadcast != null)
+                m_oBroadcast.Detach();
         }
 
         // Detect all EC1000s on LAN and read the matching XML formated configuration files
@@ -384,7 +384,7 @@ namespace LecConfigEditor
             uint    rc = 0;
             uint okTargetCnt = 0;
 
-            if (m_iBroadcast == null)
+            if (m_oBroadcast == null)
             {
                 Console.WriteLine("\nLecConfigEditor: ERROR iBroadcast not created. ");
                 return 0;
@@ -404,7 +404,7 @@ namespace LecConfigEditor
             {
                 // All ten searches run, and only the last one's result code, count and list are
                 // kept.
-                rc = m_iBroadcast.SearchEC1000s(out targetCount, out strEC1000List, 1);
+                rc = m_oBroadcast.SearchEC1000s(out targetCount, out strEC1000List, 1);
 
                 // Update Progress Bar.
                 progressBar1.PerformStep();
@@ -451,13 +451,13 @@ namespace LecConfigEditor
         // Load all data from an EC1000
         private bool GetEC1000Data(TargetData oTargetData)
         {
-            if (m_iBroadcast != null)
+            if (m_oBroadcast != null)
             {
                 string strEC1000Data;
 
                 // ReadSysInfo comes before the session is built, because the session takes
-                // strCurrECAddress and iCurrECPortNumber from m_iBroadcast.
-                m_iBroadcast.ReadSysInfo(oTargetData.TargetName, out strEC1000Data);
+                // strCurrECAddress and iCurrECPortNumber from m_oBroadcast.
+                m_oBroadcast.ReadSysInfo(oTargetData.TargetName, out strEC1000Data);
 
                 // Set Progress Bar.
                 progressBar1.Visible = true;
@@ -466,18 +466,18 @@ namespace LecConfigEditor
                 progressBar1.Value = 1;
                 progressBar1.Step = 1;
 
-                m_iSession = new ECSession(m_strLocalAddress,
-                                           m_iBroadcast.strCurrECAddress,
-                                           m_iBroadcast.iCurrECPortNumber);
+                m_oSession = new ECSession(m_strLocalAddress,
+                                           m_oBroadcast.strCurrECAddress,
+                                           m_oBroadcast.iCurrECPortNumber);
 
-                if (m_iSession != null && m_iSession.Attach())
+                if (m_oSession != null && m_oSession.Attach())
 				{
                     // Update Progress Bar.
                     progressBar1.PerformStep();
                     this.Refresh();
 
-                    oTargetData.strECAddress = m_iBroadcast.strCurrECAddress;
-                    oTargetData.iECPortNumber = m_iBroadcast.iCurrECPortNumber;
+                    oTargetData.strECAddress = m_oBroadcast.strCurrECAddress;
+                    oTargetData.iECPortNumber = m_oBroadcast.iCurrECPortNumber;
 
                     // Eight sections per target. All four arrays use the same index as
                     // ReadFixData, WriteFixData and StorageName.
@@ -492,7 +492,7 @@ namespace LecConfigEditor
                         // An empty string stands for no data. LoadDataToXML returns early on it.
                         oTargetData.strFixDatas[i] = "";
                     
-                        uint rc = m_iSession.ReadFixData(out oTargetData.strFixDatas[i], i);
+                        uint rc = m_oSession.ReadFixData(out oTargetData.strFixDatas[i], i);
                         if (rc == 0)
                         {
                             // A failed read skips this, so that section's type and storage name
@@ -501,8 +501,8 @@ namespace LecConfigEditor
                         }
                         else
                         {
-                            Console.WriteLine("Error: "+rc + " while reading fix data, unable to read '"+m_iSession.StorageName(i)+"' from target: "+oTargetData.TargetName);
-                            MessageBox.Show("Error: "+rc + " while reading fix data, unable to read '"+m_iSession.StorageName(i)+"' from target: "+oTargetData.TargetName,"LecConfigEditor: Load data");
+                            Console.WriteLine("Error: "+rc + " while reading fix data, unable to read '"+m_oSession.StorageName(i)+"' from target: "+oTargetData.TargetName);
+                            MessageBox.Show("Error: "+rc + " while reading fix data, unable to read '"+m_oSession.StorageName(i)+"' from target: "+oTargetData.TargetName,"LecConfigEditor: Load data");
                         }
 
                         // Update Progress Bar.
@@ -510,7 +510,7 @@ namespace LecConfigEditor
                         this.Refresh();
                     }
 
-                    m_iSession.Detach();
+                    m_oSession.Detach();
 
                     // Update Progress Bar.
                     progressBar1.PerformStep();
@@ -654,14 +654,14 @@ namespace LecConfigEditor
         // Load an XML formated configuration file for a particular fix data of a target
         private void LoadDataFromXML(TargetData oTargetData, string strFixData, int iFixDataIndex)
         {
-            if (m_iSession == null)
+            if (m_oSession == null)
                 return;
 
             // The type and storage name are recorded even for empty text, so the section still
             // shows in the tree. A section read from a local file keeps its target's storage name,
-            // as m_iSession then belongs to the target loaded or saved last.
-            oTargetData.FixDataType[iFixDataIndex] = m_iSession.FixDataType(iFixDataIndex);
-            oTargetData.StorageNames[iFixDataIndex] = oTargetData.StorageNames[iFixDataIndex] ?? m_iSession.StorageName(iFixDataIndex);
+            // as m_oSession then belongs to the target loaded or saved last.
+            oTargetData.FixDataType[iFixDataIndex] = m_oSession.FixDataType(iFixDataIndex);
+            oTargetData.StorageNames[iFixDataIndex] = oTargetData.StorageNames[iFixDataIndex] ?? m_oSession.StorageName(iFixDataIndex);
 
             // Empty text leaves the section's list null, so the section shows without children.
             if (strFixData.Length == 0)
@@ -821,13 +821,13 @@ namespace LecConfigEditor
             progressBar1.Value = 1;
             progressBar1.Step = 1;
 
-			m_iSession = new ECSession(m_strLocalAddress,
+			m_oSession = new ECSession(m_strLocalAddress,
 				                       oTargetData.strECAddress,
 				                       oTargetData.iECPortNumber);
 			// The storage names of sets 2 to 7 come from this target's CONTROL set (index 1).
-			m_iSession.UpdateStorageNames(oTargetData.strFixDatas[1]);
+			m_oSession.UpdateStorageNames(oTargetData.strFixDatas[1]);
 
-			if (m_iSession == null || m_iSession.Attach() == false) 
+			if (m_oSession == null || m_oSession.Attach() == false) 
             {
                 bSaveEC1000sOk = false;
                 Console.WriteLine("Error: while saving fix data, unable to connect to target: " + oTargetData.TargetName);
@@ -849,7 +849,7 @@ namespace LecConfigEditor
                     {
                         // The flag is cleared once the section is written, so a section whose
                         // write fails is sent again by the next save.
-                        uint rc = m_iSession.WriteFixData(oTargetData.strFixDatas[i],i);
+                        uint rc = m_oSession.WriteFixData(oTargetData.strFixDatas[i],i);
                         if (rc != 0)
                         {
                             Console.WriteLine("Error: "+rc + " while saving fix data, unable to write "+oTargetData.StorageNames[i] +" to target: "+oTargetData.TargetName);
@@ -865,7 +865,7 @@ namespace LecConfigEditor
                     this.Refresh();
                 }
 
-                m_iSession.Detach();
+                m_oSession.Detach();
             }
         
             // Update Progress Bar.
@@ -880,7 +880,7 @@ namespace LecConfigEditor
         // Create an XML formated configuration file for a particular fix data of a target
         private void LoadDataToXML(TargetData oTargetData, ref string strFixData, int iFixDataIndex)
         {
-            if (m_iSession == null){
+            if (m_oSession == null){
                  return;
             }
 
@@ -1582,7 +1582,7 @@ namespace LecConfigEditor
                 if (LoadAllEC1000s() == 0) 
                 {
                     MessageBox.Show("Error: while searching for targets. None found.", "LecConfigEditor: Load data");
-                    LecEC100Closing();
+                    LecEC1000Closing();
                     Close();
                 }
 
@@ -1655,13 +1655,13 @@ namespace LecConfigEditor
             // Display this data in a dialog box, where we are allowed to adjust it upto PMin and PMax
             customer.PValue.Visible = true;
             customer.TrueFalse.Visible = false;
-            customer.PMin.Text = EC1000List.SelectedItems[0].SubItems[5].Text;
-            customer.PMax.Text = EC1000List.SelectedItems[0].SubItems[6].Text;
+            customer.PMin.Text = EC1000List.SelectedItems[0].SubItems[(int)eParam.Pmin].Text;
+            customer.PMax.Text = EC1000List.SelectedItems[0].SubItems[(int)eParam.Pmax].Text;
             
             // String and Bool show N/A limits. Numeric types keep the min and max text. ReadOnly,
             // an empty type (grouping elements) and any unknown type only show the entry and never
             // open the editor.
-            switch (EC1000List.SelectedItems[0].SubItems[4].Text)
+            switch (EC1000List.SelectedItems[0].SubItems[(int)eParam.Ptype].Text)
             {
                 case "String":
                     customer.PMin.Text = "N/A";
@@ -1671,7 +1671,7 @@ namespace LecConfigEditor
                 case "Bool":
                     customer.PValue.Visible = false;
                     customer.TrueFalse.Visible = true;
-                    customer.TrueFalse.Text = EC1000List.SelectedItems[0].SubItems[1].Text;
+                    customer.TrueFalse.Text = EC1000List.SelectedItems[0].SubItems[(int)eParam.Pvalue].Text;
                     customer.PMin.Text = "N/A";
                     customer.PMax.Text = "N/A";
                     break;
@@ -1684,16 +1684,16 @@ namespace LecConfigEditor
 
                 case "ReadOnly":
                 default:
-                    string szStrParsed = "This item can not be modified by user:  " + EC1000List.SelectedItems[0].Text + "\n" +
-                        EC1000List.SelectedItems[0].SubItems[1].Text + "\n" +
-                        EC1000List.SelectedItems[0].SubItems[3].Text;
-                    MessageBox.Show(szStrParsed);
+                    string strMessage = "This item can not be modified by user:  " + EC1000List.SelectedItems[0].Text + "\n" +
+                        EC1000List.SelectedItems[0].SubItems[(int)eParam.Pvalue].Text + "\n" +
+                        EC1000List.SelectedItems[0].SubItems[(int)eParam.Pdescr].Text;
+                    MessageBox.Show(strMessage);
                     return;
             }
 
-            customer.PName.Text = EC1000List.SelectedItems[0].SubItems[0].Text;
-            customer.PValue.Text = EC1000List.SelectedItems[0].SubItems[1].Text;
-            customer.PDescr.Text = EC1000List.SelectedItems[0].SubItems[3].Text;
+            customer.PName.Text = EC1000List.SelectedItems[0].SubItems[(int)eParam.Pname].Text;
+            customer.PValue.Text = EC1000List.SelectedItems[0].SubItems[(int)eParam.Pvalue].Text;
+            customer.PDescr.Text = EC1000List.SelectedItems[0].SubItems[(int)eParam.Pdescr].Text;
             // Show does not block, so this method returns before any value is entered.
             customer.Show();
         }
@@ -1703,12 +1703,12 @@ namespace LecConfigEditor
         {
             bool bInvalidValue = false;
             bool bReturnValue;
-            string strParsed = EC1000List.SelectedItems[0].SubItems[1].Text;
+            string strParsed = EC1000List.SelectedItems[0].SubItems[(int)eParam.Pvalue].Text;
             
             Console.WriteLine("\nLecConfigEditor: Parsing data  value= " + strPvalue + 
-                                                        " type= " + EC1000List.SelectedItems[0].SubItems[4].Text +
-                                                        " min= " + EC1000List.SelectedItems[0].SubItems[5].Text + 
-                                                        " max= " + EC1000List.SelectedItems[0].SubItems[6].Text);
+                                                        " type= " + EC1000List.SelectedItems[0].SubItems[(int)eParam.Ptype].Text +
+                                                        " min= " + EC1000List.SelectedItems[0].SubItems[(int)eParam.Pmin].Text + 
+                                                        " max= " + EC1000List.SelectedItems[0].SubItems[(int)eParam.Pmax].Text);
 
             try 
             {
@@ -1716,7 +1716,7 @@ namespace LecConfigEditor
                 {
                     // String, Bool and ReadOnly get no range check, and bTrueFalse true skips this
                     // whole switch.
-                    switch (EC1000List.SelectedItems[0].SubItems[4].Text)
+                    switch (EC1000List.SelectedItems[0].SubItems[(int)eParam.Ptype].Text)
                     {
                         case "ReadOnly":
                             break;
@@ -1737,8 +1737,8 @@ namespace LecConfigEditor
                             // of that Int, UInt, Float or Hex parameter invalid. Example: min 0,
                             // max 100, value 150 is rejected, and abc throws.
                             iIntValue = Convert.ToInt32(strPvalue);
-                            iIntMin = Convert.ToInt32(EC1000List.SelectedItems[0].SubItems[5].Text);
-                            iIntMax = Convert.ToInt32(EC1000List.SelectedItems[0].SubItems[6].Text);
+                            iIntMin = Convert.ToInt32(EC1000List.SelectedItems[0].SubItems[(int)eParam.Pmin].Text);
+                            iIntMax = Convert.ToInt32(EC1000List.SelectedItems[0].SubItems[(int)eParam.Pmax].Text);
                             
                             if ((iIntMin > iIntValue) || (iIntMax < iIntValue))
                                 bInvalidValue = true;
@@ -1751,8 +1751,8 @@ namespace LecConfigEditor
                             uint iUIntMax;
 
                             iUIntValue = Convert.ToUInt32(strPvalue);
-                            iUIntMin = Convert.ToUInt32(EC1000List.SelectedItems[0].SubItems[5].Text);
-                            iUIntMax = Convert.ToUInt32(EC1000List.SelectedItems[0].SubItems[6].Text);
+                            iUIntMin = Convert.ToUInt32(EC1000List.SelectedItems[0].SubItems[(int)eParam.Pmin].Text);
+                            iUIntMax = Convert.ToUInt32(EC1000List.SelectedItems[0].SubItems[(int)eParam.Pmax].Text);
 
                             if ((iUIntMin > iUIntValue) || (iUIntMax < iUIntValue))
                                 bInvalidValue = true;
@@ -1765,8 +1765,8 @@ namespace LecConfigEditor
                             double dFloatMax;
 
                             dFloatValue = Convert.ToDouble(strPvalue);
-                            dFloatMin   = Convert.ToDouble(EC1000List.SelectedItems[0].SubItems[5].Text);
-                            dFloatMax   = Convert.ToDouble(EC1000List.SelectedItems[0].SubItems[6].Text);
+                            dFloatMin   = Convert.ToDouble(EC1000List.SelectedItems[0].SubItems[(int)eParam.Pmin].Text);
+                            dFloatMax   = Convert.ToDouble(EC1000List.SelectedItems[0].SubItems[(int)eParam.Pmax].Text);
 
                             if ((dFloatMin > dFloatValue) || (dFloatMax < dFloatValue))
                                 bInvalidValue = true;
@@ -1781,8 +1781,8 @@ namespace LecConfigEditor
                             // Value and limits are parsed as base 16, with an optional 0x prefix,
                             // e.g. 1F is 31.
                             iHexValue = Convert.ToUInt32(strPvalue,16);
-                            iHexMin = Convert.ToUInt32(EC1000List.SelectedItems[0].SubItems[5].Text,16);
-                            iHexMax = Convert.ToUInt32(EC1000List.SelectedItems[0].SubItems[6].Text,16);
+                            iHexMin = Convert.ToUInt32(EC1000List.SelectedItems[0].SubItems[(int)eParam.Pmin].Text,16);
+                            iHexMax = Convert.ToUInt32(EC1000List.SelectedItems[0].SubItems[(int)eParam.Pmax].Text,16);
 
                             if ((iHexMin > iHexValue) || (iHexMax < iHexValue))
                                 bInvalidValue = true;
@@ -1798,14 +1798,14 @@ namespace LecConfigEditor
                 }
 
                 // If the values have not changed, dont bother with the rest.
-                if (EC1000List.SelectedItems[0].SubItems[1].Text == strPvalue)
+                if (EC1000List.SelectedItems[0].SubItems[(int)eParam.Pvalue].Text == strPvalue)
                     return false;
 
                 m_bDataModified = true;
 
                 // If this is a valid value, submit the string we parsed above
                 strParsed = strPvalue;
-                EC1000List.SelectedItems[0].SubItems[1].Text = strParsed;
+                EC1000List.SelectedItems[0].SubItems[(int)eParam.Pvalue].Text = strParsed;
 
                 // Mark dramatic modified value, so user sees a change from initial load, Red Font
                 EC1000List.SelectedItems[0].ForeColor = Color.Red;
@@ -1841,9 +1841,9 @@ namespace LecConfigEditor
                     {
                         Parameter param = (Parameter)treenode.Tag;
 
-                        if (param.Pvalue != EC1000List.Items[i].SubItems[1].Text)
+                        if (param.Pvalue != EC1000List.Items[i].SubItems[(int)eParam.Pvalue].Text)
                         {
-                            param.Pvalue = EC1000List.Items[i].SubItems[1].Text;
+                            param.Pvalue = EC1000List.Items[i].SubItems[(int)eParam.Pvalue].Text;
                             Console.WriteLine("Updating " + param.Pname + " with " + ((Parameter)treenode.Tag).Pvalue);
                             param.Pchanged = true;
                             treenode.Tag = param;
@@ -1957,7 +1957,7 @@ namespace LecConfigEditor
                                         // being appended.
                                         RemoveConfigList(curTarget, i);
                                         curTarget.strFixDatas[i] = formatData;
-                                        // LoadDataFromXML returns before parsing when m_iSession
+                                        // LoadDataFromXML returns before parsing when m_oSession
                                         // is null, so an import only yields parameters after a
                                         // session has been created by a target load.
                                         LoadDataFromXML(curTarget,formatData,i);
